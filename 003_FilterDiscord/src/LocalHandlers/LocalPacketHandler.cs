@@ -1,0 +1,9 @@
+using FilterAPI.Handlers;
+
+namespace FilterDiscord.LocalHandlers
+{
+    class LocalPacketHandler : PacketHandlerAttribute
+    {
+        public LocalPacketHandler(byte Header, byte Type) : base(Header, Type) { }
+    }
+}

@@ -1,0 +1,38 @@
+using FilterAPI.Handlers;
+using System;
+using System.Reflection;
+using FilterZone.LocalNetworking;
+namespace FilterZone.LocalHandlers
+{
+    class LocalHandlerLoader : HandlerLoader
+    {
+        public LocalHandlerLoader()
+        {
+            // Same registration rule as the zone loader: the first method found for a header and
+            // type wins, duplicates are ignored.
+            foreach (Combine<LocalPacketHandler, MethodInfo> GP in FilterAssembly.FindHandlers<LocalPacketHandler>())
+            {
+                LocalPacketHandler Attribute = GP.PacketAttribute;
+                MethodInfo MethodInfo = GP.MethodInfo;
+
+                if (!Handlers.ContainsKey(Attribute.Header))
+                    Handlers.Add(Attribute.Header, new System.Collections.Generic.Dictionary<byte, MethodInfo>());
+
+                if (!Handlers[Attribute.Header].ContainsKey(Attribute.Type))
+                    Handlers[Attribute.Header].Add(Attribute.Type, MethodInfo);
+
+            }
+        }
+    }
+
+    /// <summary>
+    /// Marks a handler for packets from the central server by header and type.
+    /// </summary>
+    class LocalPacketHandler : PacketHandlerAttribute
+    {
+        public LocalPacketHandler(byte Header, byte Type)
+            : base(Header, Type)
+        {
+        }
+    }
+}
