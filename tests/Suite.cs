@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.Threading;
+
+using FilterAPI;
+
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace FilterTests
+{
+    /// <summary>
+    /// Starts what the programs talk to, once for the whole run, and builds Authentication behind
+    /// the licence check: its constructor is not run, and ConfigValues come from Conf/Config.txt
+    /// with the ports of this run.
+    /// </summary>
+    public static class Suite
+    {
+        public static readonly int SqlPort = FreePort();
+        public static readonly int CentralPort = FreePort();
+
+        private static int Started;
+
+        public static int FreePort()
+        {
+            TcpListener Listener = new TcpListener(IPAddress.Loopback, 0);
+            Listener.Start();
+            int Port = ((IPEndPoint)Listener.LocalEndpoint).Port;
+            Listener.Stop();
+            return Port;
+        }
+
+        public static Authentication NewAuth()
+        {
+            Start();
+            Authentication Auth = (Authentication)FormatterServices.GetUninitializedObject(typeof(Authentication));
+            Auth.ConfigValues = new System.Collections.Generic.Dictionary<string, string>();
+            foreach (string Line in File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Conf", "Config.txt")))
+            {
+                string[] Values = Line.Split(new string[] { ": " }, StringSplitOptions.None);
+                Auth.ConfigValues.Add(Values[0], Values[1]);
+            }
+            Auth.ConfigValues["SQLConnectionString"] = string.Format("Server=127.0.0.1,{0};User Id=sa;Password=filter;MultipleActiveResultSets=True", SqlPort);
+            Auth.ConfigValues["CentralBindPort"] = CentralPort.ToString();
+            return Auth;
+        }
+
+        /// <summary>
+        /// Waits up to five seconds for Condition.
+        /// </summary>
+        public static bool WaitFor(Func<bool> Condition)
+        {
+            for (int I = 0; I < 100; I++)
+            {
+                if (Condition())
+                    return true;
+                Thread.Sleep(50);
+            }
+            return Condition();
+        }
+
+        private static void Start()
+        {
+            if (Interlocked.Exchange(ref Started, 1) == 1)
+                return;
+        }
+    }
+}
