@@ -5,7 +5,7 @@ using FilterZone.ZoneNetworking;
 
 namespace FilterZone
 {
-    class GlobalPacket
+    partial class GlobalPacket
     {
         public static void SendShoutMessageServer(ZoneClient ClientSocket, string sID, string Message, params object[] Args)
         {

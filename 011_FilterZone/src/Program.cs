@@ -7,7 +7,7 @@ using FilterZone.ZoneNetworking;
 
 namespace FilterZone
 {
-    class Program
+    partial class Program
     {
         public static string ZoneID;
 

@@ -4,9 +4,15 @@ using System.Timers;
 using System.Net.Sockets;
 
 using FilterZone.ZoneNetworking;
+using FilterZone.ZoneHandlers;
+using FilterZone.LocalNetworking;
+using FilterZone.LocalHandlers;
+using FilterZone.SQL;
 
 using FilterAPI;
 using FilterAPI.Networking;
+using FilterAPI.CustomCurrency;
+using FilterAPI.Portals;
 
 using System.ServiceProcess;
 
@@ -22,10 +28,26 @@ namespace FilterZone
         {
             Program.ZoneID = AppDomain.CurrentDomain.FriendlyName.Replace("FilterZone", "").Replace(".exe", "");
             Program.Auth = new Authentication();
+            Start();
+        }
+
+        /// <summary>
+        /// Everything after Auth: the database, the loaders and data tables, the handler tables,
+        /// the link to the central server, then the listener.
+        /// </summary>
+        internal void Start()
+        {
             Program.SQL = new Database(Program.Auth);
+            Program.Currencies = new CurrencyLoader(Program.Auth);
+            Program.Portals = new PortalLoader(Program.Auth);
+            Program.ItemCreator = new ItemCreator(Program.Auth);
+            Program.LoadSHNs();
+            Program.ZoneHandlers = new ZoneHandlerLoader();
+            Program.LocalHandlers = new LocalHandlerLoader();
 
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
+            Program.LocalClient = new LocalClient();
             ZoneListener ZoneListener = new ZoneListener();
         }
 

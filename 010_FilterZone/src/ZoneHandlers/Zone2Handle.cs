@@ -10,7 +10,7 @@ namespace FilterZone.ZoneHandlers
         [ZonePacketHandler((byte)2, (byte)7)]
         public static void HandleSetXor(ZoneClient ClientSocket, Packet ServerPacket)
         {
-            ClientSocket.SCrypto = new FiestaCrypto(Program.Auth, ServerPacket.PacketReader.ReadInt16());
+            ClientSocket.SCrypto = new FiestaCrypto(Program.Auth, ServerPacket.PacketReader.ReadInt16(), false);
             ClientSocket.SendCrypto();
         }
     }

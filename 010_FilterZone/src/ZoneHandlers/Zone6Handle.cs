@@ -179,7 +179,7 @@ namespace FilterZone.ZoneHandlers
                 {
                     GlobalPacket.SendNormalMessageClient(ClientSocket, Message);
                 }
-                Program.SQL.DeleteJoinMessages(ClientSocket.nCharNo);
+                Program.SQL.DeleteJoinCommands(ClientSocket.nCharNo);
             }
             if (Convert.ToBoolean(Program.Auth.ConfigValues["ZoneFeatureJMS"]))
             {
@@ -187,7 +187,7 @@ namespace FilterZone.ZoneHandlers
                 {
                     GlobalPacket.SendShoutMessageServer(ClientSocket, "Server", Message);
                 }
-                Program.SQL.DeleteJoinCommands(ClientSocket.nCharNo);
+                Program.SQL.DeleteJoinMessages(ClientSocket.nCharNo);
             }
         }
 

@@ -92,7 +92,7 @@ namespace FilterZone.ZoneHandlers
                             }
                             if (CanSendMessage)
                             {
-                                ClientSocket.SendPacketServer(ClientPacket);
+                                GlobalPacket.SendNormalMessageClient(ClientSocket, Message);
                             }
                         }
                     }
@@ -298,7 +298,11 @@ namespace FilterZone.ZoneHandlers
                 }
                 if (CanSendMessage)
                 {
-                    ClientSocket.SendPacketServer(ClientPacket);
+                    using (Packet ShoutPacket = new Packet(0x08, 0x1E))
+                    {
+                        ShoutPacket.PacketWriter.Write(Message);
+                        ClientSocket.SendPacketServer(ShoutPacket);
+                    }
                 }
             }
         }
@@ -377,7 +381,13 @@ namespace FilterZone.ZoneHandlers
                     }
                     if (CanSendMessage)
                     {
-                        ClientSocket.SendPacketServer(ClientPacket);
+                        using (Packet RoarPacket = new Packet(0x08, 0x4B))
+                        {
+                            RoarPacket.PacketWriter.Write((byte)InventorySlot);
+                            RoarPacket.PacketWriter.Write((byte)(RoarMessage.Length + 1));
+                            RoarPacket.WriteString(RoarMessage, RoarMessage.Length + 1);
+                            ClientSocket.SendPacketServer(RoarPacket);
+                        }
                         if (!Program.SQL.HastUnlimitedRoars(ClientSocket.nCharNo))
                         {
                             ClientSocket.RoarDateTime = DateTime.Now.AddMinutes(2.00);

@@ -9,12 +9,12 @@ using FilterAPI.Networking;
 
 namespace FilterZone.ZoneNetworking
 {
-    class ZoneClient : ClientMulti, IDisposable
+    partial class ZoneClient : ClientMulti, IDisposable
     {
         public Guid ClientGUID = Guid.NewGuid();
 
         private FiestaCrypto CCrypto = null;
-        private FiestaCrypto SCrypto = null;
+        public FiestaCrypto SCrypto = null;
 
         public string sID = string.Empty;
 
@@ -22,6 +22,7 @@ namespace FilterZone.ZoneNetworking
 
         public ZoneClient(Socket AcceptedSocket, IPEndPoint AcceptedEndPoint) : base(AcceptedSocket, AcceptedEndPoint, IPAddress.Parse(Program.Auth.ConfigValues[string.Format("Zone{0}ConnectIP", Program.ZoneID)]), Convert.ToInt32(Program.Auth.ConfigValues[string.Format("Zone{0}ConnectPort", Program.ZoneID)]), true)
         {
+            Program.ZoneClients.TryAdd(ClientGUID, this);
         }
 
         public void SendCrypto()
@@ -49,7 +50,19 @@ namespace FilterZone.ZoneNetworking
                     return;
                 }
 
-                if (ClientPacket.Header == 0x06 && ClientPacket.Type == 0x01)
+                // A packet with a zone handler goes to it (a handler's exception is swallowed, as
+                // LocalClient.Received does); the code below handles the rest.
+                if (Program.ZoneHandlers.HasHandler(ClientPacket.Header, ClientPacket.Type))
+                {
+                    try
+                    {
+                        Program.ZoneHandlers.GetAction(Program.ZoneHandlers.GetHandler(ClientPacket.Header, ClientPacket.Type), this, ClientPacket).Invoke();
+                    }
+                    catch
+                    {
+                    }
+                }
+                else if (ClientPacket.Header == 0x06 && ClientPacket.Type == 0x01)
                 {
                     ushort PreVal = ushort.MaxValue;
                     if ((PreVal = ClientPacket.PacketReader.ReadUInt16()) != ushort.MaxValue && (sID = ClientPacket.ReadString(16)) != string.Empty)
@@ -66,7 +79,7 @@ namespace FilterZone.ZoneNetworking
 
                     if ((NormalMessage = ClientPacket.PacketReader.ReadString()) != string.Empty)
                     {
-                        NormalMessage = NormalMessage.Replace("?", "?");
+                        NormalMessage = NormalMessage.Replace("’", "'");
                         bool Check = true;
                         if (Convert.ToBoolean(Program.Auth.ConfigValues["ZoneFeatureNCBP"]) == true)
                         {
@@ -97,7 +110,7 @@ namespace FilterZone.ZoneNetworking
 
                     if ((ShoutMessage = ClientPacket.PacketReader.ReadString()) != string.Empty)
                     {
-                        ShoutMessage = ShoutMessage.Replace("?", "?");
+                        ShoutMessage = ShoutMessage.Replace("’", "'");
                         bool Check = true;
                         if (Convert.ToBoolean(Program.Auth.ConfigValues["ZoneFeatureSCBP"]) == true)
                         {
@@ -133,7 +146,7 @@ namespace FilterZone.ZoneNetworking
                         sMessageLength = bMessageLength;
                         if (bMessageLength != (byte)0xFF && (RoarMessage = ClientPacket.ReadString(sMessageLength - 1)) != string.Empty)
                         {
-                            RoarMessage = RoarMessage.Replace("?", "?");
+                            RoarMessage = RoarMessage.Replace("’", "'");
                             bool Check = true;
                             if (Convert.ToBoolean(Program.Auth.ConfigValues["ZoneFeatureRCBP"]) == true)
                             {
@@ -197,7 +210,17 @@ namespace FilterZone.ZoneNetworking
                     return;
                 }
 
-                if (ServerPacket.Header == 0x02 && ServerPacket.Type == 0x07)
+                if (Program.ZoneHandlers.HasHandler(ServerPacket.Header, ServerPacket.Type))
+                {
+                    try
+                    {
+                        Program.ZoneHandlers.GetAction(Program.ZoneHandlers.GetHandler(ServerPacket.Header, ServerPacket.Type), this, ServerPacket).Invoke();
+                    }
+                    catch
+                    {
+                    }
+                }
+                else if (ServerPacket.Header == 0x02 && ServerPacket.Type == 0x07)
                 {
                     SCrypto = new FiestaCrypto(Program.Auth, ServerPacket.PacketReader.ReadInt16(), false);
                     SendCrypto();
@@ -235,6 +258,8 @@ namespace FilterZone.ZoneNetworking
 
         public override void Disconnected()
         {
+            ZoneClient Removed;
+            Program.ZoneClients.TryRemove(ClientGUID, out Removed);
         }
     }
 }
