@@ -22,6 +22,7 @@ namespace FilterTests
     {
         public static readonly int SqlPort = FreePort();
         public static readonly int CentralPort = FreePort();
+        public static Central.CentralServer CentralServer;
 
         private static int Started;
 
@@ -67,6 +68,7 @@ namespace FilterTests
         {
             if (Interlocked.Exchange(ref Started, 1) == 1)
                 return;
+            CentralServer = Central.CentralServer.Start(CentralPort);
         }
     }
 }
