@@ -106,7 +106,7 @@ namespace FilterTests
         {
             SendTo(Connection, 4, 56, P => { P.PacketWriter.Write(new byte[58]); P.WriteString(Map, 12); P.PacketWriter.Write(X); P.PacketWriter.Write(Y); });
             SendTo(Connection, 6, 2, P => P.PacketWriter.Write(MapObjectID));
-            Assert.True(Suite.WaitFor(() => Player(sID).sMap == Map && Player(sID).MapObjectID == MapObjectID));
+            Assert.True(Suite.WaitFor(() => Player(sID).sMap == Map && Player(sID).X == X && Player(sID).Y == Y && Player(sID).MapObjectID == MapObjectID));
         }
 
         /// <summary>
@@ -148,6 +148,15 @@ namespace FilterTests
                 return false;
             }));
             return Before;
+        }
+
+        /// <summary>
+        /// Sends Line from Client and gives what the zone server got for it.
+        /// </summary>
+        private static List<Packet> Try(Peer Client, string Line)
+        {
+            Client.Send(Line);
+            return ServerGetsUntilMarker(Client);
         }
 
         /// <summary>
@@ -245,7 +254,7 @@ namespace FilterTests
             Assert.Equal(new[] { "&expbonus Rou 2", "&itembonus Rou 3", "&makeitem ShortSword 1", "&notice joined" }, Chat(AtServer));
             List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
             Packet Colour = AtClient.First(P => P.Header == 6 && P.Type == 14);
-            Assert.Equal(new byte[] { 255, 255, 255 }, Colour.PacketReader.ReadBytes(3));
+            Assert.Equal(new byte[] { Program.R, Program.G, Program.B }, Colour.PacketReader.ReadBytes(3));
             int LuckyNumber = Convert.ToInt32(Sql("SELECT nLuckyNo FROM Filter..tLuckyNumbers WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
             Assert.Contains(Shouts(AtClient), Text => Text.StartsWith("Hello ZoneAlice (:") && Text.EndsWith("your lucky number is: " + LuckyNumber + "."));
             Assert.Contains("Welcome back", Shouts(AtClient));
@@ -274,6 +283,401 @@ namespace FilterTests
             Alice.Send("6 3");
             Assert.DoesNotContain(Chat(ServerGetsUntilMarker(Alice)), Line => Line.StartsWith("&linkto"));
             Assert.Equal(0, Convert.ToInt32(Sql("SELECT nAdminLevel FROM Character..tCharacter WHERE sID = 'ZoneAlice'")));
+        }
+
+        [Fact]
+        public void MapChangeEndsTheTradeAndHandOffGivesTheTransferAddress()
+        {
+            Peer Alice = Login("ZoneAlice");
+            SendTo(0, 19, 9, P => P.PacketWriter.Write((ushort)2));
+            Assert.True(Suite.WaitFor(() => Player("ZoneAlice").InTrade));
+
+            SendTo(0, 6, 9, P => { P.PacketWriter.Write((ushort)2); P.PacketWriter.Write(10); P.PacketWriter.Write(20); });
+            Packet Change = Expect(Alice, 6, 9);
+            Assert.Equal(2, Change.PacketReader.ReadUInt16());
+            Expect(Server, 19, 10);
+            Assert.Equal("Eld", Player("ZoneAlice").sMap);
+            Assert.Equal(10, Player("ZoneAlice").X);
+            Assert.False(Player("ZoneAlice").InTrade);
+
+            SendTo(0, 6, 10, P => { P.PacketWriter.Write(new byte[10]); P.WriteString("10.1.2.3", 16); P.PacketWriter.Write((ushort)9500); P.PacketWriter.Write(new byte[2]); });
+            Packet HandOff = Expect(Alice, 6, 10);
+            HandOff.PacketReader.ReadBytes(10);
+            Assert.Equal("127.0.0.1", HandOff.ReadString(16));
+            Assert.Equal(9500, HandOff.PacketReader.ReadUInt16());
+        }
+
+        // Chat.
+
+        [Fact]
+        public void ChatIsLoggedCheckedForSymbolsAndPassedOn()
+        {
+            Peer Alice = Login("ZoneAlice");
+            Sql("DELETE FROM Filter..tNormal WHERE sID = 'ZoneAlice'");
+
+            Alice.Send("8 1 s:it\u2019s me");
+            Alice.Send("8 1 s:caf\u00e9");
+            Alice.Send("8 30 s:shout out");
+            Alice.Send("8 75 y:0 y:5 f4:roar");
+
+            List<Packet> AtServer = ServerGetsUntilMarker(Alice);
+            Assert.Equal(new[] { "it's me" }, Chat(AtServer));
+            AtServer[1].SetHeaderAndType();
+            Assert.Equal("shout out", AtServer[1].PacketReader.ReadString());
+            AtServer[2].SetHeaderAndType();
+            AtServer[2].PacketReader.ReadBytes(2);
+            Assert.Equal("roar", AtServer[2].ReadString(4));
+            Assert.Contains("Please do not use \"\u00e9\" in your message.", Shouts(ClientGetsUntilMarker(Alice, 0)));
+            Assert.Equal(2, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Filter..tNormal WHERE sID = 'ZoneAlice' AND ZoneID = '1'")));
+            Assert.Equal("shout out", Sql("SELECT TOP 1 sMessage FROM Filter..tShout WHERE sID = 'ZoneAlice' ORDER BY nID DESC"));
+            Assert.Equal("roar", Sql("SELECT TOP 1 sMessage FROM Filter..tRoar WHERE sID = 'ZoneAlice' ORDER BY nID DESC"));
+        }
+
+        [Fact]
+        public void SlanderIsReplacedOrBlockedInNormalShoutAndRoar()
+        {
+            Peer Alice = Login("ZoneAlice");
+
+            Alice.Send("8 1 s:you are stupid");
+            Alice.Send("8 1 s:badword here");
+            Alice.Send("8 30 s:stupid shout");
+            Alice.Send("8 75 y:4 y:7 f6:stupid");
+
+            List<Packet> AtServer = ServerGetsUntilMarker(Alice);
+            Assert.Equal(new[] { "you are silly" }, Chat(AtServer));
+            AtServer[1].SetHeaderAndType();
+            Assert.Equal("silly shout", AtServer[1].PacketReader.ReadString());
+            AtServer[2].SetHeaderAndType();
+            Assert.Equal(new byte[] { 4, 6 }, AtServer[2].PacketReader.ReadBytes(2));
+            Assert.Equal("silly", AtServer[2].ReadString(5));
+            Assert.Contains("You are not allowed to say badword in your message.", Shouts(ClientGetsUntilMarker(Alice, 0)));
+        }
+
+        [Fact]
+        public void RoarWaitsTwoMinutesUnlessUnlimited()
+        {
+            Peer Alice = Login("ZoneAlice");
+            Peer Bob = Login("ZoneBob");
+            Sql("DELETE FROM Filter..tUnlimitedRoars WHERE nCharNo = @nCharNo", "@nCharNo", Player("ZoneBob").nCharNo);
+            Sql("INSERT INTO Filter..tUnlimitedRoars (nCharNo) VALUES (@nCharNo)", "@nCharNo", Player("ZoneBob").nCharNo);
+
+            Alice.Send("8 75 y:0 y:4 f3:one");
+            Alice.Send("8 75 y:0 y:4 f3:two");
+            Assert.Single(ServerGetsUntilMarker(Alice), P => P.Header == 8 && P.Type == 75);
+            Assert.Contains("Please wait 2 minutes before using the roar again.", Shouts(ClientGetsUntilMarker(Alice, 0)));
+
+            Bob.Send("8 75 y:0 y:4 f3:one");
+            Bob.Send("8 75 y:0 y:4 f3:two");
+            Assert.Equal(2, ServerGetsUntilMarker(Bob).Count(P => P.Header == 8 && P.Type == 75));
+        }
+
+        [Fact]
+        public void WorldMessagesAreReadAndShownOnlyWhenAllowed()
+        {
+            Peer Alice = Login("ZoneAlice");
+            SetPermission("ZoneAlice", "SendWorldMessages", false);
+            Place(0, "ZoneAlice", "Rou", 150, 150, 1);
+
+            foreach (string Message in new[] { "Mob : 12", "Rou ply:3/mob:40", "Total ply:5/mob:8000", "You must belong in a party to enter." })
+                SendTo(0, 8, 17, P => P.PacketWriter.Write(Message));
+            List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
+            Assert.Single(AtClient, P => P.Header == 8 && P.Type == 17);
+            Assert.Contains(Shouts(AtClient), Text => Text.Contains("more than 7350 mobs"));
+            Assert.Equal(3, Player("ZoneAlice").sMapPlayers);
+            Assert.Equal(40, Player("ZoneAlice").sMapMobs);
+            Assert.Equal(8000, Player("ZoneAlice").ZoneTotalMobs);
+
+            SetPermission("ZoneAlice", "SendWorldMessages", true);
+            SendTo(0, 8, 17, P => P.PacketWriter.Write("Mob : 12"));
+            Expect(Alice, 8, 17);
+        }
+
+        // Walking and portals.
+
+        [Fact]
+        public void WalkingFollowsCentralsCanWalk()
+        {
+            Peer Alice = Login("ZoneAlice");
+            Place(0, "ZoneAlice", "Rou", 150, 150, 1);
+            Alice.Send("8 18 i:160 i:170");
+            Expect(Server, 8, 18);
+            Assert.True(Suite.WaitFor(() => Player("ZoneAlice").X == 160 && Player("ZoneAlice").Y == 170));
+
+            Suite.CentralServer.Send("@FilterZone1 5 14 s:ZoneAlice b:0");
+            Assert.True(Suite.WaitFor(() => !Player("ZoneAlice").CanWalk));
+            Alice.Send("8 25 i:160 i:170 i:180 i:190");
+            Assert.DoesNotContain(ServerGetsUntilMarker(Alice), P => P.Header == 8 && P.Type == 25);
+            List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
+            Packet Stop = AtClient.First(P => P.Header == 8 && P.Type == 24);
+            Assert.Equal(160, Stop.PacketReader.ReadInt32());
+            Assert.Equal(170, Stop.PacketReader.ReadInt32());
+            Assert.Contains("You are not allowed to walk currently.", Shouts(AtClient));
+
+            Suite.CentralServer.Send("@FilterZone1 5 14 s:ZoneAlice b:1");
+            Assert.True(Suite.WaitFor(() => Player("ZoneAlice").CanWalk));
+            Alice.Send("8 25 i:160 i:170 i:180 i:190");
+            Expect(Server, 8, 25);
+            Assert.True(Suite.WaitFor(() => Player("ZoneAlice").X == 180 && Player("ZoneAlice").Y == 190));
+        }
+
+        [Fact]
+        public void PortalNpcAsksAndLinksToTheChosenMap()
+        {
+            Peer Alice = Login("ZoneAlice");
+            Place(0, "ZoneAlice", "Rou", 150, 150, 1);
+            SendTo(0, 7, 8, P => { P.PacketWriter.Write((ushort)60); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)100); });
+            SendTo(0, 7, 8, P => { P.PacketWriter.Write((ushort)61); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)1); });
+            Assert.True(Suite.WaitFor(() => Player("ZoneAlice").MapObjects.ToArray().Count(O => O.MapObjectID >= 60) == 2));
+
+            Alice.Send("8 10 H:60");
+            Packet Question = Expect(Alice, 15, 1);
+            Assert.Equal("Where do you want to go?", Question.ReadString(128));
+            Alice.Send("15 2 y:0");
+            Alice.Send("8 10 H:61");
+            List<Packet> AtServer = ServerGetsUntilMarker(Alice);
+            Assert.Equal(new[] { "&linkto Eld 500 600" }, Chat(AtServer));
+            Assert.DoesNotContain(AtServer, P => P.Header == 15);
+            Packet Click = Assert.Single(AtServer, P => P.Header == 8 && P.Type == 10);
+            Assert.Equal(61, Click.PacketReader.ReadUInt16());
+        }
+
+        // Permissions, trade and vendor rules.
+
+        [Fact]
+        public void StorageAndGuildStorageOpenOnlyWithPermission()
+        {
+            Peer Alice = Login("ZoneAlice");
+            SetPermission("ZoneAlice", "CanStorage", false);
+            SetPermission("ZoneAlice", "CanGuildStorage", false);
+            SendTo(0, 15, 8, P => P.PacketWriter.Write((byte)1));
+            SendTo(0, 38, 110, P => P.PacketWriter.Write((byte)1));
+            List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
+            Assert.DoesNotContain(AtClient, P => (P.Header == 15 && P.Type == 8) || (P.Header == 38 && P.Type == 110));
+            Assert.Contains(AtClient, P => P.Header == 15 && P.Type == 12);
+            Assert.Contains(AtClient, P => P.Header == 38 && P.Type == 111);
+            Assert.Equal(new[] { "Sorry \"ZoneAlice\", you are not allowed to open your storage.", "Sorry \"ZoneAlice\", you are not allowed to open your guild's storage." }, Shouts(AtClient));
+
+            SetPermission("ZoneAlice", "CanStorage", true);
+            SetPermission("ZoneAlice", "CanGuildStorage", true);
+            SendTo(0, 15, 8, P => P.PacketWriter.Write((byte)1));
+            SendTo(0, 38, 110, P => P.PacketWriter.Write((byte)1));
+            Expect(Alice, 15, 8);
+            Expect(Alice, 38, 110);
+        }
+
+        [Fact]
+        public void TradeNeedsBothPlayersAllowedAndInsideATradeArea()
+        {
+            Peer Alice = Login("ZoneAlice");
+            Peer Bob = Login("ZoneBob");
+            SetPermission("ZoneAlice", "CanTrade", true);
+            SetPermission("ZoneBob", "CanTrade", true);
+            Place(0, "ZoneAlice", "Rou", 100, 100, 1);
+            Place(1, "ZoneBob", "Rou", 199, 199, 2);
+            SendTo(0, 7, 6, P => { P.PacketWriter.Write((ushort)2); P.WriteString("ZoneBob", 16); });
+            Assert.True(Suite.WaitFor(() => Player("ZoneAlice").MapObjects.ToArray().Any(O => O.sID == "ZoneBob")));
+
+            Alice.Send("19 1 H:2");
+            Expect(Server, 19, 1);
+            Assert.True(Player("ZoneAlice").TradeWaitAccept);
+            Alice.Send("19 3");
+            Expect(Server, 19, 3);
+
+            // The area includes its minimum and excludes its maximum.
+            Place(0, "ZoneAlice", "Rou", 200, 150, 1);
+            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), P => P.Header == 19);
+            Place(0, "ZoneAlice", "Rou", 150, 150, 1);
+            Place(1, "ZoneBob", "Rou", 99, 150, 2);
+            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), P => P.Header == 19);
+            Place(1, "ZoneBob", "Rou", 150, 150, 2);
+            SetPermission("ZoneBob", "CanTrade", false);
+            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), P => P.Header == 19);
+            SetPermission("ZoneAlice", "CanTrade", false);
+            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), P => P.Header == 19);
+            List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
+            Assert.Equal(new[]
+            {
+                "Sorry you cannot open a trade at your current location, please go to a tradeable location.",
+                "Sorry \"ZoneBob\" is not within a tradeable location, please tell them to get closer to you.",
+                "Sorry, \"ZoneBob\" is not allowed to trade.",
+                "Sorry \"ZoneAlice\", you are not allowed to trade."
+            }, Shouts(AtClient));
+            Assert.Equal(2, AtClient.Single(P => P.Header == 19 && P.Type == 4).PacketReader.ReadUInt16());
+        }
+
+        [Fact]
+        public void VendorNeedsPermissionAreaOwnedDistinctItemsAndWaitsBetweenOpens()
+        {
+            Peer Alice = Login("ZoneAlice");
+            Peer Bob = Login("ZoneBob");
+            SetPermission("ZoneAlice", "CanVend", true);
+            SetPermission("ZoneBob", "CanVend", true);
+            foreach (string sID in new[] { "ZoneAlice", "ZoneBob" })
+            {
+                Sql("DELETE FROM Character..tItem WHERE nOwner = @nOwner AND nStorageType = 9", "@nOwner", Player(sID).nCharNo);
+                for (int Slot = 0; Slot < 2; Slot++)
+                    Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES ((SELECT ISNULL(MAX(nItemKey), 0) + 1 FROM Character..tItem), @nOwner, 9, @nStorage, 1001)", "@nOwner", Player(sID).nCharNo, "@nStorage", Slot);
+            }
+            Place(0, "ZoneAlice", "Rou", 150, 150, 1);
+            Place(1, "ZoneBob", "Rou", 50, 50, 2);
+            const string TwoItems = "26 1 f29:My shop x:0000 y:0 y:1 l:100 x:0000 y:1 y:1 l:200 x:0000";
+
+            Alice.Send(TwoItems);
+            Alice.Send(TwoItems);
+            Assert.Single(ServerGetsUntilMarker(Alice), P => P.Header == 26 && P.Type == 1);
+            Assert.Contains("Please wait 3 seconds before trying to open your vendor again.", Shouts(ClientGetsUntilMarker(Alice, 0)));
+            SendTo(0, 26, 2, P => P.PacketWriter.Write((ushort)0xA41));
+            ClientGetsUntilMarker(Alice, 0);
+            Assert.Contains("&setabstate StaImmortal 7500", Chat(ServerGetsUntilMarker(Alice)));
+            Assert.True(Player("ZoneAlice").IsVending);
+
+            Assert.DoesNotContain(Try(Bob, TwoItems), P => P.Header == 26);
+            Place(1, "ZoneBob", "Rou", 150, 150, 2);
+            Assert.DoesNotContain(Try(Bob, "26 1 f29:My shop x:0000 y:0 y:1 l:100 x:0000 y:0 y:1 l:200 x:0000"), P => P.Header == 26);
+            SetPermission("ZoneBob", "CanVend", false);
+            Assert.DoesNotContain(Try(Bob, TwoItems), P => P.Header == 26);
+            List<Packet> AtClient = ClientGetsUntilMarker(Bob, 1);
+            Assert.Equal(new[]
+            {
+                "Sorry you cannot open a vendor at your current location, please go to a vendable location.",
+                "Same item detected in vendor please correct this.",
+                "Sorry \"ZoneBob\", you are not allowed to open your vendor."
+            }, Shouts(AtClient));
+            Assert.Equal(2, AtClient.Count(P => P.Header == 26 && P.Type == 2));
+        }
+
+        // Rewards and spawns.
+
+        [Fact]
+        public void LevelUpGivesTheLevelsMobsItemsAndAbstates()
+        {
+            Peer Alice = Login("ZoneAlice");
+            int nCharNo = Player("ZoneAlice").nCharNo;
+            Sql("DELETE FROM Character..tItem WHERE nOwner = @nOwner AND nStorageType = 2", "@nOwner", nCharNo);
+
+            SendTo(0, 9, 12, P => P.PacketWriter.Write((byte)10));
+            Expect(Alice, 9, 12);
+            Assert.Equal(new[] { "Two slimes for reaching level 10!", "Five HP potions for reaching level 10!" }, Shouts(ClientGetsUntilMarker(Alice, 0)));
+            Assert.Equal(new[] { "&mobbreed Slime 1", "&mobbreed Slime 1", "&setabstate StaSpeedUp 60000 1" }, Chat(ServerGetsUntilMarker(Alice)));
+            long nItemKey = Convert.ToInt64(Sql("SELECT nItemKey FROM Character..tItem WHERE nOwner = @nOwner AND nStorageType = 2 AND nItemID = 1001", "@nOwner", nCharNo));
+            Assert.Equal(5, Convert.ToInt32(Sql("SELECT nOptionData FROM Character..tItemOptions WHERE nItemKey = @nItemKey AND nOptionType = 1", "@nItemKey", nItemKey)));
+        }
+
+        [Fact]
+        public void KillingAMobPaysItsCurrencyAndSpawnsItsDeathSpawns()
+        {
+            Peer Alice = Login("ZoneAlice");
+            int nCharNo = Player("ZoneAlice").nCharNo;
+            object EventCoins = Sql("SELECT nAmount FROM Filter..tEventCoins WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo);
+            object MallCoins = Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 1");
+            Place(0, "ZoneAlice", "Rou", 150, 150, 1);
+            SendTo(0, 7, 8, P => { P.PacketWriter.Write((ushort)50); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)1); });
+            SendTo(0, 7, 8, P => { P.PacketWriter.Write((ushort)51); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)2); });
+
+            SendTo(0, 9, 74, P => { P.PacketWriter.Write((ushort)50); P.PacketWriter.Write((ushort)1); });
+            SendTo(0, 9, 74, P => { P.PacketWriter.Write((ushort)51); P.PacketWriter.Write((ushort)1); });
+
+            Assert.Contains("You obtained 5x\"Event Coins\" for killing 1x\"Slime\".", Shouts(ClientGetsUntilMarker(Alice, 0)));
+            Assert.Equal(new[] { "&mobbreed Slime 1", "&mobbreed Slime 1" }, Chat(ServerGetsUntilMarker(Alice)));
+            Assert.Equal(Convert.ToInt64(EventCoins ?? 0L) + 5, Convert.ToInt64(Sql("SELECT nAmount FROM Filter..tEventCoins WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(Convert.ToInt64(MallCoins ?? 0L) + 10, Convert.ToInt64(Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 1")));
+            Assert.DoesNotContain(Player("ZoneAlice").MapObjects.ToArray(), O => O.MapObjectID == 50 || O.MapObjectID == 51);
+        }
+
+        [Fact]
+        public void SpawnListsAreShownAndRemembered()
+        {
+            Peer Alice = Login("ZoneAlice");
+            SendTo(0, 7, 7, P => { P.PacketWriter.Write((byte)2); foreach (string sID in new[] { "P10", "P11" }) { P.PacketWriter.Write((ushort)(sID == "P10" ? 10 : 11)); P.WriteString(sID, 16); P.PacketWriter.Write(new byte[129]); } });
+            SendTo(0, 7, 9, P => { P.PacketWriter.Write((byte)1); P.PacketWriter.Write((ushort)20); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)2); P.PacketWriter.Write(5); P.PacketWriter.Write(6); P.PacketWriter.Write(new byte[54]); });
+            SendTo(0, 7, 11, P => { P.PacketWriter.Write((byte)1); P.PacketWriter.Write((ushort)30); P.PacketWriter.Write((ushort)1001); P.PacketWriter.Write(new byte[11]); });
+
+            List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
+            Assert.Equal(new[] { 7, 9, 11 }, AtClient.Where(P => P.Header == 7).Select(P => (int)P.Type));
+            MapObject[] Objects = Player("ZoneAlice").MapObjects.ToArray();
+            Assert.Equal(new[] { "P10", "P11" }, Objects.Where(O => O.sID != null).Select(O => O.sID));
+            Assert.Contains(Objects, O => O.MapObjectID == 20 && O.MobID == 2 && O.X == 5 && O.Y == 6);
+            Assert.Contains(Objects, O => O.MapObjectID == 30 && O.ItemID == 1001);
+        }
+
+        [Fact]
+        public void PremiumRequestsAreThrottledAndFloodingDisconnects()
+        {
+            Peer Alice = Login("ZoneAlice");
+            Alice.Send("12 32 y:1");
+            Alice.Send("12 32 y:1");
+            Assert.Single(ServerGetsUntilMarker(Alice), P => P.Header == 12 && P.Type == 32);
+
+            for (int I = 0; I < 13; I++)
+                Alice.Send("12 32 y:1");
+            Assert.True(Suite.WaitFor(() => Program.ZoneClients.IsEmpty));
+        }
+
+        // Central.
+
+        [Fact]
+        public void CentralCommandsReachTheRightPlayers()
+        {
+            Peer Alice = Login("ZoneAlice");
+            Peer Bob = Login("ZoneBob");
+            Sql("UPDATE Character..tCharacter SET nLevel = 4 WHERE sID = 'ZoneBob'");
+
+            // Each command, then a marker command for both players: the game commands that reached
+            // the zone server in between, in any order.
+            Func<string, List<string>> Run = Line =>
+            {
+                Suite.CentralServer.Send("@FilterZone1 " + Line);
+                Suite.CentralServer.Send("@FilterZone1 5 13 s:ZoneAlice s:&mark");
+                Suite.CentralServer.Send("@FilterZone1 5 13 s:ZoneBob s:&mark");
+                List<string> Lines = new List<string>();
+                int Marks = 0;
+                Packet Next;
+                Assert.True(Suite.WaitFor(() =>
+                {
+                    while (Marks < 2 && Server.Received.TryDequeue(out Next))
+                    {
+                        if (Next.Header == 8 && Next.Type == 1)
+                        {
+                            string Text = Next.PacketReader.ReadString();
+                            if (Text == "&mark") Marks++; else Lines.Add(Text);
+                        }
+                    }
+                    return Marks == 2;
+                }));
+                Lines.Sort();
+                return Lines;
+            };
+
+            Assert.Equal(Enumerable.Repeat("&mobbreed Slime 1 0 0 1", 4), Run("5 3 s:Slime i:2 b:1 s:GM"));
+            Assert.Equal(new[] { "&mobbreed Goblin 1 0 0 1" }, Run("5 4 s:ZoneBob s:Goblin i:1 b:1 s:GM"));
+            Assert.Equal(new[] { "&makeitem HPPotion 3", "&makeitem HPPotion 3" }, Run("5 5 s:HPPotion b:1 y:3 b:0 y:0 b:1 s:GM"));
+            Assert.Equal(new[] { "&makeitem HPPotion 1 5", "&makeitem HPPotion 1 5" }, Run("5 6 s:ZoneBob s:HPPotion b:0 y:0 b:1 y:5 y:2 b:0 s:GM"));
+            Assert.Equal(new[] { "&pfind ZoneBob" }, Run("5 7 s:ZoneAlice s:ZoneBob"));
+            Assert.Equal(new[] { "&pfind ZoneAlice" }, Run("5 8 s:ZoneAlice"));
+            Assert.Equal(new[] { "&linkto Eld 5 6" }, Run("5 9 s:Eld b:1 i:5 i:6 s:ZoneBob"));
+            Assert.Equal(new[] { "&levelup 6" }, Run("5 10 s:ZoneBob y:10"));
+            Assert.Equal(new[] { "&setabstate StaSpeedUp" }, Run("5 11 s:StaSpeedUp i:0 y:0 s:ZoneAlice"));
+            Assert.Equal(new[] { "&kqreward 1" }, Run("5 12 s:ZoneAlice y:1"));
+            Assert.Equal(new[] { "&learnskill 5001" }, Run("5 15 s:ZoneBob i:5001"));
+            Assert.Equal(new[] { "&learnpassive 6001" }, Run("5 16 s:ZoneBob i:6001"));
+
+            // Shouts went to the players named, the colour to everyone.
+            Assert.Equal(new[] { "GM has spawned 2x Slime at your location.", "GM has given you 3x HP Potion." }, Shouts(ClientGetsUntilMarker(Alice, 0)));
+            Assert.Equal(new[] { "GM has spawned 2x Slime at your location.", "GM has spawned 1x Goblin at your location.", "GM has given you 3x HP Potion." }, Shouts(ClientGetsUntilMarker(Bob, 1)));
+            Suite.CentralServer.Send("@FilterZone1 5 17 y:200 y:201 y:202");
+            Assert.Equal(new byte[] { 200, 201, 202 }, Expect(Alice, 6, 14).PacketReader.ReadBytes(3));
+            Assert.Equal(new byte[] { 200, 201, 202 }, Expect(Bob, 6, 14).PacketReader.ReadBytes(3));
+            Program.R = Program.G = Program.B = 255;
+
+            SharedTablesReload();
+        }
+
+        private static void SharedTablesReload()
+        {
+            SHN.SHNFile Before = Program.MapInfo;
+            Suite.CentralServer.Send("@FilterZone1 2 4");
+            Assert.True(Suite.WaitFor(() => Program.MapInfo != Before));
+            Assert.Equal(Before.Table.Rows.Count, Program.MapInfo.Table.Rows.Count);
         }
     }
 }
