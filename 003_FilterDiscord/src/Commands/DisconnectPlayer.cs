@@ -35,7 +35,7 @@ namespace FilterDiscord.Commands
                 {
                     SendDisconnectPacket(MessageSplit[1], Convert.ToBoolean(MessageSplit[2]), "You have been disconnected by server.");
                     if (Convert.ToBoolean(MessageSplit[2]))
-                        await Args.Channel.SendMessageAsync($"I have sent a disconnect packet to the 'Filter API' for the sID '{MessageSplit[1]}', with the message 'You have disconnected by server.'.");
+                        await Args.Channel.SendMessageAsync($"I have sent a disconnect packet to the 'Filter API' for the sID '{MessageSplit[1]}', with the message 'You have been disconnected by server.'.");
                     else
                         await Args.Channel.SendMessageAsync($"I have sent a disconnect packet to the 'Filter API' for the sID '{MessageSplit[1]}'.");
                 }
