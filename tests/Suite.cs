@@ -67,6 +67,8 @@ namespace FilterTests
         {
             if (Interlocked.Exchange(ref Started, 1) == 1)
                 return;
+            string DataFolder = Path.Combine(Path.GetTempPath(), "FilterTests-" + Guid.NewGuid().ToString("N"));
+            SqlServer.Server.Start(SqlPort, DataFolder, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GameDB.sql"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Conf", "FilterDB.sql"));
         }
     }
 }
