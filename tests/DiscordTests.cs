@@ -30,11 +30,6 @@ namespace FilterTests
 
         private static DiscordClient StartBot()
         {
-            // Program reads $"{BaseDirectory}DiscordAdminIDs.txt": the folder of FilterDiscord.exe ends with a
-            // separator, the test domain's base (set by the runner) does not, so it is given one here.
-            AppDomainSetup Setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
-            Setup.ApplicationBase = Setup.ApplicationBase.TrimEnd('/') + "/";
-
             Program.Auth = Suite.NewAuth();
             Program.SQL = new Database(Program.Auth);
             Program.LocalHandlers = new LocalHandlerLoader();

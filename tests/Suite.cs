@@ -68,6 +68,10 @@ namespace FilterTests
         {
             if (Interlocked.Exchange(ref Started, 1) == 1)
                 return;
+            // The programs read files as $"{BaseDirectory}Name": their exe's folder ends with a
+            // separator, the test domain's base (set by the runner) does not, so it is given one.
+            AppDomainSetup Setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(AppDomain.CurrentDomain);
+            Setup.ApplicationBase = Setup.ApplicationBase.TrimEnd('/') + "/";
             string DataFolder = Path.Combine(Path.GetTempPath(), "FilterTests-" + Guid.NewGuid().ToString("N"));
             SqlServer.Server.Start(SqlPort, DataFolder, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GameDB.sql"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Conf", "FilterDB.sql"));
             CentralServer = Central.CentralServer.Start(CentralPort);
