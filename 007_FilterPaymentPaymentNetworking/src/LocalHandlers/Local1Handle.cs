@@ -1,0 +1,18 @@
+using System;
+using FilterAPI.Networking;
+using FilterPayment.LocalNetworking;
+
+namespace FilterPayment.LocalHandlers
+{
+    /// <summary>
+    /// Receives 1/2 pong packets; it has to exist so those packets find a registered handler.
+    /// </summary>
+    class Local1Handle
+    {
+        [LocalPacketHandler((Byte)1, (Byte)2)]
+        public static void HandlePong(LocalClient ClientSocket, Packet ClientPacket)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System;
+using FilterAPI.Networking;
+using FilterPayment.LocalNetworking;
+
+namespace FilterPayment.LocalHandlers
+{
+    /// <summary>
+    /// Receives 2/2 replies to the name sent on connect; no action is taken.
+    /// </summary>
+    class Local2Handle
+    {
+        [LocalPacketHandler((Byte)2, (Byte)2)]
+        public static void HandleNameOK(LocalClient ClientSocket, Packet ClientPacket)
+        {
+
+        }
+    }
+}

@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+using FilterAPI.Handlers;
+using System.Reflection;
+
+namespace FilterPayment.LocalHandlers
+{
+    /// <summary>
+    /// Builds a header-to-type-to-method table from every LocalPacketHandler attribute in the
+    /// assembly.
+    /// </summary>
+    class LocalHandlerLoader : HandlerLoader
+    {
+        public LocalHandlerLoader()
+            : base()
+        {
+            foreach (Combine<LocalPacketHandler, MethodInfo> Key in FilterAssembly.FindHandlers<LocalPacketHandler>())
+            {
+                LocalPacketHandler Attribute = Key.PacketAttribute;
+                MethodInfo Handler = Key.MethodInfo;
+                if (!Handlers.ContainsKey(Attribute.Header))
+                    Handlers.Add(Attribute.Header, new Dictionary<Byte, MethodInfo>());
+                // When two methods share a header and type, the first one found is kept and the
+                // others are ignored.
+                if (!Handlers[Attribute.Header].ContainsKey(Attribute.Type))
+                    Handlers[Attribute.Header].Add(Attribute.Type, Handler);
+            }
+        }
+    }
+}

@@ -1,0 +1,60 @@
+using System;
+using System.Linq;
+using FilterAPI.Networking;
+using System.Reflection;
+using System.Net;
+using FilterPayment.LocalHandlers;
+
+namespace FilterPayment.LocalNetworking
+{
+    /// <summary>
+    /// Connection to the central relay, with host and port taken from config.
+    /// </summary>
+    class LocalClient : Client, IDisposable
+    {
+        public LocalClient()
+            : base(IPAddress.Parse(Program.Auth.ConfigValues["CentralBindIP"]), Convert.ToInt32(Program.Auth.ConfigValues["CentralBindPort"]), true)
+        { }
+
+        public override void Connected()
+        {
+            using (Packet P = new Packet((Byte)2, (Byte)1))
+            {
+                P.PacketWriter.Write("FilterPayment");
+                SendPacket(P);
+            }
+        }
+
+        public void SendPacket(Packet ServerPacket)
+        {
+            Byte[] ToArray;
+            ServerPacket.ToArray(out ToArray);
+            base.Send(ToArray);
+        }
+
+        public override void Received(Byte[] Buffer)
+        {
+            using (Packet P = new Packet(Buffer))
+            {
+                if (!P.SetHeaderAndType())
+                { Dispose(); return; }
+
+                if (Program.LocalHandlers.HasHandler(P.Header, P.Type))
+                {
+                    try
+                    {
+                        MethodInfo Handler = Program.LocalHandlers.GetHandler(P.Header, P.Type);
+                        Action Invoker = Program.LocalHandlers.GetAction(Handler, this, P);
+                        Invoker.Invoke();
+                    }
+                    catch { }
+                }
+            }
+        }
+
+        public override void Disconnected()
+        {
+            Program.LocalClient = new LocalClient();
+        }
+    }
+}
