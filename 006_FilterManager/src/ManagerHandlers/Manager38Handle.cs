@@ -87,7 +87,7 @@ namespace FilterManager.ManagerHandlers
 
             if ((Message = ClientPacket.PacketReader.ReadString()) != string.Empty)
             {
-                Message = Message.Replace("?", "?");
+                Message = Message.Replace("’", "'");
 
                 bool Cont = true;
                 if (Convert.ToBoolean(Program.Auth.ConfigValues["ManagerFeatureACBP"]))
@@ -114,6 +114,8 @@ namespace FilterManager.ManagerHandlers
                             if (Convert.ToBoolean(DataRow.ItemArray[2]))
                             {
                                 Message = Message.Replace(Convert.ToString(DataRow.ItemArray[0]), Convert.ToString(DataRow.ItemArray[1]));
+                                ClientPacket.PacketWriter.BaseStream.SetLength(0x02);
+                                ClientPacket.PacketWriter.Write(Message);
                             }
                             else
                             {

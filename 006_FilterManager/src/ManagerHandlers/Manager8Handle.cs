@@ -39,7 +39,7 @@ namespace FilterManager.ManagerHandlers
                         return;
                     }
 
-                    Message = Message.Replace("?", "?");
+                    Message = Message.Replace("’", "'");
 
                     // Cont collects every rejection so all checks still run and the message is
                     // still logged before deciding whether to forward.
@@ -74,9 +74,12 @@ namespace FilterManager.ManagerHandlers
                             {
                                 if (Convert.ToBoolean(DataRow.ItemArray[2]))
                                 {
-                                    // Replacement changes only the local string; the packet
-                                    // forwarded below is the original, unchanged ClientPacket.
+                                    // The replaced message is written back over the packet's
+                                    // own (after the receiver), so the packet forwarded below
+                                    // carries it.
                                     Message = Message.Replace(Convert.ToString(DataRow.ItemArray[0]), Convert.ToString(DataRow.ItemArray[1]));
+                                    ClientPacket.PacketWriter.BaseStream.SetLength(0x12);
+                                    ClientPacket.PacketWriter.Write(Message);
                                 }
                                 else
                                 {
@@ -89,8 +92,8 @@ namespace FilterManager.ManagerHandlers
                         }
                     }
 
-                    // The original packet is relayed only when no check rejected it; a rejected
-                    // sender gets the server whisper and nothing else.
+                    // The packet is relayed only when no check rejected it; a rejected sender
+                    // gets the server whisper and nothing else.
                     if (Cont)
                     {
                         ClientSocket.SendPacketServer(ClientPacket);
@@ -110,7 +113,7 @@ namespace FilterManager.ManagerHandlers
 
             if ((Message = ClientPacket.PacketReader.ReadString()) != string.Empty)
             {
-                Message = Message.Replace("?", "?");
+                Message = Message.Replace("’", "'");
 
                 bool Cont = true;
                 if (Convert.ToBoolean(Program.Auth.ConfigValues["ManagerFeaturePCBP"]))
@@ -138,6 +141,8 @@ namespace FilterManager.ManagerHandlers
                             if (Convert.ToBoolean(DataRow.ItemArray[2]))
                             {
                                 Message = Message.Replace(Convert.ToString(DataRow.ItemArray[0]), Convert.ToString(DataRow.ItemArray[1]));
+                                ClientPacket.PacketWriter.BaseStream.SetLength(0x02);
+                                ClientPacket.PacketWriter.Write(Message);
                             }
                             else
                             {
