@@ -133,7 +133,9 @@ namespace FilterTests
             Client.Send("5 1 y:1 f16:Odd_Name y:132 y:1 y:1 y:1");
             Take(Client, 5, 4);
             Client.Send("5 1 y:1 f16:Created y:132 y:1 y:1 y:1");
-            Assert.Equal("Created", Take(Server, 5, 1).ReadString(16));
+            Packet Request = Take(Server, 5, 1);
+            Request.PacketReader.ReadByte();
+            Assert.Equal("Created", Request.ReadString(16));
 
             Sql("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", "@sID", "Created");
             int nCharNo = Program.SQL.GetnCharNoFromsID("Created");
