@@ -227,8 +227,9 @@ namespace FilterTests
         [Fact]
         public void CentralDisconnectsOnePlayerOrAll()
         {
-            Peer Server2, Client2;
+            Peer Server2, Client2, Server3, Client3;
             Connect(out Server2, out Client2);
+            Connect(out Server3, out Client3);
             LogIn(Server, Client, "Kicked");
 
             Central("4 7 s:Kicked b:1 s:Admin s:bye");
@@ -239,7 +240,7 @@ namespace FilterTests
 
             Central("4 6 b:0 s:Admin s:unsent");
 
-            Assert.True(Suite.WaitFor(() => Client2.ConnectionList().Count == 0 && Program.ManagerClients.IsEmpty));
+            Assert.True(Suite.WaitFor(() => Client2.ConnectionList().Count + Client3.ConnectionList().Count == 0 && Program.ManagerClients.IsEmpty));
         }
 
         [Fact]

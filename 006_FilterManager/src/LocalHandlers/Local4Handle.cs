@@ -39,8 +39,8 @@ namespace FilterManager.LocalHandlers
             string Sender = ClientPacket.PacketReader.ReadString();
             string Whisper = ClientPacket.PacketReader.ReadString();
 
-            // Disposing clients while enumerating ManagerClients.Values throws if Dispose removes
-            // them from the collection.
+            // ManagerClients is a ConcurrentDictionary, so the clients Dispose removes from it do not
+            // break this enumeration.
             foreach (var ManagerClient in Program.ManagerClients.Values)
             {
                 if (WhisperAll)
