@@ -143,7 +143,7 @@ namespace FilterTests
 
             Take(Client, 5, 6);
             Assert.Equal(10, Sql("SELECT nLevel FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
-            Assert.Equal(100000, Sql("SELECT nMoney FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
+            Assert.Equal(101000, Sql("SELECT nMoney FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
             Assert.Equal(1000, Sql("SELECT nExp FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
             Assert.Equal(50, Sql("SELECT nFame FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
             Assert.Equal(1, Sql("SELECT nAdminLevel FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
