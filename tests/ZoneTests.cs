@@ -46,7 +46,7 @@ namespace FilterTests
                     new Service().Start();
                     Assert.True(Suite.WaitFor(() => Suite.CentralServer.Screen.Contains("[Central] FilterZone1 connected")));
 
-                    foreach (string[] Character in new string[][] { new[] { "ZoneAlice", "1", "1" }, new[] { "ZoneBob", "2", "2" }, new[] { "ZoneCarol", "3", "3" } })
+                    foreach (string[] Character in new string[][] { new[] { "ZoneAlice", "9101", "1" }, new[] { "ZoneBob", "9102", "2" } })
                     {
                         Sql("INSERT INTO Character..tCharacter (nUserNo, sID, nClass) VALUES (@nUserNo, @sID, @nClass)", "@nUserNo", Convert.ToInt32(Character[1]), "@sID", Character[0], "@nClass", Convert.ToInt32(Character[2]));
                     }
@@ -196,6 +196,34 @@ namespace FilterTests
             return Packets.Where(P => P.Header == 8 && P.Type == 31).Select(P => { P.SetHeaderAndType(); P.ReadString(16); P.PacketReader.ReadByte(); return P.PacketReader.ReadString(); }).ToList();
         }
 
+        /// <summary>
+        /// Sends Line from central to this zone, then central's RunCommand "&mark" for ZoneAlice and
+        /// ZoneBob: the game commands that reached the zone server in between, sorted.
+        /// </summary>
+        private static List<string> FromCentral(string Line)
+        {
+            Suite.CentralServer.Send("@FilterZone1 " + Line);
+            Suite.CentralServer.Send("@FilterZone1 5 13 s:ZoneAlice s:&mark");
+            Suite.CentralServer.Send("@FilterZone1 5 13 s:ZoneBob s:&mark");
+            List<string> Lines = new List<string>();
+            int Marks = 0;
+            Packet Next;
+            Assert.True(Suite.WaitFor(() =>
+            {
+                while (Marks < 2 && Server.Received.TryDequeue(out Next))
+                {
+                    if (Next.Header == 8 && Next.Type == 1)
+                    {
+                        string Text = Next.PacketReader.ReadString();
+                        if (Text == "&mark") Marks++; else Lines.Add(Text);
+                    }
+                }
+                return Marks == 2;
+            }));
+            Lines.Sort();
+            return Lines;
+        }
+
         private static object Sql(string Text, params object[] Parameters)
         {
             using (SqlConnection Connection = new SqlConnection(Program.Auth.ConfigValues["SQLConnectionString"]))
@@ -224,7 +252,7 @@ namespace FilterTests
         {
             Peer Alice = Login("ZoneAlice");
             Assert.Equal(Convert.ToInt32(Sql("SELECT nCharNo FROM Character..tCharacter WHERE sID = 'ZoneAlice'")), Player("ZoneAlice").nCharNo);
-            Assert.Equal(1, Player("ZoneAlice").nUserNo);
+            Assert.Equal(9101, Player("ZoneAlice").nUserNo);
 
             Peer Nobody = Peer.StartClient("127.0.0.1", BindPort);
             Clients.Add(Nobody);
@@ -569,7 +597,7 @@ namespace FilterTests
             Peer Alice = Login("ZoneAlice");
             int nCharNo = Player("ZoneAlice").nCharNo;
             object EventCoins = Sql("SELECT nAmount FROM Filter..tEventCoins WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo);
-            object MallCoins = Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 1");
+            object MallCoins = Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 9101");
             Place(0, "ZoneAlice", "Rou", 150, 150, 1);
             SendTo(0, 7, 8, P => { P.PacketWriter.Write((ushort)50); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)1); });
             SendTo(0, 7, 8, P => { P.PacketWriter.Write((ushort)51); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)2); });
@@ -580,7 +608,7 @@ namespace FilterTests
             Assert.Contains("You obtained 5x\"Event Coins\" for killing 1x\"Slime\".", Shouts(ClientGetsUntilMarker(Alice, 0)));
             Assert.Equal(new[] { "&mobbreed Slime 1", "&mobbreed Slime 1" }, Chat(ServerGetsUntilMarker(Alice)));
             Assert.Equal(Convert.ToInt64(EventCoins ?? 0L) + 5, Convert.ToInt64(Sql("SELECT nAmount FROM Filter..tEventCoins WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
-            Assert.Equal(Convert.ToInt64(MallCoins ?? 0L) + 10, Convert.ToInt64(Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 1")));
+            Assert.Equal(Convert.ToInt64(MallCoins ?? 0L) + 10, Convert.ToInt64(Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 9101")));
             Assert.DoesNotContain(Player("ZoneAlice").MapObjects.ToArray(), O => O.MapObjectID == 50 || O.MapObjectID == 51);
         }
 
@@ -622,44 +650,18 @@ namespace FilterTests
             Peer Bob = Login("ZoneBob");
             Sql("UPDATE Character..tCharacter SET nLevel = 4 WHERE sID = 'ZoneBob'");
 
-            // Each command, then a marker command for both players: the game commands that reached
-            // the zone server in between, in any order.
-            Func<string, List<string>> Run = Line =>
-            {
-                Suite.CentralServer.Send("@FilterZone1 " + Line);
-                Suite.CentralServer.Send("@FilterZone1 5 13 s:ZoneAlice s:&mark");
-                Suite.CentralServer.Send("@FilterZone1 5 13 s:ZoneBob s:&mark");
-                List<string> Lines = new List<string>();
-                int Marks = 0;
-                Packet Next;
-                Assert.True(Suite.WaitFor(() =>
-                {
-                    while (Marks < 2 && Server.Received.TryDequeue(out Next))
-                    {
-                        if (Next.Header == 8 && Next.Type == 1)
-                        {
-                            string Text = Next.PacketReader.ReadString();
-                            if (Text == "&mark") Marks++; else Lines.Add(Text);
-                        }
-                    }
-                    return Marks == 2;
-                }));
-                Lines.Sort();
-                return Lines;
-            };
-
-            Assert.Equal(Enumerable.Repeat("&mobbreed Slime 1 0 0 1", 4), Run("5 3 s:Slime i:2 b:1 s:GM"));
-            Assert.Equal(new[] { "&mobbreed Goblin 1 0 0 1" }, Run("5 4 s:ZoneBob s:Goblin i:1 b:1 s:GM"));
-            Assert.Equal(new[] { "&makeitem HPPotion 3", "&makeitem HPPotion 3" }, Run("5 5 s:HPPotion b:1 y:3 b:0 y:0 b:1 s:GM"));
-            Assert.Equal(new[] { "&makeitem HPPotion 1 5", "&makeitem HPPotion 1 5" }, Run("5 6 s:ZoneBob s:HPPotion b:0 y:0 b:1 y:5 y:2 b:0 s:GM"));
-            Assert.Equal(new[] { "&pfind ZoneBob" }, Run("5 7 s:ZoneAlice s:ZoneBob"));
-            Assert.Equal(new[] { "&pfind ZoneAlice" }, Run("5 8 s:ZoneAlice"));
-            Assert.Equal(new[] { "&linkto Eld 5 6" }, Run("5 9 s:Eld b:1 i:5 i:6 s:ZoneBob"));
-            Assert.Equal(new[] { "&levelup 6" }, Run("5 10 s:ZoneBob y:10"));
-            Assert.Equal(new[] { "&setabstate StaSpeedUp" }, Run("5 11 s:StaSpeedUp i:0 y:0 s:ZoneAlice"));
-            Assert.Equal(new[] { "&kqreward 1" }, Run("5 12 s:ZoneAlice y:1"));
-            Assert.Equal(new[] { "&learnskill 5001" }, Run("5 15 s:ZoneBob i:5001"));
-            Assert.Equal(new[] { "&learnpassive 6001" }, Run("5 16 s:ZoneBob i:6001"));
+            Assert.Equal(Enumerable.Repeat("&mobbreed Slime 1 0 0 1", 4), FromCentral("5 3 s:Slime i:2 b:1 s:GM"));
+            Assert.Equal(new[] { "&mobbreed Goblin 1 0 0 1" }, FromCentral("5 4 s:ZoneBob s:Goblin i:1 b:1 s:GM"));
+            Assert.Equal(new[] { "&makeitem HPPotion 3", "&makeitem HPPotion 3" }, FromCentral("5 5 s:HPPotion b:1 y:3 b:0 y:0 b:1 s:GM"));
+            Assert.Equal(new[] { "&makeitem HPPotion 1 5", "&makeitem HPPotion 1 5" }, FromCentral("5 6 s:ZoneBob s:HPPotion b:0 y:0 b:1 y:5 y:2 b:0 s:GM"));
+            Assert.Equal(new[] { "&pfind ZoneBob" }, FromCentral("5 7 s:ZoneAlice s:ZoneBob"));
+            Assert.Equal(new[] { "&pfind ZoneAlice" }, FromCentral("5 8 s:ZoneAlice"));
+            Assert.Equal(new[] { "&linkto Eld 5 6" }, FromCentral("5 9 s:Eld b:1 i:5 i:6 s:ZoneBob"));
+            Assert.Equal(new[] { "&levelup 6" }, FromCentral("5 10 s:ZoneBob y:10"));
+            Assert.Equal(new[] { "&setabstate StaSpeedUp" }, FromCentral("5 11 s:StaSpeedUp i:0 y:0 s:ZoneAlice"));
+            Assert.Equal(new[] { "&kqreward 1" }, FromCentral("5 12 s:ZoneAlice y:1"));
+            Assert.Equal(new[] { "&learnskill 5001" }, FromCentral("5 15 s:ZoneBob i:5001"));
+            Assert.Equal(new[] { "&learnpassive 6001" }, FromCentral("5 16 s:ZoneBob i:6001"));
 
             // Shouts went to the players named, the colour to everyone.
             Assert.Equal(new[] { "GM has spawned 2x Slime at your location.", "GM has given you 3x HP Potion." }, Shouts(ClientGetsUntilMarker(Alice, 0)));
@@ -678,6 +680,141 @@ namespace FilterTests
             Suite.CentralServer.Send("@FilterZone1 2 4");
             Assert.True(Suite.WaitFor(() => Program.MapInfo != Before));
             Assert.Equal(Before.Table.Rows.Count, Program.MapInfo.Table.Rows.Count);
+        }
+
+        // Commands.
+
+        /// <summary>
+        /// What this zone sent to central for the others, as central prints it: "header type hex".
+        /// </summary>
+        private static string SentToCentral(Action Send)
+        {
+            int Seen = Suite.CentralServer.Screen.Count;
+            Send();
+            string Line = null;
+            Assert.True(Suite.WaitFor(() => (Line = Suite.CentralServer.Screen.Skip(Seen).FirstOrDefault(Text => Text.StartsWith("[Central] FilterZone1 -> others: "))) != null));
+            return Line.Substring("[Central] FilterZone1 -> others: ".Length);
+        }
+
+        [Fact]
+        public void CentralCommandsGoToCentralInTheLayoutsTheZonesRead()
+        {
+            Peer Alice = Login("ZoneAlice");
+            Peer Bob = Login("ZoneBob");
+            foreach (string Flag in new[] { "SpawnMobAll", "GiveItem", "Tp", "Map", "Abstate", "CanWalk", "Disconnect" })
+                SetPermission("ZoneAlice", Flag, true);
+
+            // Each one comes back from central as another zone would get it (here this zone).
+            Func<string, List<string>> Relay = Line =>
+            {
+                string[] Relayed = SentToCentral(() => Alice.Send("8 1 s:" + Line)).Split(' ');
+                return FromCentral(string.Format("{0} {1} x:{2}", Relayed[0], Relayed[1], Relayed[2]));
+            };
+            Assert.Equal(new[] { "&mobbreed Slime 1 0 0 1", "&mobbreed Slime 1 0 0 1" }, Relay("&spawnmoball Slime 1 0"));
+            Assert.Equal(new[] { "&makeitem HPPotion 4 2" }, Relay("&giveitem ZoneBob HPPotion 4 2 1 0"));
+            Assert.Equal(new[] { "&pfind ZoneAlice" }, Relay("&tp ZoneBob ZoneAlice"));
+            Assert.Equal(new[] { "&linkto Eld 7 8" }, Relay("&map ZoneBob Eld 7 8"));
+            Assert.Equal(new[] { "&setabstate StaSpeedUp 5000" }, Relay("&abstate ZoneBob StaSpeedUp 5000"));
+            Relay("&canwalk ZoneBob 0");
+            Assert.True(Suite.WaitFor(() => !Player("ZoneBob").CanWalk));
+
+            // Disconnect as FilterDiscord sends it: sID, with message, "Server", message.
+            Assert.Equal("4 7 075a6f6e65426f6201065365727665720462796521", SentToCentral(() => Alice.Send("8 1 s:&disconnect ZoneBob bye!")));
+        }
+
+        [Fact]
+        public void LocalCommandsActForTheCaller()
+        {
+            Peer Alice = Login("ZoneAlice");
+            foreach (string Flag in new[] { "SpawnMob", "Item", "HidePlayers" })
+                SetPermission("ZoneAlice", Flag, true);
+
+            Alice.Send("8 1 s:&spawnmob Slime 3");
+            Alice.Send("8 1 s:&item HPPotion");
+            Alice.Send("8 1 s:&ITEM HPPotion 2 1");
+            Assert.Equal(new[] { "&mobbreed Slime 3", "&makeitem HPPotion", "&makeitem HPPotion 2 1" }, Chat(ServerGetsUntilMarker(Alice)));
+
+            // Hidden players are neither shown nor remembered, and normal chat is off until the
+            // second ready after the command.
+            Assert.Empty(Try(Alice, "8 1 s:&hideplayers"));
+            SendTo(0, 7, 6, P => { P.PacketWriter.Write((ushort)12); P.WriteString("ZoneBob", 16); });
+            Assert.Empty(Try(Alice, "8 1 s:hello"));
+            List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
+            Assert.DoesNotContain(AtClient, P => P.Header == 7);
+            Assert.Contains(Shouts(AtClient), Text => Text.StartsWith("Sorry the normal chat is disabled"));
+            Assert.DoesNotContain(Player("ZoneAlice").MapObjects.ToArray(), O => O.MapObjectID == 12);
+            Try(Alice, "6 3");
+            Assert.False(Player("ZoneAlice").ShowPlayers);
+            Try(Alice, "6 3");
+            Assert.True(Player("ZoneAlice").ShowPlayers);
+        }
+
+        [Fact]
+        public void CommandsWithoutTheFlagAreRefusedAndOtherCommandsPassOnlyWithTheirFlag()
+        {
+            Peer Alice = Login("ZoneAlice");
+            foreach (string Flag in new[] { "SpawnMob", "Tp", "OtherCommands" })
+                SetPermission("ZoneAlice", Flag, false);
+            Sql("DELETE FROM Filter..tNoCommandMaps WHERE sMap = 'Arena'");
+            Sql("INSERT INTO Filter..tNoCommandMaps (sMap) VALUES ('Arena')");
+
+            Assert.Empty(Try(Alice, "8 1 s:&spawnmob Slime 1"));
+            Assert.Empty(SentToCentralOrNothing(() => Try(Alice, "8 1 s:&tp ZoneBob ZoneAlice")));
+            Assert.Empty(Try(Alice, "8 1 s:&notice hello"));
+            Place(0, "ZoneAlice", "Arena", 1, 1, 1);
+            SetPermission("ZoneAlice", "OtherCommands", true);
+            Assert.Empty(Try(Alice, "8 1 s:&notice hello"));
+            Place(0, "ZoneAlice", "Rou", 1, 1, 1);
+            Assert.Equal(new[] { "&notice hello" }, Chat(Try(Alice, "8 1 s:&notice hello")));
+            Assert.Equal(new[]
+            {
+                "The command \"&spawnmob\" is unknown or you are not allowed to use it.",
+                "The command \"&tp\" is unknown or you are not allowed to use it.",
+                "The command \"&notice\" is unknown or you are not allowed to use it.",
+                "Commands cannot be used in this map."
+            }, Shouts(ClientGetsUntilMarker(Alice, 0)));
+        }
+
+        /// <summary>
+        /// Runs Send and gives what this zone sent to central meanwhile: nothing, when nothing was sent.
+        /// </summary>
+        private static List<string> SentToCentralOrNothing(Action Send)
+        {
+            int Seen = Suite.CentralServer.Screen.Count;
+            Send();
+            return Suite.CentralServer.Screen.Skip(Seen).Where(Text => Text.StartsWith("[Central] FilterZone1 -> others: ")).ToList();
+        }
+
+        [Fact]
+        public void CentralsRunCommandSkipsThePermissionCheck()
+        {
+            Peer Alice = Login("ZoneAlice");
+            Peer Bob = Login("ZoneBob");
+            SetPermission("ZoneAlice", "SpawnMob", false);
+            Assert.Equal(new[] { "&mobbreed Slime 2" }, FromCentral("5 13 s:ZoneAlice s:&spawnmob Slime 2"));
+        }
+
+        [Fact]
+        public void BadOrMissingArgumentsGetTheUsage()
+        {
+            Peer Alice = Login("ZoneAlice");
+            foreach (string Flag in new[] { "SpawnMob", "SetLevel", "CanWalk" })
+                SetPermission("ZoneAlice", Flag, true);
+
+            Assert.Empty(SentToCentralOrNothing(() =>
+            {
+                Assert.Empty(Try(Alice, "8 1 s:&spawnmob Slime"));
+                Assert.Empty(Try(Alice, "8 1 s:&spawnmob Slime many"));
+                Assert.Empty(Try(Alice, "8 1 s:&setlevel ZoneBob 300"));
+                Assert.Empty(Try(Alice, "8 1 s:&canwalk ZoneBob 2"));
+            }));
+            Assert.Equal(new[]
+            {
+                "Usage: &spawnmob <mob> <count>",
+                "Usage: &spawnmob <mob> <count>",
+                "Usage: &setlevel <player> <level>",
+                "Usage: &canwalk <player> <0|1>"
+            }, Shouts(ClientGetsUntilMarker(Alice, 0)));
         }
     }
 }
