@@ -60,7 +60,7 @@ namespace FilterZone
             {
                 try
                 {
-                    RunCommand(ClientSocket, Name, Args, Message);
+                    RunCommand(ClientSocket, Name, Args);
                 }
                 catch (Exception Ex) when (Ex is IndexOutOfRangeException || Ex is FormatException || Ex is OverflowException)
                 {
@@ -77,7 +77,7 @@ namespace FilterZone
         /// disconnect, the manager's 4/7) read, with the caller's name where a shout names it; the
         /// others act for the caller here. A missing or bad argument throws before anything is sent.
         /// </summary>
-        private static void RunCommand(ZoneClient ClientSocket, string Name, string[] Args, string Message)
+        private static void RunCommand(ZoneClient ClientSocket, string Name, string[] Args)
         {
             switch (Name)
             {
