@@ -16,6 +16,11 @@ namespace FilterChatViewer
         static void Main()
         {
             Auth = new Authentication();
+            Start();
+        }
+
+        static void Start()
+        {
             SQL = new Database(Auth);
 
             Console.Title = string.Format("{0} Filter [Chat Viewer] :: Pelmerel.NET :: 2017/2018", Auth.ConfigValues["ServerName"]);
@@ -30,7 +35,7 @@ namespace FilterChatViewer
             }
             else
             {
-                // An empty table starts from 0, so its first rows are scanned from nID 0 upward.
+                // An empty table starts from 0, so its first rows are scanned from nID 1 upward.
                 TablenIDs.Add(0);
             }
             if (!SQL.TableEmpty(Auth.ConfigValues["FilterDB"], "tAcademy"))
@@ -93,8 +98,8 @@ namespace FilterChatViewer
         }
 
         /// <summary>
-        /// Handles one poll: for each chat table, prints every row from the stored position up to
-        /// the table's current nID, then advances the position.
+        /// Handles one poll: for each chat table, prints every row after the stored position up to
+        /// and including the table's current nID, then advances the position.
         /// </summary>
         private static void ChatViewTimer_Elapsed(Object Sender, ElapsedEventArgs Args)
         {
@@ -112,9 +117,9 @@ namespace FilterChatViewer
 
                     using (var Command = SQL.Connection.CreateCommand())
                     {
-                        // The range is half-open: with a stored value of 10 and LastID 13, nIDs
-                        // 10, 11 and 12 are read this tick, and 13 is left for a later one.
-                        for (long tChatnID = TablenIDs[i]; tChatnID < LastID; tChatnID++)
+                        // The range starts after the stored value and includes LastID: with a
+                        // stored value of 10 and LastID 13, nIDs 11, 12 and 13 are read this tick.
+                        for (long tChatnID = TablenIDs[i] + 1; tChatnID <= LastID; tChatnID++)
                         {
                             // Each query asks for one nID, so a missing ID in the sequence just
                             // yields no row and nothing is printed.
@@ -175,7 +180,7 @@ namespace FilterChatViewer
                         }
                     }
 
-                    // Saving LastID makes the next tick resume from that nID.
+                    // Saving LastID makes the next tick resume after that nID.
                     TablenIDs[i] = LastID;
                 }
             }

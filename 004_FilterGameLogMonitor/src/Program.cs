@@ -44,6 +44,37 @@ namespace FilterGameLogMonitor
         {
             // Set up authentication class, and connect to the database.
             Auth = new Authentication();
+            Start();
+
+            // Start thread to keep checking for new logs.
+            Thread GameLogThread = new Thread(() =>
+            {
+                // Infinite loop.
+                while (true)
+                {
+                    // If the last check is done, let's do another one.
+                    if (IsDone)
+                    {
+                        // An exception escaping Run (connection loss, SQL error, a bad reader
+                        // cast) is not caught here. It ends this thread, and Main keeps waiting on
+                        // ReadLine with no more output.
+                        Run();
+                    }
+
+                    // Sleep for 5 seconds.
+                    Thread.Sleep(5000);
+                }
+            });
+            // The thread is foreground, so after Enter is pressed and Main returns, the process
+            // keeps running until this loop ends.
+            GameLogThread.Start();
+
+            // To keep application alive.
+            Console.ReadLine();
+        }
+
+        static void Start()
+        {
             // The order matters: Auth supplies ConfigValues, and the database, data-file paths and
             // decryption settings below all depend on it.
             SQL = new Database(Auth);
@@ -86,32 +117,6 @@ namespace FilterGameLogMonitor
                     SkillNames.Add(Convert.ToInt32(row[0]), Convert.ToString(row[2]));
                 }
             }
-
-            // Start thread to keep checking for new logs.
-            Thread GameLogThread = new Thread(() =>
-            {
-                // Infinite loop.
-                while (true)
-                {
-                    // If the last check is done, let's do another one.
-                    if (IsDone)
-                    {
-                        // An exception escaping Run (connection loss, SQL error, a bad reader
-                        // cast) is not caught here. It ends this thread, and Main keeps waiting on
-                        // ReadLine with no more output.
-                        Run();
-                    }
-
-                    // Sleep for 5 seconds.
-                    Thread.Sleep(5000);
-                }
-            });
-            // The thread is foreground, so after Enter is pressed and Main returns, the process
-            // keeps running until this loop ends.
-            GameLogThread.Start();
-
-            // To keep application alive.
-            Console.ReadLine();
         }
 
         /// <summary>

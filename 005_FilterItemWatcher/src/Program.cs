@@ -22,14 +22,7 @@ namespace FilterItemWatcher
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
             Auth = new Authentication();
-            SQL = new Database(Auth);
-
-            Console.Title = string.Format("{0} Filter [Item Watcher] :: Pelmerel.NET :: 2017/2018", Auth.ConfigValues["ServerName"]);
-
-            // Each line must parse as a UInt16. A blank or out-of-range line throws before the
-            // watcher starts.
-            foreach (string ID in File.ReadAllLines(string.Format("{0}ItemIDs.txt", AppDomain.CurrentDomain.BaseDirectory)))
-                ItemIDs.Add(Convert.ToUInt16(ID));
+            Start();
 
             // Main returns after starting this thread. Because it is a foreground thread, the
             // process keeps running.
@@ -45,6 +38,18 @@ namespace FilterItemWatcher
             }));
 
             Checker.Start();
+        }
+
+        private static void Start()
+        {
+            SQL = new Database(Auth);
+
+            Console.Title = string.Format("{0} Filter [Item Watcher] :: Pelmerel.NET :: 2017/2018", Auth.ConfigValues["ServerName"]);
+
+            // Each line must parse as a UInt16. A blank or out-of-range line throws before the
+            // watcher starts.
+            foreach (string ID in File.ReadAllLines(string.Format("{0}ItemIDs.txt", AppDomain.CurrentDomain.BaseDirectory)))
+                ItemIDs.Add(Convert.ToUInt16(ID));
         }
 
         private static void CurrentDomain_UnhandledException(object Sender, UnhandledExceptionEventArgs Args)
