@@ -1,6 +1,4 @@
 using System;
-using System.IO;
-using System.Reflection;
 using System.Threading;
 
 using FilterItemWatcher;
@@ -45,10 +43,6 @@ namespace FilterTests
 
         private static void Start()
         {
-            // The program reads BaseDirectory + "ItemIDs.txt"; started on its own, BaseDirectory ends
-            // with a separator, but under the test host it does not.
-            AppDomainSetup Setup = (AppDomainSetup)typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(AppDomain.CurrentDomain);
-            Setup.ApplicationBase = AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             Program.Auth = Suite.NewAuth();
             ConsoleCapture.Call(typeof(Program), "Start");
         }
