@@ -172,6 +172,7 @@ namespace FilterTimers
                     // The key is created even for ClassID 0, but the checks below mean class 0
                     // never receives entries.
                     if (!ClassSkills.ContainsKey(ClassID)) { ClassSkills.Add(ClassID, new List<object[]>()); }
+                    if (!ClassSkills.ContainsKey(Convert.ToByte(ClassID + 1))) { ClassSkills.Add(Convert.ToByte(ClassID + 1), new List<object[]>()); }
                     // Skills listed in AntiAutoSkillLearn are left out of the class lists.
                     if (AntiAutoSkillLearn.Table.Rows.Cast<System.Data.DataRow>().Where(ItemArray => Convert.ToInt32(ItemArray.ItemArray[0]) == SkillID).FirstOrDefault() == null)
                     {
@@ -187,6 +188,7 @@ namespace FilterTimers
                     int PassiveID = Convert.ToInt32(PassiveData.ItemArray[0]);
 
                     if (!ClassPassives.ContainsKey(ClassID)) { ClassPassives.Add(ClassID, new List<object[]>()); }
+                    if (!ClassPassives.ContainsKey(Convert.ToByte(ClassID + 1))) { ClassPassives.Add(Convert.ToByte(ClassID + 1), new List<object[]>()); }
                     // Passives listed in AntiAutoPassiveLearn are left out in the same way.
                     if (AntiAutoPassiveLearn.Table.Rows.Cast<System.Data.DataRow>().Where(ItemArray => Convert.ToInt32(ItemArray.ItemArray[0]) == PassiveID).FirstOrDefault() == null)
                     {

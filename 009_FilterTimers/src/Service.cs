@@ -58,6 +58,10 @@ namespace FilterTimers
             // Runs every 5 seconds and gives 7 second abstates. Unlike the other timers it has no
             // config switch.
             GAbstateTimer GAbstateTimer = new GAbstateTimer(5, 7);
+            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersDBCTE"])) { DBCheckerTimer DBCheckerTimer = new DBCheckerTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersDBCTI"])); }
+            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersDBDTE"])) { DBDuperTimer DBDuperTimer = new DBDuperTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersDBDTI"])); }
+            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersIATE"])) { IAbstateTimer IAbstateTimer = new IAbstateTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersIATI"]), Convert.ToInt32(Program.Auth.ConfigValues["TimersIATD"])); }
+            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersRATE"])) { RAbstateTimer RAbstateTimer = new RAbstateTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersRATI"]), "You have won ABSTATE_NAME, from the random abstate!", "\"CHARACTER_NAME\" who is IS_ONLINE has won ABSTATE_NAME."); }
         }
 
         private void CurrentDomain_UnhandledException(object Sender, UnhandledExceptionEventArgs Args)

@@ -276,9 +276,9 @@ namespace FilterTimers.Timers
                             using (Packet p = new Packet(0x05, 0x0F))
                             {
                                 p.PacketWriter.Write(key);
-                                // Written as a UInt16 here, while the level-based grants below
-                                // write an Int32 with the same packet opcode.
-                                p.PacketWriter.Write(skill);
+                                // Written as an Int32, as the level-based grants below write
+                                // it with the same packet opcode.
+                                p.PacketWriter.Write(Convert.ToInt32(skill));
                                 Program.LocalClient.SendPacket(p);
                                 givenSkill = true;
                             }
