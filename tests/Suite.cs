@@ -22,6 +22,7 @@ namespace FilterTests
     {
         public static readonly int SqlPort = FreePort();
         public static readonly int CentralPort = FreePort();
+        public static Central.CentralServer CentralServer;
 
         private static int Started;
 
@@ -69,6 +70,7 @@ namespace FilterTests
                 return;
             string DataFolder = Path.Combine(Path.GetTempPath(), "FilterTests-" + Guid.NewGuid().ToString("N"));
             SqlServer.Server.Start(SqlPort, DataFolder, Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GameDB.sql"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Conf", "FilterDB.sql"));
+            CentralServer = Central.CentralServer.Start(CentralPort);
         }
     }
 }
