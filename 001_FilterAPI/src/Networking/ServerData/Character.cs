@@ -16,7 +16,3 @@ namespace FilterAPI.Networking.ServerData.Character
         public byte ClassID;
     }
 }
-
-namespace FilterAPI.Networking.ServerData.Conversion
-{
-}
