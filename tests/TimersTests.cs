@@ -405,13 +405,6 @@ namespace FilterTests
             Start();
             Sql("DELETE FROM Filter..tLoggedInChars");
             Character("TmRandom", true);
-            // The display name is read from AbStateView's column 4, which the stand-in table lacks.
-            DataTable View = Program.AbStateView.Table;
-            while (View.Columns.Count < 5)
-                View.Columns.Add();
-            foreach (DataRow Row in View.Rows)
-                Row[4] = Row[2];
-
             List<Packet> Sent = Run(Timer(typeof(RAbstateTimer), "MessageP", "You have won ABSTATE_NAME, from the random abstate!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won ABSTATE_NAME."));
 
             string Given = Abstate(Sent.Single(P => P.Header == 5 && P.Type == 11));
