@@ -33,51 +33,46 @@ namespace FilterAPI
         }
 
         /// <summary>
-        /// Runs Text with its parameters (name, value, name, value…) and gives the first column of
-        /// the first row, or null when there is none.
+        /// Runs Action on a command of Text with its parameters (name, value, name, value…), on a
+        /// pooled connection of its own.
+        /// </summary>
+        private T Run<T>(string Text, object[] Parameters, Func<SqlCommand, T> Action)
+        {
+            using (SqlConnection Pooled = new SqlConnection(ConnectionString))
+            using (SqlCommand Command = Pooled.CreateCommand())
+            {
+                Pooled.Open();
+                Command.CommandText = Text;
+                for (int I = 0; I < Parameters.Length; I += 2)
+                    Command.Parameters.AddWithValue((string)Parameters[I], Parameters[I + 1]);
+                return Action(Command);
+            }
+        }
+
+        /// <summary>
+        /// The first column of the first row, or null when there is none.
         /// </summary>
         private object Scalar(string Text, params object[] Parameters)
         {
-            using (SqlConnection Pooled = new SqlConnection(ConnectionString))
-            using (SqlCommand Command = Pooled.CreateCommand())
-            {
-                Pooled.Open();
-                Command.CommandText = Text;
-                for (int I = 0; I < Parameters.Length; I += 2)
-                    Command.Parameters.AddWithValue((string)Parameters[I], Parameters[I + 1]);
-                return Command.ExecuteScalar();
-            }
+            return Run(Text, Parameters, Command => Command.ExecuteScalar());
         }
 
         /// <summary>
-        /// Runs Text with its parameters and gives the number of rows it affected.
+        /// The number of rows the statement affected.
         /// </summary>
         private int Execute(string Text, params object[] Parameters)
         {
-            using (SqlConnection Pooled = new SqlConnection(ConnectionString))
-            using (SqlCommand Command = Pooled.CreateCommand())
-            {
-                Pooled.Open();
-                Command.CommandText = Text;
-                for (int I = 0; I < Parameters.Length; I += 2)
-                    Command.Parameters.AddWithValue((string)Parameters[I], Parameters[I + 1]);
-                return Command.ExecuteNonQuery();
-            }
+            return Run(Text, Parameters, Command => Command.ExecuteNonQuery());
         }
 
         /// <summary>
-        /// Runs Text with its parameters and gives every row it read.
+        /// Every row the query read.
         /// </summary>
         private List<object[]> Rows(string Text, params object[] Parameters)
         {
-            List<object[]> Rows = new List<object[]>();
-            using (SqlConnection Pooled = new SqlConnection(ConnectionString))
-            using (SqlCommand Command = Pooled.CreateCommand())
+            return Run(Text, Parameters, Command =>
             {
-                Pooled.Open();
-                Command.CommandText = Text;
-                for (int I = 0; I < Parameters.Length; I += 2)
-                    Command.Parameters.AddWithValue((string)Parameters[I], Parameters[I + 1]);
+                List<object[]> Rows = new List<object[]>();
                 using (SqlDataReader Reader = Command.ExecuteReader())
                 {
                     while (Reader.Read())
@@ -87,8 +82,8 @@ namespace FilterAPI
                         Rows.Add(Row);
                     }
                 }
-            }
-            return Rows;
+                return Rows;
+            });
         }
 
         /// <summary>
