@@ -75,10 +75,10 @@ namespace Central
 
         public override void NewSocket(Socket AcceptedSocket, IPEndPoint AcceptedEndPoint)
         {
+            CentralClient.Accepting = this;
             CentralClient Client = new CentralClient(AcceptedSocket, AcceptedEndPoint);
             lock (Clients)
                 Clients.Add(Client);
-            Client.Server = this;
         }
 
         internal List<CentralClient> ClientList()
@@ -102,7 +102,14 @@ namespace Central
 
     internal class CentralClient : Client
     {
-        public CentralServer Server;
+        /// <summary>
+        /// The server accepting on this thread. Server takes it in its initializer, which runs before
+        /// the base constructor starts receiving (a receive may complete on this very thread).
+        /// </summary>
+        [ThreadStatic]
+        internal static CentralServer Accepting;
+
+        public CentralServer Server = Accepting;
         public string Name = string.Empty;
 
         public CentralClient(Socket AcceptedSocket, IPEndPoint AcceptedEndPoint) : base(AcceptedSocket, AcceptedEndPoint)
@@ -113,9 +120,6 @@ namespace Central
 
         public override void Received(byte[] Buffer)
         {
-            // The base constructor starts receiving before NewSocket has set Server.
-            SpinWait.SpinUntil(() => Server != null);
-
             using (Packet InPacket = new Packet(Buffer))
             {
                 if (!InPacket.SetHeaderAndType())
@@ -160,9 +164,8 @@ namespace Central
 
         public override void Disconnected()
         {
-            if (Server != null)
-                lock (Server.Clients)
-                    Server.Clients.Remove(this);
+            lock (Server.Clients)
+                Server.Clients.Remove(this);
         }
     }
 }
