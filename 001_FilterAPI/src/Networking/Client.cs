@@ -277,6 +277,9 @@ namespace FilterAPI.Networking
         {
             if (!disposed)
             {
+                // Set before the socket is closed: closing completes the pending receive, whose
+                // callback would otherwise see false and dispose again, running Disconnected twice.
+                disposed = true;
                 if (disposing)
                     if (ClientSocket != null)
                         try
@@ -287,7 +290,6 @@ namespace FilterAPI.Networking
                         catch
                         {
                         }
-                disposed = true;
                 Disconnected();
             }
             return;
