@@ -33,14 +33,14 @@ namespace FilterTests
         {
             Database SQL = new Database(Suite.NewAuth());
             Assert.Equal(ConnectionState.Open, SQL.Connection.State);
-            if (!SQL.PermissionRowExists(5))
-                SQL.InserttPermission(5);
+            if (!SQL.PermissionRowExists(900003))
+                SQL.InserttPermission(900003);
 
             // The permissions editor's own UPDATE form, with the flag's bool written as text.
-            Run(SQL, string.Format("UPDATE {0}..tPermissions SET {1} = '{2}' WHERE nCharNo = '{3}'", SQL.FilterDB, "bCanTrade", false, 5));
-            Assert.False(SQL.HasPermission(5, "CanTrade"));
-            Run(SQL, string.Format("UPDATE {0}..tPermissions SET {1} = '{2}' WHERE nCharNo = '{3}'", SQL.FilterDB, "bCanTrade", true, 5));
-            Assert.True(SQL.HasPermission(5, "CanTrade"));
+            Run(SQL, string.Format("UPDATE {0}..tPermissions SET {1} = '{2}' WHERE nCharNo = '{3}'", SQL.FilterDB, "bCanTrade", false, 900003));
+            Assert.False(SQL.HasPermission(900003, "CanTrade"));
+            Run(SQL, string.Format("UPDATE {0}..tPermissions SET {1} = '{2}' WHERE nCharNo = '{3}'", SQL.FilterDB, "bCanTrade", true, 900003));
+            Assert.True(SQL.HasPermission(900003, "CanTrade"));
         }
 
         [Fact]
