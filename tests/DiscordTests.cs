@@ -164,7 +164,7 @@ namespace FilterTests
                 Expected.PacketWriter.Write(Message);
                 byte[] Body;
                 Expected.ToArray(out Body);
-                string Line = "-> others: 4 7 " + string.Concat(Body.Skip(3).Select(B => B.ToString("x2")));
+                string Line = "-> all: 4 7 " + string.Concat(Body.Skip(3).Select(B => B.ToString("x2")));
                 return Suite.WaitFor(() => Suite.CentralServer.Screen.Any(L => L.EndsWith(Line)));
             }
         }

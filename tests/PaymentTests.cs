@@ -134,7 +134,7 @@ namespace FilterTests
             Assert.Equal(1, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Filter..tSRPayment WHERE nID = 8002 AND nNew = 500 AND nUserNo = @UID", "@UID", UID)));
             string Thanks = "Thank you BuyerChar for donating to " + FilterPayment.Program.Auth.ConfigValues["ServerName"] + ".";
             string Wall = "4 8 0100" + ((byte)Thanks.Length).ToString("x2") + BitConverter.ToString(Encoding.ASCII.GetBytes(Thanks)).Replace("-", "").ToLower();
-            Assert.True(Suite.WaitFor(() => Suite.CentralServer.Screen.Contains("[Central] FilterPayment -> others: " + Wall)));
+            Assert.True(Suite.WaitFor(() => Suite.CentralServer.Screen.Contains("[Central] FilterPayment -> all: " + Wall)));
         }
 
         [Fact]

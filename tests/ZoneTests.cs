@@ -197,12 +197,20 @@ namespace FilterTests
         }
 
         /// <summary>
-        /// Sends Line from central to this zone, then central's RunCommand "&mark" for ZoneAlice and
-        /// ZoneBob: the game commands that reached the zone server in between, sorted.
+        /// Sends Line from central to this zone: the game commands that reached the zone server for it.
         /// </summary>
         private static List<string> FromCentral(string Line)
         {
-            Suite.CentralServer.Send("@FilterZone1 " + Line);
+            return Marked(() => Suite.CentralServer.Send("@FilterZone1 " + Line));
+        }
+
+        /// <summary>
+        /// Runs Send, then central's RunCommand "&mark" for ZoneAlice and ZoneBob: the game commands
+        /// that reached the zone server in between, sorted.
+        /// </summary>
+        private static List<string> Marked(Action Send)
+        {
+            Send();
             Suite.CentralServer.Send("@FilterZone1 5 13 s:ZoneAlice s:&mark");
             Suite.CentralServer.Send("@FilterZone1 5 13 s:ZoneBob s:&mark");
             List<string> Lines = new List<string>();
@@ -685,15 +693,15 @@ namespace FilterTests
         // Commands.
 
         /// <summary>
-        /// What this zone sent to central for the others, as central prints it: "header type hex".
+        /// What this zone sent to central, as central prints it: "header type hex".
         /// </summary>
         private static string SentToCentral(Action Send)
         {
             int Seen = Suite.CentralServer.Screen.Count;
             Send();
             string Line = null;
-            Assert.True(Suite.WaitFor(() => (Line = Suite.CentralServer.Screen.Skip(Seen).FirstOrDefault(Text => Text.StartsWith("[Central] FilterZone1 -> others: "))) != null));
-            return Line.Substring("[Central] FilterZone1 -> others: ".Length);
+            Assert.True(Suite.WaitFor(() => (Line = Suite.CentralServer.Screen.Skip(Seen).FirstOrDefault(Text => Text.StartsWith("[Central] FilterZone1 -> all: "))) != null));
+            return Line.Substring("[Central] FilterZone1 -> all: ".Length);
         }
 
         [Fact]
@@ -704,12 +712,8 @@ namespace FilterTests
             foreach (string Flag in new[] { "SpawnMobAll", "GiveItem", "Tp", "Map", "Abstate", "CanWalk", "Disconnect" })
                 SetPermission("ZoneAlice", Flag, true);
 
-            // Each one comes back from central as another zone would get it (here this zone).
-            Func<string, List<string>> Relay = Line =>
-            {
-                string[] Relayed = SentToCentral(() => Alice.Send("8 1 s:" + Line)).Split(' ');
-                return FromCentral(string.Format("{0} {1} x:{2}", Relayed[0], Relayed[1], Relayed[2]));
-            };
+            // Central relays each one to every zone, this one included.
+            Func<string, List<string>> Relay = Line => Marked(() => SentToCentral(() => Alice.Send("8 1 s:" + Line)));
             Assert.Equal(new[] { "&mobbreed Slime 1 0 0 1", "&mobbreed Slime 1 0 0 1" }, Relay("&spawnmoball Slime 1 0"));
             Assert.Equal(new[] { "&makeitem HPPotion 4 2" }, Relay("&giveitem ZoneBob HPPotion 4 2 1 0"));
             Assert.Equal(new[] { "&pfind ZoneAlice" }, Relay("&tp ZoneBob ZoneAlice"));
@@ -782,7 +786,7 @@ namespace FilterTests
         {
             int Seen = Suite.CentralServer.Screen.Count;
             Send();
-            return Suite.CentralServer.Screen.Skip(Seen).Where(Text => Text.StartsWith("[Central] FilterZone1 -> others: ")).ToList();
+            return Suite.CentralServer.Screen.Skip(Seen).Where(Text => Text.StartsWith("[Central] FilterZone1 -> all: ")).ToList();
         }
 
         [Fact]

@@ -1,6 +1,6 @@
 // Stand-in for the central filter server that every part's LocalClient connects to: answers pings (1,1)
-// and names (2,1), prints console text (2,3) in its colour, relays every other packet unchanged to the
-// other connected parts, and sends each line typed on its input as a packet (see PacketLine).
+// and names (2,1), prints console text (2,3) in its colour, relays every other packet unchanged to every
+// connected part, the sender included, and sends each line typed on its input as a packet (see PacketLine).
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -68,7 +68,7 @@ namespace Central
             {
                 byte[] Buffer;
                 OutPacket.ToArray(out Buffer);
-                foreach (CentralClient Client in ClientList().Where(C => Target == null || C.Name == Target))
+                foreach (CentralClient Client in ClientList().Where(Part => Target == null || Part.Name == Target))
                     Client.Send(Buffer);
             }
         }
@@ -143,11 +143,11 @@ namespace Central
                 }
                 else
                 {
-                    Server.Print(ConsoleColor.DarkGray, "[Central] {0} -> others: {1}", Name, PacketLine.Format(Buffer));
                     byte[] Framed;
                     InPacket.ToArray(out Framed);
-                    foreach (CentralClient Other in Server.ClientList().Where(C => C != this))
-                        Other.Send(Framed);
+                    foreach (CentralClient Client in Server.ClientList())
+                        Client.Send(Framed);
+                    Server.Print(ConsoleColor.DarkGray, "[Central] {0} -> all: {1}", Name, PacketLine.Format(Buffer));
                 }
             }
         }

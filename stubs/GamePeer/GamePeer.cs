@@ -53,7 +53,7 @@ namespace GamePeer
         /// </summary>
         public bool Ready
         {
-            get { return ConnectionList().Any(C => C.Crypto != null); }
+            get { return ConnectionList().Any(Connection => Connection.Crypto != null); }
         }
 
         /// <summary>
