@@ -1,4 +1,5 @@
 using System;
+using System.Data.SqlClient;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -48,6 +49,23 @@ namespace FilterTests
             Auth.ConfigValues["SQLConnectionString"] = string.Format("Server=127.0.0.1,{0};User Id=sa;Password=filter;MultipleActiveResultSets=True", SqlPort);
             Auth.ConfigValues["CentralBindPort"] = CentralPort.ToString();
             return Auth;
+        }
+
+        /// <summary>
+        /// Runs Text on a connection of its own with the parameters given as name, value, name, value…:
+        /// the first cell of the result.
+        /// </summary>
+        public static object Sql(string Text, params object[] NamesAndValues)
+        {
+            using (SqlConnection Connection = new SqlConnection(NewAuth().ConfigValues["SQLConnectionString"]))
+            using (SqlCommand Command = Connection.CreateCommand())
+            {
+                Connection.Open();
+                Command.CommandText = Text;
+                for (int I = 0; I < NamesAndValues.Length; I += 2)
+                    Command.Parameters.AddWithValue((string)NamesAndValues[I], NamesAndValues[I + 1]);
+                return Command.ExecuteScalar();
+            }
         }
 
         /// <summary>
