@@ -93,8 +93,8 @@ namespace FilterManager
     }
 }
 
-// The handlers use this namespace; FilterAPI declares it empty, and an empty namespace does not
-// reach a referencing assembly, so it is declared here too.
+// The handlers import this namespace and no type of it; nothing else declares it, so it is declared
+// here, empty.
 namespace FilterAPI.Networking.ServerData.Conversion
 {
 }
