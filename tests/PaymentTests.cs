@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -7,10 +6,6 @@ using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 
-using FilterAPI;
-using FilterAPI.CustomCurrency;
-using FilterPayment.LocalHandlers;
-using FilterPayment.LocalNetworking;
 using FilterPayment.PaymentNetworking;
 
 using Xunit;
@@ -19,49 +14,29 @@ namespace FilterTests
 {
     public class PaymentTests
     {
-        private static int PaymentPort;
-
         /// <summary>
-        /// FilterPayment's Main after its "new Authentication()" line, once, with the listener on a free port.
+        /// FilterPayment's own start after its "new Authentication()" line, once, with the listener on a free port.
         /// </summary>
         private static void Start()
         {
             if (FilterPayment.Program.Auth != null)
                 return;
-            Authentication Auth = Suite.NewAuth();
-            PaymentPort = Suite.FreePort();
-            Auth.ConfigValues["PaymentBindPort"] = PaymentPort.ToString();
-
-            FilterPayment.Program.Auth = Auth;
-            FilterPayment.Program.SQL = new Database(FilterPayment.Program.Auth);
-            FilterPayment.Program.Currencies = new CurrencyLoader(FilterPayment.Program.Auth);
-            FilterPayment.Program.LocalHandlers = new LocalHandlerLoader();
-            FilterPayment.Program.LocalClient = new LocalClient();
-            PaymentListener Listener = new PaymentListener();
+            FilterPayment.Program.Auth = Suite.NewAuth();
+            FilterPayment.Program.Auth.ConfigValues["PaymentBindPort"] = Suite.FreePort().ToString();
+            FilterPayment.Program.Start();
 
             Assert.True(Suite.WaitFor(() => Suite.CentralServer.Screen.Contains("[Central] FilterPayment connected")));
         }
 
-        private static object Sql(string Text, params object[] Parameters)
-        {
-            using (SqlCommand Command = FilterPayment.Program.SQL.Connection.CreateCommand())
-            {
-                Command.CommandText = Text;
-                for (int I = 0; I < Parameters.Length; I += 2)
-                    Command.Parameters.AddWithValue((string)Parameters[I], Parameters[I + 1]);
-                return Command.ExecuteScalar();
-            }
-        }
-
         private static int NewAccount(string Username)
         {
-            Sql("INSERT INTO Account..tUser (sUsername) VALUES (@Name)", "@Name", Username);
-            return Convert.ToInt32(Sql("SELECT MAX(nEMID) FROM Account..tUser WHERE sUsername = @Name", "@Name", Username));
+            Suite.Sql("INSERT INTO Account..tUser (sUsername) VALUES (@Name)", "@Name", Username);
+            return Convert.ToInt32(Suite.Sql("SELECT MAX(nEMID) FROM Account..tUser WHERE sUsername = @Name", "@Name", Username));
         }
 
         private static long Credited(int UID)
         {
-            object Amount = Sql("SELECT SUM(nAmount) FROM Filter..tMallCoins WHERE nUserNo = @UID", "@UID", UID);
+            object Amount = Suite.Sql("SELECT SUM(nAmount) FROM Filter..tMallCoins WHERE nUserNo = @UID", "@UID", UID);
             return Amount is DBNull ? 0 : Convert.ToInt64(Amount);
         }
 
@@ -113,7 +88,7 @@ namespace FilterTests
             int UID = NewAccount("LocalCaller");
             string Signed = Query(8001, 500, UID);
 
-            using (TcpClient Caller = new TcpClient("127.0.0.1", PaymentPort))
+            using (TcpClient Caller = new TcpClient("127.0.0.1", Convert.ToInt32(FilterPayment.Program.Auth.ConfigValues["PaymentBindPort"])))
                 Assert.Equal("", Request(Caller, Signed));
 
             Assert.True(Suite.WaitFor(() => Suite.CentralServer.Screen.Contains("[Payment] Unknown request sent to payment system\n" + Signed)));
@@ -125,13 +100,13 @@ namespace FilterTests
         {
             Start();
             int UID = NewAccount("Buyer");
-            Sql("INSERT INTO Character..tCharacter (nUserNo, sID) VALUES (@UID, 'BuyerChar')", "@UID", UID);
-            Sql("INSERT INTO Filter..tLoggedInChars (sID) VALUES ('BuyerChar')");
+            Suite.Sql("INSERT INTO Character..tCharacter (nUserNo, sID) VALUES (@UID, 'BuyerChar')", "@UID", UID);
+            Suite.Sql("INSERT INTO Filter..tLoggedInChars (sID) VALUES ('BuyerChar')");
 
             Assert.Equal("1\n", Postback(Query(8002, 500, UID)));
 
             Assert.Equal(500, Credited(UID));
-            Assert.Equal(1, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Filter..tSRPayment WHERE nID = 8002 AND nNew = 500 AND nUserNo = @UID", "@UID", UID)));
+            Assert.Equal(1, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tSRPayment WHERE nID = 8002 AND nNew = 500 AND nUserNo = @UID", "@UID", UID)));
             string Thanks = "Thank you BuyerChar for donating to " + FilterPayment.Program.Auth.ConfigValues["ServerName"] + ".";
             string Wall = "4 8 0100" + ((byte)Thanks.Length).ToString("x2") + BitConverter.ToString(Encoding.ASCII.GetBytes(Thanks)).Replace("-", "").ToLower();
             Assert.True(Suite.WaitFor(() => Suite.CentralServer.Screen.Contains("[Central] FilterPayment -> all: " + Wall)));
@@ -149,7 +124,7 @@ namespace FilterTests
             Assert.Equal("0\n", Postback(Query(8005, 500, UID)));
 
             Assert.Equal(500, Credited(UID));
-            Assert.Equal(1, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Filter..tSRPayment WHERE nID IN (8003, 8004, 8005)")));
+            Assert.Equal(1, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tSRPayment WHERE nID IN (8003, 8004, 8005)")));
         }
     }
 }

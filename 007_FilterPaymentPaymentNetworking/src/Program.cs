@@ -24,14 +24,19 @@ namespace FilterPayment
         private static void Main()
         {
             Auth = new Authentication();
+            Start();
+
+            // Keeps the process alive; the listener and the central link run on their own threads.
+            Console.ReadLine();
+        }
+
+        public static void Start()
+        {
             SQL = new Database(Auth);
             Currencies = new CurrencyLoader(Auth);
             LocalHandlers = new LocalHandlerLoader();
             LocalClient = new LocalClient();
             PaymentListener Listener = new PaymentListener();
-
-            // Keeps the process alive; the listener and the central link run on their own threads.
-            Console.ReadLine();
         }
 
         /// <summary>
