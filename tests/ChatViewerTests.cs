@@ -30,11 +30,11 @@ namespace FilterTests
         private static void Say(string Table, string sID, string sMessage)
         {
             if (Table == "tWhisper")
-                ConsoleCapture.Sql("INSERT INTO Filter..tWhisper (dDate, sID, sIDReceive, sMessage) VALUES ('2018-01-02 13:14:15', @0, 'Bob', @1)", sID, sMessage);
+                Suite.Sql("INSERT INTO Filter..tWhisper (dDate, sID, sIDReceive, sMessage) VALUES ('2018-01-02 13:14:15', @sID, 'Bob', @sMessage)", "@sID", sID, "@sMessage", sMessage);
             else if (Table == "tNormal" || Table == "tShout" || Table == "tRoar")
-                ConsoleCapture.Sql(string.Format("INSERT INTO Filter..{0} (dDate, ZoneID, sID, sMessage) VALUES ('2018-01-02 13:14:15', '1', @0, @1)", Table), sID, sMessage);
+                Suite.Sql(string.Format("INSERT INTO Filter..{0} (dDate, ZoneID, sID, sMessage) VALUES ('2018-01-02 13:14:15', '1', @sID, @sMessage)", Table), "@sID", sID, "@sMessage", sMessage);
             else
-                ConsoleCapture.Sql(string.Format("INSERT INTO Filter..{0} (dDate, sID, sMessage) VALUES ('2018-01-02 13:14:15', @0, @1)", Table), sID, sMessage);
+                Suite.Sql(string.Format("INSERT INTO Filter..{0} (dDate, sID, sMessage) VALUES ('2018-01-02 13:14:15', @sID, @sMessage)", Table), "@sID", sID, "@sMessage", sMessage);
         }
 
         public void Dispose()
@@ -86,7 +86,7 @@ namespace FilterTests
         [Fact]
         public void AnEmptyTableAtStartPrintsItsFirstRow()
         {
-            ConsoleCapture.Sql("DELETE FROM Filter..tParty");
+            Suite.Sql("DELETE FROM Filter..tParty");
             Start();
             Say("tParty", "Alice", "first party row");
 

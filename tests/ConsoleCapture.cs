@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -12,8 +11,7 @@ namespace FilterTests
 {
     /// <summary>
     /// Takes Console.Out while it lives and keeps each line written with the console colour in force
-    /// when it was written; also runs SQL for the tests of the console programs and calls their
-    /// private steps.
+    /// when it was written; also calls the private steps of the console programs.
     /// </summary>
     internal class ConsoleCapture : TextWriter
     {
@@ -79,19 +77,6 @@ namespace FilterTests
         {
             Console.SetOut(Old);
             base.Dispose(Disposing);
-        }
-
-        public static object Sql(string Text, params object[] Parameters)
-        {
-            using (SqlConnection Connection = new SqlConnection(Suite.NewAuth().ConfigValues["SQLConnectionString"]))
-            using (SqlCommand Command = Connection.CreateCommand())
-            {
-                Connection.Open();
-                Command.CommandText = Text;
-                for (int I = 0; I < Parameters.Length; I++)
-                    Command.Parameters.AddWithValue("@" + I, Parameters[I]);
-                return Command.ExecuteScalar();
-            }
         }
 
         public static object Call(Type Program, string Method)

@@ -1,5 +1,4 @@
 using System;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -26,7 +25,6 @@ namespace FilterTests
     {
         private static readonly ulong Admin = Convert.ToUInt64(File.ReadAllLines(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DiscordAdminIDs.txt"))[0]);
         private static readonly DiscordClient Bot = StartBot();
-        private static LocalClient Ponged;
 
         private static DiscordClient StartBot()
         {
@@ -101,7 +99,7 @@ namespace FilterTests
             try
             {
                 await Bot.ConnectAsync();
-                string Stats = $"{Program.Auth.ConfigValues["ServerName"]} stats || {Count("Filter..tLoggedInChars")} Online || {Count("Account..tUser")} Accounts || {Count("Character..tCharacter")} Characters || {Count("Character..tGuild")} Guilds";
+                string Stats = $"{Program.Auth.ConfigValues["ServerName"]} stats || {Suite.Sql("SELECT COUNT(*) FROM Filter..tLoggedInChars")} Online || {Suite.Sql("SELECT COUNT(*) FROM Account..tUser")} Accounts || {Suite.Sql("SELECT COUNT(*) FROM Character..tCharacter")} Characters || {Suite.Sql("SELECT COUNT(*) FROM Character..tGuild")} Guilds";
                 Assert.True(Suite.WaitFor(() => Screen.ToString().Contains($"[Discord #general] Topic: {Stats}") && Screen.ToString().Contains($"[Discord #stats] Topic: {Stats}")));
             }
             finally
@@ -111,25 +109,14 @@ namespace FilterTests
         }
 
         [Fact]
-        public void LocalClientReconnectsAndItsPingIsAnswered()
+        public void AfterTheCentralLinkIsLostTheBotsCommandsReachCentralAgain()
         {
-            Assert.Equal(typeof(Local1Handle).GetMethod("HandlePong"), Program.LocalHandlers.GetHandler(1, 2));
-            Program.LocalHandlers.Handlers[1][2] = typeof(DiscordTests).GetMethod("RecordPong", BindingFlags.NonPublic | BindingFlags.Static);
-            try
-            {
-                LocalClient Before = Program.LocalClient;
-                Before.Dispose();
-                Assert.True(Suite.WaitFor(() => Program.LocalClient != Before && Ponged == Program.LocalClient));
-            }
-            finally
-            {
-                Program.LocalHandlers.Handlers[1][2] = typeof(Local1Handle).GetMethod("HandlePong");
-            }
-        }
+            LocalClient Before = Program.LocalClient;
+            Before.Dispose();
+            Assert.True(Suite.WaitFor(() => Program.LocalClient != Before && Program.LocalClient.ClientSocket.Connected));
 
-        private static void RecordPong(LocalClient ClientSocket, Packet ClientPacket)
-        {
-            Ponged = ClientSocket;
+            Tell(Admin, "&DP Reconnected true");
+            Assert.True(CentralGot("Reconnected", true, "You have been disconnected by server."));
         }
 
         /// <summary>
@@ -164,32 +151,16 @@ namespace FilterTests
                 Expected.PacketWriter.Write(Message);
                 byte[] Body;
                 Expected.ToArray(out Body);
-                string Line = "-> all: 4 7 " + string.Concat(Body.Skip(3).Select(B => B.ToString("x2")));
-                return Suite.WaitFor(() => Suite.CentralServer.Screen.Any(L => L.EndsWith(Line)));
+                string Line = "-> all: 4 7 " + string.Concat(Body.Skip(3).Select(Value => Value.ToString("x2")));
+                return Suite.WaitFor(() => Suite.CentralServer.Screen.Any(Printed => Printed.EndsWith(Line)));
             }
         }
 
         private static int Character(string sID)
         {
             if (!Program.SQL.sIDTaken(sID))
-                using (SqlConnection Connection = new SqlConnection(Program.Auth.ConfigValues["SQLConnectionString"]))
-                using (SqlCommand Command = new SqlCommand("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", Connection))
-                {
-                    Connection.Open();
-                    Command.Parameters.AddWithValue("@sID", sID);
-                    Command.ExecuteNonQuery();
-                }
+                Suite.Sql("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", "@sID", sID);
             return Program.SQL.GetnCharNoFromsID(sID);
-        }
-
-        private static int Count(string Table)
-        {
-            using (SqlConnection Connection = new SqlConnection(Program.Auth.ConfigValues["SQLConnectionString"]))
-            using (SqlCommand Command = new SqlCommand($"SELECT COUNT(*) FROM {Table}", Connection))
-            {
-                Connection.Open();
-                return Convert.ToInt32(Command.ExecuteScalar());
-            }
         }
     }
 }

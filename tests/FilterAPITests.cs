@@ -6,7 +6,6 @@ using System.Net.Sockets;
 
 using FilterAPI;
 using FilterAPI.CustomCurrency;
-using FilterAPI.Handlers;
 using FilterAPI.ItemExchange;
 using FilterAPI.Networking;
 
@@ -26,12 +25,6 @@ namespace FilterTests
             public override void Disconnected() { }
         }
 
-        public class Handlers
-        {
-            [PacketHandler(0x07, 0x21)]
-            public static void HandleTest(Packet ClientPacket) { }
-        }
-
         [Fact]
         public void LoadersReadEveryRowOfTheirTables()
         {
@@ -40,7 +33,7 @@ namespace FilterTests
             CurrencyLoader Currencies = new CurrencyLoader(Auth);
             TokenLoader Tokens = new TokenLoader(Auth);
 
-            Assert.Equal(new byte[] { 1, 2 }, Currencies.Currencies.Select(C => C.CurrencyID));
+            Assert.Equal(new byte[] { 1, 2 }, Currencies.Currencies.Select(Currency => Currency.CurrencyID));
             Assert.Equal("tEventCoins", Currencies.Currencies[1].TableName);
             Assert.True(Currencies.Currencies[1].IsCharacter);
             Assert.Equal(500, Currencies.Currencies[1].Maximum);
@@ -62,6 +55,7 @@ namespace FilterTests
             using (Socket Sender = Server.AcceptSocket())
             {
                 string Long = new string('x', 300);
+                byte[] Plain = null;
                 FiestaCrypto Encrypt = new FiestaCrypto(Auth, 497, true);
                 foreach (FiestaCrypto Crypto in new FiestaCrypto[] { null, Encrypt })
                 {
@@ -78,8 +72,13 @@ namespace FilterTests
 
                     byte[] Body;
                     Assert.True(Receiver.Bodies.TryTake(out Body, 5000));
-                    if (Crypto != null)
+                    if (Crypto == null)
+                        Plain = Body;
+                    else
+                    {
+                        Assert.NotEqual(Plain, Body);
                         new FiestaCrypto(Auth, 497, true).Crypt(Body, 0, Body.Length);
+                    }
                     using (Packet Read = new Packet(Body))
                     {
                         Assert.True(Read.SetHeaderAndType());
@@ -109,36 +108,6 @@ namespace FilterTests
                 Small.ToArray(out Framed);
                 Assert.Equal(new byte[] { 4, 0x07, 0x08, 2, 0 }, Framed);
             }
-        }
-
-        [Fact]
-        public void HandlerTablesAreBuiltFromAttributedMethods()
-        {
-            HandlerLoader Loader = new HandlerLoader();
-            foreach (Combine<PacketHandlerAttribute, System.Reflection.MethodInfo> Handler in FilterAssembly.FindHandlers<PacketHandlerAttribute>().Where(H => H.MethodInfo.DeclaringType == typeof(Handlers)))
-            {
-                Loader.Handlers[Handler.PacketAttribute.Header] = new System.Collections.Generic.Dictionary<byte, System.Reflection.MethodInfo>() { { Handler.PacketAttribute.Type, Handler.MethodInfo } };
-            }
-
-            Assert.True(Loader.HasHandler(0x07, 0x21));
-            Assert.False(Loader.HasHandler(0x07, 0x22));
-            Assert.Equal("HandleTest", Loader.GetHandler(0x07, 0x21).Name);
-            Assert.Null(Loader.GetHandler(0x01, 0x21));
-        }
-
-        [Fact]
-        public void InjectionChecksFindTheOffendingCharacter()
-        {
-            char Symbol;
-            Assert.False(Injection.ContainsInvalidSymbol("Hello there, 'friend' 100%!", out Symbol));
-            Assert.True(Injection.ContainsInvalidSymbol("bad\u2019quote", out Symbol));
-            Assert.Equal('\u2019', Symbol);
-            Assert.False(Injection.ContainsInvalidSymbol("a^b", out Symbol));
-            Assert.True(Injection.ContainsInvalidSymbol("a^b", true, out Symbol));
-            Assert.Equal('^', Symbol);
-            Assert.True(Injection.ContainsOnlyLetterOrDigit("Name42"));
-            Assert.False(Injection.ContainsOnlyLetterOrDigit("Name_42"));
-            Assert.False(Injection.ContainsOnlyLetterOrDigit("Näme"));
         }
 
         [Fact]

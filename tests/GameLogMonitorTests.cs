@@ -14,13 +14,13 @@ namespace FilterTests
     {
         private static int Character(string sID)
         {
-            ConsoleCapture.Sql("INSERT INTO Character..tCharacter (sID) VALUES (@0)", sID);
-            return Convert.ToInt32(ConsoleCapture.Sql("SELECT TOP 1 nCharNo FROM Character..tCharacter WHERE sID = @0 ORDER BY nCharNo DESC", sID));
+            Suite.Sql("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", "@sID", sID);
+            return Convert.ToInt32(Suite.Sql("SELECT TOP 1 nCharNo FROM Character..tCharacter WHERE sID = @sID ORDER BY nCharNo DESC", "@sID", sID));
         }
 
         private static void Log(int nType, int nCharNo, int nTargetCharNo, int nTargetID, int nInt1)
         {
-            ConsoleCapture.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetCharNo, nTargetID, nItemKey, nInt1, sMap, dDate) VALUES (@0, @1, @2, @3, 77, @4, 'Rou', '2018-01-02 13:14:15')", nType, nCharNo, nTargetCharNo, nTargetID, nInt1);
+            Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetCharNo, nTargetID, nItemKey, nInt1, sMap, dDate) VALUES (@nType, @nCharNo, @nTargetCharNo, @nTargetID, 77, @nInt1, 'Rou', '2018-01-02 13:14:15')", "@nType", nType, "@nCharNo", nCharNo, "@nTargetCharNo", nTargetCharNo, "@nTargetID", nTargetID, "@nInt1", nInt1);
         }
 
         private static void Start()

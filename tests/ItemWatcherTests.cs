@@ -18,20 +18,20 @@ namespace FilterTests
 
         private static int Character(string sID)
         {
-            ConsoleCapture.Sql("INSERT INTO Character..tCharacter (sID) VALUES (@0)", sID);
-            return Convert.ToInt32(ConsoleCapture.Sql("SELECT TOP 1 nCharNo FROM Character..tCharacter WHERE sID = @0 ORDER BY nCharNo DESC", sID));
+            Suite.Sql("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", "@sID", sID);
+            return Convert.ToInt32(Suite.Sql("SELECT TOP 1 nCharNo FROM Character..tCharacter WHERE sID = @sID ORDER BY nCharNo DESC", "@sID", sID));
         }
 
         private static long Item(int nOwner, int nItemID)
         {
             long nItemKey = Interlocked.Increment(ref LastKey);
-            ConsoleCapture.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nItemID) VALUES (@0, @1, @2)", nItemKey, nOwner, nItemID);
+            Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nItemID) VALUES (@nItemKey, @nOwner, @nItemID)", "@nItemKey", nItemKey, "@nOwner", nOwner, "@nItemID", nItemID);
             return nItemKey;
         }
 
         private static void Vanish(long nItemKey)
         {
-            ConsoleCapture.Sql("DELETE FROM Character..tItem WHERE nItemKey = @0", nItemKey);
+            Suite.Sql("DELETE FROM Character..tItem WHERE nItemKey = @nItemKey", "@nItemKey", nItemKey);
         }
 
         private static ConsoleCapture Check()
@@ -72,7 +72,7 @@ namespace FilterTests
             int Owner = Character("WatcherBob");
             Start();
             long Key = Item(Owner, 3001);
-            ConsoleCapture.Sql("INSERT INTO Character..tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (@0, 1001, 5)", Key);
+            Suite.Sql("INSERT INTO Character..tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (@nItemKey, 1001, 5)", "@nItemKey", Key);
 
             using (ConsoleCapture Output = Check())
             {
@@ -89,12 +89,12 @@ namespace FilterTests
         {
             int Owner = Character("WatcherCarol");
             int Deleted = Character("WatcherDave");
-            ConsoleCapture.Sql("UPDATE Character..tCharacter SET bDeleted = 1 WHERE nCharNo = @0", Deleted);
+            Suite.Sql("UPDATE Character..tCharacter SET bDeleted = 1 WHERE nCharNo = @nCharNo", "@nCharNo", Deleted);
             Start();
             long Dropped = Item(Owner, 3002);
             long Orphan = Item(Deleted, 3002);
             Check().Dispose();
-            ConsoleCapture.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nItemKey) VALUES (511, @0, @1)", Owner, Dropped);
+            Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nItemKey) VALUES (511, @nCharNo, @nItemKey)", "@nCharNo", Owner, "@nItemKey", Dropped);
             Vanish(Dropped);
             Vanish(Orphan);
 

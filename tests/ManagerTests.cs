@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Linq;
 using System.Threading;
 
@@ -102,14 +101,14 @@ namespace FilterTests
             ManagerClient Manager = Of(Client);
             Assert.Equal("Selecter", Manager.sID);
             Assert.Equal(nCharNo, Manager.nCharNo);
-            Sql("INSERT INTO Filter..tParties (nCharNo, sID, sPartyID) VALUES (@nCharNo, @sID, @sPartyID)", "@nCharNo", nCharNo, "@sID", "Selecter", "@sPartyID", "P1");
+            Suite.Sql("INSERT INTO Filter..tParties (nCharNo, sID, sPartyID) VALUES (@nCharNo, @sID, @sPartyID)", "@nCharNo", nCharNo, "@sID", "Selecter", "@sPartyID", "P1");
 
             Client.Send("3 24");
 
             Take(Server, 3, 24);
             Assert.Equal(-1, Manager.nCharNo);
             Assert.Equal(string.Empty, Manager.sID);
-            Assert.Equal(0, Sql("SELECT COUNT(*) FROM Filter..tParties WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
+            Assert.Equal(0, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tParties WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
         }
 
         [Fact]
@@ -125,7 +124,7 @@ namespace FilterTests
         [Fact]
         public void CreateRefusesTakenOrOddNamesAndSeedsTheCreatedCharacter()
         {
-            Sql("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", "@sID", "Taken");
+            Suite.Sql("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", "@sID", "Taken");
 
             // JobGender 132: male, class 1.
             Client.Send("5 1 y:1 f16:Taken y:132 y:1 y:1 y:1");
@@ -137,19 +136,19 @@ namespace FilterTests
             Request.PacketReader.ReadByte();
             Assert.Equal("Created", Request.ReadString(16));
 
-            Sql("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", "@sID", "Created");
+            Suite.Sql("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", "@sID", "Created");
             int nCharNo = Program.SQL.GetnCharNoFromsID("Created");
             Server.Send("5 6 y:1");
 
             Take(Client, 5, 6);
-            Assert.Equal(10, Sql("SELECT nLevel FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
-            Assert.Equal(101000, Sql("SELECT nMoney FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
-            Assert.Equal(1000, Sql("SELECT nExp FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
-            Assert.Equal(50, Sql("SELECT nFame FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
-            Assert.Equal(1, Sql("SELECT nAdminLevel FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
-            Assert.Equal(7, Sql("SELECT nMasterCharNo FROM Character..tHolyPromise WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
-            Assert.Equal(8, Sql("SELECT nFriendCharNo FROM Character..tFriend WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
-            Assert.Equal(2, Sql("SELECT nSkillID FROM Character..tSkill WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
+            Assert.Equal(10, Convert.ToInt32(Suite.Sql("SELECT nLevel FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(101000, Convert.ToInt32(Suite.Sql("SELECT nMoney FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(1000, Convert.ToInt32(Suite.Sql("SELECT nExp FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(50, Convert.ToInt32(Suite.Sql("SELECT nFame FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(1, Convert.ToInt32(Suite.Sql("SELECT nAdminLevel FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(7, Convert.ToInt32(Suite.Sql("SELECT nMasterCharNo FROM Character..tHolyPromise WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(8, Convert.ToInt32(Suite.Sql("SELECT nFriendCharNo FROM Character..tFriend WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(2, Convert.ToInt32(Suite.Sql("SELECT nSkillID FROM Character..tSkill WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
         }
 
         [Fact]
@@ -169,9 +168,9 @@ namespace FilterTests
             Assert.Equal("you silly one", Whispered.PacketReader.ReadString());
             Assert.Equal("it's a silly plan", Take(Server, 8, 20).PacketReader.ReadString());
             Assert.Equal("so silly", Take(Server, 38, 104).PacketReader.ReadString());
-            Assert.Equal(1, Sql("SELECT COUNT(*) FROM Filter..tWhisper WHERE sID = @sID AND sIDReceive = @sIDReceive AND sMessage = @sMessage", "@sID", "Talker", "@sIDReceive", "Hearer", "@sMessage", "you stupid one"));
-            Assert.Equal(1, Sql("SELECT COUNT(*) FROM Filter..tParty WHERE sID = @sID AND sMessage = @sMessage", "@sID", "Talker", "@sMessage", "it's a stupid plan"));
-            Assert.Equal(1, Sql("SELECT COUNT(*) FROM Filter..tAcademy WHERE sID = @sID AND sMessage = @sMessage", "@sID", "Talker", "@sMessage", "so stupid"));
+            Assert.Equal(1, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tWhisper WHERE sID = @sID AND sIDReceive = @sIDReceive AND sMessage = @sMessage", "@sID", "Talker", "@sIDReceive", "Hearer", "@sMessage", "you stupid one")));
+            Assert.Equal(1, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tParty WHERE sID = @sID AND sMessage = @sMessage", "@sID", "Talker", "@sMessage", "it's a stupid plan")));
+            Assert.Equal(1, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tAcademy WHERE sID = @sID AND sMessage = @sMessage", "@sID", "Talker", "@sMessage", "so stupid")));
         }
 
         [Fact]
@@ -275,7 +274,7 @@ namespace FilterTests
         private int LogIn(Peer ToServer, Peer FromClient, string sID)
         {
             int nUserNo = new Random().Next(1000, int.MaxValue);
-            Sql("INSERT INTO Character..tCharacter (nUserNo, sID, nSlotNo) VALUES (@nUserNo, @sID, 0)", "@nUserNo", nUserNo, "@sID", sID);
+            Suite.Sql("INSERT INTO Character..tCharacter (nUserNo, sID, nSlotNo) VALUES (@nUserNo, @sID, 0)", "@nUserNo", nUserNo, "@sID", sID);
             FromClient.Send(Transfer(Central("3 3 i:" + nUserNo + " s:{0}")));
             FromClient.Send("4 1 y:0");
             Take(ToServer, 3, 15);
@@ -323,17 +322,6 @@ namespace FilterTests
         {
             System.Net.EndPoint Local = GameClient.ConnectionList()[0].ClientSocket.LocalEndPoint;
             return Program.ManagerClients.Values.First(Manager => Manager.ClientEndPoint.Equals(Local));
-        }
-
-        private static int Sql(string Text, params object[] Parameters)
-        {
-            using (SqlCommand Command = Program.SQL.Connection.CreateCommand())
-            {
-                Command.CommandText = Text;
-                for (int I = 0; I < Parameters.Length; I += 2)
-                    Command.Parameters.AddWithValue((string)Parameters[I], Parameters[I + 1]);
-                return Convert.ToInt32(Command.ExecuteScalar());
-            }
         }
     }
 }

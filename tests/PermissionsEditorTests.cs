@@ -22,9 +22,9 @@ namespace FilterTests
 
         public PermissionsEditorTests()
         {
-            ConsoleCapture.Sql("INSERT INTO Character..tCharacter (sID) VALUES (@0)", sID);
-            nCharNo = Convert.ToInt32(ConsoleCapture.Sql("SELECT nCharNo FROM Character..tCharacter WHERE sID = @0", sID));
-            ConsoleCapture.Sql("INSERT INTO Filter..tPermissions (nCharNo) VALUES (@0)", nCharNo);
+            Suite.Sql("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", "@sID", sID);
+            nCharNo = Convert.ToInt32(Suite.Sql("SELECT nCharNo FROM Character..tCharacter WHERE sID = @sID", "@sID", sID));
+            Suite.Sql("INSERT INTO Filter..tPermissions (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
 
             Program.Auth = Suite.NewAuth();
             Program.SQL = new Database(Program.Auth);
@@ -50,7 +50,7 @@ namespace FilterTests
 
         private bool Stored(string Column)
         {
-            return Convert.ToBoolean(ConsoleCapture.Sql(string.Format("SELECT {0} FROM Filter..tPermissions WHERE nCharNo = @0", Column), nCharNo));
+            return Convert.ToBoolean(Suite.Sql(string.Format("SELECT {0} FROM Filter..tPermissions WHERE nCharNo = @nCharNo", Column), "@nCharNo", nCharNo));
         }
 
         [Fact]
@@ -65,7 +65,7 @@ namespace FilterTests
         [Fact]
         public void TypingACharactersNameLoadsItsRowIntoTheBoxes()
         {
-            ConsoleCapture.Sql("UPDATE Filter..tPermissions SET bSendAdmin = 1, bCanTrade = 0, bTp = 1 WHERE nCharNo = @0", nCharNo);
+            Suite.Sql("UPDATE Filter..tPermissions SET bSendAdmin = 1, bCanTrade = 0, bTp = 1 WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo);
 
             Name.Text = sID;
 

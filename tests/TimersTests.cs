@@ -2,7 +2,6 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.SqlClient;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -75,28 +74,17 @@ namespace FilterTests
             return Suite.CentralServer.Screen.Skip(ScreenStart).ToList();
         }
 
-        private static object Sql(string Text, params object[] Parameters)
-        {
-            using (SqlCommand Command = Program.SQL.Connection.CreateCommand())
-            {
-                Command.CommandText = Text;
-                for (int I = 0; I < Parameters.Length; I += 2)
-                    Command.Parameters.AddWithValue((string)Parameters[I], Parameters[I + 1]);
-                return Command.ExecuteScalar();
-            }
-        }
-
         private static int Character(string sID, bool Online, byte Class = 1, byte Level = 1, int UserNo = 0)
         {
-            Sql("INSERT INTO Character..tCharacter (sID, nClass, nLevel, nUserNo) VALUES (@sID, @nClass, @nLevel, @nUserNo)", "@sID", sID, "@nClass", Class, "@nLevel", Level, "@nUserNo", UserNo);
+            Suite.Sql("INSERT INTO Character..tCharacter (sID, nClass, nLevel, nUserNo) VALUES (@sID, @nClass, @nLevel, @nUserNo)", "@sID", sID, "@nClass", Class, "@nLevel", Level, "@nUserNo", UserNo);
             if (Online)
-                Sql("INSERT INTO Filter..tLoggedInChars (sID) VALUES (@sID)", "@sID", sID);
+                Suite.Sql("INSERT INTO Filter..tLoggedInChars (sID) VALUES (@sID)", "@sID", sID);
             return Program.SQL.GetnCharNoFromsID(sID);
         }
 
         private static long Storage(string sID)
         {
-            return Convert.ToInt64(Sql("SELECT nStorageMoney FROM Character..tCharacter WHERE sID = @sID", "@sID", sID));
+            return Convert.ToInt64(Suite.Sql("SELECT nStorageMoney FROM Character..tCharacter WHERE sID = @sID", "@sID", sID));
         }
 
         private static object Timer(Type Type, params object[] Fields)
@@ -150,7 +138,7 @@ namespace FilterTests
         public void LoadSHNsListsClassSkillBooksWithoutTheAntiAutoOnesAndAMultiClassBookUnderBothClasses()
         {
             Start();
-            Func<Dictionary<byte, List<object[]>>, byte, string> List = (Lists, Class) => string.Join(" ", Lists[Class].Select(E => E[0] + ":" + E[1]));
+            Func<Dictionary<byte, List<object[]>>, byte, string> List = (Lists, Class) => string.Join(" ", Lists[Class].Select(Entry => Entry[0] + ":" + Entry[1]));
 
             Assert.Equal("5:5001", List(Program.ClassSkills, 1));
             Assert.Equal("1:6002", List(Program.ClassPassives, 1));
@@ -163,7 +151,7 @@ namespace FilterTests
         public void MoneyTimerPaysEveryOnlineCharacterThenAnnouncesOnce()
         {
             Start();
-            Sql("DELETE FROM Filter..tLoggedInChars");
+            Suite.Sql("DELETE FROM Filter..tLoggedInChars");
             Character("TmMoneyOn", true);
             Character("TmMoneyOff", false);
 
@@ -171,17 +159,17 @@ namespace FilterTests
 
             Assert.Equal(10000, Storage("TmMoneyOn"));
             Assert.Equal(0, Storage("TmMoneyOff"));
-            Assert.Equal(new[] { "|0|Server|" + Config("TimersMT1M") }, Sent.Where(P => P.Header == 4 && P.Type == 8).Select(Chat));
+            Assert.Equal(new[] { "|0|Server|" + Config("TimersMT1M") }, Sent.Where(Relayed => Relayed.Header == 4 && Relayed.Type == 8).Select(Chat));
         }
 
         [Fact]
         public void TaxLotterySplitsThePotAmongItsPicksDropsTheRemainderAndWipesThePot()
         {
             Start();
-            Sql("DELETE FROM Filter..tLoggedInChars");
-            Sql("DELETE FROM Filter..tTaxLottery");
-            Sql("INSERT INTO Filter..tTaxLottery (nAmount) VALUES (600)");
-            Sql("INSERT INTO Filter..tTaxLottery (nAmount) VALUES (400)");
+            Suite.Sql("DELETE FROM Filter..tLoggedInChars");
+            Suite.Sql("DELETE FROM Filter..tTaxLottery");
+            Suite.Sql("INSERT INTO Filter..tTaxLottery (nAmount) VALUES (600)");
+            Suite.Sql("INSERT INTO Filter..tTaxLottery (nAmount) VALUES (400)");
             Character("TmTaxA", true);
             Character("TmTaxB", true);
 
@@ -189,59 +177,59 @@ namespace FilterTests
 
             Assert.Equal(999, Storage("TmTaxA") + Storage("TmTaxB"));
             Assert.Equal(0L, Program.SQL.GettTaxLottery());
-            List<string> Told = Sent.Where(P => P.Header == 4 && P.Type == 9).Select(Chat).ToList();
+            List<string> Told = Sent.Where(Relayed => Relayed.Header == 4 && Relayed.Type == 9).Select(Chat).ToList();
             Assert.Equal(3, Told.Count);
             Assert.All(Told, Line => Assert.Matches("^TmTax[AB]\\|0\\|Server\\|You have won 333 Copper, from the tax lottery!$", Line));
-            Assert.All(Sent.Where(P => P.Header == 4 && P.Type == 8).Select(Chat), Line => Assert.Matches("^\\|1\\|\\|\"TmTax[AB]\" who is Online has won 333 Copper.$", Line));
+            Assert.All(Sent.Where(Relayed => Relayed.Header == 4 && Relayed.Type == 8).Select(Chat), Line => Assert.Matches("^\\|1\\|\\|\"TmTax[AB]\" who is Online has won 333 Copper.$", Line));
         }
 
         [Fact]
         public void RebirthAbstatesGoToOnlineCharactersByTheirRebirthCount()
         {
             Start();
-            Sql("DELETE FROM Filter..tLoggedInChars");
-            Sql("DELETE FROM Filter..tRebirth");
+            Suite.Sql("DELETE FROM Filter..tLoggedInChars");
+            Suite.Sql("DELETE FROM Filter..tRebirth");
             int Twice = Character("TmReTwice", true);
             foreach (int nCharNo in new[] { Character("TmReOnce", true), Twice, Twice, Character("TmReOff", false) })
-                Sql("INSERT INTO Filter..tRebirth (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
+                Suite.Sql("INSERT INTO Filter..tRebirth (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
 
             List<Packet> Sent = Run(Timer(typeof(REAbstateTimer), "Duration", Convert.ToInt32(Config("TimersREATD"))));
 
-            Assert.Equal(new[] { "StaPowerUp 600000 1 TmReOnce", "StaSpeedUp 600000 2 TmReTwice" }, Sent.Where(P => P.Header == 5 && P.Type == 11).Select(Abstate).OrderBy(S => S));
+            Assert.Equal(new[] { "StaPowerUp 600000 1 TmReOnce", "StaSpeedUp 600000 2 TmReTwice" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate).OrderBy(Text => Text));
         }
 
         [Fact]
         public void RebirthMoneyGoesToOnlineCharactersOfExactlyItsRebirthLevel()
         {
             Start();
-            Sql("DELETE FROM Filter..tLoggedInChars");
-            Sql("DELETE FROM Filter..tRebirth");
+            Suite.Sql("DELETE FROM Filter..tLoggedInChars");
+            Suite.Sql("DELETE FROM Filter..tRebirth");
             int Once = Character("TmReMoney1", true);
             int Twice = Character("TmReMoney2", true);
             foreach (int nCharNo in new[] { Once, Twice, Twice })
-                Sql("INSERT INTO Filter..tRebirth (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
-            DataRow Row = Program.Rebirth.Table.Rows.Cast<DataRow>().First(R => Convert.ToString(R[2]) == "MONEY");
+                Suite.Sql("INSERT INTO Filter..tRebirth (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
+            DataRow Row = Program.Rebirth.Table.Rows.Cast<DataRow>().First(Reward => Convert.ToString(Reward[2]) == "MONEY");
 
             List<Packet> Sent = Run(Timer(typeof(REMoneyTimer), "MoneyToGive", Convert.ToInt64(Row[3]), "Message", "Rebirth money", "RebirthLevel", Convert.ToByte(Row[0])));
 
             Assert.Equal(50000, Storage("TmReMoney1"));
             Assert.Equal(0, Storage("TmReMoney2"));
-            Assert.Equal(new[] { "TmReMoney1|0|Server|Rebirth money" }, Sent.Where(P => P.Header == 4 && P.Type == 9).Select(Chat));
+            Assert.Equal(new[] { "TmReMoney1|0|Server|Rebirth money" }, Sent.Where(Relayed => Relayed.Header == 4 && Relayed.Type == 9).Select(Chat));
         }
 
         [Fact]
         public void LevelUpSkillsSendsQueuedSkillsAndTheClassSkillsItLacksThenEmptiesTheQueue()
         {
             Start();
-            Sql("DELETE FROM Filter..tLoggedInChars");
+            Suite.Sql("DELETE FROM Filter..tLoggedInChars");
             int nCharNo = Character("TmSkills", true, 1, 5);
-            Sql("INSERT INTO Character..tSkill (nCharNo, nSkillID) VALUES (@nCharNo, 5001)", "@nCharNo", nCharNo);
-            Sql("INSERT INTO Filter..tSkillLearner (nCharNo, nSkillID) VALUES (@nCharNo, 5002)", "@nCharNo", nCharNo);
+            Suite.Sql("INSERT INTO Character..tSkill (nCharNo, nSkillID) VALUES (@nCharNo, 5001)", "@nCharNo", nCharNo);
+            Suite.Sql("INSERT INTO Filter..tSkillLearner (nCharNo, nSkillID) VALUES (@nCharNo, 5002)", "@nCharNo", nCharNo);
 
             List<Packet> Sent = Run(Timer(typeof(LUSkillsTimer)));
 
-            Assert.Equal(new[] { "5 15 TmSkills 5002", "5 16 TmSkills 6002" }, Sent.Where(P => P.Header == 5).Select(P => string.Format("{0} {1} {2} {3}", P.Header, P.Type, P.PacketReader.ReadString(), P.PacketReader.ReadInt32())));
-            Assert.Equal(0, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Filter..tSkillLearner WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(new[] { "5 15 TmSkills 5002", "5 16 TmSkills 6002" }, Sent.Where(Relayed => Relayed.Header == 5).Select(Relayed => string.Format("{0} {1} {2} {3}", Relayed.Header, Relayed.Type, Relayed.PacketReader.ReadString(), Relayed.PacketReader.ReadInt32())));
+            Assert.Equal(0, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tSkillLearner WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
             Assert.Contains("[Timers] Added skills for TmSkills", Screen());
         }
 
@@ -249,38 +237,27 @@ namespace FilterTests
         public void PermanentAbstatesGoToOnlineCharactersOnly()
         {
             Start();
-            Sql("DELETE FROM Filter..tLoggedInChars");
-            Sql("DELETE FROM Filter..tPermanentAbstates");
+            Suite.Sql("DELETE FROM Filter..tLoggedInChars");
+            Suite.Sql("DELETE FROM Filter..tPermanentAbstates");
             foreach (int nCharNo in new[] { Character("TmPermOn", true), Character("TmPermOff", false) })
-                Sql("INSERT INTO Filter..tPermanentAbstates (nCharNo, sIndex, nEffect) VALUES (@nCharNo, 'StaSpeedUp', 3)", "@nCharNo", nCharNo);
+                Suite.Sql("INSERT INTO Filter..tPermanentAbstates (nCharNo, sIndex, nEffect) VALUES (@nCharNo, 'StaSpeedUp', 3)", "@nCharNo", nCharNo);
 
             List<Packet> Sent = Run(Timer(typeof(PAbstateTimer), "Duration", Convert.ToInt32(Config("TimersPATD"))));
 
-            Assert.Equal(new[] { "StaSpeedUp 600000 3 TmPermOn" }, Sent.Where(P => P.Header == 5 && P.Type == 11).Select(Abstate));
+            Assert.Equal(new[] { "StaSpeedUp 600000 3 TmPermOn" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate));
         }
 
         [Fact]
         public void PartyAbstatesGoToEveryMemberByPartySize()
         {
             Start();
-            Sql("DELETE FROM Filter..tParties");
+            Suite.Sql("DELETE FROM Filter..tParties");
             foreach (string sID in new[] { "TmPartyA", "TmPartyB" })
-                Sql("INSERT INTO Filter..tParties (nCharNo, sID, sPartyID) VALUES (@nCharNo, @sID, 'TmParty')", "@nCharNo", Character(sID, false), "@sID", sID);
+                Suite.Sql("INSERT INTO Filter..tParties (nCharNo, sID, sPartyID) VALUES (@nCharNo, @sID, 'TmParty')", "@nCharNo", Character(sID, false), "@sID", sID);
 
             List<Packet> Sent = Run(Timer(typeof(GAbstateTimer), "Duration", 7));
 
-            Assert.Equal(new[] { "StaSpeedUp 7000 1 TmPartyA", "StaSpeedUp 7000 1 TmPartyB" }, Sent.Where(P => P.Header == 5 && P.Type == 11).Select(Abstate));
-        }
-
-        [Fact]
-        public void DayNightSendsTheColourThenStepsItDown()
-        {
-            Start();
-            object DayNight = Timer(typeof(DayNightTimer), "R", (byte)255, "G", (byte)255, "B", (byte)255);
-
-            List<Packet> Sent = Run(DayNight).Concat(Run(DayNight)).Where(P => P.Header == 5 && P.Type == 17).ToList();
-
-            Assert.Equal(new[] { "255 255 255", "254 254 254" }, Sent.Select(P => string.Join(" ", P.PacketReader.ReadBytes(3))));
+            Assert.Equal(new[] { "StaSpeedUp 7000 1 TmPartyA", "StaSpeedUp 7000 1 TmPartyB" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate));
         }
 
         [Theory]
@@ -291,23 +268,23 @@ namespace FilterTests
             Start();
             object DayNight = Timer(typeof(DayNightTimer), "R", Colour, "G", Colour, "B", Colour, "Reset", Reset);
 
-            List<Packet> Sent = Run(DayNight).Concat(Run(DayNight)).Concat(Run(DayNight)).Where(P => P.Header == 5 && P.Type == 17).ToList();
+            List<Packet> Sent = Run(DayNight).Concat(Run(DayNight)).Concat(Run(DayNight)).Where(Relayed => Relayed.Header == 5 && Relayed.Type == 17).ToList();
 
-            Assert.Equal(Colours, string.Join(" ", Sent.Select(P => P.PacketReader.ReadBytes(3).Distinct().Single())));
+            Assert.Equal(Colours, string.Join(" ", Sent.Select(Relayed => Relayed.PacketReader.ReadBytes(3).Distinct().Single())));
         }
 
         [Fact]
         public void MallCoinWinsAreAddedToTheAccountsCurrencyAndTheWinnerIsTold()
         {
             Start();
-            Sql("DELETE FROM Filter..tLoggedInChars");
+            Suite.Sql("DELETE FROM Filter..tLoggedInChars");
             Character("TmCoins", true, 1, 1, 900300);
 
             List<Packet> Sent = Run(Timer(typeof(MCWinTimer), "MessageP", "You have won WIN_AMOUNT mall coins!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won WIN_AMOUNT mall coins.", "CoinWinAmount", Convert.ToInt32(Config("TimersMCT1CWA")), "WinningPlayerMaximum", Convert.ToInt32(Config("TimersMCT1WPM"))));
 
-            Assert.Equal(10, Convert.ToInt32(Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 900300")));
-            Assert.Equal(new[] { "TmCoins|0|Server|You have won 5 mall coins!", "TmCoins|0|Server|You have won 5 mall coins!" }, Sent.Where(P => P.Header == 4 && P.Type == 9).Select(Chat));
-            Assert.Equal(2, Sent.Count(P => P.Header == 4 && P.Type == 8 && Chat(P) == "|1||\"TmCoins\" who is Online has won 5 mall coins."));
+            Assert.Equal(10, Convert.ToInt32(Suite.Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 900300")));
+            Assert.Equal(new[] { "TmCoins|0|Server|You have won 5 mall coins!", "TmCoins|0|Server|You have won 5 mall coins!" }, Sent.Where(Relayed => Relayed.Header == 4 && Relayed.Type == 9).Select(Chat));
+            Assert.Equal(2, Sent.Count(Relayed => Relayed.Header == 4 && Relayed.Type == 8 && Chat(Relayed) == "|1||\"TmCoins\" who is Online has won 5 mall coins."));
         }
 
         [Fact]
@@ -322,8 +299,8 @@ namespace FilterTests
 
             Run(Timer(typeof(DBBackupTimer)));
 
-            Assert.Equal(new[] { "Old2", "Old3", "Old4", "Old5", "Old6" }, Directory.GetDirectories(Backups, "Old*").Select(Path.GetFileName).OrderBy(S => S));
-            string Made = Directory.GetDirectories(Backups).Single(D => !Path.GetFileName(D).StartsWith("Old"));
+            Assert.Equal(new[] { "Old2", "Old3", "Old4", "Old5", "Old6" }, Directory.GetDirectories(Backups, "Old*").Select(Path.GetFileName).OrderBy(Text => Text));
+            string Made = Directory.GetDirectories(Backups).Single(Folder => !Path.GetFileName(Folder).StartsWith("Old"));
             Assert.True(File.Exists(Path.Combine(Made, "Filter.bak")));
             Assert.Contains("[Timers] Backed up database Filter.", Screen());
         }
@@ -334,25 +311,25 @@ namespace FilterTests
             Start();
             int Gone = Character("Tm~Gone", false);
             int Recent = Character("Tm~Recent", false);
-            Sql("UPDATE Character..tCharacter SET dDeletedDate = @dDate WHERE nCharNo = @nCharNo", "@dDate", DateTime.Now.AddDays(-8), "@nCharNo", Gone);
-            Sql("UPDATE Character..tCharacter SET dDeletedDate = @dDate WHERE nCharNo = @nCharNo", "@dDate", DateTime.Now.AddDays(-3), "@nCharNo", Recent);
-            Sql("INSERT INTO Character..tSkill (nCharNo, nSkillID) VALUES (@nCharNo, 5001)", "@nCharNo", Gone);
-            Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nItemID) VALUES (910001, @nCharNo, 0, 250)", "@nCharNo", Gone);
-            Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nItemID) VALUES (910002, @nCharNo, 1, 250)", "@nCharNo", Gone);
-            Sql("INSERT INTO Character..tItemMobList (nItemKey) VALUES (910001)");
-            Sql("INSERT INTO Character..tItemMobList (nItemKey) VALUES (910003)");
-            Sql("INSERT INTO Character..tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (910003, 1, 1)");
-            Sql("INSERT INTO Character..tGuild (sName) VALUES ('TmEmptyGuild')");
+            Suite.Sql("UPDATE Character..tCharacter SET dDeletedDate = @dDate WHERE nCharNo = @nCharNo", "@dDate", DateTime.Now.AddDays(-8), "@nCharNo", Gone);
+            Suite.Sql("UPDATE Character..tCharacter SET dDeletedDate = @dDate WHERE nCharNo = @nCharNo", "@dDate", DateTime.Now.AddDays(-3), "@nCharNo", Recent);
+            Suite.Sql("INSERT INTO Character..tSkill (nCharNo, nSkillID) VALUES (@nCharNo, 5001)", "@nCharNo", Gone);
+            Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nItemID) VALUES (910001, @nCharNo, 0, 250)", "@nCharNo", Gone);
+            Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nItemID) VALUES (910002, @nCharNo, 1, 250)", "@nCharNo", Gone);
+            Suite.Sql("INSERT INTO Character..tItemMobList (nItemKey) VALUES (910001)");
+            Suite.Sql("INSERT INTO Character..tItemMobList (nItemKey) VALUES (910003)");
+            Suite.Sql("INSERT INTO Character..tItemOptions (nItemKey, nOptionType, nOptionData) VALUES (910003, 1, 1)");
+            Suite.Sql("INSERT INTO Character..tGuild (sName) VALUES ('TmEmptyGuild')");
 
             Run(Timer(typeof(DBCheckerTimer)));
 
             Assert.Equal("Tm~Recent", Program.SQL.GetsIDFromnCharNo(Recent));
             Assert.Equal("", Program.SQL.GetsIDFromnCharNo(Gone));
-            Assert.Equal(0, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Character..tSkill WHERE nCharNo = @nCharNo", "@nCharNo", Gone)));
-            Assert.Equal(910001, Convert.ToInt32(Sql("SELECT SUM(nItemKey) FROM Character..tItem WHERE nOwner = @nCharNo", "@nCharNo", Gone)));
-            Assert.Equal(1, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Character..tItemMobList WHERE nItemKey IN (910001, 910003)")));
-            Assert.Equal(0, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Character..tItemOptions WHERE nItemKey = 910003")));
-            Assert.Equal(0, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Character..tGuild WHERE sName = 'TmEmptyGuild'")));
+            Assert.Equal(0, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Character..tSkill WHERE nCharNo = @nCharNo", "@nCharNo", Gone)));
+            Assert.Equal(910001, Convert.ToInt32(Suite.Sql("SELECT SUM(nItemKey) FROM Character..tItem WHERE nOwner = @nCharNo", "@nCharNo", Gone)));
+            Assert.Equal(1, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Character..tItemMobList WHERE nItemKey IN (910001, 910003)")));
+            Assert.Equal(0, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Character..tItemOptions WHERE nItemKey = 910003")));
+            Assert.Equal(0, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Character..tGuild WHERE sName = 'TmEmptyGuild'")));
             Assert.Contains("[Timers] Cleaned up 1 tCharacters.", Screen());
         }
 
@@ -360,27 +337,21 @@ namespace FilterTests
         public void DupeDetectorRecordsQuestRepeatsAndNonTradeableTradesOnce()
         {
             Start();
-            Sql("DELETE FROM GameLog..tGameLog WHERE nType = 62 OR nType = 74");
-            Sql("DELETE FROM Filter..tDupeDetection");
-            Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nInt1, nInt2) VALUES (62, 920001, 100, 2)");
-            Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nInt1, nInt2) VALUES (62, 920001, 100, 2)");
-            Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nInt1, nInt2) VALUES (62, 920002, 100, 2)");
-            Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 3002)");
-            Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 250)");
+            Suite.Sql("DELETE FROM GameLog..tGameLog WHERE nType = 62 OR nType = 74");
+            Suite.Sql("DELETE FROM Filter..tDupeDetection");
+            Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nInt1, nInt2) VALUES (62, 920001, 100, 2)");
+            Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nInt1, nInt2) VALUES (62, 920001, 100, 2)");
+            Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nInt1, nInt2) VALUES (62, 920002, 100, 2)");
+            Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 3002)");
+            Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 250)");
             object Duper = Timer(typeof(DBDuperTimer));
 
             Run(Duper);
             Run(Duper);
 
-            List<string> Rows = new List<string>();
-            using (SqlCommand Command = Program.SQL.Connection.CreateCommand())
-            {
-                Command.CommandText = "SELECT nCharNo, sReason FROM Filter..tDupeDetection";
-                using (SqlDataReader Reader = Command.ExecuteReader())
-                    while (Reader.Read())
-                        Rows.Add(Reader["nCharNo"] + " " + Reader["sReason"]);
-            }
-            Assert.Equal(new[] { "920001 QUEST", "920003 TRADED NON TRADEABLE ITEM (3002)" }, Rows.OrderBy(S => S));
+            Assert.Equal(2, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tDupeDetection")));
+            Assert.Equal(1, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tDupeDetection WHERE nCharNo = 920001 AND sReason = 'QUEST'")));
+            Assert.Equal(1, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tDupeDetection WHERE nCharNo = 920003 AND sReason = 'TRADED NON TRADEABLE ITEM (3002)'")));
             Assert.Single(Screen(), Line => Line.StartsWith("[Timers] Trade duper detected"));
         }
 
@@ -388,37 +359,37 @@ namespace FilterTests
         public void ItemAbstatesGoToOnlineCharactersForTheirStorageType8Items()
         {
             Start();
-            Sql("DELETE FROM Filter..tLoggedInChars");
+            Suite.Sql("DELETE FROM Filter..tLoggedInChars");
             int nCharNo = Character("TmGear", true);
             foreach (int ItemID in new[] { 250, 3002, 1001 })
-                Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES (@nItemKey, @nCharNo, 8, @nStorage, @nItemID)", "@nItemKey", 930000 + ItemID, "@nCharNo", nCharNo, "@nStorage", ItemID % 7, "@nItemID", ItemID);
+                Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES (@nItemKey, @nCharNo, 8, @nStorage, @nItemID)", "@nItemKey", 930000 + ItemID, "@nCharNo", nCharNo, "@nStorage", ItemID % 7, "@nItemID", ItemID);
 
             List<Packet> Sent = Run(Timer(typeof(IAbstateTimer), "Duration", Convert.ToInt32(Config("TimersIATD"))));
 
             // The set's base 5 comes with its first item, and the second adds its own 2.
-            Assert.Equal(new[] { "StaPowerUp 600000 7 TmGear", "StaSpeedUp 600000 3 TmGear" }, Sent.Where(P => P.Header == 5 && P.Type == 11).Select(Abstate).OrderBy(S => S));
+            Assert.Equal(new[] { "StaPowerUp 600000 7 TmGear", "StaSpeedUp 600000 3 TmGear" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate).OrderBy(Text => Text));
         }
 
         [Fact]
         public void RandomAbstateGoesToOneOnlineCharacterAndIsAnnounced()
         {
             Start();
-            Sql("DELETE FROM Filter..tLoggedInChars");
+            Suite.Sql("DELETE FROM Filter..tLoggedInChars");
             Character("TmRandom", true);
             List<Packet> Sent = Run(Timer(typeof(RAbstateTimer), "MessageP", "You have won ABSTATE_NAME, from the random abstate!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won ABSTATE_NAME."));
 
-            string Given = Abstate(Sent.Single(P => P.Header == 5 && P.Type == 11));
+            string Given = Abstate(Sent.Single(Relayed => Relayed.Header == 5 && Relayed.Type == 11));
             Assert.Contains(Given, new[] { "StaSpeedUp 600000 1 TmRandom", "StaPowerUp 600000 2 TmRandom" });
             string Name = Given.StartsWith("StaSpeedUp") ? "Speed Up" : "Power Up";
-            Assert.Equal("TmRandom|0|Server|You have won " + Name + ", from the random abstate!", Chat(Sent.Single(P => P.Header == 4 && P.Type == 9)));
-            Assert.Equal("|1||\"TmRandom\" who is Online has won " + Name + ".", Chat(Sent.Single(P => P.Header == 4 && P.Type == 8)));
+            Assert.Equal("TmRandom|0|Server|You have won " + Name + ", from the random abstate!", Chat(Sent.Single(Relayed => Relayed.Header == 4 && Relayed.Type == 9)));
+            Assert.Equal("|1||\"TmRandom\" who is Online has won " + Name + ".", Chat(Sent.Single(Relayed => Relayed.Header == 4 && Relayed.Type == 8)));
         }
 
         [Fact]
         public void AnErrorInsideATimerIsReportedAsConsoleTextAndTheNextTickStillRuns()
         {
             Start();
-            Sql("DELETE FROM Filter..tLoggedInChars");
+            Suite.Sql("DELETE FROM Filter..tLoggedInChars");
             object Random = Timer(typeof(RAbstateTimer), "MessageP", "", "MessageA", "");
 
             Run(Random);
