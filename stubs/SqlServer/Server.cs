@@ -1,8 +1,7 @@
 // Stands in for Microsoft SQL Server: listens on 127.0.0.1:<port>, keeps each database as one SQLite
-// file in a data folder, and runs the T-SQL scripts it is given at start.
+// file in a data folder, and runs the T-SQL scripts it is given on a new data folder.
 // Command line: mono SqlServer.exe <port> <dataFolder> [script.sql …]
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -17,30 +16,24 @@ namespace SqlServer
 
         private TcpListener Listener;
         private Storage Storage;
-        private readonly List<TcpClient> Clients = new List<TcpClient>();
 
         /// <summary>
-        /// Runs the scripts (batches split by GO) on the databases in DataFolder, then serves TDS on
-        /// 127.0.0.1:Port (0 picks a free port, see Port) on background threads.
+        /// Runs the scripts (batches split by GO) when DataFolder holds no database yet (a restart
+        /// serves the databases it has), then serves TDS on 127.0.0.1:Port (0 picks a free port,
+        /// see Port) on background threads.
         /// </summary>
         public static Server Start(int Port, string DataFolder, params string[] Scripts)
         {
+            bool New = !Directory.Exists(DataFolder) || Directory.GetFiles(DataFolder, "*.db").Length == 0;
             Server Server = new Server { Storage = new Storage(DataFolder) };
-            foreach (string Script in Scripts)
-                Server.Storage.RunScript(File.ReadAllText(Script));
+            if (New)
+                foreach (string Script in Scripts)
+                    Server.Storage.RunScript(File.ReadAllText(Script));
             Server.Listener = new TcpListener(IPAddress.Loopback, Port);
             Server.Listener.Start();
             Server.Port = ((IPEndPoint)Server.Listener.LocalEndpoint).Port;
             new Thread(Server.Accept) { IsBackground = true }.Start();
             return Server;
-        }
-
-        public void Stop()
-        {
-            Listener.Stop();
-            lock (Clients)
-                Clients.ForEach(Client => Client.Close());
-            Storage.Close();
         }
 
         private void Accept()
@@ -50,19 +43,10 @@ namespace SqlServer
                 while (true)
                 {
                     TcpClient Client = Listener.AcceptTcpClient();
-                    Client.NoDelay = true;
-                    lock (Clients)
-                        Clients.Add(Client);
-                    new Thread(() =>
-                    {
-                        new TdsConnection(Client, Storage).Run();
-                        lock (Clients)
-                            Clients.Remove(Client);
-                    }) { IsBackground = true }.Start();
+                    new Thread(() => new TdsConnection(Client, Storage).Run()) { IsBackground = true }.Start();
                 }
             }
             catch (SocketException) { }
-            catch (ObjectDisposedException) { }
         }
 
         public static void Main(string[] Args)

@@ -49,7 +49,7 @@ namespace SqlServer
                         continue;
                     byte[] Request = Requests[Session].ToArray();
                     Requests[Session] = new MemoryStream();
-                    byte[] Reply = Connection.Handle(Packet[0], Packet[1], Request);
+                    byte[] Reply = Connection.Handle(Packet[0], Request);
                     Connection.Send(Reply, 0x04, Tds => { Sequence[Session]++; Send(Data, Session, Tds); });
                 }
             }

@@ -22,20 +22,16 @@ namespace SqlServer
         public long Count = -1;
         public ushort Command;
         public string Error;
-        public int Number;
     }
 
     internal class Storage
     {
-        public string FirstDatabase;
-
         private readonly SqliteConnection Connection;
         private readonly string DataFolder;
         private readonly HashSet<string> Attached = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
 
         private static readonly Regex Backup = new Regex("^BACKUP\\s+DATABASE\\s+(\\S+)\\s+TO\\s+DISK\\s*=\\s*(.+)$", RegexOptions.IgnoreCase | RegexOptions.Singleline);
         private static readonly Regex CreateDatabase = new Regex("^CREATE\\s+DATABASE\\s+(\\S+)$", RegexOptions.IgnoreCase);
-        private static readonly Regex Use = new Regex("^USE\\s+(\\S+)$", RegexOptions.IgnoreCase);
 
         public Storage(string DataFolder)
         {
@@ -45,31 +41,23 @@ namespace SqlServer
             Connection.Open();
         }
 
-        public void Close()
-        {
-            lock (Connection)
-                Connection.Close();
-        }
-
         /// <summary>
         /// Runs a script whose batches are split by GO; throws on the first error.
         /// </summary>
         public void RunScript(string Script)
         {
-            string Database = FirstDatabase ?? "master";
             foreach (string Batch in Translator.SplitScript(Script))
             {
-                Result Failed = Execute(Batch, new Dictionary<string, object>(), ref Database).FirstOrDefault(R => R.Error != null);
+                Result Failed = Execute(Batch, new Dictionary<string, object>()).FirstOrDefault(Result => Result.Error != null);
                 if (Failed != null)
                     throw new Exception(Failed.Error + "\n" + Batch.Trim());
             }
         }
 
         /// <summary>
-        /// Runs a batch. Database is the connection's current database (USE changes it). Stops at
-        /// the first error, which is the last result.
+        /// Runs a batch. Stops at the first error, which is the last result.
         /// </summary>
-        public List<Result> Execute(string Batch, Dictionary<string, object> Parameters, ref string Database)
+        public List<Result> Execute(string Batch, Dictionary<string, object> Parameters)
         {
             List<Result> Results = new List<Result>();
             lock (Connection)
@@ -77,19 +65,17 @@ namespace SqlServer
                 try
                 {
                     foreach (string Statement in Translator.Split(Batch))
-                        Results.Add(Run(Statement, Parameters, ref Database));
+                        Results.Add(Run(Statement, Parameters));
                 }
                 catch (Exception Ex)
                 {
-                    string Message = Ex.Message.Substring(Ex.Message.IndexOf('\n') + 1).Trim();
-                    int Number = Message.Contains("no such table") ? 208 : Message.Contains("no such column") ? 207 : Message.Contains("syntax error") ? 102 : 50000;
-                    Results.Add(new Result { Error = Message, Number = Number });
+                    Results.Add(new Result { Error = Ex.Message.Substring(Ex.Message.IndexOf('\n') + 1).Trim() });
                 }
             }
             return Results;
         }
 
-        private Result Run(string Statement, Dictionary<string, object> Parameters, ref string Database)
+        private Result Run(string Statement, Dictionary<string, object> Parameters)
         {
             Match Match;
             if ((Match = Backup.Match(Statement)).Success)
@@ -99,8 +85,11 @@ namespace SqlServer
                 Attach(Name);
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
                 File.Delete(FilePath);
-                using (SqliteCommand Command = new SqliteCommand(String.Format("VACUUM \"{0}\" INTO '{1}'", Name, FilePath.Replace("'", "''")), Connection))
+                using (SqliteCommand Command = new SqliteCommand(String.Format("VACUUM \"{0}\" INTO @FilePath", Name), Connection))
+                {
+                    Command.Parameters.AddWithValue("@FilePath", FilePath);
                     Command.ExecuteNonQuery();
+                }
                 return new Result();
             }
             if ((Match = CreateDatabase.Match(Statement)).Success)
@@ -108,15 +97,9 @@ namespace SqlServer
                 Attach(Value(Match.Groups[1].Value, Parameters));
                 return new Result();
             }
-            if ((Match = Use.Match(Statement)).Success)
-            {
-                Database = Value(Match.Groups[1].Value, Parameters);
-                Attach(Database);
-                return new Result();
-            }
 
             List<string> Databases = new List<string>();
-            string Sql = Translator.Translate(Statement, Database, Databases);
+            string Sql = Translator.Translate(Statement, Databases);
             foreach (string Name in Databases)
                 Attach(Name);
             using (SqliteCommand Command = new SqliteCommand(Sql, Connection))
@@ -137,7 +120,7 @@ namespace SqlServer
                     Result.Names = Enumerable.Range(0, Reader.FieldCount).Select(Reader.GetName).ToArray();
                     while (Reader.Read())
                         Result.Rows.Add(Enumerable.Range(0, Reader.FieldCount).Select(Reader.GetValue).ToArray());
-                    Result.Types = Enumerable.Range(0, Reader.FieldCount).Select(i => TypeOf(Reader.GetDataTypeName(i), Result.Rows.Select(Row => Row[i]))).ToArray();
+                    Result.Types = Enumerable.Range(0, Reader.FieldCount).Select(Column => TypeOf(Reader.GetDataTypeName(Column), Result.Rows.Select(Row => Row[Column]))).ToArray();
                     foreach (object[] Row in Result.Rows)
                         for (int i = 0; i < Row.Length; i++)
                             Row[i] = ConvertTo(Result.Types[i], Row[i]);
@@ -148,29 +131,28 @@ namespace SqlServer
         }
 
         /// <summary>
-        /// A parameter's value, or the name itself without N'', quotes and brackets.
+        /// A parameter's value, or the name itself.
         /// </summary>
         private static string Value(string Text, Dictionary<string, object> Parameters)
         {
-            if (Text.StartsWith("@"))
-                return Convert.ToString(Parameters[Text]);
-            return Regex.Replace(Text, "^N?'(.*)'$|^\\[(.*)\\]$", "$1$2", RegexOptions.Singleline).Replace("''", "'");
+            return Text.StartsWith("@") ? Convert.ToString(Parameters[Text]) : Text;
         }
 
         private void Attach(string Name)
         {
             if (Attached.Contains(Name))
                 return;
-            // No fsync per statement: this is a stand-in, and tests run many small writes.
-            using (SqliteCommand Command = new SqliteCommand(String.Format("ATTACH DATABASE '{0}' AS \"{1}\"; PRAGMA \"{1}\".synchronous = OFF", Path.Combine(DataFolder, Name + ".db").Replace("'", "''"), Name), Connection))
+            using (SqliteCommand Command = new SqliteCommand(String.Format("ATTACH DATABASE @FilePath AS \"{0}\"", Name), Connection))
+            {
+                Command.Parameters.AddWithValue("@FilePath", Path.Combine(DataFolder, Name + ".db"));
                 Command.ExecuteNonQuery();
+            }
             Attached.Add(Name);
-            FirstDatabase = FirstDatabase ?? Name;
         }
 
         /// <summary>
-        /// The SQL Server type of a column: its declared type, or for a computed column the type of
-        /// its values.
+        /// The SQL Server type of a column: its declared type, or for a computed column (the suite
+        /// computes only integers: COUNT, SUM, MAX, ISNULL) int or bigint by its values.
         /// </summary>
         private static string TypeOf(string Declared, IEnumerable<object> Values)
         {
@@ -181,34 +163,19 @@ namespace SqlServer
                     return "bit";
                 case "TINYINT":
                     return "tinyint";
-                case "SMALLINT":
-                    return "smallint";
                 case "INT":
                 case "INTEGER":
                     return "int";
                 case "BIGINT":
                     return "bigint";
                 case "DATETIME":
-                case "SMALLDATETIME":
-                case "DATE":
                     return "datetime";
-                case "FLOAT":
-                case "REAL":
-                case "MONEY":
-                case "DECIMAL":
-                case "NUMERIC":
-                    return "float";
                 case "":
                     break;
                 default:
                     return "nvarchar";
             }
-            List<object> Set = Values.Where(V => !(V is DBNull)).ToList();
-            if (Set.Count == 0 || Set.Any(V => V is string))
-                return "nvarchar";
-            if (Set.Any(V => V is double))
-                return "float";
-            return Set.All(V => Convert.ToInt64(V) >= Int32.MinValue && Convert.ToInt64(V) <= Int32.MaxValue) ? "int" : "bigint";
+            return Values.Where(Value => !(Value is DBNull)).All(Value => Convert.ToInt64(Value) >= Int32.MinValue && Convert.ToInt64(Value) <= Int32.MaxValue) ? "int" : "bigint";
         }
 
         private static object ConvertTo(string Type, object Value)
@@ -218,21 +185,17 @@ namespace SqlServer
             switch (Type)
             {
                 case "bit":
-                    return Value is string ? (string)Value == "1" || ((string)Value).Equals("True", StringComparison.OrdinalIgnoreCase) : Convert.ToBoolean(Value);
+                    return Convert.ToBoolean(Value);
                 case "tinyint":
                     return Convert.ToByte(Value);
-                case "smallint":
-                    return Convert.ToInt16(Value);
                 case "int":
                     return Convert.ToInt32(Value);
                 case "bigint":
                     return Convert.ToInt64(Value);
                 case "datetime":
                     return Convert.ToDateTime(Value, CultureInfo.InvariantCulture);
-                case "float":
-                    return Convert.ToDouble(Value, CultureInfo.InvariantCulture);
                 default:
-                    return Value is byte[] ? BitConverter.ToString((byte[])Value) : Convert.ToString(Value, CultureInfo.InvariantCulture);
+                    return Convert.ToString(Value, CultureInfo.InvariantCulture);
             }
         }
     }

@@ -19,8 +19,6 @@ namespace SqlServer
         private readonly TcpClient Client;
         private readonly Stream Stream;
         private readonly Storage Storage;
-        private string LoginDatabase;
-        private string Database;
         private byte PacketId;
 
         public TdsConnection(TcpClient Client, Storage Storage)
@@ -49,7 +47,7 @@ namespace SqlServer
                     }
                     else if (Type == 0x10)
                     {
-                        Send(Login(Payload), 0x04, null);
+                        Send(Login(), 0x04, null);
                         if (Mars)
                         {
                             new Smp(Stream, this).Run();
@@ -57,7 +55,7 @@ namespace SqlServer
                         }
                     }
                     else
-                        Send(Handle(Type, Status, Payload), 0x04, null);
+                        Send(Handle(Type, Payload), 0x04, null);
                 }
             }
             catch (IOException) { }
@@ -137,13 +135,8 @@ namespace SqlServer
                                 0x0F, 0x00, 0x07, 0xD0, 0x00, 0x00, 0x02, (byte)(Mars ? 0x01 : 0x00) };
         }
 
-        private byte[] Login(byte[] Payload)
+        private static byte[] Login()
         {
-            int Offset = BitConverter.ToUInt16(Payload, 68);
-            int Length = BitConverter.ToUInt16(Payload, 70);
-            LoginDatabase = Length > 0 ? Encoding.Unicode.GetString(Payload, Offset, Length * 2) : Storage.FirstDatabase ?? "master";
-            Database = LoginDatabase;
-
             TokenWriter Writer = new TokenWriter();
             Writer.Write(new byte[] { 0xE3, 0x08, 0x00, 0x07, 0x05, 0x09, 0x04, 0xD0, 0x00, 0x34, 0x00 });
             Writer.Write(new byte[] { 0xE3, 0x13, 0x00, 0x04, 0x04 });
@@ -163,11 +156,8 @@ namespace SqlServer
         /// <summary>
         /// Answers one request message: SQL batch, RPC or attention.
         /// </summary>
-        public byte[] Handle(byte Type, byte Status, byte[] Payload)
+        public byte[] Handle(byte Type, byte[] Payload)
         {
-            // A pooled connection's first request after reuse carries the reset flag.
-            if ((Status & 0x08) != 0)
-                Database = LoginDatabase;
             TokenWriter Writer = new TokenWriter();
             if (Type == 0x06)
             {
@@ -178,20 +168,15 @@ namespace SqlServer
             if (Type == 0x01)
             {
                 string Sql = Encoding.Unicode.GetString(Payload, Start, Payload.Length - Start);
-                Writer.Results(Storage.Execute(Sql, new Dictionary<string, object>(), ref Database), false);
+                Writer.Results(Storage.Execute(Sql, new Dictionary<string, object>()), false);
                 return Writer.ToArray();
             }
             if (Type != 0x03)
                 throw new IOException("Unsupported TDS message type " + Type);
 
-            // RPC: sp_executesql, by id (10) or by name; @stmt, @params, then the values.
+            // RPC: sp_executesql by id (FFFF 0A00), option flags; @stmt, @params, then the values.
             BinaryReader Reader = new BinaryReader(new MemoryStream(Payload, Start, Payload.Length - Start), Encoding.Unicode);
-            ushort NameLength = Reader.ReadUInt16();
-            if (NameLength == 0xFFFF)
-                Reader.ReadUInt16();
-            else
-                Reader.ReadBytes(NameLength * 2);
-            Reader.ReadUInt16();
+            Reader.ReadBytes(6);
             List<KeyValuePair<string, object>> Parameters = new List<KeyValuePair<string, object>>();
             while (Reader.BaseStream.Position < Reader.BaseStream.Length)
             {
@@ -199,8 +184,8 @@ namespace SqlServer
                 Reader.ReadByte();
                 Parameters.Add(new KeyValuePair<string, object>(Name, ReadValue(Reader)));
             }
-            Dictionary<string, object> Values = Parameters.Skip(2).ToDictionary(P => P.Key, P => P.Value, StringComparer.OrdinalIgnoreCase);
-            Writer.Results(Storage.Execute(Convert.ToString(Parameters[0].Value), Values, ref Database), true);
+            Dictionary<string, object> Values = Parameters.Skip(2).ToDictionary(Parameter => Parameter.Key, Parameter => Parameter.Value, StringComparer.OrdinalIgnoreCase);
+            Writer.Results(Storage.Execute(Convert.ToString(Parameters[0].Value), Values), true);
             return Writer.ToArray();
         }
 
@@ -214,15 +199,12 @@ namespace SqlServer
             {
                 case 0x26: // INTN
                 case 0x68: // BITN
-                case 0x6D: // FLTN
                 case 0x6F: // DATETIMEN
                     {
                         Reader.ReadByte();
                         byte Length = Reader.ReadByte();
                         if (Length == 0)
                             return DBNull.Value;
-                        if (Type == 0x6D)
-                            return Length == 4 ? Reader.ReadSingle() : Reader.ReadDouble();
                         if (Type == 0x6F)
                         {
                             DateTime Date = new DateTime(1900, 1, 1).AddDays(Reader.ReadInt32()).AddMilliseconds(Math.Round(Reader.ReadUInt32() * 10 / 3.0));
@@ -230,43 +212,11 @@ namespace SqlServer
                         }
                         return Length == 1 ? Reader.ReadByte() : Length == 2 ? Reader.ReadInt16() : Length == 4 ? Reader.ReadInt32() : Reader.ReadInt64();
                     }
-                case 0x6A: // NUMERICN
-                case 0x6C: // DECIMALN
-                    {
-                        Reader.ReadBytes(2);
-                        byte Scale = Reader.ReadByte();
-                        byte Length = Reader.ReadByte();
-                        if (Length == 0)
-                            return DBNull.Value;
-                        bool Positive = Reader.ReadByte() == 1;
-                        byte[] Mantissa = Reader.ReadBytes(Length - 1).Concat(new byte[16]).ToArray();
-                        decimal Value = new decimal(BitConverter.ToInt32(Mantissa, 0), BitConverter.ToInt32(Mantissa, 4), BitConverter.ToInt32(Mantissa, 8), !Positive, Scale);
-                        return Scale == 0 ? (object)(long)Value : (double)Value;
-                    }
                 case 0xE7: // NVARCHAR
-                case 0xEF: // NCHAR
                     {
-                        ushort Max = Reader.ReadUInt16();
-                        Reader.ReadBytes(5);
-                        if (Max != 0xFFFF)
-                        {
-                            ushort Length = Reader.ReadUInt16();
-                            return Length == 0xFFFF ? (object)DBNull.Value : Encoding.Unicode.GetString(Reader.ReadBytes(Length));
-                        }
-                        // PLP: total length, then chunks ending with a zero-length one.
-                        if (Reader.ReadUInt64() == UInt64.MaxValue)
-                            return DBNull.Value;
-                        MemoryStream Text = new MemoryStream();
-                        for (uint Chunk = Reader.ReadUInt32(); Chunk != 0; Chunk = Reader.ReadUInt32())
-                            Text.Write(Reader.ReadBytes((int)Chunk), 0, (int)Chunk);
-                        return Encoding.Unicode.GetString(Text.ToArray());
-                    }
-                case 0x63: // NTEXT
-                    {
-                        Reader.ReadUInt32();
-                        Reader.ReadBytes(5);
-                        int Length = Reader.ReadInt32();
-                        return Length == -1 ? (object)DBNull.Value : Encoding.Unicode.GetString(Reader.ReadBytes(Length));
+                        Reader.ReadBytes(7);
+                        ushort Length = Reader.ReadUInt16();
+                        return Length == 0xFFFF ? (object)DBNull.Value : Encoding.Unicode.GetString(Reader.ReadBytes(Length));
                     }
                 default:
                     throw new IOException("Unsupported parameter type " + Type);
@@ -305,7 +255,7 @@ namespace SqlServer
                     Result Result = Results[i];
                     if (Result.Error != null)
                     {
-                        Error(Result.Number, Result.Error);
+                        Error(Result.Error);
                         Failed = true;
                         break;
                     }
@@ -324,13 +274,13 @@ namespace SqlServer
                     Done(0xFD, (ushort)(Failed ? 0x02 : 0x00), 0, 0);
             }
 
-            private void Error(int Number, string Message)
+            private void Error(string Message)
             {
                 byte[] Text = Encoding.Unicode.GetBytes(Message);
                 byte[] Server = Encoding.Unicode.GetBytes("SqlServer");
                 Write((byte)0xAA);
                 Write((ushort)(4 + 1 + 1 + 2 + Text.Length + 1 + Server.Length + 1 + 4));
-                Write(Number);
+                Write(50000);
                 Write((byte)1);
                 Write((byte)16);
                 Write((ushort)Message.Length);
@@ -343,8 +293,6 @@ namespace SqlServer
 
             private void Rows(Result Result)
             {
-                // Text longer than nvarchar(4000) goes as nvarchar(max).
-                bool[] Long = Enumerable.Range(0, Result.Names.Length).Select(i => Result.Rows.Any(Row => Row[i] is string && ((string)Row[i]).Length > 4000)).ToArray();
                 Write((byte)0x81);
                 Write((ushort)Result.Names.Length);
                 for (int i = 0; i < Result.Names.Length; i++)
@@ -354,15 +302,13 @@ namespace SqlServer
                     switch (Result.Types[i])
                     {
                         case "tinyint": Write(new byte[] { 0x26, 1 }); break;
-                        case "smallint": Write(new byte[] { 0x26, 2 }); break;
                         case "int": Write(new byte[] { 0x26, 4 }); break;
                         case "bigint": Write(new byte[] { 0x26, 8 }); break;
                         case "bit": Write(new byte[] { 0x68, 1 }); break;
-                        case "float": Write(new byte[] { 0x6D, 8 }); break;
                         case "datetime": Write(new byte[] { 0x6F, 8 }); break;
                         default:
                             Write((byte)0xE7);
-                            Write(Long[i] ? (ushort)0xFFFF : (ushort)8000);
+                            Write((ushort)8000);
                             Write(Collation);
                             break;
                     }
@@ -373,34 +319,22 @@ namespace SqlServer
                 {
                     Write((byte)0xD1);
                     for (int i = 0; i < Row.Length; i++)
-                        Value(Result.Types[i], Long[i], Row[i]);
+                        Value(Result.Types[i], Row[i]);
                 }
             }
 
-            private void Value(string Type, bool Long, object Value)
+            private void Value(string Type, object Value)
             {
                 if (Type == "nvarchar")
                 {
                     if (Value is DBNull)
                     {
-                        if (Long)
-                            Write(UInt64.MaxValue);
-                        else
-                            Write((ushort)0xFFFF);
+                        Write((ushort)0xFFFF);
                         return;
                     }
                     byte[] Text = Encoding.Unicode.GetBytes((string)Value);
-                    if (!Long)
-                        Write((ushort)Text.Length);
-                    else
-                    {
-                        Write((ulong)Text.Length);
-                        if (Text.Length > 0)
-                            Write(Text.Length);
-                    }
+                    Write((ushort)Text.Length);
                     Write(Text);
-                    if (Long)
-                        Write(0);
                     return;
                 }
                 if (Value is DBNull)
@@ -411,11 +345,9 @@ namespace SqlServer
                 switch (Type)
                 {
                     case "tinyint": Write((byte)1); Write((byte)Value); break;
-                    case "smallint": Write((byte)2); Write((short)Value); break;
                     case "int": Write((byte)4); Write((int)Value); break;
                     case "bigint": Write((byte)8); Write((long)Value); break;
                     case "bit": Write((byte)1); Write((bool)Value); break;
-                    case "float": Write((byte)8); Write((double)Value); break;
                     case "datetime":
                         {
                             DateTime Date = (DateTime)Value;

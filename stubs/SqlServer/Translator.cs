@@ -1,6 +1,6 @@
 // Stands in for SQL Server's T-SQL language: splits scripts and batches into statements and turns the
-// T-SQL the suite sends into SQLite's dialect (Db..table, TOP n, IDENTITY, GETDATE(), ISNULL, N'…',
-// 'True'/'False', [brackets], @@IDENTITY/SCOPE_IDENTITY(), NVARCHAR(MAX)).
+// T-SQL the suite sends into SQLite's dialect (Db..table, TOP n, INT IDENTITY(1,1) PRIMARY KEY,
+// GETDATE(), ISNULL, 'True'/'False').
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,17 +12,13 @@ namespace SqlServer
     internal static class Translator
     {
         // Keywords that start a new statement when a batch has no ';' between its statements.
-        private static readonly string[] StatementWords = { "CREATE", "INSERT", "UPDATE", "DELETE", "DROP", "ALTER", "USE", "BACKUP", "SELECT" };
+        private static readonly string[] StatementWords = { "CREATE", "INSERT", "UPDATE", "DELETE", "BACKUP", "SELECT" };
 
-        private const string Name = "(\"[^\"]+\"|[A-Za-z_][A-Za-z0-9_]*)";
-        private static readonly Regex Qualified = new Regex(Name + "\\s*\\.\\s*(?:dbo|\"dbo\")?\\s*\\.\\s*", RegexOptions.IgnoreCase);
-        private static readonly Regex Unqualified = new Regex("\\b(FROM|JOIN|INTO|UPDATE|TABLE)\\s+(?!IF\\s)" + Name + "(?![\\w\"])(?!\\s*\\.)", RegexOptions.IgnoreCase);
-        private static readonly Regex Top = new Regex("\\bTOP\\s*\\(?\\s*(\\d+|@\\w+)\\s*\\)?", RegexOptions.IgnoreCase);
-        private static readonly Regex Identity = new Regex("\\b(?:BIG|SMALL|TINY)?INT(?:EGER)?(?:\\s+NOT\\s+NULL)?(?:\\s+PRIMARY\\s+KEY)?\\s+IDENTITY\\s*(?:\\(\\s*\\d+\\s*,\\s*\\d+\\s*\\))?(?:\\s+NOT\\s+NULL)?(?:\\s+PRIMARY\\s+KEY)?", RegexOptions.IgnoreCase);
+        private static readonly Regex Qualified = new Regex("\\b([A-Za-z_][A-Za-z0-9_]*)\\.\\.");
+        private static readonly Regex Top = new Regex("\\bTOP\\s+(\\d+)", RegexOptions.IgnoreCase);
+        private static readonly Regex Identity = new Regex("\\bINT\\s+IDENTITY\\(1,1\\)\\s+PRIMARY\\s+KEY", RegexOptions.IgnoreCase);
         private static readonly Regex GetDate = new Regex("\\bGETDATE\\s*\\(\\s*\\)", RegexOptions.IgnoreCase);
-        private static readonly Regex LastIdentity = new Regex("@@IDENTITY\\b|\\bSCOPE_IDENTITY\\s*\\(\\s*\\)", RegexOptions.IgnoreCase);
         private static readonly Regex IsNull = new Regex("\\bISNULL\\s*\\(", RegexOptions.IgnoreCase);
-        private static readonly Regex Max = new Regex("\\(\\s*MAX\\s*\\)", RegexOptions.IgnoreCase);
 
         /// <summary>
         /// Splits a script into batches at lines that hold only GO.
@@ -44,9 +40,9 @@ namespace SqlServer
             for (int i = 0; i < Batch.Length; i++)
             {
                 char C = Batch[i];
-                if (C == '\'' || C == '"' || C == '[')
+                if (C == '\'')
                 {
-                    int End = LiteralEnd(Batch, i, C == '[' ? ']' : C);
+                    int End = LiteralEnd(Batch, i);
                     Current.Append(Batch, i, End - i + 1);
                     i = End;
                     continue;
@@ -73,7 +69,7 @@ namespace SqlServer
                     while (WordEnd < Batch.Length && IsWordChar(Batch[WordEnd]))
                         WordEnd++;
                     string Word = Batch.Substring(i, WordEnd - i).ToUpperInvariant();
-                    if (StatementWords.Contains(Word) && !(Word == "SELECT" && InsideStatement(Current.ToString())))
+                    if (StatementWords.Contains(Word))
                         Add(Statements, Current);
                     Current.Append(Batch, i, Word.Length);
                     i += Word.Length - 1;
@@ -83,15 +79,6 @@ namespace SqlServer
             }
             Add(Statements, Current);
             return Statements;
-        }
-
-        /// <summary>
-        /// A SELECT belongs to the statement before it after INSERT … (no VALUES), UNION or ALL.
-        /// </summary>
-        private static bool InsideStatement(string Text)
-        {
-            string[] Words = Text.Trim().ToUpperInvariant().Split(' ', '\t', '\r', '\n');
-            return (Words[0] == "INSERT" && !Regex.IsMatch(Text, "\\bVALUES\\b", RegexOptions.IgnoreCase)) || Words.Last() == "UNION" || Words.Last() == "ALL";
         }
 
         private static bool IsWordChar(char C)
@@ -107,10 +94,10 @@ namespace SqlServer
         }
 
         /// <summary>
-        /// Turns one T-SQL statement into SQLite. Unqualified table names go to Database; every
-        /// database the statement names is added to Databases.
+        /// Turns one T-SQL statement into SQLite. Every database the statement names is added to
+        /// Databases.
         /// </summary>
-        public static string Translate(string Statement, string Database, List<string> Databases)
+        public static string Translate(string Statement, List<string> Databases)
         {
             // Code and string literals alternate: even parts are code, odd parts are literals.
             List<string> Parts = new List<string>();
@@ -119,7 +106,7 @@ namespace SqlServer
             {
                 if (Statement[i] != '\'')
                     continue;
-                int End = LiteralEnd(Statement, i, '\'');
+                int End = LiteralEnd(Statement, i);
                 Parts.Add(Statement.Substring(Start, i - Start));
                 Parts.Add(Statement.Substring(i, End - i + 1));
                 i = End;
@@ -131,18 +118,11 @@ namespace SqlServer
             for (int i = 0; i < Parts.Count; i += 2)
             {
                 string Code = Parts[i];
-                // N'…' is '…'
-                if (i + 1 < Parts.Count && Regex.IsMatch(Code, "(^|[^\\w@#])[Nn]$"))
-                    Code = Code.Substring(0, Code.Length - 1);
-                Code = Regex.Replace(Code, "\\[([^\\]]*)\\]", "\"$1\"");
-                Code = Qualified.Replace(Code, M => { Databases.Add(M.Groups[1].Value.Trim('"')); return "\"" + M.Groups[1].Value.Trim('"') + "\"."; });
-                Code = Unqualified.Replace(Code, M => { Databases.Add(Database); return M.Groups[1].Value + " \"" + Database + "\"." + M.Groups[2].Value; });
-                Code = Top.Replace(Code, M => { Limit = M.Groups[1].Value; return ""; });
+                Code = Qualified.Replace(Code, Database => { Databases.Add(Database.Groups[1].Value); return "\"" + Database.Groups[1].Value + "\"."; });
+                Code = Top.Replace(Code, Count => { Limit = Count.Groups[1].Value; return ""; });
                 Code = Identity.Replace(Code, "INTEGER PRIMARY KEY AUTOINCREMENT");
                 Code = GetDate.Replace(Code, "(strftime('%Y-%m-%d %H:%M:%f','now','localtime'))");
-                Code = LastIdentity.Replace(Code, "last_insert_rowid()");
-                Code = IsNull.Replace(Code, "IFNULL(");
-                Parts[i] = Max.Replace(Code, "");
+                Parts[i] = IsNull.Replace(Code, "IFNULL(");
                 // Bit literals: 'True'/'False' are 1/0.
                 if (i + 1 < Parts.Count && Regex.IsMatch(Parts[i + 1], "^'(True|False)'$", RegexOptions.IgnoreCase))
                     Parts[i + 1] = Parts[i + 1].Equals("'True'", StringComparison.OrdinalIgnoreCase) ? "1" : "0";
@@ -150,11 +130,9 @@ namespace SqlServer
             return String.Concat(Parts) + (Limit == null ? "" : " LIMIT " + Limit);
         }
 
-        private static int LiteralEnd(string Text, int Start, char Close)
+        private static int LiteralEnd(string Text, int Start)
         {
-            int End = Text.IndexOf(Close, Start + 1);
-            while (Close == '\'' && End > 0 && End + 1 < Text.Length && Text[End + 1] == '\'')
-                End = Text.IndexOf('\'', End + 2);
+            int End = Text.IndexOf('\'', Start + 1);
             return End < 0 ? Text.Length - 1 : End;
         }
     }
