@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
 using System.Threading;
@@ -48,7 +47,7 @@ namespace FilterTests
 
                     foreach (string[] Character in new string[][] { new[] { "ZoneAlice", "9101", "1" }, new[] { "ZoneBob", "9102", "2" } })
                     {
-                        Sql("INSERT INTO Character..tCharacter (nUserNo, sID, nClass) VALUES (@nUserNo, @sID, @nClass)", "@nUserNo", Convert.ToInt32(Character[1]), "@sID", Character[0], "@nClass", Convert.ToInt32(Character[2]));
+                        Suite.Sql("INSERT INTO Character..tCharacter (nUserNo, sID, nClass) VALUES (@nUserNo, @sID, @nClass)", "@nUserNo", Convert.ToInt32(Character[1]), "@sID", Character[0], "@nClass", Convert.ToInt32(Character[2]));
                     }
                 }
             }
@@ -104,8 +103,8 @@ namespace FilterTests
         /// </summary>
         private void Place(int Connection, string sID, string Map, int X, int Y, ushort MapObjectID)
         {
-            SendTo(Connection, 4, 56, P => { P.PacketWriter.Write(new byte[58]); P.WriteString(Map, 12); P.PacketWriter.Write(X); P.PacketWriter.Write(Y); });
-            SendTo(Connection, 6, 2, P => P.PacketWriter.Write(MapObjectID));
+            SendTo(Connection, 4, 56, OutPacket => { OutPacket.PacketWriter.Write(new byte[58]); OutPacket.WriteString(Map, 12); OutPacket.PacketWriter.Write(X); OutPacket.PacketWriter.Write(Y); });
+            SendTo(Connection, 6, 2, OutPacket => OutPacket.PacketWriter.Write(MapObjectID));
             Assert.True(Suite.WaitFor(() => Player(sID).sMap == Map && Player(sID).X == X && Player(sID).Y == Y && Player(sID).MapObjectID == MapObjectID));
         }
 
@@ -164,7 +163,7 @@ namespace FilterTests
         /// </summary>
         private List<Packet> ClientGetsUntilMarker(Peer Client, int Connection)
         {
-            SendTo(Connection, 1, 3, P => { });
+            SendTo(Connection, 1, 3, OutPacket => { });
             List<Packet> Before = new List<Packet>();
             Packet Next = null;
             Assert.True(Suite.WaitFor(() =>
@@ -185,7 +184,7 @@ namespace FilterTests
         /// </summary>
         private static List<string> Chat(IEnumerable<Packet> Packets)
         {
-            return Packets.Where(P => P.Header == 8 && P.Type == 1).Select(P => { P.SetHeaderAndType(); return P.PacketReader.ReadString(); }).ToList();
+            return Packets.Where(InPacket => InPacket.Header == 8 && InPacket.Type == 1).Select(InPacket => { InPacket.SetHeaderAndType(); return InPacket.PacketReader.ReadString(); }).ToList();
         }
 
         /// <summary>
@@ -193,7 +192,7 @@ namespace FilterTests
         /// </summary>
         private static List<string> Shouts(IEnumerable<Packet> Packets)
         {
-            return Packets.Where(P => P.Header == 8 && P.Type == 31).Select(P => { P.SetHeaderAndType(); P.ReadString(16); P.PacketReader.ReadByte(); return P.PacketReader.ReadString(); }).ToList();
+            return Packets.Where(InPacket => InPacket.Header == 8 && InPacket.Type == 31).Select(InPacket => { InPacket.SetHeaderAndType(); InPacket.ReadString(16); InPacket.PacketReader.ReadByte(); return InPacket.PacketReader.ReadString(); }).ToList();
         }
 
         /// <summary>
@@ -232,25 +231,12 @@ namespace FilterTests
             return Lines;
         }
 
-        private static object Sql(string Text, params object[] Parameters)
-        {
-            using (SqlConnection Connection = new SqlConnection(Program.Auth.ConfigValues["SQLConnectionString"]))
-            using (SqlCommand Command = Connection.CreateCommand())
-            {
-                Connection.Open();
-                Command.CommandText = Text;
-                for (int I = 0; I < Parameters.Length; I += 2)
-                    Command.Parameters.AddWithValue((string)Parameters[I], Parameters[I + 1]);
-                return Command.ExecuteScalar();
-            }
-        }
-
         private static void SetPermission(string sID, string Permission, bool Value)
         {
-            int nCharNo = Convert.ToInt32(Sql("SELECT nCharNo FROM Character..tCharacter WHERE sID = @sID", "@sID", sID));
-            if (Convert.ToInt32(Sql("SELECT COUNT(*) FROM Filter..tPermissions WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)) == 0)
-                Sql("INSERT INTO Filter..tPermissions (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
-            Sql(string.Format("UPDATE Filter..tPermissions SET b{0} = @Value WHERE nCharNo = @nCharNo", Permission), "@Value", Value, "@nCharNo", nCharNo);
+            int nCharNo = Convert.ToInt32(Suite.Sql("SELECT nCharNo FROM Character..tCharacter WHERE sID = @sID", "@sID", sID));
+            if (Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tPermissions WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)) == 0)
+                Suite.Sql("INSERT INTO Filter..tPermissions (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
+            Suite.Sql(string.Format("UPDATE Filter..tPermissions SET b{0} = @Value WHERE nCharNo = @nCharNo", Permission), "@Value", Value, "@nCharNo", nCharNo);
         }
 
         // Login and ready.
@@ -259,14 +245,14 @@ namespace FilterTests
         public void LoginPassesOnlyCharactersThatExist()
         {
             Peer Alice = Login("ZoneAlice");
-            Assert.Equal(Convert.ToInt32(Sql("SELECT nCharNo FROM Character..tCharacter WHERE sID = 'ZoneAlice'")), Player("ZoneAlice").nCharNo);
+            Assert.Equal(Convert.ToInt32(Suite.Sql("SELECT nCharNo FROM Character..tCharacter WHERE sID = 'ZoneAlice'")), Player("ZoneAlice").nCharNo);
             Assert.Equal(9101, Player("ZoneAlice").nUserNo);
 
             Peer Nobody = Peer.StartClient("127.0.0.1", BindPort);
             Clients.Add(Nobody);
             Assert.True(Suite.WaitFor(() => Nobody.Ready));
             Nobody.Send("6 1 H:0 f16:ZoneNobody");
-            Assert.DoesNotContain(ServerGetsUntilMarker(Nobody), P => P.Header == 6 && P.Type == 1);
+            Assert.DoesNotContain(ServerGetsUntilMarker(Nobody), InPacket => InPacket.Header == 6 && InPacket.Type == 1);
         }
 
         [Fact]
@@ -274,11 +260,11 @@ namespace FilterTests
         {
             Peer Alice = Login("ZoneAlice");
             int nCharNo = Player("ZoneAlice").nCharNo;
-            Sql("DELETE FROM Filter..tPermissions WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo);
-            Sql("INSERT INTO Filter..tJoinCommands (nCharNo, sCommand) VALUES (@nCharNo, '&notice joined')", "@nCharNo", nCharNo);
-            Sql("INSERT INTO Filter..tJoinMessages (nCharNo, sMessage) VALUES (@nCharNo, 'Welcome back')", "@nCharNo", nCharNo);
-            Sql("DELETE FROM Filter..tMapRate WHERE sMap = 'Rou'");
-            Sql("INSERT INTO Filter..tMapRate (sMap, nItemRate, nExpRate) VALUES ('Rou', 3, 2)");
+            Suite.Sql("DELETE FROM Filter..tPermissions WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo);
+            Suite.Sql("INSERT INTO Filter..tJoinCommands (nCharNo, sCommand) VALUES (@nCharNo, '&notice joined')", "@nCharNo", nCharNo);
+            Suite.Sql("INSERT INTO Filter..tJoinMessages (nCharNo, sMessage) VALUES (@nCharNo, 'Welcome back')", "@nCharNo", nCharNo);
+            Suite.Sql("DELETE FROM Filter..tMapRate WHERE sMap = 'Rou'");
+            Suite.Sql("INSERT INTO Filter..tMapRate (sMap, nItemRate, nExpRate) VALUES ('Rou', 3, 2)");
             Place(0, "ZoneAlice", "Rou", 150, 150, 1);
 
             Alice.Send("6 3");
@@ -289,15 +275,15 @@ namespace FilterTests
             // Map rates, the first-login item of class 1 (CharacterCreate), then the join command.
             Assert.Equal(new[] { "&expbonus Rou 2", "&itembonus Rou 3", "&makeitem ShortSword 1", "&notice joined" }, Chat(AtServer));
             List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
-            Packet Colour = AtClient.First(P => P.Header == 6 && P.Type == 14);
+            Packet Colour = AtClient.First(InPacket => InPacket.Header == 6 && InPacket.Type == 14);
             Assert.Equal(new byte[] { Program.R, Program.G, Program.B }, Colour.PacketReader.ReadBytes(3));
-            int LuckyNumber = Convert.ToInt32(Sql("SELECT nLuckyNo FROM Filter..tLuckyNumbers WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
+            int LuckyNumber = Convert.ToInt32(Suite.Sql("SELECT nLuckyNo FROM Filter..tLuckyNumbers WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo));
             Assert.Contains(Shouts(AtClient), Text => Text.StartsWith("Hello ZoneAlice (:") && Text.EndsWith("your lucky number is: " + LuckyNumber + "."));
             Assert.Contains("Welcome back", Shouts(AtClient));
-            Assert.Equal(100, Convert.ToInt32(Sql("SELECT nAdminLevel FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
-            Assert.Equal(1, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Filter..tPermissions WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
-            Assert.Equal(0, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Filter..tJoinCommands WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
-            Assert.Equal(0, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Filter..tJoinMessages WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(100, Convert.ToInt32(Suite.Sql("SELECT nAdminLevel FROM Character..tCharacter WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(1, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tPermissions WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(0, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tJoinCommands WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(0, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tJoinMessages WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
             Assert.True(Player("ZoneAlice").IsReady);
         }
 
@@ -318,17 +304,17 @@ namespace FilterTests
             Place(0, "ZoneAlice", "Arena", 10, 10, 1);
             Alice.Send("6 3");
             Assert.DoesNotContain(Chat(ServerGetsUntilMarker(Alice)), Line => Line.StartsWith("&linkto"));
-            Assert.Equal(0, Convert.ToInt32(Sql("SELECT nAdminLevel FROM Character..tCharacter WHERE sID = 'ZoneAlice'")));
+            Assert.Equal(0, Convert.ToInt32(Suite.Sql("SELECT nAdminLevel FROM Character..tCharacter WHERE sID = 'ZoneAlice'")));
         }
 
         [Fact]
         public void MapChangeEndsTheTradeAndHandOffGivesTheTransferAddress()
         {
             Peer Alice = Login("ZoneAlice");
-            SendTo(0, 19, 9, P => P.PacketWriter.Write((ushort)2));
+            SendTo(0, 19, 9, OutPacket => OutPacket.PacketWriter.Write((ushort)2));
             Assert.True(Suite.WaitFor(() => Player("ZoneAlice").InTrade));
 
-            SendTo(0, 6, 9, P => { P.PacketWriter.Write((ushort)2); P.PacketWriter.Write(10); P.PacketWriter.Write(20); });
+            SendTo(0, 6, 9, OutPacket => { OutPacket.PacketWriter.Write((ushort)2); OutPacket.PacketWriter.Write(10); OutPacket.PacketWriter.Write(20); });
             Packet Change = Expect(Alice, 6, 9);
             Assert.Equal(2, Change.PacketReader.ReadUInt16());
             Expect(Server, 19, 10);
@@ -336,7 +322,7 @@ namespace FilterTests
             Assert.Equal(10, Player("ZoneAlice").X);
             Assert.False(Player("ZoneAlice").InTrade);
 
-            SendTo(0, 6, 10, P => { P.PacketWriter.Write(new byte[10]); P.WriteString("10.1.2.3", 16); P.PacketWriter.Write((ushort)9500); P.PacketWriter.Write(new byte[2]); });
+            SendTo(0, 6, 10, OutPacket => { OutPacket.PacketWriter.Write(new byte[10]); OutPacket.WriteString("10.1.2.3", 16); OutPacket.PacketWriter.Write((ushort)9500); OutPacket.PacketWriter.Write(new byte[2]); });
             Packet HandOff = Expect(Alice, 6, 10);
             HandOff.PacketReader.ReadBytes(10);
             Assert.Equal("127.0.0.1", HandOff.ReadString(16));
@@ -349,7 +335,7 @@ namespace FilterTests
         public void ChatIsLoggedCheckedForSymbolsAndPassedOn()
         {
             Peer Alice = Login("ZoneAlice");
-            Sql("DELETE FROM Filter..tNormal WHERE sID = 'ZoneAlice'");
+            Suite.Sql("DELETE FROM Filter..tNormal WHERE sID = 'ZoneAlice'");
 
             Alice.Send("8 1 s:it\u2019s me");
             Alice.Send("8 1 s:caf\u00e9");
@@ -364,9 +350,9 @@ namespace FilterTests
             AtServer[2].PacketReader.ReadBytes(2);
             Assert.Equal("roar", AtServer[2].ReadString(4));
             Assert.Contains("Please do not use \"\u00e9\" in your message.", Shouts(ClientGetsUntilMarker(Alice, 0)));
-            Assert.Equal(2, Convert.ToInt32(Sql("SELECT COUNT(*) FROM Filter..tNormal WHERE sID = 'ZoneAlice' AND ZoneID = '1'")));
-            Assert.Equal("shout out", Sql("SELECT TOP 1 sMessage FROM Filter..tShout WHERE sID = 'ZoneAlice' ORDER BY nID DESC"));
-            Assert.Equal("roar", Sql("SELECT TOP 1 sMessage FROM Filter..tRoar WHERE sID = 'ZoneAlice' ORDER BY nID DESC"));
+            Assert.Equal(2, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tNormal WHERE sID = 'ZoneAlice' AND ZoneID = '1'")));
+            Assert.Equal("shout out", Suite.Sql("SELECT TOP 1 sMessage FROM Filter..tShout WHERE sID = 'ZoneAlice' ORDER BY nID DESC"));
+            Assert.Equal("roar", Suite.Sql("SELECT TOP 1 sMessage FROM Filter..tRoar WHERE sID = 'ZoneAlice' ORDER BY nID DESC"));
         }
 
         [Fact]
@@ -394,17 +380,17 @@ namespace FilterTests
         {
             Peer Alice = Login("ZoneAlice");
             Peer Bob = Login("ZoneBob");
-            Sql("DELETE FROM Filter..tUnlimitedRoars WHERE nCharNo = @nCharNo", "@nCharNo", Player("ZoneBob").nCharNo);
-            Sql("INSERT INTO Filter..tUnlimitedRoars (nCharNo) VALUES (@nCharNo)", "@nCharNo", Player("ZoneBob").nCharNo);
+            Suite.Sql("DELETE FROM Filter..tUnlimitedRoars WHERE nCharNo = @nCharNo", "@nCharNo", Player("ZoneBob").nCharNo);
+            Suite.Sql("INSERT INTO Filter..tUnlimitedRoars (nCharNo) VALUES (@nCharNo)", "@nCharNo", Player("ZoneBob").nCharNo);
 
             Alice.Send("8 75 y:0 y:4 f3:one");
             Alice.Send("8 75 y:0 y:4 f3:two");
-            Assert.Single(ServerGetsUntilMarker(Alice), P => P.Header == 8 && P.Type == 75);
+            Assert.Single(ServerGetsUntilMarker(Alice), InPacket => InPacket.Header == 8 && InPacket.Type == 75);
             Assert.Contains("Please wait 2 minutes before using the roar again.", Shouts(ClientGetsUntilMarker(Alice, 0)));
 
             Bob.Send("8 75 y:0 y:4 f3:one");
             Bob.Send("8 75 y:0 y:4 f3:two");
-            Assert.Equal(2, ServerGetsUntilMarker(Bob).Count(P => P.Header == 8 && P.Type == 75));
+            Assert.Equal(2, ServerGetsUntilMarker(Bob).Count(InPacket => InPacket.Header == 8 && InPacket.Type == 75));
         }
 
         [Fact]
@@ -415,16 +401,16 @@ namespace FilterTests
             Place(0, "ZoneAlice", "Rou", 150, 150, 1);
 
             foreach (string Message in new[] { "Mob : 12", "Rou ply:3/mob:40", "Total ply:5/mob:8000", "You must belong in a party to enter." })
-                SendTo(0, 8, 17, P => P.PacketWriter.Write(Message));
+                SendTo(0, 8, 17, OutPacket => OutPacket.PacketWriter.Write(Message));
             List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
-            Assert.Single(AtClient, P => P.Header == 8 && P.Type == 17);
+            Assert.Single(AtClient, InPacket => InPacket.Header == 8 && InPacket.Type == 17);
             Assert.Contains(Shouts(AtClient), Text => Text.Contains("more than 7350 mobs"));
             Assert.Equal(3, Player("ZoneAlice").sMapPlayers);
             Assert.Equal(40, Player("ZoneAlice").sMapMobs);
             Assert.Equal(8000, Player("ZoneAlice").ZoneTotalMobs);
 
             SetPermission("ZoneAlice", "SendWorldMessages", true);
-            SendTo(0, 8, 17, P => P.PacketWriter.Write("Mob : 12"));
+            SendTo(0, 8, 17, OutPacket => OutPacket.PacketWriter.Write("Mob : 12"));
             Expect(Alice, 8, 17);
         }
 
@@ -442,9 +428,9 @@ namespace FilterTests
             Suite.CentralServer.Send("@FilterZone1 5 14 s:ZoneAlice b:0");
             Assert.True(Suite.WaitFor(() => !Player("ZoneAlice").CanWalk));
             Alice.Send("8 25 i:160 i:170 i:180 i:190");
-            Assert.DoesNotContain(ServerGetsUntilMarker(Alice), P => P.Header == 8 && P.Type == 25);
+            Assert.DoesNotContain(ServerGetsUntilMarker(Alice), InPacket => InPacket.Header == 8 && InPacket.Type == 25);
             List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
-            Packet Stop = AtClient.First(P => P.Header == 8 && P.Type == 24);
+            Packet Stop = AtClient.First(InPacket => InPacket.Header == 8 && InPacket.Type == 24);
             Assert.Equal(160, Stop.PacketReader.ReadInt32());
             Assert.Equal(170, Stop.PacketReader.ReadInt32());
             Assert.Contains("You are not allowed to walk currently.", Shouts(AtClient));
@@ -461,9 +447,9 @@ namespace FilterTests
         {
             Peer Alice = Login("ZoneAlice");
             Place(0, "ZoneAlice", "Rou", 150, 150, 1);
-            SendTo(0, 7, 8, P => { P.PacketWriter.Write((ushort)60); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)100); });
-            SendTo(0, 7, 8, P => { P.PacketWriter.Write((ushort)61); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)1); });
-            Assert.True(Suite.WaitFor(() => Player("ZoneAlice").MapObjects.ToArray().Count(O => O.MapObjectID >= 60) == 2));
+            SendTo(0, 7, 8, OutPacket => { OutPacket.PacketWriter.Write((ushort)60); OutPacket.PacketWriter.Write((byte)0); OutPacket.PacketWriter.Write((ushort)100); });
+            SendTo(0, 7, 8, OutPacket => { OutPacket.PacketWriter.Write((ushort)61); OutPacket.PacketWriter.Write((byte)0); OutPacket.PacketWriter.Write((ushort)1); });
+            Assert.True(Suite.WaitFor(() => Player("ZoneAlice").MapObjects.ToArray().Count(Seen => Seen.MapObjectID >= 60) == 2));
 
             Alice.Send("8 10 H:60");
             Packet Question = Expect(Alice, 15, 1);
@@ -472,8 +458,8 @@ namespace FilterTests
             Alice.Send("8 10 H:61");
             List<Packet> AtServer = ServerGetsUntilMarker(Alice);
             Assert.Equal(new[] { "&linkto Eld 500 600" }, Chat(AtServer));
-            Assert.DoesNotContain(AtServer, P => P.Header == 15);
-            Packet Click = Assert.Single(AtServer, P => P.Header == 8 && P.Type == 10);
+            Assert.DoesNotContain(AtServer, InPacket => InPacket.Header == 15);
+            Packet Click = Assert.Single(AtServer, InPacket => InPacket.Header == 8 && InPacket.Type == 10);
             Assert.Equal(61, Click.PacketReader.ReadUInt16());
         }
 
@@ -485,20 +471,33 @@ namespace FilterTests
             Peer Alice = Login("ZoneAlice");
             SetPermission("ZoneAlice", "CanStorage", false);
             SetPermission("ZoneAlice", "CanGuildStorage", false);
-            SendTo(0, 15, 8, P => P.PacketWriter.Write((byte)1));
-            SendTo(0, 38, 110, P => P.PacketWriter.Write((byte)1));
+            SendTo(0, 15, 8, OutPacket => OutPacket.PacketWriter.Write((byte)1));
+            SendTo(0, 38, 110, OutPacket => OutPacket.PacketWriter.Write((byte)1));
             List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
-            Assert.DoesNotContain(AtClient, P => (P.Header == 15 && P.Type == 8) || (P.Header == 38 && P.Type == 110));
-            Assert.Contains(AtClient, P => P.Header == 15 && P.Type == 12);
-            Assert.Contains(AtClient, P => P.Header == 38 && P.Type == 111);
+            Assert.DoesNotContain(AtClient, InPacket => (InPacket.Header == 15 && InPacket.Type == 8) || (InPacket.Header == 38 && InPacket.Type == 110));
+            Assert.Contains(AtClient, InPacket => InPacket.Header == 15 && InPacket.Type == 12);
+            Assert.Contains(AtClient, InPacket => InPacket.Header == 38 && InPacket.Type == 111);
             Assert.Equal(new[] { "Sorry \"ZoneAlice\", you are not allowed to open your storage.", "Sorry \"ZoneAlice\", you are not allowed to open your guild's storage." }, Shouts(AtClient));
 
             SetPermission("ZoneAlice", "CanStorage", true);
             SetPermission("ZoneAlice", "CanGuildStorage", true);
-            SendTo(0, 15, 8, P => P.PacketWriter.Write((byte)1));
-            SendTo(0, 38, 110, P => P.PacketWriter.Write((byte)1));
+            SendTo(0, 15, 8, OutPacket => OutPacket.PacketWriter.Write((byte)1));
+            SendTo(0, 38, 110, OutPacket => OutPacket.PacketWriter.Write((byte)1));
             Expect(Alice, 15, 8);
             Expect(Alice, 38, 110);
+        }
+
+        [Fact]
+        public void AdminLevelReachesOnlyPlayersWithSendAdmin()
+        {
+            Peer Alice = Login("ZoneAlice");
+            SetPermission("ZoneAlice", "SendAdmin", false);
+            SendTo(0, 4, 198, OutPacket => OutPacket.PacketWriter.Write((byte)100));
+            Assert.DoesNotContain(ClientGetsUntilMarker(Alice, 0), InPacket => InPacket.Header == 4 && InPacket.Type == 198);
+
+            SetPermission("ZoneAlice", "SendAdmin", true);
+            SendTo(0, 4, 198, OutPacket => OutPacket.PacketWriter.Write((byte)100));
+            Assert.Equal(100, Expect(Alice, 4, 198).PacketReader.ReadByte());
         }
 
         [Fact]
@@ -510,8 +509,8 @@ namespace FilterTests
             SetPermission("ZoneBob", "CanTrade", true);
             Place(0, "ZoneAlice", "Rou", 100, 100, 1);
             Place(1, "ZoneBob", "Rou", 199, 199, 2);
-            SendTo(0, 7, 6, P => { P.PacketWriter.Write((ushort)2); P.WriteString("ZoneBob", 16); });
-            Assert.True(Suite.WaitFor(() => Player("ZoneAlice").MapObjects.ToArray().Any(O => O.sID == "ZoneBob")));
+            SendTo(0, 7, 6, OutPacket => { OutPacket.PacketWriter.Write((ushort)2); OutPacket.WriteString("ZoneBob", 16); });
+            Assert.True(Suite.WaitFor(() => Player("ZoneAlice").MapObjects.ToArray().Any(Seen => Seen.sID == "ZoneBob")));
 
             Alice.Send("19 1 H:2");
             Expect(Server, 19, 1);
@@ -521,15 +520,15 @@ namespace FilterTests
 
             // The area includes its minimum and excludes its maximum.
             Place(0, "ZoneAlice", "Rou", 200, 150, 1);
-            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), P => P.Header == 19);
+            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), InPacket => InPacket.Header == 19);
             Place(0, "ZoneAlice", "Rou", 150, 150, 1);
             Place(1, "ZoneBob", "Rou", 99, 150, 2);
-            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), P => P.Header == 19);
+            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), InPacket => InPacket.Header == 19);
             Place(1, "ZoneBob", "Rou", 150, 150, 2);
             SetPermission("ZoneBob", "CanTrade", false);
-            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), P => P.Header == 19);
+            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), InPacket => InPacket.Header == 19);
             SetPermission("ZoneAlice", "CanTrade", false);
-            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), P => P.Header == 19);
+            Assert.DoesNotContain(Try(Alice, "19 1 H:2"), InPacket => InPacket.Header == 19);
             List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
             Assert.Equal(new[]
             {
@@ -538,7 +537,7 @@ namespace FilterTests
                 "Sorry, \"ZoneBob\" is not allowed to trade.",
                 "Sorry \"ZoneAlice\", you are not allowed to trade."
             }, Shouts(AtClient));
-            Assert.Equal(2, AtClient.Single(P => P.Header == 19 && P.Type == 4).PacketReader.ReadUInt16());
+            Assert.Equal(2, AtClient.Single(InPacket => InPacket.Header == 19 && InPacket.Type == 4).PacketReader.ReadUInt16());
         }
 
         [Fact]
@@ -550,9 +549,9 @@ namespace FilterTests
             SetPermission("ZoneBob", "CanVend", true);
             foreach (string sID in new[] { "ZoneAlice", "ZoneBob" })
             {
-                Sql("DELETE FROM Character..tItem WHERE nOwner = @nOwner AND nStorageType = 9", "@nOwner", Player(sID).nCharNo);
+                Suite.Sql("DELETE FROM Character..tItem WHERE nOwner = @nOwner AND nStorageType = 9", "@nOwner", Player(sID).nCharNo);
                 for (int Slot = 0; Slot < 2; Slot++)
-                    Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES ((SELECT ISNULL(MAX(nItemKey), 0) + 1 FROM Character..tItem), @nOwner, 9, @nStorage, 1001)", "@nOwner", Player(sID).nCharNo, "@nStorage", Slot);
+                    Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES ((SELECT ISNULL(MAX(nItemKey), 0) + 1 FROM Character..tItem), @nOwner, 9, @nStorage, 1001)", "@nOwner", Player(sID).nCharNo, "@nStorage", Slot);
             }
             Place(0, "ZoneAlice", "Rou", 150, 150, 1);
             Place(1, "ZoneBob", "Rou", 50, 50, 2);
@@ -560,18 +559,18 @@ namespace FilterTests
 
             Alice.Send(TwoItems);
             Alice.Send(TwoItems);
-            Assert.Single(ServerGetsUntilMarker(Alice), P => P.Header == 26 && P.Type == 1);
+            Assert.Single(ServerGetsUntilMarker(Alice), InPacket => InPacket.Header == 26 && InPacket.Type == 1);
             Assert.Contains("Please wait 3 seconds before trying to open your vendor again.", Shouts(ClientGetsUntilMarker(Alice, 0)));
-            SendTo(0, 26, 2, P => P.PacketWriter.Write((ushort)0xA41));
+            SendTo(0, 26, 2, OutPacket => OutPacket.PacketWriter.Write((ushort)0xA41));
             ClientGetsUntilMarker(Alice, 0);
             Assert.Contains("&setabstate StaImmortal 7500", Chat(ServerGetsUntilMarker(Alice)));
             Assert.True(Player("ZoneAlice").IsVending);
 
-            Assert.DoesNotContain(Try(Bob, TwoItems), P => P.Header == 26);
+            Assert.DoesNotContain(Try(Bob, TwoItems), InPacket => InPacket.Header == 26);
             Place(1, "ZoneBob", "Rou", 150, 150, 2);
-            Assert.DoesNotContain(Try(Bob, "26 1 f29:My shop x:0000 y:0 y:1 l:100 x:0000 y:0 y:1 l:200 x:0000"), P => P.Header == 26);
+            Assert.DoesNotContain(Try(Bob, "26 1 f29:My shop x:0000 y:0 y:1 l:100 x:0000 y:0 y:1 l:200 x:0000"), InPacket => InPacket.Header == 26);
             SetPermission("ZoneBob", "CanVend", false);
-            Assert.DoesNotContain(Try(Bob, TwoItems), P => P.Header == 26);
+            Assert.DoesNotContain(Try(Bob, TwoItems), InPacket => InPacket.Header == 26);
             List<Packet> AtClient = ClientGetsUntilMarker(Bob, 1);
             Assert.Equal(new[]
             {
@@ -579,7 +578,7 @@ namespace FilterTests
                 "Same item detected in vendor please correct this.",
                 "Sorry \"ZoneBob\", you are not allowed to open your vendor."
             }, Shouts(AtClient));
-            Assert.Equal(2, AtClient.Count(P => P.Header == 26 && P.Type == 2));
+            Assert.Equal(2, AtClient.Count(InPacket => InPacket.Header == 26 && InPacket.Type == 2));
         }
 
         // Rewards and spawns.
@@ -589,14 +588,14 @@ namespace FilterTests
         {
             Peer Alice = Login("ZoneAlice");
             int nCharNo = Player("ZoneAlice").nCharNo;
-            Sql("DELETE FROM Character..tItem WHERE nOwner = @nOwner AND nStorageType = 2", "@nOwner", nCharNo);
+            Suite.Sql("DELETE FROM Character..tItem WHERE nOwner = @nOwner AND nStorageType = 2", "@nOwner", nCharNo);
 
-            SendTo(0, 9, 12, P => P.PacketWriter.Write((byte)10));
+            SendTo(0, 9, 12, OutPacket => OutPacket.PacketWriter.Write((byte)10));
             Expect(Alice, 9, 12);
             Assert.Equal(new[] { "Two slimes for reaching level 10!", "Five HP potions for reaching level 10!" }, Shouts(ClientGetsUntilMarker(Alice, 0)));
             Assert.Equal(new[] { "&mobbreed Slime 1", "&mobbreed Slime 1", "&setabstate StaSpeedUp 60000 1" }, Chat(ServerGetsUntilMarker(Alice)));
-            long nItemKey = Convert.ToInt64(Sql("SELECT nItemKey FROM Character..tItem WHERE nOwner = @nOwner AND nStorageType = 2 AND nItemID = 1001", "@nOwner", nCharNo));
-            Assert.Equal(5, Convert.ToInt32(Sql("SELECT nOptionData FROM Character..tItemOptions WHERE nItemKey = @nItemKey AND nOptionType = 1", "@nItemKey", nItemKey)));
+            long nItemKey = Convert.ToInt64(Suite.Sql("SELECT nItemKey FROM Character..tItem WHERE nOwner = @nOwner AND nStorageType = 2 AND nItemID = 1001", "@nOwner", nCharNo));
+            Assert.Equal(5, Convert.ToInt32(Suite.Sql("SELECT nOptionData FROM Character..tItemOptions WHERE nItemKey = @nItemKey AND nOptionType = 1", "@nItemKey", nItemKey)));
         }
 
         [Fact]
@@ -604,36 +603,36 @@ namespace FilterTests
         {
             Peer Alice = Login("ZoneAlice");
             int nCharNo = Player("ZoneAlice").nCharNo;
-            object EventCoins = Sql("SELECT nAmount FROM Filter..tEventCoins WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo);
-            object MallCoins = Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 9101");
+            object EventCoins = Suite.Sql("SELECT nAmount FROM Filter..tEventCoins WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo);
+            object MallCoins = Suite.Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 9101");
             Place(0, "ZoneAlice", "Rou", 150, 150, 1);
-            SendTo(0, 7, 8, P => { P.PacketWriter.Write((ushort)50); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)1); });
-            SendTo(0, 7, 8, P => { P.PacketWriter.Write((ushort)51); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)2); });
+            SendTo(0, 7, 8, OutPacket => { OutPacket.PacketWriter.Write((ushort)50); OutPacket.PacketWriter.Write((byte)0); OutPacket.PacketWriter.Write((ushort)1); });
+            SendTo(0, 7, 8, OutPacket => { OutPacket.PacketWriter.Write((ushort)51); OutPacket.PacketWriter.Write((byte)0); OutPacket.PacketWriter.Write((ushort)2); });
 
-            SendTo(0, 9, 74, P => { P.PacketWriter.Write((ushort)50); P.PacketWriter.Write((ushort)1); });
-            SendTo(0, 9, 74, P => { P.PacketWriter.Write((ushort)51); P.PacketWriter.Write((ushort)1); });
+            SendTo(0, 9, 74, OutPacket => { OutPacket.PacketWriter.Write((ushort)50); OutPacket.PacketWriter.Write((ushort)1); });
+            SendTo(0, 9, 74, OutPacket => { OutPacket.PacketWriter.Write((ushort)51); OutPacket.PacketWriter.Write((ushort)1); });
 
             Assert.Contains("You obtained 5x\"Event Coins\" for killing 1x\"Slime\".", Shouts(ClientGetsUntilMarker(Alice, 0)));
             Assert.Equal(new[] { "&mobbreed Slime 1", "&mobbreed Slime 1" }, Chat(ServerGetsUntilMarker(Alice)));
-            Assert.Equal(Convert.ToInt64(EventCoins ?? 0L) + 5, Convert.ToInt64(Sql("SELECT nAmount FROM Filter..tEventCoins WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
-            Assert.Equal(Convert.ToInt64(MallCoins ?? 0L) + 10, Convert.ToInt64(Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 9101")));
-            Assert.DoesNotContain(Player("ZoneAlice").MapObjects.ToArray(), O => O.MapObjectID == 50 || O.MapObjectID == 51);
+            Assert.Equal(Convert.ToInt64(EventCoins ?? 0L) + 5, Convert.ToInt64(Suite.Sql("SELECT nAmount FROM Filter..tEventCoins WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
+            Assert.Equal(Convert.ToInt64(MallCoins ?? 0L) + 10, Convert.ToInt64(Suite.Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 9101")));
+            Assert.DoesNotContain(Player("ZoneAlice").MapObjects.ToArray(), Seen => Seen.MapObjectID == 50 || Seen.MapObjectID == 51);
         }
 
         [Fact]
         public void SpawnListsAreShownAndRemembered()
         {
             Peer Alice = Login("ZoneAlice");
-            SendTo(0, 7, 7, P => { P.PacketWriter.Write((byte)2); foreach (string sID in new[] { "P10", "P11" }) { P.PacketWriter.Write((ushort)(sID == "P10" ? 10 : 11)); P.WriteString(sID, 16); P.PacketWriter.Write(new byte[129]); } });
-            SendTo(0, 7, 9, P => { P.PacketWriter.Write((byte)1); P.PacketWriter.Write((ushort)20); P.PacketWriter.Write((byte)0); P.PacketWriter.Write((ushort)2); P.PacketWriter.Write(5); P.PacketWriter.Write(6); P.PacketWriter.Write(new byte[54]); });
-            SendTo(0, 7, 11, P => { P.PacketWriter.Write((byte)1); P.PacketWriter.Write((ushort)30); P.PacketWriter.Write((ushort)1001); P.PacketWriter.Write(new byte[11]); });
+            SendTo(0, 7, 7, OutPacket => { OutPacket.PacketWriter.Write((byte)2); foreach (string sID in new[] { "P10", "P11" }) { OutPacket.PacketWriter.Write((ushort)(sID == "P10" ? 10 : 11)); OutPacket.WriteString(sID, 16); OutPacket.PacketWriter.Write(new byte[129]); } });
+            SendTo(0, 7, 9, OutPacket => { OutPacket.PacketWriter.Write((byte)1); OutPacket.PacketWriter.Write((ushort)20); OutPacket.PacketWriter.Write((byte)0); OutPacket.PacketWriter.Write((ushort)2); OutPacket.PacketWriter.Write(5); OutPacket.PacketWriter.Write(6); OutPacket.PacketWriter.Write(new byte[54]); });
+            SendTo(0, 7, 11, OutPacket => { OutPacket.PacketWriter.Write((byte)1); OutPacket.PacketWriter.Write((ushort)30); OutPacket.PacketWriter.Write((ushort)1001); OutPacket.PacketWriter.Write(new byte[11]); });
 
             List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
-            Assert.Equal(new[] { 7, 9, 11 }, AtClient.Where(P => P.Header == 7).Select(P => (int)P.Type));
+            Assert.Equal(new[] { 7, 9, 11 }, AtClient.Where(InPacket => InPacket.Header == 7).Select(InPacket => (int)InPacket.Type));
             MapObject[] Objects = Player("ZoneAlice").MapObjects.ToArray();
-            Assert.Equal(new[] { "P10", "P11" }, Objects.Where(O => O.sID != null).Select(O => O.sID));
-            Assert.Contains(Objects, O => O.MapObjectID == 20 && O.MobID == 2 && O.X == 5 && O.Y == 6);
-            Assert.Contains(Objects, O => O.MapObjectID == 30 && O.ItemID == 1001);
+            Assert.Equal(new[] { "P10", "P11" }, Objects.Where(Seen => Seen.sID != null).Select(Seen => Seen.sID));
+            Assert.Contains(Objects, Seen => Seen.MapObjectID == 20 && Seen.MobID == 2 && Seen.X == 5 && Seen.Y == 6);
+            Assert.Contains(Objects, Seen => Seen.MapObjectID == 30 && Seen.ItemID == 1001);
         }
 
         [Fact]
@@ -642,11 +641,72 @@ namespace FilterTests
             Peer Alice = Login("ZoneAlice");
             Alice.Send("12 32 y:1");
             Alice.Send("12 32 y:1");
-            Assert.Single(ServerGetsUntilMarker(Alice), P => P.Header == 12 && P.Type == 32);
+            Assert.Single(ServerGetsUntilMarker(Alice), InPacket => InPacket.Header == 12 && InPacket.Type == 32);
 
             for (int I = 0; I < 13; I++)
                 Alice.Send("12 32 y:1");
             Assert.True(Suite.WaitFor(() => Program.ZoneClients.IsEmpty));
+        }
+
+        /// <summary>
+        /// Waits until the filter has dropped Client (both its connections) and forgets it, so that
+        /// the next Login is again server connection Clients.Count - 1.
+        /// </summary>
+        private void Dropped(Peer Client)
+        {
+            Assert.True(Suite.WaitFor(() => Client.ConnectionList().Count == 0 && Program.ZoneClients.Count == Clients.Count - 1 && Server.ConnectionList().Count == Clients.Count - 1));
+            Clients.Remove(Client);
+        }
+
+        [Fact]
+        public void ForeignSkillTargetsDeathWhileVendingEmptyTradeSlotsAndEditFloodingDisconnect()
+        {
+            // 9/64 under ZoneFeatureGSP: Heal (ActiveSkill 5002, target 1/0) only on oneself, Fire
+            // Bolt (0/0) on anything.
+            Peer Alice = Login("ZoneAlice");
+            Place(0, "ZoneAlice", "Rou", 150, 150, 1);
+            Alice.Send("9 64 H:5002 H:1");
+            Alice.Send("9 64 H:5001 H:7");
+            Assert.Equal(2, ServerGetsUntilMarker(Alice).Count(InPacket => InPacket.Header == 9 && InPacket.Type == 64));
+            Alice.Send("9 64 H:5002 H:7");
+            Dropped(Alice);
+
+            // HP 0 (9/14) rejects the trade asked for, closes the open one, and drops a vendor
+            // without passing the HP on.
+            Alice = Login("ZoneAlice");
+            SendTo(0, 19, 2, OutPacket => OutPacket.PacketWriter.Write((ushort)2));
+            SendTo(0, 9, 14, OutPacket => OutPacket.PacketWriter.Write(0u));
+            Assert.Equal(2, Expect(Server, 19, 3).PacketReader.ReadUInt16());
+            Expect(Alice, 9, 14);
+            SendTo(0, 19, 9, OutPacket => OutPacket.PacketWriter.Write((ushort)2));
+            SendTo(0, 9, 14, OutPacket => OutPacket.PacketWriter.Write(0u));
+            Expect(Server, 19, 10);
+            Expect(Alice, 9, 14);
+            SendTo(0, 26, 2, OutPacket => OutPacket.PacketWriter.Write((ushort)0xA41));
+            SendTo(0, 9, 14, OutPacket => OutPacket.PacketWriter.Write(0u));
+            Dropped(Alice);
+            Assert.DoesNotContain(Alice.Received, InPacket => InPacket.Header == 9 && InPacket.Type == 14);
+
+            // An item put in the trade (19/15) must be in that inventory slot.
+            Alice = Login("ZoneAlice");
+            Suite.Sql("DELETE FROM Character..tItem WHERE nOwner = @nOwner AND nStorageType = 9", "@nOwner", Player("ZoneAlice").nCharNo);
+            Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES ((SELECT ISNULL(MAX(nItemKey), 0) + 1 FROM Character..tItem), @nOwner, 9, 0, 1001)", "@nOwner", Player("ZoneAlice").nCharNo);
+            SendTo(0, 19, 15, OutPacket => OutPacket.PacketWriter.Write((byte)0));
+            Expect(Alice, 19, 15);
+            SendTo(0, 19, 15, OutPacket => OutPacket.PacketWriter.Write((byte)1));
+            Dropped(Alice);
+            Assert.DoesNotContain(Alice.Received, InPacket => InPacket.Header == 19 && InPacket.Type == 15);
+
+            // Vendor edits (26/16, ZoneFeatureVEBP): one each 5 seconds, each early press adds 5
+            // more, and past 60 seconds ahead the player is dropped.
+            Alice = Login("ZoneAlice");
+            Alice.Send("26 16");
+            Alice.Send("26 16");
+            Assert.Single(ServerGetsUntilMarker(Alice), InPacket => InPacket.Header == 26 && InPacket.Type == 16);
+            Assert.Equal(new[] { "Please wait 5 seconds before pressing the edit button again." }, Shouts(ClientGetsUntilMarker(Alice, 0)));
+            for (int Press = 0; Press < 15; Press++)
+                Alice.Send("26 16");
+            Dropped(Alice);
         }
 
         // Central.
@@ -656,7 +716,7 @@ namespace FilterTests
         {
             Peer Alice = Login("ZoneAlice");
             Peer Bob = Login("ZoneBob");
-            Sql("UPDATE Character..tCharacter SET nLevel = 4 WHERE sID = 'ZoneBob'");
+            Suite.Sql("UPDATE Character..tCharacter SET nLevel = 4 WHERE sID = 'ZoneBob'");
 
             Assert.Equal(Enumerable.Repeat("&mobbreed Slime 1 0 0 1", 4), FromCentral("5 3 s:Slime i:2 b:1 s:GM"));
             Assert.Equal(new[] { "&mobbreed Goblin 1 0 0 1" }, FromCentral("5 4 s:ZoneBob s:Goblin i:1 b:1 s:GM"));
@@ -709,7 +769,7 @@ namespace FilterTests
         {
             Peer Alice = Login("ZoneAlice");
             Peer Bob = Login("ZoneBob");
-            foreach (string Flag in new[] { "SpawnMobAll", "GiveItem", "Tp", "Map", "Abstate", "CanWalk", "Disconnect" })
+            foreach (string Flag in new[] { "SpawnMobAll", "SpawnMobPlayer", "ItemAll", "GiveItem", "Tp", "TpAll", "Map", "SetLevel", "Abstate", "KQReward", "RunCommand", "CanWalk", "Disconnect" })
                 SetPermission("ZoneAlice", Flag, true);
 
             // Central relays each one to every zone, this one included.
@@ -719,6 +779,17 @@ namespace FilterTests
             Assert.Equal(new[] { "&pfind ZoneAlice" }, Relay("&tp ZoneBob ZoneAlice"));
             Assert.Equal(new[] { "&linkto Eld 7 8" }, Relay("&map ZoneBob Eld 7 8"));
             Assert.Equal(new[] { "&setabstate StaSpeedUp 5000" }, Relay("&abstate ZoneBob StaSpeedUp 5000"));
+
+            // The others' layouts, as Local5Handle reads them (what it does with them:
+            // CentralCommandsReachTheRightPlayers).
+            Func<string, string> Layout = Line => { string Sent = null; Marked(() => Sent = SentToCentral(() => Alice.Send("8 1 s:" + Line))); return Sent; };
+            Assert.Equal("5 4 075a6f6e65426f6205536c696d650200000001095a6f6e65416c696365", Layout("&spawnmobplayer ZoneBob Slime 2 1"));
+            Assert.Equal("5 5 084850506f74696f6e0103010200095a6f6e65416c696365", Layout("&itemall HPPotion 3 2 0"));
+            Assert.Equal("5 8 095a6f6e65416c696365", Layout("&tpall ZoneAlice"));
+            Assert.Equal("5 10 075a6f6e65426f6209", Layout("&setlevel ZoneBob 9"));
+            Assert.Equal("5 12 075a6f6e65426f6201", Layout("&kqreward ZoneBob 1"));
+            Assert.Equal("5 13 075a6f6e65426f6210266e6f74696365206869207468657265", Layout("&runcommand ZoneBob &notice hi there"));
+
             Relay("&canwalk ZoneBob 0");
             Assert.True(Suite.WaitFor(() => !Player("ZoneBob").CanWalk));
 
@@ -741,12 +812,12 @@ namespace FilterTests
             // Hidden players are neither shown nor remembered, and normal chat is off until the
             // second ready after the command.
             Assert.Empty(Try(Alice, "8 1 s:&hideplayers"));
-            SendTo(0, 7, 6, P => { P.PacketWriter.Write((ushort)12); P.WriteString("ZoneBob", 16); });
+            SendTo(0, 7, 6, OutPacket => { OutPacket.PacketWriter.Write((ushort)12); OutPacket.WriteString("ZoneBob", 16); });
             Assert.Empty(Try(Alice, "8 1 s:hello"));
             List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
-            Assert.DoesNotContain(AtClient, P => P.Header == 7);
+            Assert.DoesNotContain(AtClient, InPacket => InPacket.Header == 7);
             Assert.Contains(Shouts(AtClient), Text => Text.StartsWith("Sorry the normal chat is disabled"));
-            Assert.DoesNotContain(Player("ZoneAlice").MapObjects.ToArray(), O => O.MapObjectID == 12);
+            Assert.DoesNotContain(Player("ZoneAlice").MapObjects.ToArray(), Seen => Seen.MapObjectID == 12);
             Try(Alice, "6 3");
             Assert.False(Player("ZoneAlice").ShowPlayers);
             Try(Alice, "6 3");
@@ -759,8 +830,8 @@ namespace FilterTests
             Peer Alice = Login("ZoneAlice");
             foreach (string Flag in new[] { "SpawnMob", "Tp", "OtherCommands" })
                 SetPermission("ZoneAlice", Flag, false);
-            Sql("DELETE FROM Filter..tNoCommandMaps WHERE sMap = 'Arena'");
-            Sql("INSERT INTO Filter..tNoCommandMaps (sMap) VALUES ('Arena')");
+            Suite.Sql("DELETE FROM Filter..tNoCommandMaps WHERE sMap = 'Arena'");
+            Suite.Sql("INSERT INTO Filter..tNoCommandMaps (sMap) VALUES ('Arena')");
 
             Assert.Empty(Try(Alice, "8 1 s:&spawnmob Slime 1"));
             Assert.Empty(SentToCentralOrNothing(() => Try(Alice, "8 1 s:&tp ZoneBob ZoneAlice")));
