@@ -23,6 +23,7 @@ namespace FilterTests
     {
         public static readonly int SqlPort = FreePort();
         public static readonly int CentralPort = FreePort();
+        public static readonly string SqlConnectionString = string.Format("Server=127.0.0.1,{0};User Id=sa;Password=filter;MultipleActiveResultSets=True", SqlPort);
         public static Central.CentralServer CentralServer;
 
         private static int Started;
@@ -46,7 +47,7 @@ namespace FilterTests
                 string[] Values = Line.Split(new string[] { ": " }, StringSplitOptions.None);
                 Auth.ConfigValues.Add(Values[0], Values[1]);
             }
-            Auth.ConfigValues["SQLConnectionString"] = string.Format("Server=127.0.0.1,{0};User Id=sa;Password=filter;MultipleActiveResultSets=True", SqlPort);
+            Auth.ConfigValues["SQLConnectionString"] = SqlConnectionString;
             Auth.ConfigValues["CentralBindPort"] = CentralPort.ToString();
             return Auth;
         }
@@ -57,7 +58,8 @@ namespace FilterTests
         /// </summary>
         public static object Sql(string Text, params object[] NamesAndValues)
         {
-            using (SqlConnection Connection = new SqlConnection(NewAuth().ConfigValues["SQLConnectionString"]))
+            Start();
+            using (SqlConnection Connection = new SqlConnection(SqlConnectionString))
             using (SqlCommand Command = Connection.CreateCommand())
             {
                 Connection.Open();
