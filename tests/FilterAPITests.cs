@@ -25,6 +25,57 @@ namespace FilterTests
             public override void Disconnected() { }
         }
 
+        private class Tunnel : ClientMulti
+        {
+            public BlockingCollection<byte[]> Bodies = new BlockingCollection<byte[]>();
+
+            public Tunnel(Socket Accepted, int ServerPort) : base(Accepted, null, IPAddress.Loopback, ServerPort) { }
+            public override void ReceivedClient(byte[] Buffer) { Bodies.Add(Buffer); }
+            public override void ReceivedServer(byte[] Buffer) { Bodies.Add(Buffer); }
+            public override void Disconnected() { }
+        }
+
+        /// <summary>
+        /// Sends a framed 300-byte body in two writes with a pause between them, and takes what Bodies got.
+        /// </summary>
+        private static byte[] SendSplit(Socket Sender, BlockingCollection<byte[]> Bodies)
+        {
+            byte[] Framed = new byte[303];
+            Framed[1] = 300 & 0xFF;
+            Framed[2] = 300 >> 8;
+            Framed[302] = 7;
+            Sender.Send(Framed, 0, 100, SocketFlags.None);
+            System.Threading.Thread.Sleep(200);
+            Sender.Send(Framed, 100, 203, SocketFlags.None);
+            byte[] Body;
+            Assert.True(Bodies.TryTake(out Body, 5000));
+            return Body;
+        }
+
+        [Fact]
+        public void BodiesSplitOverSeveralSegmentsAreReadToTheirEnd()
+        {
+            TcpListener Server = new TcpListener(IPAddress.Loopback, 0);
+            Server.Start();
+            int Port = ((IPEndPoint)Server.LocalEndpoint).Port;
+            ReceivingClient Receiver = new ReceivingClient(Port);
+            using (Socket Sender = Server.AcceptSocket())
+                Assert.Equal(7, SendSplit(Sender, Receiver.Bodies)[299]);
+            Receiver.Dispose();
+
+            using (TcpClient GameClient = new TcpClient("127.0.0.1", Port))
+            {
+                Tunnel Filter = new Tunnel(Server.AcceptSocket(), Port);
+                using (Socket GameServer = Server.AcceptSocket())
+                {
+                    Assert.Equal(300, SendSplit(GameClient.Client, Filter.Bodies).Length);
+                    Assert.Equal(300, SendSplit(GameServer, Filter.Bodies).Length);
+                }
+                Filter.Dispose();
+            }
+            Server.Stop();
+        }
+
         [Fact]
         public void LoadersReadEveryRowOfTheirTables()
         {

@@ -13,12 +13,14 @@ namespace FilterAPI.Networking
     {
         private const int MaxReceiveBuffer = 1024;
         private bool disposed = false;
+        private readonly object DisposeLock = new object();
 
         private bool PSenderIsDone = true;
 
         private byte[] ReceiveBuffer;
 
         private int ReceiveLength;
+        private int ReceiveOffset;
         public int IsSending;
 
         public Socket ClientSocket;
@@ -86,6 +88,7 @@ namespace FilterAPI.Networking
                     Thread.Sleep(Time * 1000);
                 }
             });
+            PSender.IsBackground = true;
             PSender.Start();
             return;
         }
@@ -147,6 +150,7 @@ namespace FilterAPI.Networking
             {
                 // get packet length
                 ReceiveLength = ReceiveBuffer[0];
+                ReceiveOffset = 0;
                 if (ReceiveLength == 0)
                     try
                     {
@@ -187,7 +191,9 @@ namespace FilterAPI.Networking
             if (ReceivedBytes == 2)
             {
                 // get packet length
-                ReceiveLength = BitConverter.ToInt16(ReceiveBuffer, 0);
+                ReceiveLength = BitConverter.ToUInt16(ReceiveBuffer, 0);
+                if (ReceiveLength > ReceiveBuffer.Length)
+                    ReceiveBuffer = new byte[ReceiveLength];
                 try
                 {
                     ClientSocket.BeginReceive(ReceiveBuffer, 0, ReceiveLength, SocketFlags.None, ReceivedPacket, null);
@@ -214,7 +220,17 @@ namespace FilterAPI.Networking
                 Dispose();
                 return;
             }
-            if (ReceivedBytes == ReceiveLength)
+            // A body split over several segments is read on from where the last part ended.
+            if (ReceivedBytes > 0 && (ReceiveOffset += ReceivedBytes) < ReceiveLength)
+                try
+                {
+                    ClientSocket.BeginReceive(ReceiveBuffer, ReceiveOffset, ReceiveLength - ReceiveOffset, SocketFlags.None, ReceivedPacket, null);
+                }
+                catch
+                {
+                    Dispose();
+                }
+            else if (ReceiveOffset == ReceiveLength)
             {
                 // build & process packet
                 var Buffer = new byte[ReceiveLength];
@@ -277,9 +293,15 @@ namespace FilterAPI.Networking
         {
             if (!disposed)
             {
-                // Set before the socket is closed: closing completes the pending receive, whose
-                // callback would otherwise see false and dispose again, running Disconnected twice.
-                disposed = true;
+                // Set before the socket is closed, and by one caller only: closing completes the
+                // pending receive, whose callback would otherwise see false and dispose again,
+                // running Disconnected twice.
+                lock (DisposeLock)
+                {
+                    if (disposed)
+                        return;
+                    disposed = true;
+                }
                 if (disposing)
                     if (ClientSocket != null)
                         try

@@ -17,6 +17,7 @@ namespace FilterAPI.Networking
         const Int32 CMaxReceiveBuffer = 5 * 1024;
         Byte[] CReceiveBuffer;
         Int32 CReceiveLength;
+        Int32 CReceiveOffset;
         #endregion
 
         #region Server Variables
@@ -26,6 +27,7 @@ namespace FilterAPI.Networking
         const Int32 SMaxReceiveBuffer = 5 * CMaxReceiveBuffer;
         Byte[] SReceiveBuffer;
         Int32 SReceiveLength;
+        Int32 SReceiveOffset;
         #endregion
 
         public abstract void ReceivedClient(Byte[] Buffer);
@@ -33,6 +35,7 @@ namespace FilterAPI.Networking
         public abstract void Disconnected();
 
         private Boolean disposed = false;
+        private readonly Object DisposeLock = new Object();
 
         public ClientMulti(Socket CS, IPEndPoint CIPEP, IPAddress SIP, Int32 SP, Boolean LingarSocket = true)
         {
@@ -126,6 +129,7 @@ namespace FilterAPI.Networking
                 // A first byte of 1 to 255 is the packet length itself; 0 switches to the two-byte
                 // length form.
                 CReceiveLength = CReceiveBuffer[0];
+                CReceiveOffset = 0;
                 if (CReceiveLength == 0)
                 {
                     try { ClientSocket.BeginReceive(CReceiveBuffer, 0, 2, 0, new AsyncCallback(ReceivedBigSizeClient), null); }
@@ -154,7 +158,9 @@ namespace FilterAPI.Networking
             {
                 // A zero first byte means the real length follows as a 16-bit value in machine
                 // byte order. On a little-endian host, bytes 00 10 02 give length 0x0210 = 528.
-                CReceiveLength = BitConverter.ToInt16(CReceiveBuffer, 0);
+                CReceiveLength = BitConverter.ToUInt16(CReceiveBuffer, 0);
+                if (CReceiveLength > CReceiveBuffer.Length)
+                    CReceiveBuffer = new Byte[CReceiveLength];
                 try { ClientSocket.BeginReceive(CReceiveBuffer, 0, CReceiveLength, 0, new AsyncCallback(ReceivedPacketClient), null); }
                 catch { Dispose(); }
             }
@@ -171,9 +177,14 @@ namespace FilterAPI.Networking
             try { ReceivedBytes = ClientSocket.EndReceive(IAR); }
             catch { Dispose(); return; }
 
-            // The whole body must arrive in one completion; fewer bytes, including zero when the
-            // peer closes, drop both connections.
-            if (ReceivedBytes == CReceiveLength)
+            // A body split over several segments is read on from where the last part ended; zero
+            // bytes, when the peer closes, drop both connections.
+            if (ReceivedBytes > 0 && (CReceiveOffset += ReceivedBytes) < CReceiveLength)
+            {
+                try { ClientSocket.BeginReceive(CReceiveBuffer, CReceiveOffset, CReceiveLength - CReceiveOffset, 0, new AsyncCallback(ReceivedPacketClient), null); }
+                catch { Dispose(); }
+            }
+            else if (CReceiveOffset == CReceiveLength)
             {
                 // The packet is copied out because the receive buffer is reused by the next read,
                 // so the subclass keeps its own array without the length prefix.
@@ -234,6 +245,7 @@ namespace FilterAPI.Networking
             if (ReceivedBytes == 1)
             {
                 SReceiveLength = SReceiveBuffer[0];
+                SReceiveOffset = 0;
                 if (SReceiveLength == 0)
                 {
                     try { ServerSocket.BeginReceive(SReceiveBuffer, 0, 2, 0, new AsyncCallback(ReceivedBigSizeServer), null); }
@@ -260,7 +272,9 @@ namespace FilterAPI.Networking
 
             if (ReceivedBytes == 2)
             {
-                SReceiveLength = BitConverter.ToInt16(SReceiveBuffer, 0);
+                SReceiveLength = BitConverter.ToUInt16(SReceiveBuffer, 0);
+                if (SReceiveLength > SReceiveBuffer.Length)
+                    SReceiveBuffer = new Byte[SReceiveLength];
                 try { ServerSocket.BeginReceive(SReceiveBuffer, 0, SReceiveLength, 0, new AsyncCallback(ReceivedPacketServer), null); }
                 catch { Dispose(); }
             }
@@ -277,7 +291,12 @@ namespace FilterAPI.Networking
             try { ReceivedBytes = ServerSocket.EndReceive(IAR); }
             catch { Dispose(); return; }
 
-            if (ReceivedBytes == SReceiveLength)
+            if (ReceivedBytes > 0 && (SReceiveOffset += ReceivedBytes) < SReceiveLength)
+            {
+                try { ServerSocket.BeginReceive(SReceiveBuffer, SReceiveOffset, SReceiveLength - SReceiveOffset, 0, new AsyncCallback(ReceivedPacketServer), null); }
+                catch { Dispose(); }
+            }
+            else if (SReceiveOffset == SReceiveLength)
             {
                 Byte[] PushBuffer = new Byte[SReceiveLength];
                 Buffer.BlockCopy(SReceiveBuffer, 0, PushBuffer, 0, SReceiveLength);
@@ -313,8 +332,14 @@ namespace FilterAPI.Networking
 
         protected virtual void Dispose(Boolean disposing)
         {
-            if (disposed)
-                return;
+            // The flag is set by the first caller only, before the sockets close, so later
+            // callbacks return early and Disconnected runs once per instance.
+            lock (DisposeLock)
+            {
+                if (disposed)
+                    return;
+                disposed = true;
+            }
 
             // From the finalizer the sockets are left alone, but Disconnected is still raised.
             if (disposing)
@@ -340,9 +365,6 @@ namespace FilterAPI.Networking
                 }
             }
 
-            // The flag is set before Disconnected runs, so later callbacks return early and
-            // Disconnected runs once per instance.
-            disposed = true;
             Disconnected();
         }
 
