@@ -195,6 +195,7 @@ namespace FilterTests
             Client.Send("38 57 y:1 y:20 l:100001");
             Assert.Equal("Server: The reward for level 20 may be at most 10 silver.", Whisper(Take(Client, 8, 13)));
             Client.Send("38 57 y:1 y:21 l:5");
+            Client.Send("38 57 y:1 y:255 l:999999999");
             Client.Send("38 57 y:2 y:20 l:100000 y:40 l:500000");
 
             Assert.Equal(2, Take(Server, 38, 57).PacketReader.ReadByte());

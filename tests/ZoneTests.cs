@@ -670,6 +670,7 @@ namespace FilterTests
             Assert.Equal(2, ServerGetsUntilMarker(Alice).Count(InPacket => InPacket.Header == 9 && InPacket.Type == 64));
             Alice.Send("9 64 H:5002 H:7");
             Dropped(Alice);
+            Assert.DoesNotContain(Server.Received, InPacket => InPacket.Header == 9 && InPacket.Type == 64);
 
             // HP 0 (9/14) rejects the trade asked for, closes the open one, and drops a vendor
             // without passing the HP on.
@@ -730,6 +731,9 @@ namespace FilterTests
             Assert.Equal(new[] { "&kqreward 1" }, FromCentral("5 12 s:ZoneAlice y:1"));
             Assert.Equal(new[] { "&learnskill 5001" }, FromCentral("5 15 s:ZoneBob i:5001"));
             Assert.Equal(new[] { "&learnpassive 6001" }, FromCentral("5 16 s:ZoneBob i:6001"));
+            // A mob or item missing from the tables still reaches the zone server.
+            Assert.Equal(new[] { "&mobbreed Nobody 1 0 0 1", "&mobbreed Nobody 1 0 0 1" }, FromCentral("5 3 s:Nobody i:1 b:0 s:GM"));
+            Assert.Equal(new[] { "&makeitem Nothing" }, FromCentral("5 6 s:ZoneBob s:Nothing b:0 y:0 b:0 y:0 y:1 b:0 s:GM"));
 
             // Shouts went to the players named, the colour to everyone.
             Assert.Equal(new[] { "GM has spawned 2x Slime at your location.", "GM has given you 3x HP Potion." }, Shouts(ClientGetsUntilMarker(Alice, 0)));

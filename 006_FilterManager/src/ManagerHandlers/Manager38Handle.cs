@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 using FilterAPI;
 using FilterAPI.Networking;
@@ -32,31 +33,28 @@ namespace FilterManager.ManagerHandlers
                     // later caps being checked.
                     for (byte i = 0x00; i < RewardsCount; i++)
                     {
-                        byte StartLevel = 0xFF;
-                        long Reward = -1;
-                        if ((StartLevel = ClientPacket.PacketReader.ReadByte()) != 0xFF)
+                        // Both fields are read for every entry, so a level of 0xFF is checked
+                        // like any other and the entries after it stay aligned.
+                        byte StartLevel = ClientPacket.PacketReader.ReadByte();
+                        long Reward = ClientPacket.PacketReader.ReadInt64();
+
+                        // Table columns: 0 is the start level, 1 the maximum reward, 2 the
+                        // message sent when the cap is exceeded.
+                        DataRow DataRow = Program.AcademyMoneyRewards.Table.Rows.Cast<DataRow>()
+                            .Where(ItemArray => Convert.ToByte(ItemArray.ItemArray[0x00]) == StartLevel)
+                            .FirstOrDefault();
+
+                        if (DataRow == null)
                         {
-                            if ((Reward = ClientPacket.PacketReader.ReadInt64()) != -1)
-                            {
-                                // Table columns: 0 is the start level, 1 the maximum reward, 2 the
-                                // message sent when the cap is exceeded.
-                                DataRow DataRow = Program.AcademyMoneyRewards.Table.Rows.Cast<DataRow>()
-                                    .Where(ItemArray => Convert.ToByte(ItemArray.ItemArray[0x00]) == StartLevel)
-                                    .FirstOrDefault();
+                            // A level missing from the table blocks the packet with no
+                            // message to the player.
+                            Cont = false;
+                        }
+                        else if (Reward > Convert.ToInt64(DataRow.ItemArray[0x01]))
+                        {
+                            GlobalPacket.SendWhisperMessageFromServer(ClientSocket, "Server", DataRow.ItemArray[0x02].ToString());
 
-                                if (DataRow == null)
-                                {
-                                    // A level missing from the table blocks the packet with no
-                                    // message to the player.
-                                    Cont = false;
-                                }
-                                else if (Reward > Convert.ToInt64(DataRow.ItemArray[0x01]))
-                                {
-                                    GlobalPacket.SendWhisperMessageFromServer(ClientSocket, "Server", DataRow.ItemArray[0x02].ToString());
-
-                                    Cont = false;
-                                }
-                            }
+                            Cont = false;
                         }
                     }
 
@@ -113,7 +111,7 @@ namespace FilterManager.ManagerHandlers
                         {
                             if (Convert.ToBoolean(DataRow.ItemArray[2]))
                             {
-                                Message = Message.Replace(Convert.ToString(DataRow.ItemArray[0]), Convert.ToString(DataRow.ItemArray[1]));
+                                Message = Regex.Replace(Message, Regex.Escape(Convert.ToString(DataRow.ItemArray[0])), Found => Convert.ToString(DataRow.ItemArray[1]), RegexOptions.IgnoreCase);
                                 ClientPacket.PacketWriter.BaseStream.SetLength(0x02);
                                 ClientPacket.PacketWriter.Write(Message);
                             }

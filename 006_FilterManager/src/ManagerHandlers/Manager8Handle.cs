@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using System.Linq;
+using System.Text.RegularExpressions;
 
 using FilterAPI;
 using FilterAPI.Networking;
@@ -68,8 +69,8 @@ namespace FilterManager.ManagerHandlers
                         // replace rather than block, and 3 enables the row for whispers.
                         foreach (DataRow DataRow in Program.SlanderFilter.Table.Rows)
                         {
-                            // The match test lowercases the message, but Replace is
-                            // case-sensitive, so a mixed-case hit is found without being replaced.
+                            // The match test lowercases the message, and the word is replaced
+                            // whatever its case.
                             if (Convert.ToBoolean(DataRow.ItemArray[3]) && Message.ToLower().Contains(Convert.ToString(DataRow.ItemArray[0])))
                             {
                                 if (Convert.ToBoolean(DataRow.ItemArray[2]))
@@ -77,7 +78,7 @@ namespace FilterManager.ManagerHandlers
                                     // The replaced message is written back over the packet's
                                     // own (after the receiver), so the packet forwarded below
                                     // carries it.
-                                    Message = Message.Replace(Convert.ToString(DataRow.ItemArray[0]), Convert.ToString(DataRow.ItemArray[1]));
+                                    Message = Regex.Replace(Message, Regex.Escape(Convert.ToString(DataRow.ItemArray[0])), Found => Convert.ToString(DataRow.ItemArray[1]), RegexOptions.IgnoreCase);
                                     ClientPacket.PacketWriter.BaseStream.SetLength(0x12);
                                     ClientPacket.PacketWriter.Write(Message);
                                 }
@@ -140,7 +141,7 @@ namespace FilterManager.ManagerHandlers
                         {
                             if (Convert.ToBoolean(DataRow.ItemArray[2]))
                             {
-                                Message = Message.Replace(Convert.ToString(DataRow.ItemArray[0]), Convert.ToString(DataRow.ItemArray[1]));
+                                Message = Regex.Replace(Message, Regex.Escape(Convert.ToString(DataRow.ItemArray[0])), Found => Convert.ToString(DataRow.ItemArray[1]), RegexOptions.IgnoreCase);
                                 ClientPacket.PacketWriter.BaseStream.SetLength(0x02);
                                 ClientPacket.PacketWriter.Write(Message);
                             }

@@ -19,8 +19,8 @@ namespace FilterZone.LocalHandlers
             string Name = ClientPacket.PacketReader.ReadString();
 
             // Column 1 of the mob table holds the index and column 2 the display name; an unknown
-            // index throws on FirstOrDefault() and no mob is spawned.
-            string MobName = Convert.ToString(Program.MobInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == MobIndex).FirstOrDefault().ItemArray[2]);
+            // index gives an empty name.
+            string MobName = Convert.ToString(Program.MobInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == MobIndex).FirstOrDefault()?.ItemArray[2]);
 
             // Spawns happen at every connected player, so the total is MobCount times the number
             // of players.
@@ -47,7 +47,7 @@ namespace FilterZone.LocalHandlers
             bool Shout = ClientPacket.PacketReader.ReadBoolean();
             string Name = ClientPacket.PacketReader.ReadString();
 
-            string MobName = Convert.ToString(Program.MobInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == MobIndex).FirstOrDefault().ItemArray[2]);
+            string MobName = Convert.ToString(Program.MobInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == MobIndex).FirstOrDefault()?.ItemArray[2]);
 
             ZoneClient Client;
             // sID selects the one target player; when nobody on this zone matches, the command is
@@ -77,7 +77,7 @@ namespace FilterZone.LocalHandlers
             bool Shout = ClientPacket.PacketReader.ReadBoolean();
             string Name = ClientPacket.PacketReader.ReadString();
 
-            string ItemName = Convert.ToString(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == ItemIndex).FirstOrDefault().ItemArray[2]);
+            string ItemName = Convert.ToString(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == ItemIndex).FirstOrDefault()?.ItemArray[2]);
 
             foreach (ZoneClient Client in Program.ZoneClients.Values)
             {
@@ -106,7 +106,7 @@ namespace FilterZone.LocalHandlers
                     // instead, which also overwrites Amount for the remaining players in the loop.
                     if (!Method)
                     {
-                        Amount = Convert.ToByte(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == ItemIndex).FirstOrDefault().ItemArray[5]);
+                        Amount = Convert.ToByte(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == ItemIndex).FirstOrDefault()?.ItemArray[5]);
                     }
 
                     if (Shout & Plus)
@@ -134,7 +134,7 @@ namespace FilterZone.LocalHandlers
             bool Shout = ClientPacket.PacketReader.ReadBoolean();
             string Name = ClientPacket.PacketReader.ReadString();
 
-            string ItemName = Convert.ToString(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == ItemIndex).FirstOrDefault().ItemArray[2]);
+            string ItemName = Convert.ToString(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == ItemIndex).FirstOrDefault()?.ItemArray[2]);
 
             ZoneClient Client;
             if ((Client = Program.ZoneClients.Values.Where(Value => Value.sID == SpawnsID).FirstOrDefault()) != null)
@@ -176,7 +176,7 @@ namespace FilterZone.LocalHandlers
                 {
                     if (!Method)
                     {
-                        TheAmount = Convert.ToByte(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == ItemIndex).FirstOrDefault().ItemArray[5]);
+                        TheAmount = Convert.ToByte(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == ItemIndex).FirstOrDefault()?.ItemArray[5]);
                     }
                     if (Shout & Plus)
                     {

@@ -136,6 +136,7 @@ namespace FilterZone.ZoneHandlers
 
 
                             ClientSocket.Dispose();
+                            return;
                         }
 
                         if (found)

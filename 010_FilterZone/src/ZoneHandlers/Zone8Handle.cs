@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using FilterAPI.Networking;
 using System.Timers;
 using System.Data;
@@ -80,7 +81,7 @@ namespace FilterZone.ZoneHandlers
                                     {
                                         if (Convert.ToBoolean(row.ItemArray[2]))
                                         {
-                                            Message = Message.Replace(Convert.ToString(row.ItemArray[0]), Convert.ToString(row.ItemArray[1]));
+                                            Message = Regex.Replace(Message, Regex.Escape(Convert.ToString(row.ItemArray[0])), Found => Convert.ToString(row.ItemArray[1]), RegexOptions.IgnoreCase);
                                         }
                                         else
                                         {
@@ -180,8 +181,7 @@ namespace FilterZone.ZoneHandlers
             {
                 ClientSocket.SendPacketClient(ServerPacket);
             }
-
-            if (Program.SQL.HasPermission(ClientSocket.nCharNo, "SendWorldMessages") == true)
+            else if (Program.SQL.HasPermission(ClientSocket.nCharNo, "SendWorldMessages") == true)
             {
                 ClientSocket.SendPacketClient(ServerPacket);
             }
@@ -286,7 +286,7 @@ namespace FilterZone.ZoneHandlers
                         {
                             if (Convert.ToBoolean(row.ItemArray[2]))
                             {
-                                Message = Message.Replace(Convert.ToString(row.ItemArray[0]), Convert.ToString(row.ItemArray[1]));
+                                Message = Regex.Replace(Message, Regex.Escape(Convert.ToString(row.ItemArray[0])), Found => Convert.ToString(row.ItemArray[1]), RegexOptions.IgnoreCase);
                             }
                             else
                             {
@@ -369,7 +369,7 @@ namespace FilterZone.ZoneHandlers
                             {
                                 if (Convert.ToBoolean(row.ItemArray[2]))
                                 {
-                                    RoarMessage = RoarMessage.Replace(Convert.ToString(row.ItemArray[0]), Convert.ToString(row.ItemArray[1]));
+                                    RoarMessage = Regex.Replace(RoarMessage, Regex.Escape(Convert.ToString(row.ItemArray[0])), Found => Convert.ToString(row.ItemArray[1]), RegexOptions.IgnoreCase);
                                 }
                                 else
                                 {

@@ -133,9 +133,8 @@ namespace FilterZone.ZoneHandlers
         [ZonePacketHandler(9, 64)]
         public static void HandleUseSkill(ZoneClient ClientSocket, Packet ClientPacket)
         {
-            // The packet reaches the server before any check below, so a later Dispose does not
-            // stop this skill use.
-            ClientSocket.SendPacketServer(ClientPacket);
+            // The packet reaches the server only after the checks below, so a disconnected
+            // client's skill use never takes effect.
             // Using a skill cancels this client's own pending or open trade.
             if (ClientSocket.TradeWaitAccept) {
                 ClientSocket.TradeWaitAccept = false;
@@ -153,6 +152,7 @@ namespace FilterZone.ZoneHandlers
                 if (Convert.ToBoolean(Program.Auth.ConfigValues["ZoneFeatureGSP"])) {
                     DataRow Skill = Program.ActiveSkill.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToUInt16(ItemArray.ItemArray[0]) == SkillID).FirstOrDefault();
                     if (Skill == null) {
+                        ClientSocket.SendPacketServer(ClientPacket);
                         return;
                     }
                     // Column 16 and 17 pairs 1/0, 1/1, 1/2, 1/3 and 2/2 are accepted only when the
@@ -161,6 +161,7 @@ namespace FilterZone.ZoneHandlers
                     if (Convert.ToByte(Skill.ItemArray[16]) == 1 && Convert.ToByte(Skill.ItemArray[17]) == 0 || Convert.ToByte(Skill.ItemArray[16]) == 1 && Convert.ToByte(Skill.ItemArray[17]) == 1 || Convert.ToByte(Skill.ItemArray[16]) == 1 && Convert.ToByte(Skill.ItemArray[17]) == 2 || Convert.ToByte(Skill.ItemArray[16]) == 1 && Convert.ToByte(Skill.ItemArray[17]) == 3 || Convert.ToByte(Skill.ItemArray[16]) == 2 && Convert.ToByte(Skill.ItemArray[17]) == 2) {
                         if (MapObjectID != ClientSocket.MapObjectID) { //Dont p on players, just p on targeted mobs, ground and own char'
                             ClientSocket.Dispose();
+                            return;
                         }
                     }
                     else if (Convert.ToByte(Skill.ItemArray[16]) == 7 && Convert.ToByte(Skill.ItemArray[17]) == 7) {
@@ -168,10 +169,12 @@ namespace FilterZone.ZoneHandlers
                         // client, or this client is disconnected.
                         if (Program.ZoneClients.Where(MOID => MOID.Value.MapObjectID == MapObjectID).FirstOrDefault().Value == null) {
                             ClientSocket.Dispose();
+                            return;
                         }
                     }
                 }
             }
+            ClientSocket.SendPacketServer(ClientPacket);
         }
         [ZonePacketHandler(9, 71)]
         public static void HandleAttackAnimation(ZoneClient ClientSocket, Packet ServerPacket)
