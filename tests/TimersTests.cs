@@ -342,6 +342,7 @@ namespace FilterTests
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nInt1, nInt2) VALUES (62, 920001, 100, 2)");
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nInt1, nInt2) VALUES (62, 920001, 100, 2)");
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nInt1, nInt2) VALUES (62, 920002, 100, 2)");
+            Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 9999)");
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 3002)");
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 250)");
             object Duper = Timer(typeof(DBDuperTimer));
@@ -368,6 +369,22 @@ namespace FilterTests
 
             // The set's base 5 comes with its first item, and the second adds its own 2.
             Assert.Equal(new[] { "StaPowerUp 600000 7 TmGear", "StaSpeedUp 600000 3 TmGear" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate).OrderBy(Text => Text));
+
+            // Two items that each grant Speed Up alone: the stronger is given, and the pass goes on.
+            DataRow Second = Program.ItemAbstates.Table.Rows.Add(3000, "-", 10, 4);
+            nCharNo = Character("TmGear2", true);
+            foreach (int ItemID in new[] { 250, 3000 })
+                Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES (@nItemKey, @nCharNo, 8, @nStorage, @nItemID)", "@nItemKey", 931000 + ItemID, "@nCharNo", nCharNo, "@nStorage", ItemID % 7, "@nItemID", ItemID);
+            try
+            {
+                Sent = Run(Timer(typeof(IAbstateTimer), "Duration", Convert.ToInt32(Config("TimersIATD"))));
+            }
+            finally
+            {
+                Program.ItemAbstates.Table.Rows.Remove(Second);
+            }
+
+            Assert.Equal(new[] { "StaPowerUp 600000 7 TmGear", "StaSpeedUp 600000 3 TmGear", "StaSpeedUp 600000 4 TmGear2" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate).OrderBy(Text => Text));
         }
 
         [Fact]

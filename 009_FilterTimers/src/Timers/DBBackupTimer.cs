@@ -32,6 +32,7 @@ namespace FilterTimers.Timers
                     Thread.Sleep(Interval * 1000);
                 }
             });
+            Thread.IsBackground = true;
             Thread.Start();
         }
 

@@ -31,6 +31,7 @@ namespace FilterTimers.Timers
                     }
                 }
             });
+            T.IsBackground = true;
             T.Start();
         }
 

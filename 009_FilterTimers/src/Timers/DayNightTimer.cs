@@ -32,6 +32,7 @@ namespace FilterTimers.Timers
                     if (IsDone) { Run(); }
                 }
             });
+            Thread.IsBackground = true;
             Thread.Start();
         }
 

@@ -31,6 +31,7 @@ namespace FilterTimers.Timers
                     if (IsDone) { Run(); }
                 }
             });
+            Thread.IsBackground = true;
             Thread.Start();
         }
 

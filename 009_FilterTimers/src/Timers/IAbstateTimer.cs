@@ -35,6 +35,7 @@ namespace FilterTimers.Timers
                     }
                 }
             });
+            T.IsBackground = true;
             T.Start();
         }
 
@@ -59,10 +60,11 @@ namespace FilterTimers.Timers
                         {
                             DataRow ItemAbstateVIEWRow = (DataRow)Program.AbStateView.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToUInt16(ItemArray.ItemArray[0]) == Convert.ToUInt16(Row.ItemArray[2])).FirstOrDefault();
                             // "-" marks an item that grants its abstate alone, using its own
-                            // strength.
+                            // strength; where another item or a group already gives that
+                            // abstate, the stronger of the two is kept.
                             if (Convert.ToString(Row.ItemArray[1]) == "-")
                             {
-                                GivenAbstates.Add(Convert.ToString(ItemAbstateVIEWRow.ItemArray[1]), Convert.ToByte(Row.ItemArray[3]));
+                                GivenAbstates[Convert.ToString(ItemAbstateVIEWRow.ItemArray[1])] = Math.Max(GivenAbstates.ContainsKey(Convert.ToString(ItemAbstateVIEWRow.ItemArray[1])) ? GivenAbstates[Convert.ToString(ItemAbstateVIEWRow.ItemArray[1])] : (Byte)0, Convert.ToByte(Row.ItemArray[3]));
                             }
                             else
                             {

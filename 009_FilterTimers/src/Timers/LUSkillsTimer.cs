@@ -23,8 +23,8 @@ namespace FilterTimers.Timers
 
         public LUSkillsTimer()
         {
-            // A foreground thread that never exits, so it keeps the process alive until the
-            // process is killed.
+            // A background thread that never exits; it ends with the process, so it does not
+            // keep the process alive once the service has stopped.
             Thread t = new Thread(delegate()
             {
                 while (true)
@@ -37,6 +37,7 @@ namespace FilterTimers.Timers
                     Thread.Sleep(60000);
                 }
             });
+            t.IsBackground = true;
             t.Start();
         }
         /// <summary>

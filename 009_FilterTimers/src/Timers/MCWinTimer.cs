@@ -39,6 +39,7 @@ namespace FilterTimers.Timers
                     if (IsDone) { Run(); }
                 }
             });
+            Thread.IsBackground = true;
             Thread.Start();
         }
 
@@ -58,7 +59,7 @@ namespace FilterTimers.Timers
                 // Make sure the currency exists
                 FilterAPI.CustomCurrency.Currency CurrencyInfo = Program.Currencies.Currencies.Where(CurrencyID => CurrencyID.CurrencyID == Convert.ToByte(Program.Auth.ConfigValues["PaymentMCID"])).FirstOrDefault();
 
-                for (int I = 0; I < WinningPlayerMaximum; I++)
+                for (int I = 0; I < WinningPlayerMaximum && sIDs.Count > 0; I++)
                 {
                     // Grab the winning player details
                     string sID = sIDs[Rnd.Next(0, sIDs.Count)];

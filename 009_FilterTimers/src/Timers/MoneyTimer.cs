@@ -35,6 +35,7 @@ namespace FilterTimers.Timers
                         this.Run();
                 }
             });
+            t.IsBackground = true;
             t.Start();
         }
         /// <summary>
@@ -43,37 +44,44 @@ namespace FilterTimers.Timers
         private void Run()
         {
             this.IsDone = false;
-            // The connection is shared and opened here on demand. There is no try/catch, so an
-            // exception ends the loop thread and stops all later payouts.
-            if (Program.SQL.Connection.State != ConnectionState.Open)
-                Program.SQL.Connection.Open();
-            using (SqlCommand cmd = Program.SQL.Connection.CreateCommand())
+            // The connection is shared and opened here on demand. An error is reported as console
+            // text, and the next tick still runs.
+            try
             {
-                List<String> onlines = new List<string>();
+                if (Program.SQL.Connection.State != ConnectionState.Open)
+                    Program.SQL.Connection.Open();
+                using (SqlCommand cmd = Program.SQL.Connection.CreateCommand())
+                {
+                    List<String> onlines = new List<string>();
                 
-                // The list is fully read and the reader closed before any deposits, so the same
-                // connection can run the storage updates.
-                cmd.CommandText = String.Format("SELECT sID FROM {0}..tLoggedInChars", Program.SQL.FilterDB);
-                using (SqlDataReader rdr = cmd.ExecuteReader())
-                {
-                    while (rdr.Read())
+                    // The list is fully read and the reader closed before any deposits, so the same
+                    // connection can run the storage updates.
+                    cmd.CommandText = String.Format("SELECT sID FROM {0}..tLoggedInChars", Program.SQL.FilterDB);
+                    using (SqlDataReader rdr = cmd.ExecuteReader())
                     {
-                        onlines.Add(Convert.ToString(rdr["sID"]));
+                        while (rdr.Read())
+                        {
+                            onlines.Add(Convert.ToString(rdr["sID"]));
+                        }
+                        rdr.Close();
                     }
-                    rdr.Close();
+                    foreach (String sID in onlines)
+                    {
+                        Program.SQL.PutMoneyInStorage(sID, this.MoneyToGive);
+                    }
                 }
-                foreach (String sID in onlines)
+                // The announcement is sent once per run, even when nobody is online.
+                using (Packet p = new Packet(4, 8))
                 {
-                    Program.SQL.PutMoneyInStorage(sID, this.MoneyToGive);
+                    p.PacketWriter.Write((byte)0);
+                    p.PacketWriter.Write("Server");
+                    p.PacketWriter.Write(this.Message);
+                    Program.LocalClient.SendPacket(p);
                 }
             }
-            // The announcement is sent once per run, even when nobody is online.
-            using (Packet p = new Packet(4, 8))
+            catch (Exception ex)
             {
-                p.PacketWriter.Write((byte)0);
-                p.PacketWriter.Write("Server");
-                p.PacketWriter.Write(this.Message);
-                Program.LocalClient.SendPacket(p);
+                Program.SendConsoleText(ConsoleColor.Red, "Timers error - Money giver\n{0}", ex.ToString());
             }
             this.IsDone = true;
         }

@@ -34,6 +34,7 @@ namespace FilterTimers.Timers
                         this.Run();
                 }
             });
+            t.IsBackground = true;
             t.Start();
         }
         /// <summary>

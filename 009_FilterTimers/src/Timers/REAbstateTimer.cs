@@ -30,7 +30,7 @@ namespace FilterTimers.Timers
                     if (IsDone)
                         Run();
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         private Boolean IsDone = true;

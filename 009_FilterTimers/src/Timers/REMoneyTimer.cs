@@ -33,7 +33,7 @@ namespace FilterTimers.Timers
                         if (IsDone)
                             Run();
                     }
-                }).Start();
+                }) { IsBackground = true }.Start();
         }
 
         private void Run()

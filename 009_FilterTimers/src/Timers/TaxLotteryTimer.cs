@@ -32,7 +32,7 @@ namespace FilterTimers.Timers
                     if (IsDone)
                         Run();
                 }
-            }).Start();
+            }) { IsBackground = true }.Start();
         }
 
         private Boolean IsDone = true;
@@ -46,6 +46,10 @@ namespace FilterTimers.Timers
                 if (TaxLottery != 0)
                 {
                     List<String> OnlineCharacters = Program.SQL.GetOnlinesIDs();
+                    // The pot is wiped before any share is paid, so a failure part way through
+                    // can never pay the same pot twice. With nobody online the pick below throws
+                    // and the pot is kept for the next run.
+                    if (OnlineCharacters.Count > 0) { Program.SQL.WipetTaxLottery(); }
                     Random XRan = new Random();
                     // Picks are drawn with replacement, so one character can win several shares.
                     for (Int32 i = 0; i < WinningPlayerMaximum; i++)
@@ -78,10 +82,6 @@ namespace FilterTimers.Timers
                             Program.LocalClient.SendPacket(MessageA);
                         }
                     }
-                    // This runs only after every share has been paid. If any step throws, the pot
-                    // is kept, but shares already paid stay paid, so the next run pays out the
-                    // full pot again.
-                    Program.SQL.WipetTaxLottery();
                     OnlineCharacters.Clear();
                 }
             }
