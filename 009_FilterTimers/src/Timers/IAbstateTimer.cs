@@ -64,7 +64,8 @@ namespace FilterTimers.Timers
                             // abstate, the stronger of the two is kept.
                             if (Convert.ToString(Row.ItemArray[1]) == "-")
                             {
-                                GivenAbstates[Convert.ToString(ItemAbstateVIEWRow.ItemArray[1])] = Math.Max(GivenAbstates.ContainsKey(Convert.ToString(ItemAbstateVIEWRow.ItemArray[1])) ? GivenAbstates[Convert.ToString(ItemAbstateVIEWRow.ItemArray[1])] : (Byte)0, Convert.ToByte(Row.ItemArray[3]));
+                                String Abstate = Convert.ToString(ItemAbstateVIEWRow.ItemArray[1]);
+                                GivenAbstates[Abstate] = Math.Max(GivenAbstates.ContainsKey(Abstate) ? GivenAbstates[Abstate] : (Byte)0, Convert.ToByte(Row.ItemArray[3]));
                             }
                             else
                             {
