@@ -92,5 +92,18 @@ namespace FilterTests
 
             Assert.True(Suite.WaitFor(() => Output.With("first party row").Count == 1));
         }
+
+        [Fact]
+        public void AFailedScanIsReportedAndPollingGoesOn()
+        {
+            Start();
+            string FilterDB = Program.Auth.ConfigValues["FilterDB"];
+            Program.Auth.ConfigValues["FilterDB"] = "NoSuchDB";
+            Assert.True(Suite.WaitFor(() => Output.With("Chat scan failed").Count > 0));
+            Program.Auth.ConfigValues["FilterDB"] = FilterDB;
+            Say("tRoar", "Alice", "said after a failed scan");
+
+            Assert.True(Suite.WaitFor(() => Output.With("said after a failed scan").Count == 1));
+        }
     }
 }

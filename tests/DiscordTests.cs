@@ -76,6 +76,8 @@ namespace FilterTests
         [InlineData("admin", "&DS Nobody 1", "'Nobody' does not appear to be in the database.")]
         [InlineData("admin", "&DS Skilled 9999", "'Skilled' does not appear to have a skill with the ID '9999'.")]
         [InlineData("admin", "&DS Skilled 1 maybe", "The value you entered for 'DisconnectPlayer' is not a valid Boolean.")]
+        [InlineData("admin", "&DS Skilled abc", "'Skilled' does not appear to have a skill with the ID 'abc'.")]
+        [InlineData("admin", "&DS Skilled abc true", "'Skilled' does not appear to have a skill with the ID 'abc'.")]
         [InlineData("other", "&DP Alice", "Sorry you are not authorized to use any of my private commands.")]
         [InlineData("admin", "hello", "Sorry I have no idea what to do with what you have asked me.")]
         [InlineData("bot", "&DP Alice", null)]
@@ -99,8 +101,11 @@ namespace FilterTests
             try
             {
                 await Bot.ConnectAsync();
+                await Bot.ConnectAsync(); // a reconnect fires Ready again
                 string Stats = $"{Program.Auth.ConfigValues["ServerName"]} stats || {Suite.Sql("SELECT COUNT(*) FROM Filter..tLoggedInChars")} Online || {Suite.Sql("SELECT COUNT(*) FROM Account..tUser")} Accounts || {Suite.Sql("SELECT COUNT(*) FROM Character..tCharacter")} Characters || {Suite.Sql("SELECT COUNT(*) FROM Character..tGuild")} Guilds";
                 Assert.True(Suite.WaitFor(() => Screen.ToString().Contains($"[Discord #general] Topic: {Stats}") && Screen.ToString().Contains($"[Discord #stats] Topic: {Stats}")));
+                System.Threading.Thread.Sleep(1000);
+                Assert.Equal(2, Screen.ToString().Split(new[] { "[Discord #general] Topic:" }, StringSplitOptions.None).Length);
             }
             finally
             {

@@ -76,6 +76,13 @@ namespace FilterTests
             Assert.False(Box("bItem").Checked);
             Assert.True(Stored("bTp"));
             Assert.False(Stored("bCanTrade"));
+
+            // A character without a row shows no flags, not the previous character's.
+            Suite.Sql("INSERT INTO Character..tCharacter (sID) VALUES (@sID)", "@sID", sID + "R");
+            Name.Text = sID + "R";
+            Assert.False(Box("bSendAdmin").Checked);
+            Assert.False(Box("bTp").Checked);
+            Assert.False(Box("bCanStorage").Checked);
         }
 
         [Fact]

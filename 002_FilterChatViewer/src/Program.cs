@@ -107,6 +107,8 @@ namespace FilterChatViewer
             // overlapping the next tick's scan.
             ChatViewTimer.Stop();
             string[] Tables = { "tGuild", "tAcademy", "tParty", "tWhisper", "tNormal", "tShout", "tRoar" };
+            try
+            {
             for (byte i = 0; i < 7; i++)
             {
                 string TableName = Tables[i];
@@ -183,6 +185,14 @@ namespace FilterChatViewer
                     // Saving LastID makes the next tick resume after that nID.
                     TablenIDs[i] = LastID;
                 }
+            }
+            }
+            catch (Exception Ex)
+            {
+                // A failed scan (a lost connection, an SQL error) is reported, and the timer is
+                // started again below so that polling goes on.
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.WriteLine("[{0}] :: Chat scan failed: {1}", DateTime.Now.ToString("HH:mm:ss"), Ex.Message);
             }
             ChatViewTimer.Start();
         }

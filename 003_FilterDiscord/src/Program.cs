@@ -24,6 +24,7 @@ namespace FilterDiscord
         public static LocalClient LocalClient;
         public static LocalHandlerLoader LocalHandlers;
         private static string CommandPrefix = "&";
+        private static bool StatsLoopStarted;
 
         static void Main()
         {
@@ -94,6 +95,9 @@ namespace FilterDiscord
         }
         private static async Task DClient_Ready(ReadyEventArgs Args)
         {
+            if (StatsLoopStarted) //Ready fires again on every reconnect: the stats loop is started once.
+                return;
+            StatsLoopStarted = true;
             Thread NewThread = new Thread(new ThreadStart(async delegate
             {
                 while (true) //Updates the channel topics with the server stats

@@ -35,8 +35,8 @@ namespace FilterGameLogMonitor
         static long nLogNo;
         /// <summary>
         /// Set false at the start of Run and true at its end, so the poll loop skips a tick while a
-        /// pass is still running. If Run throws outside the per-row catch, it stays false, and
-        /// every later tick does nothing.
+        /// pass is still running. If Run throws outside the per-row catch, the poll loop sets it
+        /// true again.
         /// </summary>
         static bool IsDone = true;
 
@@ -56,9 +56,14 @@ namespace FilterGameLogMonitor
                     if (IsDone)
                     {
                         // An exception escaping Run (connection loss, SQL error, a bad reader
-                        // cast) is not caught here. It ends this thread, and Main keeps waiting on
-                        // ReadLine with no more output.
-                        Run();
+                        // cast) is printed here, and the next pass runs as usual.
+                        try { Run(); }
+                        catch (Exception Ex)
+                        {
+                            IsDone = true;
+                            Console.ForegroundColor = ConsoleColor.Red;
+                            Console.WriteLine("[{0}] :: Log pass failed: {1}", DateTime.Now.ToString("MM/dd/yyyy || HH:mm"), Ex.Message);
+                        }
                     }
 
                     // Sleep for 5 seconds.
@@ -231,9 +236,9 @@ namespace FilterGameLogMonitor
                         {
                             // Every lookup below (IDs, ItemNames, MobNames, SkillNames) uses the
                             // dictionary indexer, so an unknown character number or data-file id
-                            // throws KeyNotFoundException. The empty catch then drops the whole
-                            // line silently. A missing name never prints as blank; the event just
-                            // vanishes.
+                            // throws KeyNotFoundException. The catch then prints the log number
+                            // and the error in place of the line; a missing name never prints as
+                            // blank.
                             switch (Convert.ToInt32(reader["nType"]))
                             {
                                 case 10: // Login
@@ -540,10 +545,15 @@ namespace FilterGameLogMonitor
                                     }
                             }
                         }
-                        catch { }
+                        catch (Exception Ex)
+                        {
+                            Console.ForegroundColor = ConsoleColor.Red;
+                            Console.WriteLine("[{0}] :: Log {1} could not be shown: {2}", DateTime.Now.ToString("MM/dd/yyyy || HH:mm"), reader["nLogNo"], Ex.Message);
+                        }
 
-                        // Update log number for optimization.
-                        nLogNo = Convert.ToInt64(reader["nLogNo"]);
+                        // Update log number for optimization; rows may come in any order, so the
+                        // highest one read is kept.
+                        nLogNo = Math.Max(nLogNo, Convert.ToInt64(reader["nLogNo"]));
                     }
                 }
             }

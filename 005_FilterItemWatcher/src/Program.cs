@@ -159,9 +159,10 @@ namespace FilterItemWatcher
                     }
                 }
             }
-            catch
+            catch (Exception Ex)
             {
-
+                Console.ForegroundColor = ConsoleColor.Red;
+                Console.WriteLine("[{0}] :: Checker pass failed: {1}", DateTime.Now.ToString("HH:mm:ss"), Ex.Message);
             }
 
             CheckerIsDone = true;

@@ -42,8 +42,8 @@ namespace FilterPermissionsEditor
                 if(nCharNo != 0) {
                     Command.CommandText = String.Format("SELECT TOP 1 * FROM {0}..tPermissions WHERE nCharNo = '{1}'", Program.Auth.ConfigValues["FilterDB"], nCharNo);
                     using(SqlDataReader Reader = Command.ExecuteReader()) {
-                        // With no permissions row, every box keeps what it showed for the previous
-                        // name.
+                        // With no permissions row, every box is cleared: no row means no flags, as
+                        // Database.HasPermission reads it.
                         if (Reader.Read()) {
                         // Each assignment that changes a box raises CheckedChanged, so loading a
                         // character runs Object_CheckedChanged and writes the loaded value
@@ -85,6 +85,10 @@ namespace FilterPermissionsEditor
                         this.bMigrateZone.Checked = Convert.ToBoolean(Reader["bMigrateZone"]);
                         this.bOtherCommands.Checked = Convert.ToBoolean(Reader["bOtherCommands"]);
                         }
+                        else
+                            foreach (Control Box in this.Controls)
+                                if (Box is CheckBox)
+                                    ((CheckBox)Box).Checked = false;
                     }
                 }
             }

@@ -20,7 +20,7 @@ namespace FilterDiscord.Commands
                 else
                 {
                     int nCharNo = Program.SQL.GetnCharNoFromsID(MessageSplit[1]);
-                    if (!Program.SQL.HasSkill(nCharNo, Convert.ToInt32(MessageSplit[2])))
+                    if (!int.TryParse(MessageSplit[2], out int SkillID) || !Program.SQL.HasSkill(nCharNo, SkillID))
                         await Args.Channel.SendMessageAsync($"'{MessageSplit[1]}' does not appear to have a skill with the ID '{MessageSplit[2]}'.");
                     else
                     {
@@ -49,7 +49,7 @@ namespace FilterDiscord.Commands
                     else
                     {
                         int nCharNo = Program.SQL.GetnCharNoFromsID(MessageSplit[1]);
-                        if (!Program.SQL.HasSkill(nCharNo, Convert.ToInt32(MessageSplit[2])))
+                        if (!int.TryParse(MessageSplit[2], out int SkillID) || !Program.SQL.HasSkill(nCharNo, SkillID))
                             await Args.Channel.SendMessageAsync($"'{MessageSplit[1]}' does not appear to have a skill with the ID '{MessageSplit[2]}'.");
                         else
                         {
