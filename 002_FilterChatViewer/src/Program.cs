@@ -109,83 +109,83 @@ namespace FilterChatViewer
             string[] Tables = { "tGuild", "tAcademy", "tParty", "tWhisper", "tNormal", "tShout", "tRoar" };
             try
             {
-            for (byte i = 0; i < 7; i++)
-            {
-                string TableName = Tables[i];
-
-                if (!SQL.TableEmpty(Auth.ConfigValues["FilterDB"], TableName))
+                for (byte i = 0; i < 7; i++)
                 {
-                    long LastID = Convert.ToInt64(SQL.GetValue(Auth.ConfigValues["FilterDB"], TableName, "nID", true));
+                    string TableName = Tables[i];
 
-                    using (var Command = SQL.Connection.CreateCommand())
+                    if (!SQL.TableEmpty(Auth.ConfigValues["FilterDB"], TableName))
                     {
-                        // The range starts after the stored value and includes LastID: with a
-                        // stored value of 10 and LastID 13, nIDs 11, 12 and 13 are read this tick.
-                        for (long tChatnID = TablenIDs[i] + 1; tChatnID <= LastID; tChatnID++)
+                        long LastID = Convert.ToInt64(SQL.GetValue(Auth.ConfigValues["FilterDB"], TableName, "nID", true));
+
+                        using (var Command = SQL.Connection.CreateCommand())
                         {
-                            // Each query asks for one nID, so a missing ID in the sequence just
-                            // yields no row and nothing is printed.
-                            Command.CommandText = string.Format("SELECT * FROM {0}..{1} WHERE nID = @nID ORDER BY nID DESC", Auth.ConfigValues["FilterDB"], TableName);
-                            Command.Parameters.Clear();
-                            Command.Parameters.AddWithValue("@nID", tChatnID);
+                            // The range starts after the stored value and includes LastID: with a
+                            // stored value of 10 and LastID 13, nIDs 11, 12 and 13 are read this tick.
+                            for (long tChatnID = TablenIDs[i] + 1; tChatnID <= LastID; tChatnID++)
+                            {
+                                // Each query asks for one nID, so a missing ID in the sequence just
+                                // yields no row and nothing is printed.
+                                Command.CommandText = string.Format("SELECT * FROM {0}..{1} WHERE nID = @nID ORDER BY nID DESC", Auth.ConfigValues["FilterDB"], TableName);
+                                Command.Parameters.Clear();
+                                Command.Parameters.AddWithValue("@nID", tChatnID);
 
-                            // The colour is set before the row is read and stays in effect for
-                            // everything written until the next change.
-                            if (TableName == "tGuild")
-                            {
-                                Console.ForegroundColor = ConsoleColor.Green;
-                            }
-                            else if (TableName == "tAcademy")
-                            {
-                                Console.ForegroundColor = ConsoleColor.Gray;
-                            }
-                            else if (TableName == "tParty")
-                            {
-                                Console.ForegroundColor = ConsoleColor.Blue;
-                            }
-                            else if (TableName == "tWhisper")
-                            {
-                                Console.ForegroundColor = ConsoleColor.Magenta;
-                            }
-                            else if (TableName == "tNormal")
-                            {
-                                Console.ForegroundColor = ConsoleColor.White;
-                            }
-                            else if (TableName == "tShout")
-                            {
-                                Console.ForegroundColor = ConsoleColor.Yellow;
-                            }
-                            else if (TableName == "tRoar")
-                            {
-                                Console.ForegroundColor = ConsoleColor.Cyan;
-                            }
-
-                            using (var Reader = Command.ExecuteReader())
-                            {
-                                if (Reader.Read())
+                                // The colour is set before the row is read and stays in effect for
+                                // everything written until the next change.
+                                if (TableName == "tGuild")
                                 {
-                                    // Whisper rows also have a receiver, so they print sender and
-                                    // receiver instead of the channel name.
-                                    if (TableName != "tWhisper")
-                                    {
-                                        // TrimStart('t') turns the table name into the channel
-                                        // label, for example "tShout" into "Shout".
-                                        Console.WriteLine("{0} || {1} || {2}: {3}", Convert.ToDateTime(Reader["dDate"]).ToString("HH:mm:ss"), TableName.TrimStart('t'), Reader["sID"], Reader["sMessage"]);
-                                    }
-                                    else
-                                    {
-                                        Console.WriteLine("{0} || {1} -> {2}: {3}", Convert.ToDateTime(Reader["dDate"]).ToString("HH:mm:ss"), Reader["sID"], Reader["sIDReceive"], Reader["sMessage"]);
-                                    }
+                                    Console.ForegroundColor = ConsoleColor.Green;
                                 }
-                                Reader.Close();
+                                else if (TableName == "tAcademy")
+                                {
+                                    Console.ForegroundColor = ConsoleColor.Gray;
+                                }
+                                else if (TableName == "tParty")
+                                {
+                                    Console.ForegroundColor = ConsoleColor.Blue;
+                                }
+                                else if (TableName == "tWhisper")
+                                {
+                                    Console.ForegroundColor = ConsoleColor.Magenta;
+                                }
+                                else if (TableName == "tNormal")
+                                {
+                                    Console.ForegroundColor = ConsoleColor.White;
+                                }
+                                else if (TableName == "tShout")
+                                {
+                                    Console.ForegroundColor = ConsoleColor.Yellow;
+                                }
+                                else if (TableName == "tRoar")
+                                {
+                                    Console.ForegroundColor = ConsoleColor.Cyan;
+                                }
+
+                                using (var Reader = Command.ExecuteReader())
+                                {
+                                    if (Reader.Read())
+                                    {
+                                        // Whisper rows also have a receiver, so they print sender and
+                                        // receiver instead of the channel name.
+                                        if (TableName != "tWhisper")
+                                        {
+                                            // TrimStart('t') turns the table name into the channel
+                                            // label, for example "tShout" into "Shout".
+                                            Console.WriteLine("{0} || {1} || {2}: {3}", Convert.ToDateTime(Reader["dDate"]).ToString("HH:mm:ss"), TableName.TrimStart('t'), Reader["sID"], Reader["sMessage"]);
+                                        }
+                                        else
+                                        {
+                                            Console.WriteLine("{0} || {1} -> {2}: {3}", Convert.ToDateTime(Reader["dDate"]).ToString("HH:mm:ss"), Reader["sID"], Reader["sIDReceive"], Reader["sMessage"]);
+                                        }
+                                    }
+                                    Reader.Close();
+                                }
                             }
                         }
-                    }
 
-                    // Saving LastID makes the next tick resume after that nID.
-                    TablenIDs[i] = LastID;
+                        // Saving LastID makes the next tick resume after that nID.
+                        TablenIDs[i] = LastID;
+                    }
                 }
-            }
             }
             catch (Exception Ex)
             {
