@@ -98,7 +98,7 @@ namespace FilterDiscord
             if (StatsLoopStarted) //Ready fires again on every reconnect: the stats loop is started once.
                 return;
             StatsLoopStarted = true;
-            Thread NewThread = new Thread(new ThreadStart(async delegate
+            Thread StatsThread = new Thread(new ThreadStart(async delegate
             {
                 while (true) //Updates the channel topics with the server stats
                 {
@@ -123,7 +123,7 @@ namespace FilterDiscord
                     Thread.Sleep(20000); //Refresh every 20 seconds
                 }
             }));
-            NewThread.Start();
+            StatsThread.Start();
         }
     }
 }
