@@ -189,18 +189,18 @@ namespace FilterGameLogMonitor
             IsDone = false;
             
             // Create SQL command.
-            using (SqlCommand cmd1 = SQL.Connection.CreateCommand())
+            using (SqlCommand Command = SQL.Connection.CreateCommand())
             {
                 // Character IDs.
                 Dictionary<int, string> IDs = new Dictionary<int, string>();
 
                 // Get character IDs.
-                cmd1.CommandText = string.Format("SELECT nCharNo, sID FROM {0}..tCharacter",
+                Command.CommandText = string.Format("SELECT nCharNo, sID FROM {0}..tCharacter",
                                                     Program.Auth.ConfigValues["CharacterDB"]);
                 // The full character table is reloaded on every poll so that characters created
                 // since the last pass resolve to a name. When nCharNo repeats, the first sID read
                 // wins.
-                using (SqlDataReader reader = cmd1.ExecuteReader())
+                using (SqlDataReader reader = Command.ExecuteReader())
                 {
                     // While readable.
                     while (reader.Read())
@@ -218,15 +218,15 @@ namespace FilterGameLogMonitor
                 }
 
                 // Retrieve game logs.
-                cmd1.CommandText = string.Format("SELECT * FROM {0}..tGameLog WHERE nLogNo > @nLogNo",
+                Command.CommandText = string.Format("SELECT * FROM {0}..tGameLog WHERE nLogNo > @nLogNo",
                                                     Program.Auth.ConfigValues["GameLogDB"]);
                 // AddWithValue is called on the same command that ran the tCharacter query, and
-                // Parameters is never cleared. Reusing cmd1 for a third query that adds @nLogNo
+                // Parameters is never cleared. Reusing Command for a third query that adds @nLogNo
                 // again would fail with a duplicate parameter name.
-                cmd1.Parameters.AddWithValue("@nLogNo", nLogNo);
+                Command.Parameters.AddWithValue("@nLogNo", nLogNo);
                 // Rows are printed as they stream in, so a pass with many new rows holds the
                 // reader open until all of them are written.
-                using (SqlDataReader reader = cmd1.ExecuteReader())
+                using (SqlDataReader reader = Command.ExecuteReader())
                 {
                     // While readable.
                     while (reader.Read())
