@@ -80,24 +80,24 @@ namespace FilterItemWatcher
                         while (Reader.Read())
                             UserNames.Add(Convert.ToInt32(Reader["nCharNo"]), Convert.ToString(Reader["sID"]));
 
-                    string nItemIDs = "WHERE ";
+                    string ItemIDFilter = "WHERE ";
 
                     foreach (ushort ID in ItemIDs)
-                        nItemIDs += string.Format("nItemID = '{0}' OR ", ID);
+                        ItemIDFilter += string.Format("nItemID = '{0}' OR ", ID);
 
                     // TrimEnd strips any trailing ' ', 'O' or 'R' characters, not the literal " OR
                     // ", so it removes the last separator. With an empty ItemIDs.txt, only "WHERE"
                     // is left and the query fails inside the catch.
-                    nItemIDs = nItemIDs.TrimEnd(" OR ".ToCharArray());
+                    ItemIDFilter = ItemIDFilter.TrimEnd(" OR ".ToCharArray());
 
-                    Command.CommandText = string.Format("SELECT nItemKey, nOwner, nItemID, dDate FROM {0}..tItem {1}", Auth.ConfigValues["CharacterDB"], nItemIDs);
+                    Command.CommandText = string.Format("SELECT nItemKey, nOwner, nItemID, dDate FROM {0}..tItem {1}", Auth.ConfigValues["CharacterDB"], ItemIDFilter);
 
                     using (SqlDataReader Reader = Command.ExecuteReader())
                         while (Reader.Read())
                         {
                             // Only keys not already tracked are added, so an item's owner and item
                             // ID are the ones seen when it first appeared.
-                            Item ExistingItem = ExistingItems.Where(nItemKey => nItemKey.nItemKey == Convert.ToUInt64(Reader["nItemKey"])).FirstOrDefault();
+                            Item ExistingItem = ExistingItems.Where(TrackedItem => TrackedItem.nItemKey == Convert.ToUInt64(Reader["nItemKey"])).FirstOrDefault();
 
                             if (ExistingItem == null)
                             {
