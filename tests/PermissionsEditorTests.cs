@@ -40,7 +40,7 @@ namespace FilterTests
 
         private TextBox Name
         {
-            get { return (TextBox)Editor.Controls["Value"]; }
+            get { return (TextBox)Editor.Controls["CharacterName"]; }
         }
 
         private CheckBox Box(string Column)
@@ -58,7 +58,7 @@ namespace FilterTests
         {
             Assert.True(Editor.Visible);
             Assert.NotNull(Editor.Icon);
-            Assert.IsType<TextBox>(Editor.Controls["Value"]);
+            Assert.IsType<TextBox>(Editor.Controls["CharacterName"]);
             Assert.Equal(36, Editor.Controls.OfType<CheckBox>().Count());
         }
 

@@ -33,7 +33,7 @@ namespace FilterPermissionsEditor
         private void InitializeComponent()
         {
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(Main));
-            this.Value = new System.Windows.Forms.TextBox();
+            this.CharacterName = new System.Windows.Forms.TextBox();
             this.bBypassChecks = new System.Windows.Forms.CheckBox();
             this.bSendAdmin = new System.Windows.Forms.CheckBox();
             this.bSendWorldMessages = new System.Windows.Forms.CheckBox();
@@ -72,16 +72,16 @@ namespace FilterPermissionsEditor
             this.bRunCommand = new System.Windows.Forms.CheckBox();
             this.SuspendLayout();
             // 
-            // Value
+            // CharacterName
             // 
-            this.Value.Dock = System.Windows.Forms.DockStyle.Top;
-            this.Value.Location = new System.Drawing.Point(0, 0);
-            this.Value.Name = "Value";
-            this.Value.Size = new System.Drawing.Size(472, 20);
-            this.Value.TabIndex = 1;
-            this.Value.Text = " ";
-            this.Value.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
-            this.Value.TextChanged += new System.EventHandler(this.Value_TextChanged);
+            this.CharacterName.Dock = System.Windows.Forms.DockStyle.Top;
+            this.CharacterName.Location = new System.Drawing.Point(0, 0);
+            this.CharacterName.Name = "CharacterName";
+            this.CharacterName.Size = new System.Drawing.Size(472, 20);
+            this.CharacterName.TabIndex = 1;
+            this.CharacterName.Text = " ";
+            this.CharacterName.TextAlign = System.Windows.Forms.HorizontalAlignment.Center;
+            this.CharacterName.TextChanged += new System.EventHandler(this.CharacterName_TextChanged);
             // 
             // bBypassChecks
             // 
@@ -520,7 +520,7 @@ namespace FilterPermissionsEditor
             this.Controls.Add(this.bSendWorldMessages);
             this.Controls.Add(this.bSendAdmin);
             this.Controls.Add(this.bBypassChecks);
-            this.Controls.Add(this.Value);
+            this.Controls.Add(this.CharacterName);
             this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
             this.Icon = ((System.Drawing.Icon)(resources.GetObject("$this.Icon")));
             this.Name = "Main";
@@ -533,7 +533,7 @@ namespace FilterPermissionsEditor
 
         #endregion
 
-        private TextBox Value;
+        private TextBox CharacterName;
         private CheckBox bBypassChecks;
         private CheckBox bSendAdmin;
         private CheckBox bSendWorldMessages;

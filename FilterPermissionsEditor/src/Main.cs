@@ -28,14 +28,14 @@ namespace FilterPermissionsEditor
             // BaseDirectory ends with a separator. For example, C:\Tools\ plus
             // FilterPermissionsEditor.exe gives C:\Tools\FilterPermissionsEditorCrash.txt. Each
             // crash overwrites the file.
-            System.IO.File.WriteAllLines(String.Format(@"{0}{1}Crash.txt", AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName.Replace(".exe", "")), new string[] { ((Exception)Args.ExceptionObject).ToString() });
+            System.IO.File.WriteAllLines(String.Format(@"{0}{1}Crash.txt", AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName.Replace(".exe", "")), new string[] { Args.ExceptionObject.ToString() });
         }
 
-        private void Value_TextChanged(object Sender, EventArgs Args)
+        private void CharacterName_TextChanged(object Sender, EventArgs Args)
         {
             using (SqlCommand Command = Program.SQL.Connection.CreateCommand()) {
                 Command.CommandText = String.Format("SELECT TOP 1 nCharNo FROM {0}..tCharacter WHERE sID = @sID", Program.Auth.ConfigValues["CharacterDB"]);
-                Command.Parameters.AddWithValue("@sID", Value.Text);
+                Command.Parameters.AddWithValue("@sID", CharacterName.Text);
                 int nCharNo = Convert.ToInt32(Command.ExecuteScalar());
                 // ExecuteScalar gives null when no name matches, and Convert.ToInt32(null) is 0,
                 // so 0 means "no such character".
@@ -97,20 +97,20 @@ namespace FilterPermissionsEditor
         private void Object_CheckedChanged(object Sender, EventArgs Args)
         {
             // Only checkboxes are wired to this handler, so the cast holds.
-            CheckBox obj = (CheckBox)Sender;
+            CheckBox Box = (CheckBox)Sender;
             using (SqlCommand Command = Program.SQL.Connection.CreateCommand())
             {
                 // The character is looked up again from the current text, so the write goes to
                 // whoever is named now.
                 Command.CommandText = String.Format("SELECT TOP 1 nCharNo FROM {0}..tCharacter WHERE sID = @sID", Program.Auth.ConfigValues["CharacterDB"]);
-                Command.Parameters.AddWithValue("@sID", Value.Text);
+                Command.Parameters.AddWithValue("@sID", CharacterName.Text);
                 int nCharNo = Convert.ToInt32(Command.ExecuteScalar());
                 if (nCharNo != 0)
                 {
                     // The column is the checkbox's Name, so every checkbox Name must match a
                     // tPermissions column exactly. The bool is written as 'True' or 'False', which
                     // SQL Server converts to a bit.
-                    Command.CommandText = String.Format("UPDATE {0}..tPermissions SET {1} = '{2}' WHERE nCharNo = '{3}'", Program.Auth.ConfigValues["FilterDB"], obj.Name, obj.Checked, nCharNo);
+                    Command.CommandText = String.Format("UPDATE {0}..tPermissions SET {1} = '{2}' WHERE nCharNo = '{3}'", Program.Auth.ConfigValues["FilterDB"], Box.Name, Box.Checked, nCharNo);
                     Command.ExecuteNonQuery();
                 }
             }
