@@ -92,7 +92,7 @@ namespace FilterPermissionsEditor
             this.bBypassChecks.TabIndex = 2;
             this.bBypassChecks.Text = "Bypass Checks";
             this.bBypassChecks.UseVisualStyleBackColor = true;
-            this.bBypassChecks.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bBypassChecks.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bSendAdmin
             // 
@@ -103,7 +103,7 @@ namespace FilterPermissionsEditor
             this.bSendAdmin.TabIndex = 3;
             this.bSendAdmin.Text = "Send Admin";
             this.bSendAdmin.UseVisualStyleBackColor = true;
-            this.bSendAdmin.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bSendAdmin.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bSendWorldMessages
             // 
@@ -114,7 +114,7 @@ namespace FilterPermissionsEditor
             this.bSendWorldMessages.TabIndex = 4;
             this.bSendWorldMessages.Text = "Send World Messages";
             this.bSendWorldMessages.UseVisualStyleBackColor = true;
-            this.bSendWorldMessages.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bSendWorldMessages.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bCanTrade
             // 
@@ -125,7 +125,7 @@ namespace FilterPermissionsEditor
             this.bCanTrade.TabIndex = 5;
             this.bCanTrade.Text = "Can Trade";
             this.bCanTrade.UseVisualStyleBackColor = true;
-            this.bCanTrade.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bCanTrade.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bCanStorage
             // 
@@ -136,7 +136,7 @@ namespace FilterPermissionsEditor
             this.bCanStorage.TabIndex = 6;
             this.bCanStorage.Text = "Can Storage";
             this.bCanStorage.UseVisualStyleBackColor = true;
-            this.bCanStorage.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bCanStorage.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bCanGuildStorage
             // 
@@ -147,7 +147,7 @@ namespace FilterPermissionsEditor
             this.bCanGuildStorage.TabIndex = 7;
             this.bCanGuildStorage.Text = "Can Guild Storage";
             this.bCanGuildStorage.UseVisualStyleBackColor = true;
-            this.bCanGuildStorage.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bCanGuildStorage.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bCanPickup
             // 
@@ -158,7 +158,7 @@ namespace FilterPermissionsEditor
             this.bCanPickup.TabIndex = 8;
             this.bCanPickup.Text = "Can Pickup";
             this.bCanPickup.UseVisualStyleBackColor = true;
-            this.bCanPickup.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bCanPickup.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bCanVend
             // 
@@ -169,7 +169,7 @@ namespace FilterPermissionsEditor
             this.bCanVend.TabIndex = 9;
             this.bCanVend.Text = "Can Vend";
             this.bCanVend.UseVisualStyleBackColor = true;
-            this.bCanVend.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bCanVend.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bCanDrop
             // 
@@ -180,7 +180,7 @@ namespace FilterPermissionsEditor
             this.bCanDrop.TabIndex = 10;
             this.bCanDrop.Text = "Can Drop";
             this.bCanDrop.UseVisualStyleBackColor = true;
-            this.bCanDrop.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bCanDrop.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bSpawnMobMulti
             // 
@@ -191,7 +191,7 @@ namespace FilterPermissionsEditor
             this.bSpawnMobMulti.TabIndex = 19;
             this.bSpawnMobMulti.Text = "Spawnmobmulti Command";
             this.bSpawnMobMulti.UseVisualStyleBackColor = true;
-            this.bSpawnMobMulti.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bSpawnMobMulti.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bSpawnMob
             // 
@@ -202,7 +202,7 @@ namespace FilterPermissionsEditor
             this.bSpawnMob.TabIndex = 18;
             this.bSpawnMob.Text = "Spawnmob Command";
             this.bSpawnMob.UseVisualStyleBackColor = true;
-            this.bSpawnMob.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bSpawnMob.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bPortableNPC
             // 
@@ -213,7 +213,7 @@ namespace FilterPermissionsEditor
             this.bPortableNPC.TabIndex = 17;
             this.bPortableNPC.Text = "PortableNPC Command";
             this.bPortableNPC.UseVisualStyleBackColor = true;
-            this.bPortableNPC.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bPortableNPC.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bPortalNPC
             // 
@@ -224,7 +224,7 @@ namespace FilterPermissionsEditor
             this.bPortalNPC.TabIndex = 16;
             this.bPortalNPC.Text = "PortalNPC Command";
             this.bPortalNPC.UseVisualStyleBackColor = true;
-            this.bPortalNPC.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bPortalNPC.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bDivorce
             // 
@@ -235,7 +235,7 @@ namespace FilterPermissionsEditor
             this.bDivorce.TabIndex = 15;
             this.bDivorce.Text = "Divorce Command";
             this.bDivorce.UseVisualStyleBackColor = true;
-            this.bDivorce.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bDivorce.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bLeaveGuild
             // 
@@ -246,7 +246,7 @@ namespace FilterPermissionsEditor
             this.bLeaveGuild.TabIndex = 14;
             this.bLeaveGuild.Text = "Leaveguild Command";
             this.bLeaveGuild.UseVisualStyleBackColor = true;
-            this.bLeaveGuild.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bLeaveGuild.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bHidePlayers
             // 
@@ -257,7 +257,7 @@ namespace FilterPermissionsEditor
             this.bHidePlayers.TabIndex = 13;
             this.bHidePlayers.Text = "Hideplayers Command";
             this.bHidePlayers.UseVisualStyleBackColor = true;
-            this.bHidePlayers.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bHidePlayers.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bTown
             // 
@@ -268,7 +268,7 @@ namespace FilterPermissionsEditor
             this.bTown.TabIndex = 12;
             this.bTown.Text = "Town Command";
             this.bTown.UseVisualStyleBackColor = true;
-            this.bTown.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bTown.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bUnstuck
             // 
@@ -279,7 +279,7 @@ namespace FilterPermissionsEditor
             this.bUnstuck.TabIndex = 11;
             this.bUnstuck.Text = "Unstuck Command";
             this.bUnstuck.UseVisualStyleBackColor = true;
-            this.bUnstuck.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bUnstuck.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bGiveItem
             // 
@@ -290,7 +290,7 @@ namespace FilterPermissionsEditor
             this.bGiveItem.TabIndex = 24;
             this.bGiveItem.Text = "Giveitem Command";
             this.bGiveItem.UseVisualStyleBackColor = true;
-            this.bGiveItem.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bGiveItem.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bItemAll
             // 
@@ -301,7 +301,7 @@ namespace FilterPermissionsEditor
             this.bItemAll.TabIndex = 23;
             this.bItemAll.Text = "Itemall Command";
             this.bItemAll.UseVisualStyleBackColor = true;
-            this.bItemAll.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bItemAll.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bItem
             // 
@@ -312,7 +312,7 @@ namespace FilterPermissionsEditor
             this.bItem.TabIndex = 22;
             this.bItem.Text = "Item Command";
             this.bItem.UseVisualStyleBackColor = true;
-            this.bItem.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bItem.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bSpawnMobPlayer
             // 
@@ -323,7 +323,7 @@ namespace FilterPermissionsEditor
             this.bSpawnMobPlayer.TabIndex = 21;
             this.bSpawnMobPlayer.Text = "Spawnmobplayer Command";
             this.bSpawnMobPlayer.UseVisualStyleBackColor = true;
-            this.bSpawnMobPlayer.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bSpawnMobPlayer.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bSpawnMobAll
             // 
@@ -334,7 +334,7 @@ namespace FilterPermissionsEditor
             this.bSpawnMobAll.TabIndex = 20;
             this.bSpawnMobAll.Text = "Spawnmoball Command";
             this.bSpawnMobAll.UseVisualStyleBackColor = true;
-            this.bSpawnMobAll.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bSpawnMobAll.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bSetLevel
             // 
@@ -345,7 +345,7 @@ namespace FilterPermissionsEditor
             this.bSetLevel.TabIndex = 32;
             this.bSetLevel.Text = "Setlevel Command";
             this.bSetLevel.UseVisualStyleBackColor = true;
-            this.bSetLevel.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bSetLevel.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bDisconnect
             // 
@@ -356,7 +356,7 @@ namespace FilterPermissionsEditor
             this.bDisconnect.TabIndex = 31;
             this.bDisconnect.Text = "Disconnect Command";
             this.bDisconnect.UseVisualStyleBackColor = true;
-            this.bDisconnect.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bDisconnect.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bClearInv
             // 
@@ -367,7 +367,7 @@ namespace FilterPermissionsEditor
             this.bClearInv.TabIndex = 30;
             this.bClearInv.Text = "Clearinv Command";
             this.bClearInv.UseVisualStyleBackColor = true;
-            this.bClearInv.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bClearInv.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bKQReward
             // 
@@ -378,7 +378,7 @@ namespace FilterPermissionsEditor
             this.bKQReward.TabIndex = 29;
             this.bKQReward.Text = "KQReward Command";
             this.bKQReward.UseVisualStyleBackColor = true;
-            this.bKQReward.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bKQReward.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bAbstate
             // 
@@ -389,7 +389,7 @@ namespace FilterPermissionsEditor
             this.bAbstate.TabIndex = 28;
             this.bAbstate.Text = "Abstate Command";
             this.bAbstate.UseVisualStyleBackColor = true;
-            this.bAbstate.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bAbstate.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bMap
             // 
@@ -400,7 +400,7 @@ namespace FilterPermissionsEditor
             this.bMap.TabIndex = 27;
             this.bMap.Text = "Map Command";
             this.bMap.UseVisualStyleBackColor = true;
-            this.bMap.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bMap.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bTpAll
             // 
@@ -411,7 +411,7 @@ namespace FilterPermissionsEditor
             this.bTpAll.TabIndex = 26;
             this.bTpAll.Text = "Tpall Command";
             this.bTpAll.UseVisualStyleBackColor = true;
-            this.bTpAll.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bTpAll.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bTp
             // 
@@ -422,7 +422,7 @@ namespace FilterPermissionsEditor
             this.bTp.TabIndex = 25;
             this.bTp.Text = "Tp Command";
             this.bTp.UseVisualStyleBackColor = true;
-            this.bTp.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bTp.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bOtherCommands
             // 
@@ -433,7 +433,7 @@ namespace FilterPermissionsEditor
             this.bOtherCommands.TabIndex = 37;
             this.bOtherCommands.Text = "Other Commands";
             this.bOtherCommands.UseVisualStyleBackColor = true;
-            this.bOtherCommands.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bOtherCommands.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bMigrateZone
             // 
@@ -444,7 +444,7 @@ namespace FilterPermissionsEditor
             this.bMigrateZone.TabIndex = 36;
             this.bMigrateZone.Text = "Migratezone Command";
             this.bMigrateZone.UseVisualStyleBackColor = true;
-            this.bMigrateZone.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bMigrateZone.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bProduceItems
             // 
@@ -455,7 +455,7 @@ namespace FilterPermissionsEditor
             this.bProduceItems.TabIndex = 35;
             this.bProduceItems.Text = "Produceitems Command";
             this.bProduceItems.UseVisualStyleBackColor = true;
-            this.bProduceItems.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bProduceItems.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bCanWalk
             // 
@@ -466,7 +466,7 @@ namespace FilterPermissionsEditor
             this.bCanWalk.TabIndex = 34;
             this.bCanWalk.Text = "Canwalk Command";
             this.bCanWalk.UseVisualStyleBackColor = true;
-            this.bCanWalk.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bCanWalk.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // bRunCommand
             // 
@@ -477,7 +477,7 @@ namespace FilterPermissionsEditor
             this.bRunCommand.TabIndex = 33;
             this.bRunCommand.Text = "Runcommand Command";
             this.bRunCommand.UseVisualStyleBackColor = true;
-            this.bRunCommand.CheckedChanged += new System.EventHandler(this.Object_CheckedChanged);
+            this.bRunCommand.CheckedChanged += new System.EventHandler(this.Permission_CheckedChanged);
             // 
             // Main
             // 

@@ -46,7 +46,7 @@ namespace FilterPermissionsEditor
                         // Database.HasPermission reads it.
                         if (Reader.Read()) {
                         // Each assignment that changes a box raises CheckedChanged, so loading a
-                        // character runs Object_CheckedChanged and writes the loaded value
+                        // character runs Permission_CheckedChanged and writes the loaded value
                         // straight back.
                         this.bBypassChecks.Checked = Convert.ToBoolean(Reader["bBypassChecks"]);
                         this.bSendAdmin.Checked = Convert.ToBoolean(Reader["bSendAdmin"]);
@@ -94,7 +94,7 @@ namespace FilterPermissionsEditor
             }
         }
 
-        private void Object_CheckedChanged(object Sender, EventArgs Args)
+        private void Permission_CheckedChanged(object Sender, EventArgs Args)
         {
             // Only checkboxes are wired to this handler, so the cast holds.
             CheckBox Box = (CheckBox)Sender;
