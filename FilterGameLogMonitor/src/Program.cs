@@ -139,11 +139,11 @@ namespace FilterGameLogMonitor
             ItemInfo = new SHNFile(string.Format("{0}ItemInfo.shn", Auth.ConfigValues["ServerSHNPath"]), Decryption);
 
             // If it's FlyFF, change encoding, else change to non-asciii latin.
-            if (ItemInfo.Type == SHNFile.SHNTypes.FlyFF) { ItemInfo.SHNEncoding = System.Text.Encoding.ASCII; }
+            if (ItemInfo.Type == SHNType.Legacy) { ItemInfo.SHNEncoding = System.Text.Encoding.ASCII; }
             else { ItemInfo.SHNEncoding = System.Text.Encoding.GetEncoding("ISO-8859-1"); }
 
             // Read SHN into cache.
-            if (ItemInfo.Type != SHNFile.SHNTypes.PangYa) { ItemInfo.Read(); }
+            if (ItemInfo.Type != SHNType.Quest) { ItemInfo.Read(); }
             else { ItemInfo.ReadQuest(); }
 
             // Prevent further changes being made to the dataset.
@@ -153,11 +153,11 @@ namespace FilterGameLogMonitor
             MobInfo = new SHNFile(string.Format("{0}MobInfo.shn", Auth.ConfigValues["ServerSHNPath"]), Decryption);
 
             // If it's FlyFF, change encoding, else change to non-asciii latin.
-            if (MobInfo.Type == SHNFile.SHNTypes.FlyFF) { MobInfo.SHNEncoding = System.Text.Encoding.ASCII; }
+            if (MobInfo.Type == SHNType.Legacy) { MobInfo.SHNEncoding = System.Text.Encoding.ASCII; }
             else { MobInfo.SHNEncoding = System.Text.Encoding.GetEncoding("ISO-8859-1"); }
 
             // Read SHN into cache.
-            if (MobInfo.Type != SHNFile.SHNTypes.PangYa) { MobInfo.Read(); }
+            if (MobInfo.Type != SHNType.Quest) { MobInfo.Read(); }
             else { MobInfo.ReadQuest(); }
 
             // Prevent further changes being made to the dataset.
@@ -167,11 +167,11 @@ namespace FilterGameLogMonitor
             ActiveSkill = new SHNFile(string.Format("{0}ActiveSkill.shn", Auth.ConfigValues["ServerSHNPath"]), Decryption);
 
             // If it's FlyFF, change encoding, else change to non-asciii latin.
-            if (ActiveSkill.Type == SHNFile.SHNTypes.FlyFF) { ActiveSkill.SHNEncoding = System.Text.Encoding.ASCII; }
+            if (ActiveSkill.Type == SHNType.Legacy) { ActiveSkill.SHNEncoding = System.Text.Encoding.ASCII; }
             else { ActiveSkill.SHNEncoding = System.Text.Encoding.GetEncoding("ISO-8859-1"); }
 
             // Read SHN into cache.
-            if (ActiveSkill.Type != SHNFile.SHNTypes.PangYa) { ActiveSkill.Read(); }
+            if (ActiveSkill.Type != SHNType.Quest) { ActiveSkill.Read(); }
             else { ActiveSkill.ReadQuest(); }
 
             // Prevent further changes being made to the dataset.

@@ -8,7 +8,8 @@ using System.Text;
 namespace SHN
 {
     /// <summary>
-    /// Type codes as TokenLoader names them.
+    /// The file's type byte: Legacy tables hold single-byte text and are read with Read(), Quest
+    /// tables are read with ReadQuest().
     /// </summary>
     public class SHNType
     {
@@ -18,24 +19,6 @@ namespace SHN
 
     public class SHNFile
     {
-        /// <summary>
-        /// Type codes as CurrencyLoader names them.
-        /// </summary>
-        public class SHNType
-        {
-            public const byte Player = 0xF7;
-            public const byte Quest = 0xD9;
-        }
-
-        /// <summary>
-        /// Type codes as FilterGameLogMonitor names them.
-        /// </summary>
-        public class SHNTypes
-        {
-            public const byte FlyFF = 0xF7;
-            public const byte PangYa = 0xD9;
-        }
-
         public byte Type;
         public Encoding SHNEncoding = Encoding.GetEncoding("ISO-8859-1");
         public DataTable Table = new DataTable();

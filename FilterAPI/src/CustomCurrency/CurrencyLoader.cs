@@ -17,7 +17,7 @@ namespace FilterAPI.CustomCurrency
         {
             MethodInfo self = CSFile.LoadCode(Auth.ConfigValues["SHNCryptoFile"], "SHN.SHNCrypto", Auth.ConfigValues["SHNCryptoName"]);
             SHNFile shn = new SHNFile(string.Format("{0}Currencys.shn", Auth.ConfigValues["FilterSHNPath"]), self);
-            if (shn.Type == SHNFile.SHNType.Player)
+            if (shn.Type == SHNType.Legacy)
             {
                 shn.SHNEncoding = Encoding.ASCII;
             }
@@ -25,7 +25,7 @@ namespace FilterAPI.CustomCurrency
             {
                 shn.SHNEncoding = Encoding.GetEncoding("ISO-8859-1");
             }
-            if (shn.Type != SHNFile.SHNType.Quest)
+            if (shn.Type != SHNType.Quest)
             {
                 shn.Read();
             }
@@ -59,7 +59,7 @@ namespace FilterAPI.CustomCurrency
             }
 
             SHNFile shnB = new SHNFile(string.Format("{0}CurrencyItems.shn", Auth.ConfigValues["FilterSHNPath"]), self);
-            if (shnB.Type == SHNFile.SHNType.Player)
+            if (shnB.Type == SHNType.Legacy)
             {
                 shnB.SHNEncoding = Encoding.ASCII;
             }
@@ -67,7 +67,7 @@ namespace FilterAPI.CustomCurrency
             {
                 shnB.SHNEncoding = Encoding.GetEncoding("ISO-8859-1");
             }
-            if (shnB.Type != SHNFile.SHNType.Quest)
+            if (shnB.Type != SHNType.Quest)
             {
                 shnB.Read();
             }

@@ -16,7 +16,7 @@ namespace FilterAPI.Portals
         {
             MethodInfo self = CSFile.LoadCode(Auth.ConfigValues["SHNCryptoFile"], "SHN.SHNCrypto", Auth.ConfigValues["SHNCryptoName"]);
             SHNFile shn = new SHNFile(string.Format("{0}MultiPortals.shn", Auth.ConfigValues["FilterSHNPath"]), self);
-            if (shn.Type == SHNFile.SHNType.Player)
+            if (shn.Type == SHNType.Legacy)
             {
                 shn.SHNEncoding = Encoding.ASCII;
             }
@@ -24,7 +24,7 @@ namespace FilterAPI.Portals
             {
                 shn.SHNEncoding = Encoding.GetEncoding("ISO-8859-1");
             }
-            if (shn.Type != SHNFile.SHNType.Quest)
+            if (shn.Type != SHNType.Quest)
             {
                 shn.Read();
             }
