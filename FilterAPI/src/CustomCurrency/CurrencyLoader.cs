@@ -15,26 +15,26 @@ namespace FilterAPI.CustomCurrency
 
         public CurrencyLoader(Authentication Auth)
         {
-            MethodInfo self = CSFile.LoadCode(Auth.ConfigValues["SHNCryptoFile"], "SHN.SHNCrypto", Auth.ConfigValues["SHNCryptoName"]);
-            SHNFile shn = new SHNFile(string.Format("{0}Currencys.shn", Auth.ConfigValues["FilterSHNPath"]), self);
-            if (shn.Type == SHNType.Legacy)
+            MethodInfo ShineCrypto = CSFile.LoadCode(Auth.ConfigValues["SHNCryptoFile"], "SHN.SHNCrypto", Auth.ConfigValues["SHNCryptoName"]);
+            SHNFile CurrencyFile = new SHNFile(string.Format("{0}Currencys.shn", Auth.ConfigValues["FilterSHNPath"]), ShineCrypto);
+            if (CurrencyFile.Type == SHNType.Legacy)
             {
-                shn.SHNEncoding = Encoding.ASCII;
+                CurrencyFile.SHNEncoding = Encoding.ASCII;
             }
             else
             {
-                shn.SHNEncoding = Encoding.GetEncoding("ISO-8859-1");
+                CurrencyFile.SHNEncoding = Encoding.GetEncoding("ISO-8859-1");
             }
-            if (shn.Type != SHNType.Quest)
+            if (CurrencyFile.Type != SHNType.Quest)
             {
-                shn.Read();
+                CurrencyFile.Read();
             }
             else
             {
-                shn.ReadQuest();
+                CurrencyFile.ReadQuest();
             }
-            shn.DisallowRowChanges();
-            foreach (DataRow Dr in shn.Table.Rows)
+            CurrencyFile.DisallowRowChanges();
+            foreach (DataRow Dr in CurrencyFile.Table.Rows)
             {
                 Currency NewCurrency = new Currency
                 {
@@ -58,25 +58,25 @@ namespace FilterAPI.CustomCurrency
                 Currencies.Add(NewCurrency);
             }
 
-            SHNFile shnB = new SHNFile(string.Format("{0}CurrencyItems.shn", Auth.ConfigValues["FilterSHNPath"]), self);
-            if (shnB.Type == SHNType.Legacy)
+            SHNFile CurrencyItemFile = new SHNFile(string.Format("{0}CurrencyItems.shn", Auth.ConfigValues["FilterSHNPath"]), ShineCrypto);
+            if (CurrencyItemFile.Type == SHNType.Legacy)
             {
-                shnB.SHNEncoding = Encoding.ASCII;
+                CurrencyItemFile.SHNEncoding = Encoding.ASCII;
             }
             else
             {
-                shnB.SHNEncoding = Encoding.GetEncoding("ISO-8859-1");
+                CurrencyItemFile.SHNEncoding = Encoding.GetEncoding("ISO-8859-1");
             }
-            if (shnB.Type != SHNType.Quest)
+            if (CurrencyItemFile.Type != SHNType.Quest)
             {
-                shnB.Read();
+                CurrencyItemFile.Read();
             }
             else
             {
-                shnB.ReadQuest();
+                CurrencyItemFile.ReadQuest();
             }
-            shnB.DisallowRowChanges();
-            foreach (DataRow Dr in shnB.Table.Rows)
+            CurrencyItemFile.DisallowRowChanges();
+            foreach (DataRow Dr in CurrencyItemFile.Table.Rows)
             {
                 CurrencyItem NewCurrencyItem = new CurrencyItem
                 {

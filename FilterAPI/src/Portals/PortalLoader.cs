@@ -14,26 +14,26 @@ namespace FilterAPI.Portals
 
         public PortalLoader(Authentication Auth)
         {
-            MethodInfo self = CSFile.LoadCode(Auth.ConfigValues["SHNCryptoFile"], "SHN.SHNCrypto", Auth.ConfigValues["SHNCryptoName"]);
-            SHNFile shn = new SHNFile(string.Format("{0}MultiPortals.shn", Auth.ConfigValues["FilterSHNPath"]), self);
-            if (shn.Type == SHNType.Legacy)
+            MethodInfo ShineCrypto = CSFile.LoadCode(Auth.ConfigValues["SHNCryptoFile"], "SHN.SHNCrypto", Auth.ConfigValues["SHNCryptoName"]);
+            SHNFile PortalFile = new SHNFile(string.Format("{0}MultiPortals.shn", Auth.ConfigValues["FilterSHNPath"]), ShineCrypto);
+            if (PortalFile.Type == SHNType.Legacy)
             {
-                shn.SHNEncoding = Encoding.ASCII;
+                PortalFile.SHNEncoding = Encoding.ASCII;
             }
             else
             {
-                shn.SHNEncoding = Encoding.GetEncoding("ISO-8859-1");
+                PortalFile.SHNEncoding = Encoding.GetEncoding("ISO-8859-1");
             }
-            if (shn.Type != SHNType.Quest)
+            if (PortalFile.Type != SHNType.Quest)
             {
-                shn.Read();
+                PortalFile.Read();
             }
             else
             {
-                shn.ReadQuest();
+                PortalFile.ReadQuest();
             }
-            shn.DisallowRowChanges();
-            foreach (DataRow Dr in shn.Table.Rows)
+            PortalFile.DisallowRowChanges();
+            foreach (DataRow Dr in PortalFile.Table.Rows)
             {
                 MultiPortal NewPortal = new MultiPortal
                 {
