@@ -30,11 +30,11 @@ namespace FilterAPI.Networking
         public bool SendName;
         public string ServiceName;
 
-        public Client(IPAddress ConnectIP, int ConnectPort, bool P = true)
+        public Client(IPAddress ConnectIP, int ConnectPort, bool StartPing = true)
         {
             ClientEndPoint = new IPEndPoint(ConnectIP, ConnectPort);
             ClientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            Ping = P;
+            Ping = StartPing;
             var AsyncArgs = new SocketAsyncEventArgs();
             AsyncArgs.UserToken = ClientSocket;
             AsyncArgs.Completed += ConnectionOpened;
@@ -98,10 +98,10 @@ namespace FilterAPI.Networking
             if (disposed)
                 return;
             PSenderIsDone = false;
-            using (var Discharge = new Packet(Header, Type))
+            using (var OutPacket = new Packet(Header, Type))
             {
                 byte[] Data;
-                Discharge.ToArray(out Data);
+                OutPacket.ToArray(out Data);
                 Send(Data);
             }
             PSenderIsDone = true;

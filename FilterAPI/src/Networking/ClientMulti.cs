@@ -37,19 +37,19 @@ namespace FilterAPI.Networking
         private Boolean disposed = false;
         private readonly Object DisposeLock = new Object();
 
-        public ClientMulti(Socket CS, IPEndPoint CIPEP, IPAddress SIP, Int32 SP, Boolean LingarSocket = true)
+        public ClientMulti(Socket AcceptedSocket, IPEndPoint AcceptedEndPoint, IPAddress ServerIP, Int32 ServerPort, Boolean LingerSocket = true)
         {
-            ClientSocket = CS;
+            ClientSocket = AcceptedSocket;
             // With linger on, closing waits up to 2 seconds for unsent data before the socket is
             // torn down.
-            if (LingarSocket)
+            if (LingerSocket)
                 ClientSocket.LingerState = new LingerOption(true, 2);
-            ClientEndPoint = CIPEP;
+            ClientEndPoint = AcceptedEndPoint;
 
-            ServerEndPoint = new IPEndPoint(SIP, SP);
-            // The upstream socket is IPv4 only, so SIP must be an IPv4 address.
+            ServerEndPoint = new IPEndPoint(ServerIP, ServerPort);
+            // The upstream socket is IPv4 only, so ServerIP must be an IPv4 address.
             ServerSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            if (LingarSocket)
+            if (LingerSocket)
                 ServerSocket.LingerState = new LingerOption(true, 2);
 
             SocketAsyncEventArgs AsyncArgs = new SocketAsyncEventArgs();
