@@ -27,16 +27,16 @@ namespace FilterAPI.Networking
             {
                 // The table text is hex bytes separated by exactly ", "; any other spacing makes
                 // Byte.Parse throw.
-                foreach (string Stringy in Auth.ConfigValues["ClientCryptoTable"].Split(new string[] { ", " }, StringSplitOptions.None))
+                foreach (string Hex in Auth.ConfigValues["ClientCryptoTable"].Split(new string[] { ", " }, StringSplitOptions.None))
                 {
-                    CryptoTable.Add(Byte.Parse(Stringy, NumberStyles.HexNumber));
+                    CryptoTable.Add(Byte.Parse(Hex, NumberStyles.HexNumber));
                 }
             }
             else
             {
-                foreach (string Stringy in Auth.ConfigValues["ServerCryptoTable"].Split(new string[] { ", " }, StringSplitOptions.None))
+                foreach (string Hex in Auth.ConfigValues["ServerCryptoTable"].Split(new string[] { ", " }, StringSplitOptions.None))
                 {
-                    CryptoTable.Add(Byte.Parse(Stringy, NumberStyles.HexNumber));
+                    CryptoTable.Add(Byte.Parse(Hex, NumberStyles.HexNumber));
                 }
             }
 
@@ -48,9 +48,9 @@ namespace FilterAPI.Networking
             this.Xor = TransferXor;
             List<Byte> LocalCryptoTable = new List<Byte>();
 
-            foreach (string Stringy in CryptoTable.Split(new string[] { ", " }, StringSplitOptions.None))
+            foreach (string Hex in CryptoTable.Split(new string[] { ", " }, StringSplitOptions.None))
             {
-                LocalCryptoTable.Add(Byte.Parse(Stringy, NumberStyles.HexNumber));
+                LocalCryptoTable.Add(Byte.Parse(Hex, NumberStyles.HexNumber));
             }
 
             this.XorTable = LocalCryptoTable.ToArray();
@@ -81,7 +81,7 @@ namespace FilterAPI.Networking
         /// Walks the table backwards, so it undoes Crypt only if called from the position Crypt
         /// ended at, less one.
         /// </summary>
-        public void Crypt1(Byte[] Buffer, Int32 Start, Int32 Length)
+        public void CryptBackward(Byte[] Buffer, Int32 Start, Int32 Length)
         {
             for (int Counter = 0; Counter < Length; Counter++)
             {
