@@ -398,7 +398,7 @@ namespace FilterAPI
         /// <summary>
         /// True when sMap is listed in tNoCommandMaps, that is, commands are NOT allowed there.
         /// </summary>
-        public bool CanCommandForsMap(string sMap)
+        public bool CannotCommandForsMap(string sMap)
         {
             return Convert.ToInt32(Scalar(string.Format("SELECT COUNT(*) FROM {0}..tNoCommandMaps WHERE sMap = @sMap", FilterDB), "@sMap", sMap)) > 0;
         }

@@ -34,7 +34,7 @@ namespace FilterZone.ZoneHandlers
                                 {
                                     GlobalPacket.SendShoutMessageServer(ClientSocket, "Server", "Commands cannot be used while vending.");
                                 }
-                                else if (Program.SQL.CanCommandForsMap(ClientSocket.sMap))
+                                else if (Program.SQL.CannotCommandForsMap(ClientSocket.sMap))
                                 {
                                     GlobalPacket.SendShoutMessageServer(ClientSocket, "Server", "Commands cannot be used in this map.");
                                 }
