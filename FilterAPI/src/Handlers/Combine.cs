@@ -32,8 +32,8 @@ namespace FilterAPI.Handlers
         {
             return AppDomain.CurrentDomain.GetAssemblies()
             .Where(Assembly => !Assembly.GlobalAssemblyCache)
-            .SelectMany(Types => Types.GetTypes())
-            .SelectMany(Methods => Methods.GetMethods())
+            .SelectMany(Assembly => Assembly.GetTypes())
+            .SelectMany(Type => Type.GetMethods())
             .Select(Method => new { Method, CustomAttribute = Attribute.GetCustomAttribute(Method, typeof(PacketAttribute), false) as PacketAttribute })
             .Where(s => s.CustomAttribute != null)
             .Select(s => new Combine<PacketAttribute, MethodInfo>(s.CustomAttribute, s.Method));
