@@ -292,7 +292,7 @@ namespace FilterTests
             string Key = Guid.NewGuid().ToString("N") + Guid.NewGuid().ToString("N");
             Suite.CentralServer.Send("@FilterManager " + string.Format(Line, Key));
             if (Line.Contains("{0}"))
-                Assert.True(Suite.WaitFor(() => Program.GrabednUserNos.ContainsKey(Key)));
+                Assert.True(Suite.WaitFor(() => Program.GrabbednUserNos.ContainsKey(Key)));
             return Key;
         }
 

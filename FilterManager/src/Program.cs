@@ -36,7 +36,7 @@ namespace FilterManager
         /// <summary>
         /// Transfer key to user number, filled by central (0x03 0x03, 0x04 0x04).
         /// </summary>
-        public static Dictionary<string, int> GrabednUserNos = new Dictionary<string, int>();
+        public static Dictionary<string, int> GrabbednUserNos = new Dictionary<string, int>();
         public static SHNFile SlanderFilter;
         public static SHNFile AcademyMoneyRewards;
         public static SHNFile CharacterCreate;

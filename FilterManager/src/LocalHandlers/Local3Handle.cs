@@ -16,7 +16,7 @@ namespace FilterManager.LocalHandlers
             string TransferKey = ClientPacket.PacketReader.ReadString();
 
             // Dictionary.Add throws on a duplicate key.
-            Program.GrabednUserNos.Add(TransferKey, nUserNo);
+            Program.GrabbednUserNos.Add(TransferKey, nUserNo);
         }
     }
 }

@@ -21,11 +21,11 @@ namespace FilterManager.LocalHandlers
 
             if (Succeed)
             {
-                Program.GrabednUserNos.Add(TransferKey, ClientPacket.PacketReader.ReadInt32());
+                Program.GrabbednUserNos.Add(TransferKey, ClientPacket.PacketReader.ReadInt32());
             }
             else
             {
-                Program.GrabednUserNos.Add(TransferKey, 0);
+                Program.GrabbednUserNos.Add(TransferKey, 0);
             }
         }
 

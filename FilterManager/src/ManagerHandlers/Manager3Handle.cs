@@ -32,7 +32,7 @@ namespace FilterManager.ManagerHandlers
                     int nUserNo = 0;
                     // The key must have arrived from the central service first; a missing key or
                     // one stored with user 0 (a failed lookup) closes the connection.
-                    if ((nUserNo = Program.GrabednUserNos.Where(Key => Key.Key == TransferKey).FirstOrDefault().Value) == 0)
+                    if ((nUserNo = Program.GrabbednUserNos.Where(Key => Key.Key == TransferKey).FirstOrDefault().Value) == 0)
                     {
                         ClientSocket.Dispose();
 
