@@ -104,7 +104,7 @@ namespace FilterManager.ManagerHandlers
                     string Type = Convert.ToString(DataRow.ItemArray[1]);
                     int Integer = Convert.ToUInt16(DataRow.ItemArray[2]);
                     uint Unsigned = Convert.ToUInt32(DataRow.ItemArray[3]);
-                    uint Sigend = Convert.ToUInt32(DataRow.ItemArray[4]);
+                    uint Multiplier = Convert.ToUInt32(DataRow.ItemArray[4]);
                     string String = Convert.ToString(DataRow.ItemArray[5]);
 
                     // ClassID 0 in a row applies it to every class; otherwise the row applies only
@@ -133,7 +133,7 @@ namespace FilterManager.ManagerHandlers
                             {
                                 // Amount is column 3 times column 4, for example 100 * 1000 =
                                 // 100000; both are uint, so the product wraps past 4294967295.
-                                Program.SQL.AddnMoneyFornCharNo(nCharNo, Unsigned * Sigend);
+                                Program.SQL.AddnMoneyFornCharNo(nCharNo, Unsigned * Multiplier);
                             }
                             break;
                         case "LEVEL":
@@ -143,7 +143,7 @@ namespace FilterManager.ManagerHandlers
                             break;
                         case "EXP":
                             {
-                                Program.SQL.AddnExpFornCharNo(nCharNo, Unsigned * Sigend);
+                                Program.SQL.AddnExpFornCharNo(nCharNo, Unsigned * Multiplier);
                             }
                             break;
                         case "ADMINLEVEL":
