@@ -36,7 +36,7 @@ namespace FilterPayment.PaymentNetworking
         /// <summary>
         /// ClientSocket Connection status
         /// </summary>
-        private Int32 IsConnected = 0;
+        private Int32 IsDisconnected = 0;
 
         /// <summary>
         /// Accepts a PaymentClient
@@ -62,7 +62,7 @@ namespace FilterPayment.PaymentNetworking
         /// </summary>
         private void PaymentReceived(IAsyncResult Result)
         {
-            if (IsConnected == 1) return;
+            if (IsDisconnected == 1) return;
 
             int iReceivedBytes = 0;
             try { iReceivedBytes = ClientSocket.EndReceive(Result); }
@@ -176,7 +176,7 @@ namespace FilterPayment.PaymentNetworking
         /// </summary>
         private void Disconnect()
         {
-            if (IsConnected == 0 && Interlocked.CompareExchange(ref IsConnected, 1, 0) == 0)
+            if (IsDisconnected == 0 && Interlocked.CompareExchange(ref IsDisconnected, 1, 0) == 0)
             {
                 try { ClientSocket.Dispose(); }
                 catch { }
