@@ -47,7 +47,7 @@ namespace FilterPayment
         {
             string FormattedText = String.Format(Text, Args);
 
-            using (Packet OutPacket = new Packet((byte)2, (byte)3))
+            using (Packet OutPacket = new Packet(2, 3))
             {
                 OutPacket.PacketWriter.Write(ConsoleColorConverter.ConsoleColorToID(WriteColor));
                 OutPacket.PacketWriter.Write(ServiceName);

@@ -111,9 +111,9 @@ namespace FilterPayment.PaymentNetworking
                     else
                     {
                         Currency PaymentCurrency = Program.Currencies.Currencies.Where(CurrencyID => CurrencyID.CurrencyID == Convert.ToByte(Program.Auth.ConfigValues["PaymentMCID"])).FirstOrDefault();
-                        Program.SQL.AddAmountForCC(PaymentCurrency.TableName, lNew, "nUserNo", Convert.ToInt32(iUID));
+                        Program.SQL.AddAmountForCC(PaymentCurrency.TableName, lNew, "nUserNo", iUID);
 
-                        Program.SQL.InserttSRPayment(lTransactionID, lNew, lTotal, lOID, sSig, Convert.ToInt64(iUID));
+                        Program.SQL.InserttSRPayment(lTransactionID, lNew, lTotal, lOID, sSig, iUID);
                         SendResponse("1\n");
 
                         Program.SendConsoleText(ConsoleColor.Green, "Received payment from {0} ({1}). Transaction ID: {2}.", Program.SQL.GetsUsernameFromnEMID(iUID), iUID, lTransactionID);
