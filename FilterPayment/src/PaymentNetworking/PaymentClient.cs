@@ -36,7 +36,7 @@ namespace FilterPayment.PaymentNetworking
         /// <summary>
         /// ClientSocket Connection status
         /// </summary>
-        private Int32 IsConnected = 0;
+        private Int32 IsDisconnected = 0;
 
         /// <summary>
         /// Accepts a PaymentClient
@@ -62,7 +62,7 @@ namespace FilterPayment.PaymentNetworking
         /// </summary>
         private void PaymentReceived(IAsyncResult Result)
         {
-            if (IsConnected == 1) return;
+            if (IsDisconnected == 1) return;
 
             int iReceivedBytes = 0;
             try { iReceivedBytes = ClientSocket.EndReceive(Result); }
@@ -111,9 +111,9 @@ namespace FilterPayment.PaymentNetworking
                     else
                     {
                         Currency PaymentCurrency = Program.Currencies.Currencies.Where(CurrencyID => CurrencyID.CurrencyID == Convert.ToByte(Program.Auth.ConfigValues["PaymentMCID"])).FirstOrDefault();
-                        Program.SQL.AddAmountForCC(PaymentCurrency.TableName, lNew, "nUserNo", Convert.ToInt32(iUID));
+                        Program.SQL.AddAmountForCC(PaymentCurrency.TableName, lNew, "nUserNo", iUID);
 
-                        Program.SQL.InserttSRPayment(lTransactionID, lNew, lTotal, lOID, sSig, Convert.ToInt64(iUID));
+                        Program.SQL.InserttSRPayment(lTransactionID, lNew, lTotal, lOID, sSig, iUID);
                         SendResponse("1\n");
 
                         Program.SendConsoleText(ConsoleColor.Green, "Received payment from {0} ({1}). Transaction ID: {2}.", Program.SQL.GetsUsernameFromnEMID(iUID), iUID, lTransactionID);
@@ -176,7 +176,7 @@ namespace FilterPayment.PaymentNetworking
         /// </summary>
         private void Disconnect()
         {
-            if (IsConnected == 0 && Interlocked.CompareExchange(ref IsConnected, 1, 0) == 0)
+            if (IsDisconnected == 0 && Interlocked.CompareExchange(ref IsDisconnected, 1, 0) == 0)
             {
                 try { ClientSocket.Dispose(); }
                 catch { }
