@@ -126,7 +126,7 @@ namespace FilterGameLogMonitor
 
         /// <summary>
         /// Each file is opened with the same decryption method, then gets its text encoding chosen
-        /// before being read, because the names are decoded during Read/ReadQuest. PangYa-type
+        /// before being read, because the names are decoded during Read/ReadQuest. Quest-type
         /// files go through ReadQuest instead of Read. After loading, DisallowRowChanges is called,
         /// so the tables that Main walks are not changed afterwards.
         /// </summary>
@@ -138,7 +138,7 @@ namespace FilterGameLogMonitor
             // Create SHNFile object for ItemInfo.
             ItemInfo = new SHNFile(string.Format("{0}ItemInfo.shn", Auth.ConfigValues["ServerSHNPath"]), Decryption);
 
-            // If it's FlyFF, change encoding, else change to non-asciii latin.
+            // If it's a Legacy file, read it as ASCII, else as non-ASCII Latin.
             if (ItemInfo.Type == SHNType.Legacy) { ItemInfo.SHNEncoding = System.Text.Encoding.ASCII; }
             else { ItemInfo.SHNEncoding = System.Text.Encoding.GetEncoding("ISO-8859-1"); }
 
@@ -152,7 +152,7 @@ namespace FilterGameLogMonitor
             // Create SHNFile object for MobInfo.
             MobInfo = new SHNFile(string.Format("{0}MobInfo.shn", Auth.ConfigValues["ServerSHNPath"]), Decryption);
 
-            // If it's FlyFF, change encoding, else change to non-asciii latin.
+            // If it's a Legacy file, read it as ASCII, else as non-ASCII Latin.
             if (MobInfo.Type == SHNType.Legacy) { MobInfo.SHNEncoding = System.Text.Encoding.ASCII; }
             else { MobInfo.SHNEncoding = System.Text.Encoding.GetEncoding("ISO-8859-1"); }
 
@@ -166,7 +166,7 @@ namespace FilterGameLogMonitor
             // Create SHNFile object for ActiveSkill.
             ActiveSkill = new SHNFile(string.Format("{0}ActiveSkill.shn", Auth.ConfigValues["ServerSHNPath"]), Decryption);
 
-            // If it's FlyFF, change encoding, else change to non-asciii latin.
+            // If it's a Legacy file, read it as ASCII, else as non-ASCII Latin.
             if (ActiveSkill.Type == SHNType.Legacy) { ActiveSkill.SHNEncoding = System.Text.Encoding.ASCII; }
             else { ActiveSkill.SHNEncoding = System.Text.Encoding.GetEncoding("ISO-8859-1"); }
 

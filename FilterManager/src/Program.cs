@@ -81,14 +81,14 @@ namespace FilterManager
         {
             MethodInfo CryptoMethod = CSFile.LoadCode(Auth.ConfigValues["SHNCryptoFile"], "SHN.SHNCrypto", Auth.ConfigValues["SHNCryptoName"]);
             SlanderFilter = new SHNFile(String.Format("{0}SlanderFilter.shn", Auth.ConfigValues["FilterSHNPath"]), CryptoMethod);
-            if (SlanderFilter.Type == 0xF7) { SlanderFilter.SHNEncoding = Encoding.ASCII; } else { SlanderFilter.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (SlanderFilter.Type != 0xD9) { SlanderFilter.Read(); } else { SlanderFilter.ReadQuest(); }
+            if (SlanderFilter.Type == SHNType.Legacy) { SlanderFilter.SHNEncoding = Encoding.ASCII; } else { SlanderFilter.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (SlanderFilter.Type != SHNType.Quest) { SlanderFilter.Read(); } else { SlanderFilter.ReadQuest(); }
             AcademyMoneyRewards = new SHNFile(String.Format("{0}AcademyMoneyRewards.shn", Auth.ConfigValues["FilterSHNPath"]), CryptoMethod);
-            if (AcademyMoneyRewards.Type == 0xF7) { AcademyMoneyRewards.SHNEncoding = Encoding.ASCII; } else { AcademyMoneyRewards.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (AcademyMoneyRewards.Type != 0xD9) { AcademyMoneyRewards.Read(); } else { AcademyMoneyRewards.ReadQuest(); }
+            if (AcademyMoneyRewards.Type == SHNType.Legacy) { AcademyMoneyRewards.SHNEncoding = Encoding.ASCII; } else { AcademyMoneyRewards.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (AcademyMoneyRewards.Type != SHNType.Quest) { AcademyMoneyRewards.Read(); } else { AcademyMoneyRewards.ReadQuest(); }
             CharacterCreate = new SHNFile(String.Format("{0}CharacterCreate.shn", Auth.ConfigValues["FilterSHNPath"]), CryptoMethod);
-            if (CharacterCreate.Type == 0xF7) { CharacterCreate.SHNEncoding = Encoding.ASCII; } else { CharacterCreate.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (CharacterCreate.Type != 0xD9) { CharacterCreate.Read(); } else { CharacterCreate.ReadQuest(); }
+            if (CharacterCreate.Type == SHNType.Legacy) { CharacterCreate.SHNEncoding = Encoding.ASCII; } else { CharacterCreate.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (CharacterCreate.Type != SHNType.Quest) { CharacterCreate.Read(); } else { CharacterCreate.ReadQuest(); }
         }
     }
 }
