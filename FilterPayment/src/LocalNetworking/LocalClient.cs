@@ -18,7 +18,7 @@ namespace FilterPayment.LocalNetworking
 
         public override void Connected()
         {
-            using (Packet P = new Packet((Byte)2, (Byte)1))
+            using (Packet P = new Packet(2, 1))
             {
                 P.PacketWriter.Write("FilterPayment");
                 SendPacket(P);
@@ -27,9 +27,9 @@ namespace FilterPayment.LocalNetworking
 
         public void SendPacket(Packet ServerPacket)
         {
-            Byte[] ToArray;
-            ServerPacket.ToArray(out ToArray);
-            base.Send(ToArray);
+            Byte[] Buffer;
+            ServerPacket.ToArray(out Buffer);
+            base.Send(Buffer);
         }
 
         public override void Received(Byte[] Buffer)
