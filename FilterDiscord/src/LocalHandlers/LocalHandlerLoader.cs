@@ -10,13 +10,13 @@ namespace FilterDiscord.LocalHandlers
         {
             foreach (var Handler in FilterAssembly.FindHandlers<LocalPacketHandler>())
             {
-                var Packet = Handler.PacketAttribute;
+                var Attribute = Handler.PacketAttribute;
                 var Method = Handler.MethodInfo;
 
-                if (!Handlers.ContainsKey(Packet.Header))
-                    Handlers.Add(Packet.Header, new Dictionary<byte, MethodInfo>());
-                if (!Handlers[Packet.Header].ContainsKey(Packet.Type))
-                    Handlers[Packet.Header].Add(Packet.Type, Method);
+                if (!Handlers.ContainsKey(Attribute.Header))
+                    Handlers.Add(Attribute.Header, new Dictionary<byte, MethodInfo>());
+                if (!Handlers[Attribute.Header].ContainsKey(Attribute.Type))
+                    Handlers[Attribute.Header].Add(Attribute.Type, Method);
             }
         }
     }
