@@ -28,7 +28,7 @@ namespace FilterZone.LocalHandlers
             {
                 for (int i = 0; i < MobCount; i++)
                 {
-                    Command.Mobbreed(Client, MobIndex, (byte)1, (byte)0, false, (byte)1);
+                    Command.Mobbreed(Client, MobIndex, 1, 0, false, 1);
                 }
 
                 if (Shout)
@@ -56,7 +56,7 @@ namespace FilterZone.LocalHandlers
             {
                 for (int i = 0; i < MobCount; i++)
                 {
-                    Command.Mobbreed(Client, MobIndex, (byte)1, (byte)0, false, (byte)1);
+                    Command.Mobbreed(Client, MobIndex, 1, 0, false, 1);
                 }
 
                 if (Shout)

@@ -7,7 +7,7 @@ namespace FilterZone.ZoneHandlers
 {
     class Zone2Handle
     {
-        [ZonePacketHandler((byte)2, (byte)7)]
+        [ZonePacketHandler(2, 7)]
         public static void HandleSetXor(ZoneClient ClientSocket, Packet ServerPacket)
         {
             ClientSocket.SCrypto = new FiestaCrypto(Program.Auth, ServerPacket.PacketReader.ReadInt16(), false);

@@ -10,7 +10,7 @@ namespace FilterZone.ZoneHandlers
 {
     class Zone6Handle
     {
-        [ZonePacketHandler((byte)6, (byte)1)]
+        [ZonePacketHandler(6, 1)]
         public static void HandleSHNHashes(ZoneClient ClientSocket, Packet ClientPacket)
         {
 
@@ -28,14 +28,14 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)6, (byte)2)]
+        [ZonePacketHandler(6, 2)]
         public static void HandleUnk00(ZoneClient ClientSocket, Packet ServerPacket)
         {
             ClientSocket.SendPacketClient(ServerPacket);
             ClientSocket.MapObjectID = ServerPacket.PacketReader.ReadUInt16();
         }
 
-        [ZonePacketHandler((byte)6, (byte)3)]
+        [ZonePacketHandler(6, 3)]
         public static void HandleClientReady(ZoneClient ClientSocket, Packet ClientPacket)
         {
             if (ClientSocket.SPMC == false)
@@ -191,7 +191,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)6, (byte)9)]
+        [ZonePacketHandler(6, 9)]
         public static void HandleChangeMap(ZoneClient ClientSocket, Packet ServerPacket)
         {
             if (ClientSocket.TradeWaitAccept == true)
@@ -215,7 +215,7 @@ namespace FilterZone.ZoneHandlers
             ClientSocket.SendPacketClient(ServerPacket);
         }
 
-        [ZonePacketHandler((byte)6, (byte)10)]
+        [ZonePacketHandler(6, 10)]
         public static void HandleZoneIP(ZoneClient ClientSocket, Packet ServerPacket)
         {
             ClientSocket.IsReady = false;
@@ -223,7 +223,7 @@ namespace FilterZone.ZoneHandlers
             string sIP = ServerPacket.ReadString(16);
             ushort nPort = ServerPacket.PacketReader.ReadUInt16();
             byte[] Unknown01 = ServerPacket.PacketReader.ReadBytes(2);
-            using (Packet ClientPacket = new Packet((byte)6, (byte)10))
+            using (Packet ClientPacket = new Packet(6, 10))
             {
                 ClientPacket.PacketWriter.Write(Unknown00);
                 ClientPacket.WriteString(Program.Auth.ConfigValues["ZoneTransferIP"], 16);

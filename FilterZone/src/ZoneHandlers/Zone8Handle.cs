@@ -14,7 +14,7 @@ namespace FilterZone.ZoneHandlers
 {
     class Zone8Handle
     {
-        [ZonePacketHandler((byte)8, (byte)1)]
+        [ZonePacketHandler(8, 1)]
         public static void HandleNormalMessage(ZoneClient ClientSocket, Packet ClientPacket)
         {
                 if (ClientSocket.ShowPlayers == true)
@@ -104,7 +104,7 @@ namespace FilterZone.ZoneHandlers
                 }
             }
 
-        [ZonePacketHandler((byte)8, (byte)10)]
+        [ZonePacketHandler(8, 10)]
         public static void HandleBeginInteraction(ZoneClient ClientSocket, Packet ClientPacket)
         {
             ushort MapObjectID = ushort.MaxValue;
@@ -139,7 +139,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)17)]
+        [ZonePacketHandler(8, 17)]
         public static void HandleWorldMessage(ZoneClient ClientSocket, Packet ServerPacket)
         {
             string WorldMessage = ServerPacket.PacketReader.ReadString();
@@ -187,7 +187,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)18)]
+        [ZonePacketHandler(8, 18)]
         public static void HandleWalkWithKeyboard(ZoneClient ClientSocket, Packet ClientPacket)
         {
             if (Convert.ToBoolean(Program.Auth.ConfigValues["ZoneFeatureWKTP"]))
@@ -220,7 +220,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)25)]
+        [ZonePacketHandler(8, 25)]
         public static void HandleAutoWalk(ZoneClient ClientSocket, Packet ClientPacket)
         {
             if (ClientSocket.MP != null)
@@ -257,7 +257,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)30)]
+        [ZonePacketHandler(8, 30)]
         public static void HandleShoutMessage(ZoneClient ClientSocket, Packet ClientPacket)
         {
             string Message = string.Empty;
@@ -307,7 +307,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)63)]
+        [ZonePacketHandler(8, 63)]
         public static void HandleMounting(ZoneClient ClientSocket, Packet ServerPacket)
         {
             ClientSocket.SendPacketClient(ServerPacket);
@@ -322,7 +322,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)66)]
+        [ZonePacketHandler(8, 66)]
         public static void HandleUnmounting(ZoneClient ClientSocket, Packet ServerPacket)
         {
             ClientSocket.SendPacketClient(ServerPacket);
@@ -333,7 +333,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)75)]
+        [ZonePacketHandler(8, 75)]
         public static void HandleRoarMessage(ZoneClient ClientSocket, Packet ClientPacket)
         {
             short InventorySlot = -1, RoarSize = -1;
