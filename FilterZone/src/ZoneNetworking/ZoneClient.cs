@@ -134,17 +134,13 @@ namespace FilterZone.ZoneNetworking
                 }
                 else if (ClientPacket.Header == 0x08 && ClientPacket.Type == 0x4B)
                 {
-                    short sTotalLength = -1;
-                    short sMessageLength = -1;
                     string RoarMessage = string.Empty;
 
                     byte bTotalLength = ClientPacket.PacketReader.ReadByte();
-                    sTotalLength = bTotalLength;
-                    if (bTotalLength != (byte)0xFF)
+                    if (bTotalLength != 0xFF)
                     {
                         byte bMessageLength = ClientPacket.PacketReader.ReadByte();
-                        sMessageLength = bMessageLength;
-                        if (bMessageLength != (byte)0xFF && (RoarMessage = ClientPacket.ReadString(sMessageLength - 1)) != string.Empty)
+                        if (bMessageLength != 0xFF && (RoarMessage = ClientPacket.ReadString(bMessageLength - 1)) != string.Empty)
                         {
                             RoarMessage = RoarMessage.Replace("’", "'");
                             bool Check = true;
@@ -228,15 +224,15 @@ namespace FilterZone.ZoneNetworking
                 else if (ServerPacket.Header == 0x06 && ServerPacket.Type == 0x0A)
                 {
                     byte[] InfoOne = ServerPacket.PacketReader.ReadBytes(0x0A);
-                    string Name = ServerPacket.ReadString(16);
-                    ushort TestPort = ServerPacket.PacketReader.ReadUInt16();
+                    string IP = ServerPacket.ReadString(16);
+                    ushort Port = ServerPacket.PacketReader.ReadUInt16();
                     byte[] InfoTwo = ServerPacket.PacketReader.ReadBytes(0x02);
 
                     using (Packet RedirectPacket = new Packet(0x06, 0x0A))
                     {
                         RedirectPacket.PacketWriter.Write(InfoOne);
                         RedirectPacket.WriteString(Program.Auth.ConfigValues["ZoneTransferIP"], 16);
-                        RedirectPacket.PacketWriter.Write(TestPort);
+                        RedirectPacket.PacketWriter.Write(Port);
                         RedirectPacket.PacketWriter.Write(InfoTwo);
 
                         SendPacketClient(RedirectPacket);

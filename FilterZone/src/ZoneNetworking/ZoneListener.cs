@@ -13,7 +13,7 @@ namespace FilterZone.ZoneNetworking
 
         public override void NewSocket(Socket AcceptedSocket, IPEndPoint AcceptedEndPoint)
         {
-            ZoneClient ZoneHandler = new ZoneClient(AcceptedSocket, AcceptedEndPoint);
+            new ZoneClient(AcceptedSocket, AcceptedEndPoint);
         }
     }
 }
