@@ -249,9 +249,9 @@ namespace FilterZone
             SendGameCommand(ClientSocket, "setabstate", Abstate, Time, Strength);
         }
 
-        public static void KQReward(ZoneClient ClientSocket, byte Doesnt)
+        public static void KQReward(ZoneClient ClientSocket, byte Reward)
         {
-            SendGameCommand(ClientSocket, "kqreward", Doesnt);
+            SendGameCommand(ClientSocket, "kqreward", Reward);
         }
 
         public static void LearnSkill(ZoneClient ClientSocket, int Skill)

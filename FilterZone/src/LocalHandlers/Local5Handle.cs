@@ -41,7 +41,7 @@ namespace FilterZone.LocalHandlers
         [LocalPacketHandler(5, 4)]
         public static void HandleSpawnMobPlayer(LocalClient ClientSocket, Packet ClientPacket)
         {
-            string SpawnsID = ClientPacket.PacketReader.ReadString();
+            string TargetsID = ClientPacket.PacketReader.ReadString();
             string MobIndex = ClientPacket.PacketReader.ReadString();
             int MobCount = ClientPacket.PacketReader.ReadInt32();
             bool Shout = ClientPacket.PacketReader.ReadBoolean();
@@ -52,7 +52,7 @@ namespace FilterZone.LocalHandlers
             ZoneClient Client;
             // sID selects the one target player; when nobody on this zone matches, the command is
             // ignored.
-            if ((Client = Program.ZoneClients.Values.Where(Value => Value.sID == SpawnsID).FirstOrDefault()) != null)
+            if ((Client = Program.ZoneClients.Values.Where(Value => Value.sID == TargetsID).FirstOrDefault()) != null)
             {
                 for (int i = 0; i < MobCount; i++)
                 {
@@ -124,7 +124,7 @@ namespace FilterZone.LocalHandlers
         [LocalPacketHandler(5, 6)]
         public static void HandleGiveItem(LocalClient ClientSocket, Packet ClientPacket)
         {
-            string SpawnsID = ClientPacket.PacketReader.ReadString();
+            string TargetsID = ClientPacket.PacketReader.ReadString();
             string ItemIndex = ClientPacket.PacketReader.ReadString();
             bool Method = ClientPacket.PacketReader.ReadBoolean();
             byte TheAmount = ClientPacket.PacketReader.ReadByte();
@@ -137,7 +137,7 @@ namespace FilterZone.LocalHandlers
             string ItemName = Convert.ToString(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[1].ToString() == ItemIndex).FirstOrDefault()?.ItemArray[2]);
 
             ZoneClient Client;
-            if ((Client = Program.ZoneClients.Values.Where(Value => Value.sID == SpawnsID).FirstOrDefault()) != null)
+            if ((Client = Program.ZoneClients.Values.Where(Value => Value.sID == TargetsID).FirstOrDefault()) != null)
             {
                 if (!Method && !Plus)
                 {
@@ -223,24 +223,24 @@ namespace FilterZone.LocalHandlers
         [LocalPacketHandler(5, 9)]
         public static void HandleMap(LocalClient ClientSocket, Packet ClientPacket)
         {
-            string Character = ClientPacket.PacketReader.ReadString();
-            bool Type = ClientPacket.PacketReader.ReadBoolean();
+            string Map = ClientPacket.PacketReader.ReadString();
+            bool HasPosition = ClientPacket.PacketReader.ReadBoolean();
             int xSector = ClientPacket.PacketReader.ReadInt32();
             int ySector = ClientPacket.PacketReader.ReadInt32();
-            string SpawnsID = ClientPacket.PacketReader.ReadString();
+            string TargetsID = ClientPacket.PacketReader.ReadString();
 
             ZoneClient Client;
-            if ((Client = Program.ZoneClients.Values.Where(Value => Value.sID == SpawnsID).FirstOrDefault()) != null)
+            if ((Client = Program.ZoneClients.Values.Where(Value => Value.sID == TargetsID).FirstOrDefault()) != null)
             {
-                // Type true links to the given sector coordinates; false uses the map's default
-                // position.
-                if (Type)
+                // HasPosition true links to the given sector coordinates; false uses the map's
+                // default position.
+                if (HasPosition)
                 {
-                    Command.Linkto(Client, Character, xSector, ySector);
+                    Command.Linkto(Client, Map, xSector, ySector);
                 }
                 else
                 {
-                    Command.Linkto(Client, Character);
+                    Command.Linkto(Client, Map);
                 }
             }
         }
@@ -278,26 +278,26 @@ namespace FilterZone.LocalHandlers
         public static void HandleAbstate(LocalClient ClientSocket, Packet ClientPacket)
         {
             string Abstate = ClientPacket.PacketReader.ReadString();
-            int Value = ClientPacket.PacketReader.ReadInt32();
-            byte Location = ClientPacket.PacketReader.ReadByte();
+            int Time = ClientPacket.PacketReader.ReadInt32();
+            byte Strength = ClientPacket.PacketReader.ReadByte();
             string sID = ClientPacket.PacketReader.ReadString();
 
             ZoneClient Client;
-            if ((Client = Program.ZoneClients.Values.Where(Value_ => Value_.sID == sID).FirstOrDefault()) != null)
+            if ((Client = Program.ZoneClients.Values.Where(Value => Value.sID == sID).FirstOrDefault()) != null)
             {
-                // Zero for Value or Location means "not given": both zero uses the shortest
-                // overload, Value alone the middle one, and any nonzero Location the full one.
-                if (Value == 0 && Location == 0)
+                // Zero for Time or Strength means "not given": both zero uses the shortest
+                // overload, Time alone the middle one, and any nonzero Strength the full one.
+                if (Time == 0 && Strength == 0)
                 {
                     Command.SetAbstate(Client, Abstate);
                 }
-                else if (Value != 0 && Location == 0)
+                else if (Time != 0 && Strength == 0)
                 {
-                    Command.SetAbstate(Client, Abstate, Value);
+                    Command.SetAbstate(Client, Abstate, Time);
                 }
                 else
                 {
-                    Command.SetAbstate(Client, Abstate, Value, Location);
+                    Command.SetAbstate(Client, Abstate, Time, Strength);
                 }
             }
         }
@@ -307,12 +307,12 @@ namespace FilterZone.LocalHandlers
         public static void HandleKQReward(LocalClient ClientSocket, Packet ClientPacket)
         {
             string sID = ClientPacket.PacketReader.ReadString();
-            byte Doesnt = ClientPacket.PacketReader.ReadByte();
+            byte Reward = ClientPacket.PacketReader.ReadByte();
 
             ZoneClient Client;
             if ((Client = Program.ZoneClients.Values.Where(Value => Value.sID == sID).FirstOrDefault()) != null)
             {
-                Command.KQReward(Client, Doesnt);
+                Command.KQReward(Client, Reward);
             }
         }
 
