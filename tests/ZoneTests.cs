@@ -405,8 +405,8 @@ namespace FilterTests
             List<Packet> AtClient = ClientGetsUntilMarker(Alice, 0);
             Assert.Single(AtClient, InPacket => InPacket.Header == 8 && InPacket.Type == 17);
             Assert.Contains(Shouts(AtClient), Text => Text.Contains("more than 7350 mobs"));
-            Assert.Equal(3, Player("ZoneAlice").sMapPlayers);
-            Assert.Equal(40, Player("ZoneAlice").sMapMobs);
+            Assert.Equal(3, Player("ZoneAlice").MapPlayers);
+            Assert.Equal(40, Player("ZoneAlice").MapMobs);
             Assert.Equal(8000, Player("ZoneAlice").ZoneTotalMobs);
 
             SetPermission("ZoneAlice", "SendWorldMessages", true);

@@ -139,7 +139,7 @@ namespace FilterZone
                     break;
                 case "hideplayers":
                     ClientSocket.ShowPlayers = false;
-                    ClientSocket.SPMC = false;
+                    ClientSocket.ReadySinceHidePlayers = false;
                     break;
             }
         }

@@ -8,18 +8,18 @@ namespace FilterZone.ZoneHandlers
         [ZonePacketHandler(15, 1)]
         public static void HandleQuestion(ZoneClient ClientSocket, Packet ServerPacket)
         {
-            // A new question clears MP, so a later response is only redirected when MP was set
-            // after this point.
+            // A new question clears Portal, so a later response is only redirected when Portal was
+            // set after this point.
             ClientSocket.SendPacketClient(ServerPacket);
 
-            ClientSocket.MP = null;
+            ClientSocket.Portal = null;
         }
 
         [ZonePacketHandler(15, 2)]
         public static void HandleResponse(ZoneClient ClientSocket, Packet ClientPacket)
         {
-            // Without MP the response is not a map-link choice and goes to the server unchanged.
-            if (ClientSocket.MP == null)
+            // Without Portal the response is not a map-link choice and goes to the server unchanged.
+            if (ClientSocket.Portal == null)
             {
                 ClientSocket.SendPacketServer(ClientPacket);
 
@@ -28,20 +28,20 @@ namespace FilterZone.ZoneHandlers
 
             ushort nSelected = 0xFFFF;
 
-            // Choices 0 to 2 pick one of MP's three destinations. Any other byte is dropped and
+            // Choices 0 to 2 pick one of Portal's three destinations. Any other byte is dropped and
             // forwarded nowhere.
             switch (nSelected = ClientPacket.PacketReader.ReadByte())
             {
                 case 0:
-                    Command.Linkto(ClientSocket, ClientSocket.MP.Map1Index, ClientSocket.MP.Map1X, ClientSocket.MP.Map1Y);
+                    Command.Linkto(ClientSocket, ClientSocket.Portal.Map1Index, ClientSocket.Portal.Map1X, ClientSocket.Portal.Map1Y);
                     break;
 
                 case 1:
-                    Command.Linkto(ClientSocket, ClientSocket.MP.Map2Index, ClientSocket.MP.Map2X, ClientSocket.MP.Map2Y);
+                    Command.Linkto(ClientSocket, ClientSocket.Portal.Map2Index, ClientSocket.Portal.Map2X, ClientSocket.Portal.Map2Y);
                     break;
 
                 case 2:
-                    Command.Linkto(ClientSocket, ClientSocket.MP.Map3Index, ClientSocket.MP.Map3X, ClientSocket.MP.Map3Y);
+                    Command.Linkto(ClientSocket, ClientSocket.Portal.Map3Index, ClientSocket.Portal.Map3X, ClientSocket.Portal.Map3Y);
                     break;
             }
         }

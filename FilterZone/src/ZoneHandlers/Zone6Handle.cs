@@ -38,9 +38,9 @@ namespace FilterZone.ZoneHandlers
         [ZonePacketHandler(6, 3)]
         public static void HandleClientReady(ZoneClient ClientSocket, Packet ClientPacket)
         {
-            if (ClientSocket.SPMC == false)
+            if (ClientSocket.ReadySinceHidePlayers == false)
             {
-                ClientSocket.SPMC = true;
+                ClientSocket.ReadySinceHidePlayers = true;
             }
             else
             {

@@ -120,11 +120,11 @@ namespace FilterZone.ZoneHandlers
                     MapObject MO;
                     if ((MO = ClientSocket.MapObjects.ToArray().Where(MOID => MOID.MapObjectID == MapObjectID).FirstOrDefault()) != null)
                     {
-                        FilterAPI.Portals.MultiPortal PL;
-                        if ((PL = Program.Portals.MultiPortals.Where(MapIndex => MapIndex.MapIndex == ClientSocket.sMap).Where(MobID => MobID.MobID == MO.MobID).FirstOrDefault()) != null)
+                        FilterAPI.Portals.MultiPortal Portal;
+                        if ((Portal = Program.Portals.MultiPortals.Where(MapIndex => MapIndex.MapIndex == ClientSocket.sMap).Where(MobID => MobID.MobID == MO.MobID).FirstOrDefault()) != null)
                         {
-                            ClientSocket.MP = PL;
-                            GlobalPacket.SendQuestion(ClientSocket, PL.Question, new List<string>() { PL.Map1Text, PL.Map2Text, PL.Map3Text }); //Send the packet
+                            ClientSocket.Portal = Portal;
+                            GlobalPacket.SendQuestion(ClientSocket, Portal.Question, new List<string>() { Portal.Map1Text, Portal.Map2Text, Portal.Map3Text }); //Send the packet
                         }
                         else
                         {
@@ -145,7 +145,7 @@ namespace FilterZone.ZoneHandlers
             string WorldMessage = ServerPacket.PacketReader.ReadString();
             if (WorldMessage.StartsWith("Mob : "))
             {
-                ClientSocket.sMapMobs = Convert.ToUInt16(WorldMessage.Replace("Mob : ", ""));
+                ClientSocket.MapMobs = Convert.ToUInt16(WorldMessage.Replace("Mob : ", ""));
             }
             if (WorldMessage.Contains("ply:") && WorldMessage.Contains("mob:"))
             {
@@ -154,8 +154,8 @@ namespace FilterZone.ZoneHandlers
                 if (Map == ClientSocket.sMap)
                 {
                     string[] StringData = Data[1].Split(new char[] { '/' });
-                    ClientSocket.sMapPlayers = Convert.ToUInt16(StringData[0].Replace("ply:", ""));
-                    ClientSocket.sMapMobs = Convert.ToUInt16(StringData[1].Replace("mob:", ""));
+                    ClientSocket.MapPlayers = Convert.ToUInt16(StringData[0].Replace("ply:", ""));
+                    ClientSocket.MapMobs = Convert.ToUInt16(StringData[1].Replace("mob:", ""));
                 }
                 if (Map == "Total")
                 {
@@ -223,9 +223,9 @@ namespace FilterZone.ZoneHandlers
         [ZonePacketHandler(8, 25)]
         public static void HandleAutoWalk(ZoneClient ClientSocket, Packet ClientPacket)
         {
-            if (ClientSocket.MP != null)
+            if (ClientSocket.Portal != null)
             {
-                ClientSocket.MP = null;
+                ClientSocket.Portal = null;
             }
             if (Convert.ToBoolean(Program.Auth.ConfigValues["ZoneFeatureAWTP"]))
             {

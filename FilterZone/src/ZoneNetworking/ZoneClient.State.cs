@@ -20,10 +20,10 @@ namespace FilterZone.ZoneNetworking
         public ushort MapObjectID = ushort.MaxValue;
 
         /// <summary>
-        /// &amp;hideplayers turns ShowPlayers off and resets SPMC; the next ready sets SPMC again and
-        /// the ready after that turns ShowPlayers back on.
+        /// &amp;hideplayers turns ShowPlayers off and resets ReadySinceHidePlayers; the next ready
+        /// sets it again and the ready after that turns ShowPlayers back on.
         /// </summary>
-        public bool SPMC = false;
+        public bool ReadySinceHidePlayers = false;
         public bool ShowPlayers = true;
         public bool IsReady = false;
         public bool AutoAttacking = false;
@@ -44,10 +44,10 @@ namespace FilterZone.ZoneNetworking
         /// <summary>
         /// The portal whose question the player was last asked.
         /// </summary>
-        public MultiPortal MP = null;
+        public MultiPortal Portal = null;
 
-        public ushort sMapMobs;
-        public ushort sMapPlayers;
+        public ushort MapMobs;
+        public ushort MapPlayers;
         public ushort ZoneTotalPlayers;
         public ushort ZoneTotalMobs;
 
