@@ -26,11 +26,9 @@ namespace FilterZone.ZoneHandlers
                 return;
             }
 
-            ushort nSelected = 0xFFFF;
-
             // Choices 0 to 2 pick one of Portal's three destinations. Any other byte is dropped and
             // forwarded nowhere.
-            switch (nSelected = ClientPacket.PacketReader.ReadByte())
+            switch (ClientPacket.PacketReader.ReadByte())
             {
                 case 0:
                     Command.Linkto(ClientSocket, ClientSocket.Portal.Map1Index, ClientSocket.Portal.Map1X, ClientSocket.Portal.Map1Y);
