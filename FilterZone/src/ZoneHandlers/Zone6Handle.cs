@@ -58,23 +58,23 @@ namespace FilterZone.ZoneHandlers
             ClientSocket.IsReady = true;
             ClientSocket.AutoAttacking = false;
             GlobalPacket.SendRGB(ClientSocket, Program.R, Program.G, Program.B);
-            DataRow DR;
-            if ((DR = Program.MapMaximum.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToString(ItemArray.ItemArray[0]) == ClientSocket.sMap).FirstOrDefault()) != null)
+            DataRow MapMaximumRow;
+            if ((MapMaximumRow = Program.MapMaximum.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToString(ItemArray.ItemArray[0]) == ClientSocket.sMap).FirstOrDefault()) != null)
             {
-                if (Convert.ToBoolean(DR.ItemArray[1]))
+                if (Convert.ToBoolean(MapMaximumRow.ItemArray[1]))
                 {
-                    if (Program.ZoneClients.Values.Where(sMap => sMap.sMap == ClientSocket.sMap).Where(InstanceID => InstanceID.InstanceID == ClientSocket.InstanceID).Count() > Convert.ToByte(DR.ItemArray[2]))
+                    if (Program.ZoneClients.Values.Where(sMap => sMap.sMap == ClientSocket.sMap).Where(InstanceID => InstanceID.InstanceID == ClientSocket.InstanceID).Count() > Convert.ToByte(MapMaximumRow.ItemArray[2]))
                     {
-                        GlobalPacket.SendShoutMessageServer(ClientSocket, "Server", "The map you just tried to enter has a maximum of {0} players.", DR.ItemArray[2]);
-                        Command.Linkto(ClientSocket, Convert.ToString(DR.ItemArray[3]), Convert.ToInt32(DR.ItemArray[4]), Convert.ToInt32(DR.ItemArray[5]));
+                        GlobalPacket.SendShoutMessageServer(ClientSocket, "Server", "The map you just tried to enter has a maximum of {0} players.", MapMaximumRow.ItemArray[2]);
+                        Command.Linkto(ClientSocket, Convert.ToString(MapMaximumRow.ItemArray[3]), Convert.ToInt32(MapMaximumRow.ItemArray[4]), Convert.ToInt32(MapMaximumRow.ItemArray[5]));
                     }
                 }
                 else
                 {
-                    if (Program.ZoneClients.Values.Where(sMap => sMap.sMap == ClientSocket.sMap).Count() > Convert.ToByte(DR.ItemArray[2]))
+                    if (Program.ZoneClients.Values.Where(sMap => sMap.sMap == ClientSocket.sMap).Count() > Convert.ToByte(MapMaximumRow.ItemArray[2]))
                     {
-                        GlobalPacket.SendShoutMessageServer(ClientSocket, "Server", "The map you just tried to enter has a maximum of {0} players.", DR.ItemArray[2]);
-                        Command.Linkto(ClientSocket, Convert.ToString(DR.ItemArray[3]), Convert.ToInt32(DR.ItemArray[4]), Convert.ToInt32(DR.ItemArray[5]));
+                        GlobalPacket.SendShoutMessageServer(ClientSocket, "Server", "The map you just tried to enter has a maximum of {0} players.", MapMaximumRow.ItemArray[2]);
+                        Command.Linkto(ClientSocket, Convert.ToString(MapMaximumRow.ItemArray[3]), Convert.ToInt32(MapMaximumRow.ItemArray[4]), Convert.ToInt32(MapMaximumRow.ItemArray[5]));
                     }
                 }
             }
@@ -129,33 +129,33 @@ namespace FilterZone.ZoneHandlers
                             switch (ConfigType)
                             {
                                 case "ABSTATE":
-                                    DataRow dr;
-                                    if ((dr = Program.AbStateView.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToInt32(ItemArray.ItemArray[0]) == ID).FirstOrDefault()) != null)
+                                    DataRow AbStateRow;
+                                    if ((AbStateRow = Program.AbStateView.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToInt32(ItemArray.ItemArray[0]) == ID).FirstOrDefault()) != null)
                                     {
-                                        Command.SetAbstate(ClientSocket, Convert.ToString(dr.ItemArray[1]), Convert.ToInt32(Amount) * 1000, Convert.ToByte(Plus));
+                                        Command.SetAbstate(ClientSocket, Convert.ToString(AbStateRow.ItemArray[1]), Convert.ToInt32(Amount) * 1000, Convert.ToByte(Plus));
                                     }
                                     break;
                                 case "ITEM":
-                                    DataRow dr2;
-                                    if ((dr2 = Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToInt32(ItemArray.ItemArray[0]) == ID).FirstOrDefault()) != null)
+                                    DataRow ItemRow;
+                                    if ((ItemRow = Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToInt32(ItemArray.ItemArray[0]) == ID).FirstOrDefault()) != null)
                                     {
                                         if (Amount == 0)
                                         {
-                                            Command.Makeitem(ClientSocket, Convert.ToString(dr2.ItemArray[1]));
+                                            Command.Makeitem(ClientSocket, Convert.ToString(ItemRow.ItemArray[1]));
                                         }
                                         else
                                         {
-                                            Command.Makeitem(ClientSocket, Convert.ToString(dr2.ItemArray[1]), Convert.ToByte(Amount));
+                                            Command.Makeitem(ClientSocket, Convert.ToString(ItemRow.ItemArray[1]), Convert.ToByte(Amount));
                                         }
                                     }
                                     break;
                                 case "MOB":
-                                    DataRow DR3;
-                                    if ((DR3 = Program.MobInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToInt32(ItemArray.ItemArray[0]) == ID).FirstOrDefault()) != null)
+                                    DataRow MobRow;
+                                    if ((MobRow = Program.MobInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToInt32(ItemArray.ItemArray[0]) == ID).FirstOrDefault()) != null)
                                     {
                                         for (int i = 0; i < Amount; i++)
                                         {
-                                            Command.Mobbreed(ClientSocket, Convert.ToString(DR3.ItemArray[1]), 1, 0, false, 1);
+                                            Command.Mobbreed(ClientSocket, Convert.ToString(MobRow.ItemArray[1]), 1, 0, false, 1);
                                         }
                                     }
                                     break;
