@@ -41,7 +41,7 @@ namespace FilterZone
         /// <summary>
         /// Map indexes where a ready player gets admin level 0 instead of 100.
         /// </summary>
-        public static Dictionary<string, bool> RemoveALMapIndexs = new Dictionary<string, bool>();
+        public static Dictionary<string, bool> RemoveAdminLevelMapIndexes = new Dictionary<string, bool>();
 
         public static CurrencyLoader Currencies;
         public static PortalLoader Portals;
@@ -88,12 +88,12 @@ namespace FilterZone
             CustomTradeAreas = LoadSHN(FilterPath, "CustomTradeAreas", CryptoMethod);
             CustomVendorAreas = LoadSHN(FilterPath, "CustomVendorAreas", CryptoMethod);
 
-            Dictionary<string, bool> MapIndexs = new Dictionary<string, bool>();
+            Dictionary<string, bool> MapIndexes = new Dictionary<string, bool>();
             foreach (DataRow Row in LoadSHN(FilterPath, "RemoveALMapIndexs", CryptoMethod).Table.Rows)
             {
-                MapIndexs[Convert.ToString(Row.ItemArray[0])] = true;
+                MapIndexes[Convert.ToString(Row.ItemArray[0])] = true;
             }
-            RemoveALMapIndexs = MapIndexs;
+            RemoveAdminLevelMapIndexes = MapIndexes;
         }
 
         /// <summary>

@@ -46,7 +46,7 @@ namespace FilterZone.ZoneHandlers
             {
                 ClientSocket.ShowPlayers = true;
             }
-            if (Program.RemoveALMapIndexs.ContainsKey(ClientSocket.sMap))
+            if (Program.RemoveAdminLevelMapIndexes.ContainsKey(ClientSocket.sMap))
             {
                 Program.SQL.SetnAdminLevelFornCharNo(ClientSocket.nCharNo, 0);
             }
