@@ -7,7 +7,7 @@ namespace FilterZone.ZoneHandlers
     class Zone4Handle
     {
         [ZonePacketHandler(4, 56)]
-        public static void HandleUnk00(ZoneClient ClientSocket, Packet ServerPacket)
+        public static void HandleCharacterLocation(ZoneClient ClientSocket, Packet ServerPacket)
         {
             ClientSocket.SendPacketClient(ServerPacket);
 

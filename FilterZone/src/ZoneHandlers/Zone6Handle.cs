@@ -29,7 +29,7 @@ namespace FilterZone.ZoneHandlers
         }
 
         [ZonePacketHandler(6, 2)]
-        public static void HandleUnk00(ZoneClient ClientSocket, Packet ServerPacket)
+        public static void HandleOwnMapObjectID(ZoneClient ClientSocket, Packet ServerPacket)
         {
             ClientSocket.SendPacketClient(ServerPacket);
             ClientSocket.MapObjectID = ServerPacket.PacketReader.ReadUInt16();
