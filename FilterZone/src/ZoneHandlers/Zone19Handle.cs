@@ -64,13 +64,13 @@ namespace FilterZone.ZoneHandlers
                 return;
             }
 
-            ZoneClient ZC = null;
+            ZoneClient Partner = null;
 
             // FirstOrDefault on a dictionary returns a default pair whose Value is null, so a
             // target with no connected client falls through to the dispose branch.
-            if((ZC = Program.ZoneClients.Where(MOID => MOID.Value.MapObjectID == MapObjectID).FirstOrDefault().Value) != null)
+            if((Partner = Program.ZoneClients.Where(MOID => MOID.Value.MapObjectID == MapObjectID).FirstOrDefault().Value) != null)
             {
-                bool SChangeFS = true, RChangeFS = true;
+                bool SenderInArea = true, PartnerInArea = true;
 
                 // Each row of CustomTradeAreas is map, maxX, maxY, minX, minY. The box includes
                 // its minimum and excludes its maximum. With max 200 and min 100, X=100 is inside
@@ -84,12 +84,12 @@ namespace FilterZone.ZoneHandlers
                     {
                         if (ClientSocket.X < Convert.ToInt32(Iterate.ItemArray[1]) && ClientSocket.X >= Convert.ToInt32(Iterate.ItemArray[3]) && ClientSocket.Y < Convert.ToInt32(Iterate.ItemArray[2]) && ClientSocket.Y >= Convert.ToInt32(Iterate.ItemArray[4]))
                         {
-                            SChangeFS = true;
+                            SenderInArea = true;
                             break;
                         }
                         else
                         {
-                            SChangeFS = false;
+                            SenderInArea = false;
                         }
                     }
 
@@ -97,19 +97,19 @@ namespace FilterZone.ZoneHandlers
                     // map, and its position is tested against them.
                     foreach (var Iterate in Program.CustomTradeAreas.Table.Rows.Cast<System.Data.DataRow>().Where(ItemArray => ItemArray.ItemArray[0].ToString() == ClientSocket.sMap))
                     {
-                        if (ZC.X < Convert.ToInt32(Iterate.ItemArray[1]) && ZC.X >= Convert.ToInt32(Iterate.ItemArray[3]) && ZC.Y < Convert.ToInt32(Iterate.ItemArray[2]) && ZC.Y >= Convert.ToInt32(Iterate.ItemArray[4]))
+                        if (Partner.X < Convert.ToInt32(Iterate.ItemArray[1]) && Partner.X >= Convert.ToInt32(Iterate.ItemArray[3]) && Partner.Y < Convert.ToInt32(Iterate.ItemArray[2]) && Partner.Y >= Convert.ToInt32(Iterate.ItemArray[4]))
                         {
-                            RChangeFS = true;
+                            PartnerInArea = true;
                             break;
                         }
                         else
                         {
-                            RChangeFS = false;
+                            PartnerInArea = false;
                         }
                     }
                 }
 
-                if (SChangeFS && RChangeFS)
+                if (SenderInArea && PartnerInArea)
                 {
                     // The request is marked as pending only when it is forwarded, so a blocked
                     // request leaves TradeWaitAccept unchanged.
@@ -120,13 +120,13 @@ namespace FilterZone.ZoneHandlers
                 else
                 {
                     // When both parties are outside an area, only the sender's message is shown.
-                    if (!SChangeFS)
+                    if (!SenderInArea)
                     {
                         GlobalPacket.SendShoutMessageServer(ClientSocket, "Server", "Sorry you cannot open a trade at your current location, please go to a tradeable location.");
                     }
-                    else if (!RChangeFS)
+                    else if (!PartnerInArea)
                     {
-                        GlobalPacket.SendShoutMessageServer(ClientSocket, "Server", "Sorry \"{0}\" is not within a tradeable location, please tell them to get closer to you.", ZC.sID);
+                        GlobalPacket.SendShoutMessageServer(ClientSocket, "Server", "Sorry \"{0}\" is not within a tradeable location, please tell them to get closer to you.", Partner.sID);
                     }
                 }
             }
