@@ -80,7 +80,7 @@ namespace FilterZone.ZoneHandlers
                             return;
                         }
 
-                        bool found = false;
+                        bool DuplicateSlot = false;
 
                         System.Collections.Generic.List<byte> Slots = new System.Collections.Generic.List<byte>();
                         // Reads at most 25 item entries and stops early when the packet is
@@ -125,7 +125,7 @@ namespace FilterZone.ZoneHandlers
                                             }
                                             else
                                             {
-                                                found = true;
+                                                DuplicateSlot = true;
                                             }
 
                                             continue;
@@ -139,7 +139,7 @@ namespace FilterZone.ZoneHandlers
                             return;
                         }
 
-                        if (found)
+                        if (DuplicateSlot)
                         {
                             GlobalPacket.SendNearNPCVendor(ClientSocket);
 
