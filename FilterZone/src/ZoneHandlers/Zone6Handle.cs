@@ -78,9 +78,9 @@ namespace FilterZone.ZoneHandlers
                     }
                 }
             }
-            DateTime DT;
-            int LuckyNumber = Program.SQL.GetnLuckyNo(ClientSocket.nCharNo, out DT);
-            if (DateTime.Now > DT.AddDays(1.00) || LuckyNumber == 0)
+            DateTime LuckyNumberDate;
+            int LuckyNumber = Program.SQL.GetnLuckyNo(ClientSocket.nCharNo, out LuckyNumberDate);
+            if (DateTime.Now > LuckyNumberDate.AddDays(1.00) || LuckyNumber == 0)
             {
                 LuckyNumber = FilterAPI.Systems.LuckyNumber.GetRandomNumber();
                 Program.SQL.SetnLuckyNo(ClientSocket.nCharNo, LuckyNumber);
