@@ -14,7 +14,7 @@ namespace FilterZone.ZoneHandlers
 {
     class Zone8Handle
     {
-        [ZonePacketHandler((byte)8, (byte)1)]
+        [ZonePacketHandler(8, 1)]
         public static void HandleNormalMessage(ZoneClient ClientSocket, Packet ClientPacket)
         {
                 if (ClientSocket.ShowPlayers == true)
@@ -104,7 +104,7 @@ namespace FilterZone.ZoneHandlers
                 }
             }
 
-        [ZonePacketHandler((byte)8, (byte)10)]
+        [ZonePacketHandler(8, 10)]
         public static void HandleBeginInteraction(ZoneClient ClientSocket, Packet ClientPacket)
         {
             ushort MapObjectID = ushort.MaxValue;
@@ -120,11 +120,11 @@ namespace FilterZone.ZoneHandlers
                     MapObject MO;
                     if ((MO = ClientSocket.MapObjects.ToArray().Where(MOID => MOID.MapObjectID == MapObjectID).FirstOrDefault()) != null)
                     {
-                        FilterAPI.Portals.MultiPortal PL;
-                        if ((PL = Program.Portals.MultiPortals.Where(MapIndex => MapIndex.MapIndex == ClientSocket.sMap).Where(MobID => MobID.MobID == MO.MobID).FirstOrDefault()) != null)
+                        FilterAPI.Portals.MultiPortal Portal;
+                        if ((Portal = Program.Portals.MultiPortals.Where(MapIndex => MapIndex.MapIndex == ClientSocket.sMap).Where(MobID => MobID.MobID == MO.MobID).FirstOrDefault()) != null)
                         {
-                            ClientSocket.MP = PL;
-                            GlobalPacket.SendQuestion(ClientSocket, PL.Question, new List<string>() { PL.Map1Text, PL.Map2Text, PL.Map3Text }); //Send the packet
+                            ClientSocket.Portal = Portal;
+                            GlobalPacket.SendQuestion(ClientSocket, Portal.Question, new List<string>() { Portal.Map1Text, Portal.Map2Text, Portal.Map3Text }); //Send the packet
                         }
                         else
                         {
@@ -139,13 +139,13 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)17)]
+        [ZonePacketHandler(8, 17)]
         public static void HandleWorldMessage(ZoneClient ClientSocket, Packet ServerPacket)
         {
             string WorldMessage = ServerPacket.PacketReader.ReadString();
             if (WorldMessage.StartsWith("Mob : "))
             {
-                ClientSocket.sMapMobs = Convert.ToUInt16(WorldMessage.Replace("Mob : ", ""));
+                ClientSocket.MapMobs = Convert.ToUInt16(WorldMessage.Replace("Mob : ", ""));
             }
             if (WorldMessage.Contains("ply:") && WorldMessage.Contains("mob:"))
             {
@@ -154,8 +154,8 @@ namespace FilterZone.ZoneHandlers
                 if (Map == ClientSocket.sMap)
                 {
                     string[] StringData = Data[1].Split(new char[] { '/' });
-                    ClientSocket.sMapPlayers = Convert.ToUInt16(StringData[0].Replace("ply:", ""));
-                    ClientSocket.sMapMobs = Convert.ToUInt16(StringData[1].Replace("mob:", ""));
+                    ClientSocket.MapPlayers = Convert.ToUInt16(StringData[0].Replace("ply:", ""));
+                    ClientSocket.MapMobs = Convert.ToUInt16(StringData[1].Replace("mob:", ""));
                 }
                 if (Map == "Total")
                 {
@@ -187,7 +187,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)18)]
+        [ZonePacketHandler(8, 18)]
         public static void HandleWalkWithKeyboard(ZoneClient ClientSocket, Packet ClientPacket)
         {
             if (Convert.ToBoolean(Program.Auth.ConfigValues["ZoneFeatureWKTP"]))
@@ -220,12 +220,12 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)25)]
+        [ZonePacketHandler(8, 25)]
         public static void HandleAutoWalk(ZoneClient ClientSocket, Packet ClientPacket)
         {
-            if (ClientSocket.MP != null)
+            if (ClientSocket.Portal != null)
             {
-                ClientSocket.MP = null;
+                ClientSocket.Portal = null;
             }
             if (Convert.ToBoolean(Program.Auth.ConfigValues["ZoneFeatureAWTP"]))
             {
@@ -257,7 +257,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)30)]
+        [ZonePacketHandler(8, 30)]
         public static void HandleShoutMessage(ZoneClient ClientSocket, Packet ClientPacket)
         {
             string Message = string.Empty;
@@ -307,7 +307,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)63)]
+        [ZonePacketHandler(8, 63)]
         public static void HandleMounting(ZoneClient ClientSocket, Packet ServerPacket)
         {
             ClientSocket.SendPacketClient(ServerPacket);
@@ -322,7 +322,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)66)]
+        [ZonePacketHandler(8, 66)]
         public static void HandleUnmounting(ZoneClient ClientSocket, Packet ServerPacket)
         {
             ClientSocket.SendPacketClient(ServerPacket);
@@ -333,7 +333,7 @@ namespace FilterZone.ZoneHandlers
             }
         }
 
-        [ZonePacketHandler((byte)8, (byte)75)]
+        [ZonePacketHandler(8, 75)]
         public static void HandleRoarMessage(ZoneClient ClientSocket, Packet ClientPacket)
         {
             short InventorySlot = -1, RoarSize = -1;
