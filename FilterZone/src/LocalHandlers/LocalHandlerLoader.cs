@@ -10,10 +10,10 @@ namespace FilterZone.LocalHandlers
         {
             // Same registration rule as the zone loader: the first method found for a header and
             // type wins, duplicates are ignored.
-            foreach (Combine<LocalPacketHandler, MethodInfo> GP in FilterAssembly.FindHandlers<LocalPacketHandler>())
+            foreach (Combine<LocalPacketHandler, MethodInfo> Handler in FilterAssembly.FindHandlers<LocalPacketHandler>())
             {
-                LocalPacketHandler Attribute = GP.PacketAttribute;
-                MethodInfo MethodInfo = GP.MethodInfo;
+                LocalPacketHandler Attribute = Handler.PacketAttribute;
+                MethodInfo MethodInfo = Handler.MethodInfo;
 
                 if (!Handlers.ContainsKey(Attribute.Header))
                     Handlers.Add(Attribute.Header, new System.Collections.Generic.Dictionary<byte, MethodInfo>());

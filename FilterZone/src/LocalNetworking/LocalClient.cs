@@ -17,10 +17,10 @@ namespace FilterZone.LocalNetworking
         {
             // First packet on every connection names this zone to the central server, e.g. zone 3
             // sends "FilterZone3".
-            using (Packet Zone1Packet = new Packet(2, 1))
+            using (Packet NamePacket = new Packet(2, 1))
             {
-                Zone1Packet.PacketWriter.Write("FilterZone" + Program.ZoneID);
-                SendPacket(Zone1Packet);
+                NamePacket.PacketWriter.Write("FilterZone" + Program.ZoneID);
+                SendPacket(NamePacket);
             }
         }
         public override void Received(byte[] Buffer)
@@ -51,11 +51,11 @@ namespace FilterZone.LocalNetworking
 
         public void SendPacket(Packet ServerPacket)
         {
-            byte[] Array;
+            byte[] Buffer;
 
-            ServerPacket.ToArray(out Array);
+            ServerPacket.ToArray(out Buffer);
 
-            Send(Array);
+            Send(Buffer);
         }
 
         public override void Disconnected()

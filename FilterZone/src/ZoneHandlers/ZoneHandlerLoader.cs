@@ -11,10 +11,10 @@ namespace FilterZone.ZoneHandlers
         {
             // Each handler is filed under its header, then its type; when two methods share a
             // pair, the first one found keeps the slot and later ones are silently skipped.
-            foreach (Combine<ZonePacketHandler, MethodInfo> GP in FilterAssembly.FindHandlers<ZonePacketHandler>())
+            foreach (Combine<ZonePacketHandler, MethodInfo> Handler in FilterAssembly.FindHandlers<ZonePacketHandler>())
             {
-                ZonePacketHandler Attribute = GP.PacketAttribute;
-                MethodInfo MethodInfo = GP.MethodInfo;
+                ZonePacketHandler Attribute = Handler.PacketAttribute;
+                MethodInfo MethodInfo = Handler.MethodInfo;
 
                 if (!Handlers.ContainsKey(Attribute.Header))
                     Handlers.Add(Attribute.Header, new System.Collections.Generic.Dictionary<byte, MethodInfo>());
