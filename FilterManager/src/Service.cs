@@ -45,7 +45,7 @@ namespace FilterManager
             Program.ManagerHandlers = new ManagerHandlerLoader();
             Program.LocalClient = new LocalClient();
 
-            ManagerListener ManagerListener = new ManagerListener();
+            new ManagerListener();
         }
 
         private void CurrentDomain_UnhandledException(object Sender, UnhandledExceptionEventArgs Args)

@@ -36,7 +36,7 @@ namespace FilterPayment
             Currencies = new CurrencyLoader(Auth);
             LocalHandlers = new LocalHandlerLoader();
             LocalClient = new LocalClient();
-            PaymentListener Listener = new PaymentListener();
+            new PaymentListener();
         }
 
         /// <summary>

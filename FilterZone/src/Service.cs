@@ -48,7 +48,7 @@ namespace FilterZone
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
 
             Program.LocalClient = new LocalClient();
-            ZoneListener ZoneListener = new ZoneListener();
+            new ZoneListener();
         }
 
         private void CurrentDomain_UnhandledException(object Sender, UnhandledExceptionEventArgs Args)

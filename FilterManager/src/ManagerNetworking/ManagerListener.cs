@@ -16,7 +16,7 @@ namespace FilterManager.ManagerNetworking
 
         public override void NewSocket(Socket AcceptedSocket, IPEndPoint AcceptedEndPoint)
         {
-            ManagerClient ManagerClient = new ManagerClient(AcceptedSocket, AcceptedEndPoint);
+            new ManagerClient(AcceptedSocket, AcceptedEndPoint);
         }
     }
 }

@@ -16,7 +16,7 @@ namespace FilterPayment.PaymentNetworking
 
         public override void NewSocket(Socket AcceptedSocket, IPEndPoint AcceptedEndPoint)
         {
-            PaymentClient PaymentHandler = new PaymentClient(AcceptedSocket, AcceptedEndPoint);
+            new PaymentClient(AcceptedSocket, AcceptedEndPoint);
         }
     }
 }
