@@ -97,14 +97,14 @@ namespace FilterZone
         }
 
         /// <summary>
-        /// As every loader does it: 0xF7 files are read as ASCII, others as ISO-8859-1; 0xD9 files
-        /// with ReadQuest.
+        /// As every loader does it: Legacy files are read as ASCII, others as ISO-8859-1; Quest
+        /// files with ReadQuest.
         /// </summary>
         private static SHNFile LoadSHN(string Path, string Name, MethodInfo CryptoMethod)
         {
             SHNFile File = new SHNFile(string.Format("{0}{1}.shn", Path, Name), CryptoMethod);
-            if (File.Type == 0xF7) { File.SHNEncoding = Encoding.ASCII; } else { File.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (File.Type != 0xD9) { File.Read(); } else { File.ReadQuest(); }
+            if (File.Type == SHNType.Legacy) { File.SHNEncoding = Encoding.ASCII; } else { File.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (File.Type != SHNType.Quest) { File.Read(); } else { File.ReadQuest(); }
             File.DisallowRowChanges();
             return File;
         }
