@@ -193,7 +193,7 @@ namespace FilterTests
             foreach (int nCharNo in new[] { Character("TmReOnce", true), Twice, Twice, Character("TmReOff", false) })
                 Suite.Sql("INSERT INTO Filter..tRebirth (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
 
-            List<Packet> Sent = Run(Timer(typeof(REAbstateTimer), "Duration", Convert.ToInt32(Config("TimersREATD"))));
+            List<Packet> Sent = Run(Timer(typeof(RebirthAbstateTimer), "Duration", Convert.ToInt32(Config("TimersREATD"))));
 
             Assert.Equal(new[] { "StaPowerUp 600000 1 TmReOnce", "StaSpeedUp 600000 2 TmReTwice" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate).OrderBy(Text => Text));
         }
@@ -242,7 +242,7 @@ namespace FilterTests
             foreach (int nCharNo in new[] { Character("TmPermOn", true), Character("TmPermOff", false) })
                 Suite.Sql("INSERT INTO Filter..tPermanentAbstates (nCharNo, sIndex, nEffect) VALUES (@nCharNo, 'StaSpeedUp', 3)", "@nCharNo", nCharNo);
 
-            List<Packet> Sent = Run(Timer(typeof(PAbstateTimer), "Duration", Convert.ToInt32(Config("TimersPATD"))));
+            List<Packet> Sent = Run(Timer(typeof(PermanentAbstateTimer), "Duration", Convert.ToInt32(Config("TimersPATD"))));
 
             Assert.Equal(new[] { "StaSpeedUp 600000 3 TmPermOn" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate));
         }
@@ -255,7 +255,7 @@ namespace FilterTests
             foreach (string sID in new[] { "TmPartyA", "TmPartyB" })
                 Suite.Sql("INSERT INTO Filter..tParties (nCharNo, sID, sPartyID) VALUES (@nCharNo, @sID, 'TmParty')", "@nCharNo", Character(sID, false), "@sID", sID);
 
-            List<Packet> Sent = Run(Timer(typeof(GAbstateTimer), "Duration", 7));
+            List<Packet> Sent = Run(Timer(typeof(PartyAbstateTimer), "Duration", 7));
 
             Assert.Equal(new[] { "StaSpeedUp 7000 1 TmPartyA", "StaSpeedUp 7000 1 TmPartyB" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate));
         }
@@ -365,7 +365,7 @@ namespace FilterTests
             foreach (int ItemID in new[] { 250, 3002, 1001 })
                 Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES (@nItemKey, @nCharNo, 8, @nStorage, @nItemID)", "@nItemKey", 930000 + ItemID, "@nCharNo", nCharNo, "@nStorage", ItemID % 7, "@nItemID", ItemID);
 
-            List<Packet> Sent = Run(Timer(typeof(IAbstateTimer), "Duration", Convert.ToInt32(Config("TimersIATD"))));
+            List<Packet> Sent = Run(Timer(typeof(ItemAbstateTimer), "Duration", Convert.ToInt32(Config("TimersIATD"))));
 
             // The set's base 5 comes with its first item, and the second adds its own 2.
             Assert.Equal(new[] { "StaPowerUp 600000 7 TmGear", "StaSpeedUp 600000 3 TmGear" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate).OrderBy(Text => Text));
@@ -377,7 +377,7 @@ namespace FilterTests
                 Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES (@nItemKey, @nCharNo, 8, @nStorage, @nItemID)", "@nItemKey", 931000 + ItemID, "@nCharNo", nCharNo, "@nStorage", ItemID % 7, "@nItemID", ItemID);
             try
             {
-                Sent = Run(Timer(typeof(IAbstateTimer), "Duration", Convert.ToInt32(Config("TimersIATD"))));
+                Sent = Run(Timer(typeof(ItemAbstateTimer), "Duration", Convert.ToInt32(Config("TimersIATD"))));
             }
             finally
             {
@@ -393,7 +393,7 @@ namespace FilterTests
             Start();
             Suite.Sql("DELETE FROM Filter..tLoggedInChars");
             Character("TmRandom", true);
-            List<Packet> Sent = Run(Timer(typeof(RAbstateTimer), "MessageP", "You have won ABSTATE_NAME, from the random abstate!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won ABSTATE_NAME."));
+            List<Packet> Sent = Run(Timer(typeof(RandomAbstateTimer), "MessageP", "You have won ABSTATE_NAME, from the random abstate!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won ABSTATE_NAME."));
 
             string Given = Abstate(Sent.Single(Relayed => Relayed.Header == 5 && Relayed.Type == 11));
             Assert.Contains(Given, new[] { "StaSpeedUp 600000 1 TmRandom", "StaPowerUp 600000 2 TmRandom" });
@@ -407,12 +407,12 @@ namespace FilterTests
         {
             Start();
             Suite.Sql("DELETE FROM Filter..tLoggedInChars");
-            object Random = Timer(typeof(RAbstateTimer), "MessageP", "", "MessageA", "");
+            object Random = Timer(typeof(RandomAbstateTimer), "MessageP", "", "MessageA", "");
 
             Run(Random);
 
             Assert.Contains(Screen(), Line => Line.StartsWith("[Timers] Timers error - Random abstate giver"));
-            Assert.True((bool)typeof(RAbstateTimer).GetField("IsDone", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Random));
+            Assert.True((bool)typeof(RandomAbstateTimer).GetField("IsDone", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Random));
         }
     }
 }

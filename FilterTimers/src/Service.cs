@@ -44,12 +44,12 @@ namespace FilterTimers
             // and M suffix. For example, TimersMTC = 2 reads TimersMT1I/A/M and TimersMT2I/A/M.
             for (byte I = 1; I < Convert.ToByte(Program.Auth.ConfigValues["TimersMTC"]) + 1; I++) { MoneyTimer MoneyTimer = new MoneyTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersMT" + I + "I"]), Convert.ToInt32(Program.Auth.ConfigValues["TimersMT" + I + "A"]), Program.Auth.ConfigValues["TimersMT" + I + "M"]); }
             if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersTLE"])) { TaxLotteryTimer TaxLotteryTimer = new TaxLotteryTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersTLI"]), "You have won WIN_AMOUNT, from the tax lottery!", "\"CHARACTER_NAME\" who is IS_ONLINE has won WIN_AMOUNT.", Convert.ToInt32(Program.Auth.ConfigValues["TimersTLMP"])); }
-            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersREATE"])) { REAbstateTimer REAbstateTimer = new REAbstateTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersREATI"]), Convert.ToInt32(Program.Auth.ConfigValues["TimersREATD"])); }
+            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersREATE"])) { RebirthAbstateTimer RebirthAbstateTimer = new RebirthAbstateTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersREATI"]), Convert.ToInt32(Program.Auth.ConfigValues["TimersREATD"])); }
             // One timer is created for each Rebirth row whose column 2 is "MONEY": column 4 is the
             // interval, column 3 the amount and column 0 the rebirth level.
             if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersREMTE"])) { foreach (System.Data.DataRow ItemArray in Program.Rebirth.Table.Rows.Cast<System.Data.DataRow>().Where(ItemArray => Convert.ToString(ItemArray.ItemArray[2]) == "MONEY")) { REMoneyTimer REMoneyTimer = new REMoneyTimer(Convert.ToInt32(ItemArray[4]), Convert.ToInt32(ItemArray[3]), "You have been given " + Money.ConvertMoney(Convert.ToInt64(ItemArray[3])) + " for being rebirth level " + ItemArray[0] + ".", Convert.ToByte(ItemArray[0])); } }
             if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersLUSTE"])) { LUSkillsTimer LUSkillsTimer = new LUSkillsTimer(); }
-            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersPATE"])) { PAbstateTimer PAbstateTimer = new PAbstateTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersPATI"]), Convert.ToInt32(Program.Auth.ConfigValues["TimersPATD"])); }
+            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersPATE"])) { PermanentAbstateTimer PermanentAbstateTimer = new PermanentAbstateTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersPATI"]), Convert.ToInt32(Program.Auth.ConfigValues["TimersPATD"])); }
             if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersDNTE"])) { DayNightTimer DayNightTimer = new DayNightTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersDNTI"])); }
             // The mall coin timers are numbered the same way: TimersMCTC = N reads TimersMCT1 to
             // TimersMCTN, each with an I, CWA and WPM suffix.
@@ -57,11 +57,11 @@ namespace FilterTimers
             DBBackupTimer DBBackupTimer = new DBBackupTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersDBBTI"]));
             // Runs every 5 seconds and gives 7 second abstates. Unlike the other timers it has no
             // config switch.
-            GAbstateTimer GAbstateTimer = new GAbstateTimer(5, 7);
+            PartyAbstateTimer PartyAbstateTimer = new PartyAbstateTimer(5, 7);
             if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersDBCTE"])) { DBCheckerTimer DBCheckerTimer = new DBCheckerTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersDBCTI"])); }
             if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersDBDTE"])) { DBDuperTimer DBDuperTimer = new DBDuperTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersDBDTI"])); }
-            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersIATE"])) { IAbstateTimer IAbstateTimer = new IAbstateTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersIATI"]), Convert.ToInt32(Program.Auth.ConfigValues["TimersIATD"])); }
-            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersRATE"])) { RAbstateTimer RAbstateTimer = new RAbstateTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersRATI"]), "You have won ABSTATE_NAME, from the random abstate!", "\"CHARACTER_NAME\" who is IS_ONLINE has won ABSTATE_NAME."); }
+            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersIATE"])) { ItemAbstateTimer ItemAbstateTimer = new ItemAbstateTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersIATI"]), Convert.ToInt32(Program.Auth.ConfigValues["TimersIATD"])); }
+            if (Convert.ToBoolean(Program.Auth.ConfigValues["TimersRATE"])) { RandomAbstateTimer RandomAbstateTimer = new RandomAbstateTimer(Convert.ToInt32(Program.Auth.ConfigValues["TimersRATI"]), "You have won ABSTATE_NAME, from the random abstate!", "\"CHARACTER_NAME\" who is IS_ONLINE has won ABSTATE_NAME."); }
         }
 
         private void CurrentDomain_UnhandledException(object Sender, UnhandledExceptionEventArgs Args)

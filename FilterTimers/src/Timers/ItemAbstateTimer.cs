@@ -12,7 +12,7 @@ namespace FilterTimers.Timers
     /// Periodically gives online characters the abstates granted by the items they hold in storage
     /// type 8. It sends them through the local server link.
     /// </summary>
-    internal class IAbstateTimer
+    internal class ItemAbstateTimer
     {
         private Int32 Interval;
         /// <summary>
@@ -20,7 +20,7 @@ namespace FilterTimers.Timers
         /// </summary>
         private Int32 Duration;
         private Boolean IsDone = true;
-        public IAbstateTimer(Int32 I, Int32 D)
+        public ItemAbstateTimer(Int32 I, Int32 D)
         {
             Interval = I;
             Duration = D;

@@ -7,7 +7,7 @@ using FilterAPI.Networking;
 
 namespace FilterTimers.Timers
 {
-    internal class GAbstateTimer
+    internal class PartyAbstateTimer
     {
         private int Interval;
         private int Duration;
@@ -18,7 +18,7 @@ namespace FilterTimers.Timers
         /// </summary>
         /// <param name="I">Interval to run at (in seconds)</param>
         /// <param name="D">Duration to run for (in seconds)</param>
-        public GAbstateTimer(int I, int D)
+        public PartyAbstateTimer(int I, int D)
         {
             Interval = I;
             Duration = D;

@@ -14,12 +14,12 @@ namespace FilterTimers.Timers
     /// Picks one random online character every interval, sends it a random winnable abstate, and
     /// announces the pick to everyone through the relay.
     /// </summary>
-    class RAbstateTimer
+    class RandomAbstateTimer
     {
         private Int32 Interval;
         private String MessageP; private String MessageA;
 
-        public RAbstateTimer(Int32 I, String MP, String MA)
+        public RandomAbstateTimer(Int32 I, String MP, String MA)
         {
             Interval = I;
             MessageP = MP; MessageA = MA;

@@ -13,12 +13,12 @@ namespace FilterTimers.Timers
     /// Each interval, grants abstates to online characters whose rebirth count matches a rebirth
     /// table row marked ABSTATE.
     /// </summary>
-    class REAbstateTimer
+    class RebirthAbstateTimer
     {
         private Int32 Interval;
         private Int32 Duration;
 
-        public REAbstateTimer(Int32 I, Int32 D)
+        public RebirthAbstateTimer(Int32 I, Int32 D)
         {
             Interval = I;
             Duration = D;

@@ -11,13 +11,13 @@ namespace FilterTimers.Timers
     /// Every Interval seconds this reapplies each row of the permanent status table to characters
     /// who are online, with a duration of Duration seconds.
     /// </summary>
-    class PAbstateTimer
+    class PermanentAbstateTimer
     {
         private int Interval = 0;
         private int Duration = 0;
         private Boolean IsDone = true;
 
-        public PAbstateTimer(int I, int D)
+        public PermanentAbstateTimer(int I, int D)
         {
             this.Interval = I;
             this.Duration = D;
