@@ -210,7 +210,7 @@ namespace FilterTests
                 Suite.Sql("INSERT INTO Filter..tRebirth (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
             DataRow Row = Program.Rebirth.Table.Rows.Cast<DataRow>().First(Reward => Convert.ToString(Reward[2]) == "MONEY");
 
-            List<Packet> Sent = Run(Timer(typeof(REMoneyTimer), "MoneyToGive", Convert.ToInt64(Row[3]), "Message", "Rebirth money", "RebirthLevel", Convert.ToByte(Row[0])));
+            List<Packet> Sent = Run(Timer(typeof(RebirthMoneyTimer), "MoneyToGive", Convert.ToInt64(Row[3]), "Message", "Rebirth money", "RebirthLevel", Convert.ToByte(Row[0])));
 
             Assert.Equal(50000, Storage("TmReMoney1"));
             Assert.Equal(0, Storage("TmReMoney2"));
@@ -226,7 +226,7 @@ namespace FilterTests
             Suite.Sql("INSERT INTO Character..tSkill (nCharNo, nSkillID) VALUES (@nCharNo, 5001)", "@nCharNo", nCharNo);
             Suite.Sql("INSERT INTO Filter..tSkillLearner (nCharNo, nSkillID) VALUES (@nCharNo, 5002)", "@nCharNo", nCharNo);
 
-            List<Packet> Sent = Run(Timer(typeof(LUSkillsTimer)));
+            List<Packet> Sent = Run(Timer(typeof(LevelUpSkillsTimer)));
 
             Assert.Equal(new[] { "5 15 TmSkills 5002", "5 16 TmSkills 6002" }, Sent.Where(Relayed => Relayed.Header == 5).Select(Relayed => string.Format("{0} {1} {2} {3}", Relayed.Header, Relayed.Type, Relayed.PacketReader.ReadString(), Relayed.PacketReader.ReadInt32())));
             Assert.Equal(0, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tSkillLearner WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
@@ -280,7 +280,7 @@ namespace FilterTests
             Suite.Sql("DELETE FROM Filter..tLoggedInChars");
             Character("TmCoins", true, 1, 1, 900300);
 
-            List<Packet> Sent = Run(Timer(typeof(MCWinTimer), "MessageP", "You have won WIN_AMOUNT mall coins!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won WIN_AMOUNT mall coins.", "CoinWinAmount", Convert.ToInt32(Config("TimersMCT1CWA")), "WinningPlayerMaximum", Convert.ToInt32(Config("TimersMCT1WPM"))));
+            List<Packet> Sent = Run(Timer(typeof(MallCoinTimer), "MessageP", "You have won WIN_AMOUNT mall coins!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won WIN_AMOUNT mall coins.", "CoinWinAmount", Convert.ToInt32(Config("TimersMCT1CWA")), "WinningPlayerMaximum", Convert.ToInt32(Config("TimersMCT1WPM"))));
 
             Assert.Equal(10, Convert.ToInt32(Suite.Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 900300")));
             Assert.Equal(new[] { "TmCoins|0|Server|You have won 5 mall coins!", "TmCoins|0|Server|You have won 5 mall coins!" }, Sent.Where(Relayed => Relayed.Header == 4 && Relayed.Type == 9).Select(Chat));
@@ -345,7 +345,7 @@ namespace FilterTests
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 9999)");
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 3002)");
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 250)");
-            object Duper = Timer(typeof(DBDuperTimer));
+            object Duper = Timer(typeof(DBDupeCheckerTimer));
 
             Run(Duper);
             Run(Duper);

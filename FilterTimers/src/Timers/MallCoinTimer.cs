@@ -5,7 +5,7 @@ using FilterAPI.Networking;
 
 namespace FilterTimers.Timers
 {
-    internal class MCWinTimer
+    internal class MallCoinTimer
     {
         private int Interval;
         private string MessageP;
@@ -23,7 +23,7 @@ namespace FilterTimers.Timers
         /// <param name="MA">Message to send to all players</param>
         /// <param name="CWA">Mall coin win amount</param>
         /// <param name="WPM">Winning player maximum</param>
-        public MCWinTimer(int I, string MP, string MA, int CWA, int WPM)
+        public MallCoinTimer(int I, string MP, string MA, int CWA, int WPM)
         {
             Interval = I;
             MessageP = MP;

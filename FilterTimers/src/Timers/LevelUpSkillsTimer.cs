@@ -13,7 +13,7 @@ namespace FilterTimers.Timers
     /// Background job that grants each online character the skills and passives allowed by its
     /// class chain and level, and any queued skill-learner entries, once per minute.
     /// </summary>
-    class LUSkillsTimer
+    class LevelUpSkillsTimer
     {
         /// <summary>
         /// Guards against overlapping runs; only the one polling thread reads or writes it, so the
@@ -21,7 +21,7 @@ namespace FilterTimers.Timers
         /// </summary>
         private Boolean IsDone = true;
 
-        public LUSkillsTimer()
+        public LevelUpSkillsTimer()
         {
             // A background thread that never exits; it ends with the process, so it does not
             // keep the process alive once the service has stopped.

@@ -12,14 +12,14 @@ namespace FilterTimers.Timers
     /// Each interval, deposits a fixed sum into the storage of online characters whose rebirth
     /// count equals RebirthLevel exactly.
     /// </summary>
-    class REMoneyTimer
+    class RebirthMoneyTimer
     {
         private Int32 Interval;
         private Int64 MoneyToGive;
         private String Message;
         private Byte RebirthLevel;
 
-        public REMoneyTimer(Int32 I, Int64 MTG, String M, Byte RL)
+        public RebirthMoneyTimer(Int32 I, Int64 MTG, String M, Byte RL)
         {
             Interval = I;
             MoneyToGive = MTG;

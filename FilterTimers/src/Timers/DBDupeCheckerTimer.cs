@@ -11,11 +11,11 @@ namespace FilterTimers.Timers
     /// Periodically scans the game log for players who repeated quest rewards or traded items
     /// flagged as untradeable, and records each finding once.
     /// </summary>
-    internal class DBDuperTimer
+    internal class DBDupeCheckerTimer
     {
         private Int32 Interval;
         private Boolean IsDone = true;
-        public DBDuperTimer(Int32 I)
+        public DBDupeCheckerTimer(Int32 I)
         {
             Interval = I;
             Thread T = new Thread(() =>
