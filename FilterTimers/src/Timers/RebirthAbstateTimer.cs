@@ -39,38 +39,38 @@ namespace FilterTimers.Timers
             IsDone = false;
             try
             {
-                using (SqlCommand Tc = Program.SQL.Connection.CreateCommand())
+                using (SqlCommand Command = Program.SQL.Connection.CreateCommand())
                 {
                     // The database name comes from config and is formatted straight into the query
                     // text.
-                    Tc.CommandText = String.Format("SELECT nCharNo FROM {0}..tRebirth", Program.Auth.ConfigValues["FilterDB"]);
+                    Command.CommandText = String.Format("SELECT nCharNo FROM {0}..tRebirth", Program.Auth.ConfigValues["FilterDB"]);
 
-                    Dictionary<Int32, Byte> AbsToCharsByInt = new Dictionary<Int32, Byte>();
-                    using (SqlDataReader Reader = Tc.ExecuteReader())
+                    Dictionary<Int32, Byte> RebirthCounts = new Dictionary<Int32, Byte>();
+                    using (SqlDataReader Reader = Command.ExecuteReader())
                     {
                         while (Reader.Read())
                         {
                             // Each tRebirth row counts as one rebirth, so duplicate nCharNo rows
                             // add up. The Byte counter wraps to 0 after 255.
-                            if (!AbsToCharsByInt.ContainsKey(Convert.ToInt32(Reader["nCharNo"])))
-                                AbsToCharsByInt.Add(Convert.ToInt32(Reader["nCharNo"]), 0);
-                            AbsToCharsByInt[Convert.ToInt32(Reader["nCharNo"])]++;
+                            if (!RebirthCounts.ContainsKey(Convert.ToInt32(Reader["nCharNo"])))
+                                RebirthCounts.Add(Convert.ToInt32(Reader["nCharNo"]), 0);
+                            RebirthCounts[Convert.ToInt32(Reader["nCharNo"])]++;
                         }
                     }
 
                     List<String> OnlineCharacters = Program.SQL.GetOnlinesIDs();
 
-                    foreach (Int32 X in AbsToCharsByInt.Keys)
+                    foreach (Int32 nCharNo in RebirthCounts.Keys)
                     {
-                        String sID = Program.SQL.GetsIDFromnCharNo(X);
+                        String sID = Program.SQL.GetsIDFromnCharNo(nCharNo);
                         if (OnlineCharacters.Contains(sID))
                         {
-                            Byte nClass = Program.SQL.GetnClassFromnCharNo(X);
+                            Byte nClass = Program.SQL.GetnClassFromnCharNo(nCharNo);
                             foreach (DataRow Row in Program.Rebirth.Table.Rows)
                             {
                                 // Row[1] equal to 0 means any class; otherwise the character's
                                 // class has to match. Every matching row sends its own packet.
-                                if (Convert.ToByte(Row[0]) == AbsToCharsByInt[X] && Convert.ToString(Row[2]) == "ABSTATE" && (Convert.ToByte(Row[1]) == 0 || nClass == Convert.ToByte(Row[1])))
+                                if (Convert.ToByte(Row[0]) == RebirthCounts[nCharNo] && Convert.ToString(Row[2]) == "ABSTATE" && (Convert.ToByte(Row[1]) == 0 || nClass == Convert.ToByte(Row[1])))
                                 {
                                     using (Packet S = new Packet((Byte)5, (Byte)11))
                                     {
@@ -82,7 +82,7 @@ namespace FilterTimers.Timers
                                         // example 60 becomes 60000.
                                         S.PacketWriter.Write(Duration * 1000);
                                         S.PacketWriter.Write(Convert.ToByte(Row[4]));
-                                        S.PacketWriter.Write(Program.SQL.GetsIDFromnCharNo(X));
+                                        S.PacketWriter.Write(Program.SQL.GetsIDFromnCharNo(nCharNo));
                                         Program.LocalClient.SendPacket(S);
                                     }
                                 }

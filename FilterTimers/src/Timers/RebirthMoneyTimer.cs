@@ -41,37 +41,37 @@ namespace FilterTimers.Timers
             IsDone = false;
             try
             {
-                using (SqlCommand Tc = Program.SQL.Connection.CreateCommand())
+                using (SqlCommand Command = Program.SQL.Connection.CreateCommand())
                 {
-                    Tc.CommandText = String.Format("SELECT nCharNo FROM {0}..tRebirth", Program.Auth.ConfigValues["FilterDB"]);
+                    Command.CommandText = String.Format("SELECT nCharNo FROM {0}..tRebirth", Program.Auth.ConfigValues["FilterDB"]);
 
                     // Same counting as the rebirth abstate timer: one tRebirth row per rebirth,
                     // with the byte counter wrapping after 255.
-                    Dictionary<Int32, Byte> AbsToCharsByInt = new Dictionary<Int32, Byte>();
-                    using (SqlDataReader Reader = Tc.ExecuteReader())
+                    Dictionary<Int32, Byte> RebirthCounts = new Dictionary<Int32, Byte>();
+                    using (SqlDataReader Reader = Command.ExecuteReader())
                     {
                         while (Reader.Read())
                         {
-                            if (!AbsToCharsByInt.ContainsKey(Convert.ToInt32(Reader["nCharNo"])))
-                                AbsToCharsByInt.Add(Convert.ToInt32(Reader["nCharNo"]), 0);
-                            AbsToCharsByInt[Convert.ToInt32(Reader["nCharNo"])]++;
+                            if (!RebirthCounts.ContainsKey(Convert.ToInt32(Reader["nCharNo"])))
+                                RebirthCounts.Add(Convert.ToInt32(Reader["nCharNo"]), 0);
+                            RebirthCounts[Convert.ToInt32(Reader["nCharNo"])]++;
                         }
                     }
 
                     List<String> OnlineCharacters = Program.SQL.GetOnlinesIDs();
 
-                    foreach (Int32 X in AbsToCharsByInt.Keys)
+                    foreach (Int32 nCharNo in RebirthCounts.Keys)
                     {
                         // This is an exact match, not a minimum, so characters above RebirthLevel
                         // get nothing.
-                        if (OnlineCharacters.Contains(Program.SQL.GetsIDFromnCharNo(X)) && AbsToCharsByInt[X] == RebirthLevel)
+                        if (OnlineCharacters.Contains(Program.SQL.GetsIDFromnCharNo(nCharNo)) && RebirthCounts[nCharNo] == RebirthLevel)
                         {
                             // The money is stored before the message is sent, so a send failure
                             // still leaves it paid.
-                            Program.SQL.PutMoneyInStorage(Program.SQL.GetsIDFromnCharNo(X), MoneyToGive);
+                            Program.SQL.PutMoneyInStorage(Program.SQL.GetsIDFromnCharNo(nCharNo), MoneyToGive);
                             using (Packet S = new Packet((Byte)4, (Byte)9))
                             {
-                                S.PacketWriter.Write(Program.SQL.GetsIDFromnCharNo(X));
+                                S.PacketWriter.Write(Program.SQL.GetsIDFromnCharNo(nCharNo));
                                 S.PacketWriter.Write((Byte)0);
                                 S.PacketWriter.Write("Server");
                                 S.PacketWriter.Write(Message);
