@@ -53,14 +53,14 @@ namespace FilterTimers.Timers
             {
                 // Snapshot of learned skill numbers keyed by character number, read once per run;
                 // grants made during this run do not appear in it.
-                Dictionary<int, List<UInt16>> SkillLearner = Program.SQL.GetnSkillNos();
-                foreach (String key in Program.SQL.GetOnlinesIDs())
+                Dictionary<int, List<UInt16>> LearnedSkills = Program.SQL.GetnSkillNos();
+                foreach (String sID in Program.SQL.GetOnlinesIDs())
                 {
                     // Online entries are keyed by sID, and the character number is looked up from
                     // it for the per-character queries.
-                    int c_no = Program.SQL.GetnCharNoFromsID(key);
-                    byte level = Program.SQL.GetnLevelFromsID(key);
-                    byte cclass = Program.SQL.GetnClassFromnCharNo(c_no);
+                    int nCharNo = Program.SQL.GetnCharNoFromsID(sID);
+                    byte level = Program.SQL.GetnLevelFromsID(sID);
+                    byte nClass = Program.SQL.GetnClassFromnCharNo(nCharNo);
 
                     List<List<object[]>> skills = new List<List<object[]>>();
                     List<List<object[]>> passives = new List<List<object[]>>();
@@ -71,7 +71,7 @@ namespace FilterTimers.Timers
                     // same pattern applies to the groups starting at 6, 11, 16 and 21. Any other
                     // class value matches no case, so it gets no level-based grants but still has
                     // its queued skill-learner entries processed.
-                    switch (cclass)
+                    switch (nClass)
                     {
                         case 1:
                             // Each entry is an object array where index 0 is the required level
@@ -270,13 +270,13 @@ namespace FilterTimers.Timers
                     bool givenSkill = false;
                     // Queued skills are sent whatever the level, and only when the snapshot does
                     // not already list them as learned.
-                    foreach (UInt16 skill in Program.SQL.GettSkilllearnerFornCharNo( c_no ))
+                    foreach (UInt16 skill in Program.SQL.GettSkilllearnerFornCharNo( nCharNo ))
                     {
-                        if (!SkillLearner.ContainsKey(c_no) || !SkillLearner[c_no].Contains(skill))
+                        if (!LearnedSkills.ContainsKey(nCharNo) || !LearnedSkills[nCharNo].Contains(skill))
                         {
                             using (Packet p = new Packet(0x05, 0x0F))
                             {
-                                p.PacketWriter.Write(key);
+                                p.PacketWriter.Write(sID);
                                 // Written as an Int32, as the level-based grants below write
                                 // it with the same packet opcode.
                                 p.PacketWriter.Write(Convert.ToInt32(skill));
@@ -287,7 +287,7 @@ namespace FilterTimers.Timers
                     }
                     // The queue is cleared after the sends. If a send throws, the catch skips this
                     // delete, so the queue is kept and tried again on the next run.
-                    Program.SQL.DeletetSkillLearner(c_no);
+                    Program.SQL.DeletetSkillLearner(nCharNo);
                     foreach (List<object[]> skillList in skills)
                     {
                         foreach (object[] sk in skillList)
@@ -295,11 +295,11 @@ namespace FilterTimers.Timers
                             // A skill is sent only if it is not already learned and the
                             // character's level is at least the required level in index 0. For
                             // example, an entry with level 20 is sent at level 20 or higher.
-                            if ((!SkillLearner.ContainsKey(c_no) || !SkillLearner[c_no].Contains(Convert.ToUInt16(sk[1]))) && level >= Convert.ToByte(sk[0]))
+                            if ((!LearnedSkills.ContainsKey(nCharNo) || !LearnedSkills[nCharNo].Contains(Convert.ToUInt16(sk[1]))) && level >= Convert.ToByte(sk[0]))
                             {
                                 using (Packet p = new Packet(0x05, 0x0F))
                                 {
-                                    p.PacketWriter.Write(key);
+                                    p.PacketWriter.Write(sID);
                                     p.PacketWriter.Write(Convert.ToInt32(sk[1]));
                                     Program.LocalClient.SendPacket(p);
                                     givenSkill = true;
@@ -315,11 +315,11 @@ namespace FilterTimers.Timers
                             // passive 12 is checked as 30012. The sum goes through
                             // Convert.ToUInt16, so a passive number above 35535 overflows and
                             // throws, which ends the whole run.
-                            if ((!SkillLearner.ContainsKey(c_no) || !SkillLearner[c_no].Contains(Convert.ToUInt16(Convert.ToUInt16(pass[1]) + 30000))) && level >= Convert.ToByte(pass[0]))
+                            if ((!LearnedSkills.ContainsKey(nCharNo) || !LearnedSkills[nCharNo].Contains(Convert.ToUInt16(Convert.ToUInt16(pass[1]) + 30000))) && level >= Convert.ToByte(pass[0]))
                             {
                                 using (Packet p = new Packet(0x05, 0x10))
                                 {
-                                    p.PacketWriter.Write(key);
+                                    p.PacketWriter.Write(sID);
                                     // The packet carries the raw passive number without the 30000
                                     // offset.
                                     p.PacketWriter.Write(Convert.ToInt32(pass[1]));
@@ -331,11 +331,11 @@ namespace FilterTimers.Timers
                     }
                     // A line is logged only when at least one packet was sent for this character.
                     if (givenSkill)
-                        Program.SendConsoleText(ConsoleColor.Gray, "Added skills for {0}", key);
+                        Program.SendConsoleText(ConsoleColor.Gray, "Added skills for {0}", sID);
                     skills.Clear();
                     passives.Clear();
                 }
-                SkillLearner.Clear();
+                LearnedSkills.Clear();
             }
             catch (Exception ex)
             {
