@@ -89,7 +89,7 @@ namespace FilterTimers
         {
             string FormattedText = String.Format(Text, Args);
 
-            using (Packet OutPacket = new Packet((byte)2, (byte)3))
+            using (Packet OutPacket = new Packet(2, 3))
             {
                 OutPacket.PacketWriter.Write(ConsoleColorConverter.ConsoleColorToID(WriteColor));
                 OutPacket.PacketWriter.Write(ServiceName);

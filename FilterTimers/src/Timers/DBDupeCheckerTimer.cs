@@ -93,7 +93,7 @@ namespace FilterTimers.Timers
                         {
                             // Column 54 of the matching ItemInfo row is the flag that marks the
                             // item as non-tradeable; an item ID with no ItemInfo row is skipped.
-                            if (Convert.ToBoolean(((DataRow)Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToUInt16(ItemArray.ItemArray[0]) == Convert.ToUInt16(Reader["nTargetID"])).FirstOrDefault())?.ItemArray[54]))
+                            if (Convert.ToBoolean(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToUInt16(ItemArray.ItemArray[0]) == Convert.ToUInt16(Reader["nTargetID"])).FirstOrDefault()?.ItemArray[54]))
                             {
                                 // The reason text includes the item ID, so one character can hold
                                 // a separate row per item. The message is printed only when a row

@@ -58,7 +58,7 @@ namespace FilterTimers.Timers
                     {
                         if (InventoryItemIDsFornStorageType.ContainsKey(nCharNo) && InventoryItemIDsFornStorageType[nCharNo].ContainsValue(Convert.ToUInt16(Row.ItemArray[0])))
                         {
-                            DataRow ItemAbstateVIEWRow = (DataRow)Program.AbStateView.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToUInt16(ItemArray.ItemArray[0]) == Convert.ToUInt16(Row.ItemArray[2])).FirstOrDefault();
+                            DataRow ItemAbstateVIEWRow = Program.AbStateView.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToUInt16(ItemArray.ItemArray[0]) == Convert.ToUInt16(Row.ItemArray[2])).FirstOrDefault();
                             // "-" marks an item that grants its abstate alone, using its own
                             // strength; where another item or a group already gives that
                             // abstate, the stronger of the two is kept.
@@ -69,7 +69,7 @@ namespace FilterTimers.Timers
                             }
                             else
                             {
-                                DataRow ItemAbstateGroupsRow = (DataRow)Program.ItemAbstateGroups.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[0].ToString() == Row.ItemArray[1].ToString()).FirstOrDefault();
+                                DataRow ItemAbstateGroupsRow = Program.ItemAbstateGroups.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[0].ToString() == Row.ItemArray[1].ToString()).FirstOrDefault();
                                 // Groups with column 2 false apply even when incomplete. The first
                                 // item found sets the group's base strength from column 1, and
                                 // each later item adds its own column 3. For example, base 5 plus

@@ -63,7 +63,7 @@ namespace FilterTimers.Timers
                 // message is stored for the next login.
                 if (Program.SQL.GettLoggedInChar(sID))
                 {
-                    using (Packet S = new Packet((Byte)5, (Byte)11))
+                    using (Packet S = new Packet(5, 11))
                     {
                         S.PacketWriter.Write(Convert.ToString(WinnableAbstatesRow[0]));
                         S.PacketWriter.Write(Convert.ToInt32(WinnableAbstatesRow[1]));
@@ -71,7 +71,7 @@ namespace FilterTimers.Timers
                         S.PacketWriter.Write(sID);
                         Program.LocalClient.SendPacket(S);
                     }
-                    using (Packet MessageP = new Packet((Byte)4, (Byte)9))
+                    using (Packet MessageP = new Packet(4, 9))
                     {
                         MessageP.PacketWriter.Write(sID);
                         MessageP.PacketWriter.Write((Byte)0);
@@ -83,7 +83,7 @@ namespace FilterTimers.Timers
                 else
                     Program.SQL.InsertJoinMessage(MessageCharNo, MessageP.Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
 
-                using (Packet MessageA = new Packet((Byte)4, (Byte)8))
+                using (Packet MessageA = new Packet(4, 8))
                 {
                     MessageA.PacketWriter.Write((Byte)1);
                     MessageA.PacketWriter.Write("");

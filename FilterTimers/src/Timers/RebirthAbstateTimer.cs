@@ -72,7 +72,7 @@ namespace FilterTimers.Timers
                                 // class has to match. Every matching row sends its own packet.
                                 if (Convert.ToByte(Row[0]) == RebirthCounts[nCharNo] && Convert.ToString(Row[2]) == "ABSTATE" && (Convert.ToByte(Row[1]) == 0 || nClass == Convert.ToByte(Row[1])))
                                 {
-                                    using (Packet S = new Packet((Byte)5, (Byte)11))
+                                    using (Packet S = new Packet(5, 11))
                                     {
                                         // The abstate is found by id in column 0 and its name from
                                         // column 1 is sent. If there is no match, the .ItemArray

@@ -69,7 +69,7 @@ namespace FilterTimers.Timers
                             // The money is stored before the message is sent, so a send failure
                             // still leaves it paid.
                             Program.SQL.PutMoneyInStorage(Program.SQL.GetsIDFromnCharNo(nCharNo), MoneyToGive);
-                            using (Packet S = new Packet((Byte)4, (Byte)9))
+                            using (Packet S = new Packet(4, 9))
                             {
                                 S.PacketWriter.Write(Program.SQL.GetsIDFromnCharNo(nCharNo));
                                 S.PacketWriter.Write((Byte)0);

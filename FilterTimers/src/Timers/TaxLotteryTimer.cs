@@ -62,7 +62,7 @@ namespace FilterTimers.Timers
                         Program.SQL.PutMoneyInStorage(sID, TaxLottery / WinningPlayerMaximum);
                         if (Program.SQL.GettLoggedInChar(sID))
                         {
-                            using (Packet MessageP = new Packet((Byte)4, (Byte)9))
+                            using (Packet MessageP = new Packet(4, 9))
                             {
                                 MessageP.PacketWriter.Write(sID);
                                 MessageP.PacketWriter.Write((Byte)0);
@@ -74,7 +74,7 @@ namespace FilterTimers.Timers
                         else
                             Program.SQL.InsertJoinMessage(MessageCharNo, MessageP.Replace("WIN_AMOUNT", FilterAPI.Money.ConvertMoney(TaxLottery / WinningPlayerMaximum)));
 
-                        using (Packet MessageA = new Packet((Byte)4, (Byte)8))
+                        using (Packet MessageA = new Packet(4, 8))
                         {
                             MessageA.PacketWriter.Write((Byte)1);
                             MessageA.PacketWriter.Write("");
