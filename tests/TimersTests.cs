@@ -263,10 +263,10 @@ namespace FilterTests
         [Theory]
         [InlineData(156, false, "156 155 156")]
         [InlineData(254, true, "254 255 254")]
-        public void DayNightTurnsAt155And255(byte Colour, bool Reset, string Colours)
+        public void DayNightTurnsAt155And255(byte Colour, bool Brightening, string Colours)
         {
             Start();
-            object DayNight = Timer(typeof(DayNightTimer), "R", Colour, "G", Colour, "B", Colour, "Reset", Reset);
+            object DayNight = Timer(typeof(DayNightTimer), "R", Colour, "G", Colour, "B", Colour, "Brightening", Brightening);
 
             List<Packet> Sent = Run(DayNight).Concat(Run(DayNight)).Concat(Run(DayNight)).Where(Relayed => Relayed.Header == 5 && Relayed.Type == 17).ToList();
 

@@ -7,7 +7,7 @@ namespace FilterTimers.Timers
     internal class DayNightTimer
     {
         private int Interval;
-        private bool Reset;
+        private bool Brightening;
 
         // Default color values
         private byte R = 255;
@@ -58,17 +58,17 @@ namespace FilterTimers.Timers
                 }
 
                 // Change the color
-                if (Reset) { R++; G++; B++; }
+                if (Brightening) { R++; G++; B++; }
                 else { R--; G--; B--; }
 
                 // Ranges
                 if (!(R != 155 && G != 155) || B == 155) // Dark mode
                 {
-                    Reset = true;
+                    Brightening = true;
                 }
                 else if (!(R != 255 && G != 255) || B == 255) // Light mode
                 {
-                    Reset = false;
+                    Brightening = false;
                 }
             }
             catch (Exception Ex) { Program.SendConsoleText(ConsoleColor.Red, "Timers error - Day night timer\n{0}", Ex.ToString()); }
