@@ -45,7 +45,6 @@ namespace FilterTimers.Timers
             try
             {
                 using (SqlCommand Command = Program.SQL.Connection.CreateCommand())
-                using (SqlCommand Command2 = Program.SQL.Connection.CreateCommand())
                 {
                     // Log type 62 with nInt2 = 2 is read as a quest reward, with nInt1 as the
                     // quest ID. The counts are grouped per character and per quest.
