@@ -71,26 +71,26 @@ namespace FilterTimers.Timers
                         S.PacketWriter.Write(sID);
                         Program.LocalClient.SendPacket(S);
                     }
-                    using (Packet MessageP = new Packet(4, 9))
+                    using (Packet PlayerPacket = new Packet(4, 9))
                     {
-                        MessageP.PacketWriter.Write(sID);
-                        MessageP.PacketWriter.Write((Byte)0);
-                        MessageP.PacketWriter.Write("Server");
-                        MessageP.PacketWriter.Write(this.MessageP.Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
-                        Program.LocalClient.SendPacket(MessageP);
+                        PlayerPacket.PacketWriter.Write(sID);
+                        PlayerPacket.PacketWriter.Write((Byte)0);
+                        PlayerPacket.PacketWriter.Write("Server");
+                        PlayerPacket.PacketWriter.Write(this.MessageP.Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
+                        Program.LocalClient.SendPacket(PlayerPacket);
                     }
                 }
                 else
                     Program.SQL.InsertJoinMessage(MessageCharNo, MessageP.Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
 
-                using (Packet MessageA = new Packet(4, 8))
+                using (Packet AnnouncementPacket = new Packet(4, 8))
                 {
-                    MessageA.PacketWriter.Write((Byte)1);
-                    MessageA.PacketWriter.Write("");
+                    AnnouncementPacket.PacketWriter.Write((Byte)1);
+                    AnnouncementPacket.PacketWriter.Write("");
                     // The login state is queried again at this point, so the announcement shows
                     // the state at send time.
-                    MessageA.PacketWriter.Write(this.MessageA.Replace("CHARACTER_NAME", sID).Replace("IS_ONLINE", Program.SQL.GettLoggedInChar(sID) ? "Online" : "Offline").Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
-                    Program.LocalClient.SendPacket(MessageA);
+                    AnnouncementPacket.PacketWriter.Write(this.MessageA.Replace("CHARACTER_NAME", sID).Replace("IS_ONLINE", Program.SQL.GettLoggedInChar(sID) ? "Online" : "Offline").Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
+                    Program.LocalClient.SendPacket(AnnouncementPacket);
                 }
             }
             catch (Exception E)

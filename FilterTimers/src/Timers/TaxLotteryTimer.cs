@@ -62,24 +62,24 @@ namespace FilterTimers.Timers
                         Program.SQL.PutMoneyInStorage(sID, TaxLottery / WinningPlayerMaximum);
                         if (Program.SQL.GettLoggedInChar(sID))
                         {
-                            using (Packet MessageP = new Packet(4, 9))
+                            using (Packet PlayerPacket = new Packet(4, 9))
                             {
-                                MessageP.PacketWriter.Write(sID);
-                                MessageP.PacketWriter.Write((Byte)0);
-                                MessageP.PacketWriter.Write("Server");
-                                MessageP.PacketWriter.Write(this.MessageP.Replace("WIN_AMOUNT", FilterAPI.Money.ConvertMoney(TaxLottery / WinningPlayerMaximum)));
-                                Program.LocalClient.SendPacket(MessageP);
+                                PlayerPacket.PacketWriter.Write(sID);
+                                PlayerPacket.PacketWriter.Write((Byte)0);
+                                PlayerPacket.PacketWriter.Write("Server");
+                                PlayerPacket.PacketWriter.Write(this.MessageP.Replace("WIN_AMOUNT", FilterAPI.Money.ConvertMoney(TaxLottery / WinningPlayerMaximum)));
+                                Program.LocalClient.SendPacket(PlayerPacket);
                             }
                         }
                         else
                             Program.SQL.InsertJoinMessage(MessageCharNo, MessageP.Replace("WIN_AMOUNT", FilterAPI.Money.ConvertMoney(TaxLottery / WinningPlayerMaximum)));
 
-                        using (Packet MessageA = new Packet(4, 8))
+                        using (Packet AnnouncementPacket = new Packet(4, 8))
                         {
-                            MessageA.PacketWriter.Write((Byte)1);
-                            MessageA.PacketWriter.Write("");
-                            MessageA.PacketWriter.Write(this.MessageA.Replace("CHARACTER_NAME", sID).Replace("IS_ONLINE", Program.SQL.GettLoggedInChar(sID) ? "Online" : "Offline").Replace("WIN_AMOUNT", FilterAPI.Money.ConvertMoney(TaxLottery / WinningPlayerMaximum)));
-                            Program.LocalClient.SendPacket(MessageA);
+                            AnnouncementPacket.PacketWriter.Write((Byte)1);
+                            AnnouncementPacket.PacketWriter.Write("");
+                            AnnouncementPacket.PacketWriter.Write(this.MessageA.Replace("CHARACTER_NAME", sID).Replace("IS_ONLINE", Program.SQL.GettLoggedInChar(sID) ? "Online" : "Offline").Replace("WIN_AMOUNT", FilterAPI.Money.ConvertMoney(TaxLottery / WinningPlayerMaximum)));
+                            Program.LocalClient.SendPacket(AnnouncementPacket);
                         }
                     }
                     OnlineCharacters.Clear();
