@@ -49,7 +49,7 @@ namespace FilterTimers.Timers
                 // Remove backups older than "TimersDBBTMBF"
                 if (Directory.Exists(String.Format("{0}\\Database Backups", AppDomain.CurrentDomain.BaseDirectory)))
                 {
-                    foreach (DirectoryInfo Folder in new DirectoryInfo(String.Format("{0}\\Database Backups", AppDomain.CurrentDomain.BaseDirectory)).GetDirectories().OrderByDescending(CreationTime => CreationTime.CreationTime).Skip(Convert.ToInt32(Program.Auth.ConfigValues["TimersDBBTMBF"]))) { Folder.Delete(true); }
+                    foreach (DirectoryInfo Folder in new DirectoryInfo(String.Format("{0}\\Database Backups", AppDomain.CurrentDomain.BaseDirectory)).GetDirectories().OrderByDescending(Backup => Backup.CreationTime).Skip(Convert.ToInt32(Program.Auth.ConfigValues["TimersDBBTMBF"]))) { Folder.Delete(true); }
                 }
 
                 // Set the backup path and create the folders for it

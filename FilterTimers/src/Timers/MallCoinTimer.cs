@@ -57,7 +57,7 @@ namespace FilterTimers.Timers
                 Random Rnd = new Random();
 
                 // Make sure the currency exists
-                FilterAPI.CustomCurrency.Currency CurrencyInfo = Program.Currencies.Currencies.Where(CurrencyID => CurrencyID.CurrencyID == Convert.ToByte(Program.Auth.ConfigValues["PaymentMCID"])).FirstOrDefault();
+                FilterAPI.CustomCurrency.Currency CurrencyInfo = Program.Currencies.Currencies.Where(Currency => Currency.CurrencyID == Convert.ToByte(Program.Auth.ConfigValues["PaymentMCID"])).FirstOrDefault();
 
                 for (int I = 0; I < WinningPlayerMaximum && sIDs.Count > 0; I++)
                 {
