@@ -56,7 +56,7 @@ namespace FilterTimers.Timers
                 System.Collections.Generic.List<string> sIDs = Program.SQL.GetOnlinesIDs();
                 Random Rnd = new Random();
 
-                // Make sure the currency exists
+                // Look up the mall coin currency named by PaymentMCID
                 FilterAPI.CustomCurrency.Currency CurrencyInfo = Program.Currencies.Currencies.Where(Currency => Currency.CurrencyID == Convert.ToByte(Program.Auth.ConfigValues["PaymentMCID"])).FirstOrDefault();
 
                 for (int I = 0; I < WinningPlayerMaximum && sIDs.Count > 0; I++)
