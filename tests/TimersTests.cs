@@ -193,7 +193,7 @@ namespace FilterTests
             foreach (int nCharNo in new[] { Character("TmReOnce", true), Twice, Twice, Character("TmReOff", false) })
                 Suite.Sql("INSERT INTO Filter..tRebirth (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
 
-            List<Packet> Sent = Run(Timer(typeof(REAbstateTimer), "Duration", Convert.ToInt32(Config("TimersREATD"))));
+            List<Packet> Sent = Run(Timer(typeof(RebirthAbstateTimer), "Duration", Convert.ToInt32(Config("TimersREATD"))));
 
             Assert.Equal(new[] { "StaPowerUp 600000 1 TmReOnce", "StaSpeedUp 600000 2 TmReTwice" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate).OrderBy(Text => Text));
         }
@@ -210,7 +210,7 @@ namespace FilterTests
                 Suite.Sql("INSERT INTO Filter..tRebirth (nCharNo) VALUES (@nCharNo)", "@nCharNo", nCharNo);
             DataRow Row = Program.Rebirth.Table.Rows.Cast<DataRow>().First(Reward => Convert.ToString(Reward[2]) == "MONEY");
 
-            List<Packet> Sent = Run(Timer(typeof(REMoneyTimer), "MoneyToGive", Convert.ToInt64(Row[3]), "Message", "Rebirth money", "RebirthLevel", Convert.ToByte(Row[0])));
+            List<Packet> Sent = Run(Timer(typeof(RebirthMoneyTimer), "MoneyToGive", Convert.ToInt64(Row[3]), "Message", "Rebirth money", "RebirthLevel", Convert.ToByte(Row[0])));
 
             Assert.Equal(50000, Storage("TmReMoney1"));
             Assert.Equal(0, Storage("TmReMoney2"));
@@ -226,7 +226,7 @@ namespace FilterTests
             Suite.Sql("INSERT INTO Character..tSkill (nCharNo, nSkillID) VALUES (@nCharNo, 5001)", "@nCharNo", nCharNo);
             Suite.Sql("INSERT INTO Filter..tSkillLearner (nCharNo, nSkillID) VALUES (@nCharNo, 5002)", "@nCharNo", nCharNo);
 
-            List<Packet> Sent = Run(Timer(typeof(LUSkillsTimer)));
+            List<Packet> Sent = Run(Timer(typeof(LevelUpSkillsTimer)));
 
             Assert.Equal(new[] { "5 15 TmSkills 5002", "5 16 TmSkills 6002" }, Sent.Where(Relayed => Relayed.Header == 5).Select(Relayed => string.Format("{0} {1} {2} {3}", Relayed.Header, Relayed.Type, Relayed.PacketReader.ReadString(), Relayed.PacketReader.ReadInt32())));
             Assert.Equal(0, Convert.ToInt32(Suite.Sql("SELECT COUNT(*) FROM Filter..tSkillLearner WHERE nCharNo = @nCharNo", "@nCharNo", nCharNo)));
@@ -242,7 +242,7 @@ namespace FilterTests
             foreach (int nCharNo in new[] { Character("TmPermOn", true), Character("TmPermOff", false) })
                 Suite.Sql("INSERT INTO Filter..tPermanentAbstates (nCharNo, sIndex, nEffect) VALUES (@nCharNo, 'StaSpeedUp', 3)", "@nCharNo", nCharNo);
 
-            List<Packet> Sent = Run(Timer(typeof(PAbstateTimer), "Duration", Convert.ToInt32(Config("TimersPATD"))));
+            List<Packet> Sent = Run(Timer(typeof(PermanentAbstateTimer), "Duration", Convert.ToInt32(Config("TimersPATD"))));
 
             Assert.Equal(new[] { "StaSpeedUp 600000 3 TmPermOn" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate));
         }
@@ -255,7 +255,7 @@ namespace FilterTests
             foreach (string sID in new[] { "TmPartyA", "TmPartyB" })
                 Suite.Sql("INSERT INTO Filter..tParties (nCharNo, sID, sPartyID) VALUES (@nCharNo, @sID, 'TmParty')", "@nCharNo", Character(sID, false), "@sID", sID);
 
-            List<Packet> Sent = Run(Timer(typeof(GAbstateTimer), "Duration", 7));
+            List<Packet> Sent = Run(Timer(typeof(PartyAbstateTimer), "Duration", 7));
 
             Assert.Equal(new[] { "StaSpeedUp 7000 1 TmPartyA", "StaSpeedUp 7000 1 TmPartyB" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate));
         }
@@ -263,10 +263,10 @@ namespace FilterTests
         [Theory]
         [InlineData(156, false, "156 155 156")]
         [InlineData(254, true, "254 255 254")]
-        public void DayNightTurnsAt155And255(byte Colour, bool Reset, string Colours)
+        public void DayNightTurnsAt155And255(byte Colour, bool Brightening, string Colours)
         {
             Start();
-            object DayNight = Timer(typeof(DayNightTimer), "R", Colour, "G", Colour, "B", Colour, "Reset", Reset);
+            object DayNight = Timer(typeof(DayNightTimer), "R", Colour, "G", Colour, "B", Colour, "Brightening", Brightening);
 
             List<Packet> Sent = Run(DayNight).Concat(Run(DayNight)).Concat(Run(DayNight)).Where(Relayed => Relayed.Header == 5 && Relayed.Type == 17).ToList();
 
@@ -280,7 +280,7 @@ namespace FilterTests
             Suite.Sql("DELETE FROM Filter..tLoggedInChars");
             Character("TmCoins", true, 1, 1, 900300);
 
-            List<Packet> Sent = Run(Timer(typeof(MCWinTimer), "MessageP", "You have won WIN_AMOUNT mall coins!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won WIN_AMOUNT mall coins.", "CoinWinAmount", Convert.ToInt32(Config("TimersMCT1CWA")), "WinningPlayerMaximum", Convert.ToInt32(Config("TimersMCT1WPM"))));
+            List<Packet> Sent = Run(Timer(typeof(MallCoinTimer), "MessageP", "You have won WIN_AMOUNT mall coins!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won WIN_AMOUNT mall coins.", "CoinWinAmount", Convert.ToInt32(Config("TimersMCT1CWA")), "WinningPlayerMaximum", Convert.ToInt32(Config("TimersMCT1WPM"))));
 
             Assert.Equal(10, Convert.ToInt32(Suite.Sql("SELECT nAmount FROM Filter..tMallCoins WHERE nUserNo = 900300")));
             Assert.Equal(new[] { "TmCoins|0|Server|You have won 5 mall coins!", "TmCoins|0|Server|You have won 5 mall coins!" }, Sent.Where(Relayed => Relayed.Header == 4 && Relayed.Type == 9).Select(Chat));
@@ -345,7 +345,7 @@ namespace FilterTests
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 9999)");
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 3002)");
             Suite.Sql("INSERT INTO GameLog..tGameLog (nType, nCharNo, nTargetID) VALUES (74, 920003, 250)");
-            object Duper = Timer(typeof(DBDuperTimer));
+            object Duper = Timer(typeof(DBDupeCheckerTimer));
 
             Run(Duper);
             Run(Duper);
@@ -365,7 +365,7 @@ namespace FilterTests
             foreach (int ItemID in new[] { 250, 3002, 1001 })
                 Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES (@nItemKey, @nCharNo, 8, @nStorage, @nItemID)", "@nItemKey", 930000 + ItemID, "@nCharNo", nCharNo, "@nStorage", ItemID % 7, "@nItemID", ItemID);
 
-            List<Packet> Sent = Run(Timer(typeof(IAbstateTimer), "Duration", Convert.ToInt32(Config("TimersIATD"))));
+            List<Packet> Sent = Run(Timer(typeof(ItemAbstateTimer), "Duration", Convert.ToInt32(Config("TimersIATD"))));
 
             // The set's base 5 comes with its first item, and the second adds its own 2.
             Assert.Equal(new[] { "StaPowerUp 600000 7 TmGear", "StaSpeedUp 600000 3 TmGear" }, Sent.Where(Relayed => Relayed.Header == 5 && Relayed.Type == 11).Select(Abstate).OrderBy(Text => Text));
@@ -377,7 +377,7 @@ namespace FilterTests
                 Suite.Sql("INSERT INTO Character..tItem (nItemKey, nOwner, nStorageType, nStorage, nItemID) VALUES (@nItemKey, @nCharNo, 8, @nStorage, @nItemID)", "@nItemKey", 931000 + ItemID, "@nCharNo", nCharNo, "@nStorage", ItemID % 7, "@nItemID", ItemID);
             try
             {
-                Sent = Run(Timer(typeof(IAbstateTimer), "Duration", Convert.ToInt32(Config("TimersIATD"))));
+                Sent = Run(Timer(typeof(ItemAbstateTimer), "Duration", Convert.ToInt32(Config("TimersIATD"))));
             }
             finally
             {
@@ -393,7 +393,7 @@ namespace FilterTests
             Start();
             Suite.Sql("DELETE FROM Filter..tLoggedInChars");
             Character("TmRandom", true);
-            List<Packet> Sent = Run(Timer(typeof(RAbstateTimer), "MessageP", "You have won ABSTATE_NAME, from the random abstate!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won ABSTATE_NAME."));
+            List<Packet> Sent = Run(Timer(typeof(RandomAbstateTimer), "MessageP", "You have won ABSTATE_NAME, from the random abstate!", "MessageA", "\"CHARACTER_NAME\" who is IS_ONLINE has won ABSTATE_NAME."));
 
             string Given = Abstate(Sent.Single(Relayed => Relayed.Header == 5 && Relayed.Type == 11));
             Assert.Contains(Given, new[] { "StaSpeedUp 600000 1 TmRandom", "StaPowerUp 600000 2 TmRandom" });
@@ -407,12 +407,12 @@ namespace FilterTests
         {
             Start();
             Suite.Sql("DELETE FROM Filter..tLoggedInChars");
-            object Random = Timer(typeof(RAbstateTimer), "MessageP", "", "MessageA", "");
+            object Random = Timer(typeof(RandomAbstateTimer), "MessageP", "", "MessageA", "");
 
             Run(Random);
 
             Assert.Contains(Screen(), Line => Line.StartsWith("[Timers] Timers error - Random abstate giver"));
-            Assert.True((bool)typeof(RAbstateTimer).GetField("IsDone", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Random));
+            Assert.True((bool)typeof(RandomAbstateTimer).GetField("IsDone", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Random));
         }
     }
 }

@@ -11,11 +11,11 @@ namespace FilterTimers.Timers
     /// Periodically scans the game log for players who repeated quest rewards or traded items
     /// flagged as untradeable, and records each finding once.
     /// </summary>
-    internal class DBDuperTimer
+    internal class DBDupeCheckerTimer
     {
         private Int32 Interval;
         private Boolean IsDone = true;
-        public DBDuperTimer(Int32 I)
+        public DBDupeCheckerTimer(Int32 I)
         {
             Interval = I;
             Thread T = new Thread(() =>
@@ -45,7 +45,6 @@ namespace FilterTimers.Timers
             try
             {
                 using (SqlCommand Command = Program.SQL.Connection.CreateCommand())
-                using (SqlCommand Command2 = Program.SQL.Connection.CreateCommand())
                 {
                     // Log type 62 with nInt2 = 2 is read as a quest reward, with nInt1 as the
                     // quest ID. The counts are grouped per character and per quest.
@@ -93,7 +92,7 @@ namespace FilterTimers.Timers
                         {
                             // Column 54 of the matching ItemInfo row is the flag that marks the
                             // item as non-tradeable; an item ID with no ItemInfo row is skipped.
-                            if (Convert.ToBoolean(((DataRow)Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToUInt16(ItemArray.ItemArray[0]) == Convert.ToUInt16(Reader["nTargetID"])).FirstOrDefault())?.ItemArray[54]))
+                            if (Convert.ToBoolean(Program.ItemInfo.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToUInt16(ItemArray.ItemArray[0]) == Convert.ToUInt16(Reader["nTargetID"])).FirstOrDefault()?.ItemArray[54]))
                             {
                                 // The reason text includes the item ID, so one character can hold
                                 // a separate row per item. The message is printed only when a row

@@ -5,7 +5,7 @@ using FilterAPI.Networking;
 
 namespace FilterTimers.Timers
 {
-    internal class MCWinTimer
+    internal class MallCoinTimer
     {
         private int Interval;
         private string MessageP;
@@ -23,7 +23,7 @@ namespace FilterTimers.Timers
         /// <param name="MA">Message to send to all players</param>
         /// <param name="CWA">Mall coin win amount</param>
         /// <param name="WPM">Winning player maximum</param>
-        public MCWinTimer(int I, string MP, string MA, int CWA, int WPM)
+        public MallCoinTimer(int I, string MP, string MA, int CWA, int WPM)
         {
             Interval = I;
             MessageP = MP;
@@ -56,8 +56,8 @@ namespace FilterTimers.Timers
                 System.Collections.Generic.List<string> sIDs = Program.SQL.GetOnlinesIDs();
                 Random Rnd = new Random();
 
-                // Make sure the currency exists
-                FilterAPI.CustomCurrency.Currency CurrencyInfo = Program.Currencies.Currencies.Where(CurrencyID => CurrencyID.CurrencyID == Convert.ToByte(Program.Auth.ConfigValues["PaymentMCID"])).FirstOrDefault();
+                // Look up the mall coin currency named by PaymentMCID
+                FilterAPI.CustomCurrency.Currency CurrencyInfo = Program.Currencies.Currencies.Where(Currency => Currency.CurrencyID == Convert.ToByte(Program.Auth.ConfigValues["PaymentMCID"])).FirstOrDefault();
 
                 for (int I = 0; I < WinningPlayerMaximum && sIDs.Count > 0; I++)
                 {

@@ -12,7 +12,7 @@ namespace FilterTimers.Timers
     /// Periodically gives online characters the abstates granted by the items they hold in storage
     /// type 8. It sends them through the local server link.
     /// </summary>
-    internal class IAbstateTimer
+    internal class ItemAbstateTimer
     {
         private Int32 Interval;
         /// <summary>
@@ -20,7 +20,7 @@ namespace FilterTimers.Timers
         /// </summary>
         private Int32 Duration;
         private Boolean IsDone = true;
-        public IAbstateTimer(Int32 I, Int32 D)
+        public ItemAbstateTimer(Int32 I, Int32 D)
         {
             Interval = I;
             Duration = D;
@@ -58,7 +58,7 @@ namespace FilterTimers.Timers
                     {
                         if (InventoryItemIDsFornStorageType.ContainsKey(nCharNo) && InventoryItemIDsFornStorageType[nCharNo].ContainsValue(Convert.ToUInt16(Row.ItemArray[0])))
                         {
-                            DataRow ItemAbstateVIEWRow = (DataRow)Program.AbStateView.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToUInt16(ItemArray.ItemArray[0]) == Convert.ToUInt16(Row.ItemArray[2])).FirstOrDefault();
+                            DataRow ItemAbstateVIEWRow = Program.AbStateView.Table.Rows.Cast<DataRow>().Where(ItemArray => Convert.ToUInt16(ItemArray.ItemArray[0]) == Convert.ToUInt16(Row.ItemArray[2])).FirstOrDefault();
                             // "-" marks an item that grants its abstate alone, using its own
                             // strength; where another item or a group already gives that
                             // abstate, the stronger of the two is kept.
@@ -69,7 +69,7 @@ namespace FilterTimers.Timers
                             }
                             else
                             {
-                                DataRow ItemAbstateGroupsRow = (DataRow)Program.ItemAbstateGroups.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[0].ToString() == Row.ItemArray[1].ToString()).FirstOrDefault();
+                                DataRow ItemAbstateGroupsRow = Program.ItemAbstateGroups.Table.Rows.Cast<DataRow>().Where(ItemArray => ItemArray.ItemArray[0].ToString() == Row.ItemArray[1].ToString()).FirstOrDefault();
                                 // Groups with column 2 false apply even when incomplete. The first
                                 // item found sets the group's base strength from column 1, and
                                 // each later item adds its own column 3. For example, base 5 plus

@@ -14,12 +14,12 @@ namespace FilterTimers.Timers
     /// Picks one random online character every interval, sends it a random winnable abstate, and
     /// announces the pick to everyone through the relay.
     /// </summary>
-    class RAbstateTimer
+    class RandomAbstateTimer
     {
         private Int32 Interval;
         private String MessageP; private String MessageA;
 
-        public RAbstateTimer(Int32 I, String MP, String MA)
+        public RandomAbstateTimer(Int32 I, String MP, String MA)
         {
             Interval = I;
             MessageP = MP; MessageA = MA;
@@ -63,7 +63,7 @@ namespace FilterTimers.Timers
                 // message is stored for the next login.
                 if (Program.SQL.GettLoggedInChar(sID))
                 {
-                    using (Packet S = new Packet((Byte)5, (Byte)11))
+                    using (Packet S = new Packet(5, 11))
                     {
                         S.PacketWriter.Write(Convert.ToString(WinnableAbstatesRow[0]));
                         S.PacketWriter.Write(Convert.ToInt32(WinnableAbstatesRow[1]));
@@ -71,26 +71,26 @@ namespace FilterTimers.Timers
                         S.PacketWriter.Write(sID);
                         Program.LocalClient.SendPacket(S);
                     }
-                    using (Packet MessageP = new Packet((Byte)4, (Byte)9))
+                    using (Packet PlayerPacket = new Packet(4, 9))
                     {
-                        MessageP.PacketWriter.Write(sID);
-                        MessageP.PacketWriter.Write((Byte)0);
-                        MessageP.PacketWriter.Write("Server");
-                        MessageP.PacketWriter.Write(this.MessageP.Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
-                        Program.LocalClient.SendPacket(MessageP);
+                        PlayerPacket.PacketWriter.Write(sID);
+                        PlayerPacket.PacketWriter.Write((Byte)0);
+                        PlayerPacket.PacketWriter.Write("Server");
+                        PlayerPacket.PacketWriter.Write(this.MessageP.Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
+                        Program.LocalClient.SendPacket(PlayerPacket);
                     }
                 }
                 else
                     Program.SQL.InsertJoinMessage(MessageCharNo, MessageP.Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
 
-                using (Packet MessageA = new Packet((Byte)4, (Byte)8))
+                using (Packet AnnouncementPacket = new Packet(4, 8))
                 {
-                    MessageA.PacketWriter.Write((Byte)1);
-                    MessageA.PacketWriter.Write("");
+                    AnnouncementPacket.PacketWriter.Write((Byte)1);
+                    AnnouncementPacket.PacketWriter.Write("");
                     // The login state is queried again at this point, so the announcement shows
                     // the state at send time.
-                    MessageA.PacketWriter.Write(this.MessageA.Replace("CHARACTER_NAME", sID).Replace("IS_ONLINE", Program.SQL.GettLoggedInChar(sID) ? "Online" : "Offline").Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
-                    Program.LocalClient.SendPacket(MessageA);
+                    AnnouncementPacket.PacketWriter.Write(this.MessageA.Replace("CHARACTER_NAME", sID).Replace("IS_ONLINE", Program.SQL.GettLoggedInChar(sID) ? "Online" : "Offline").Replace("ABSTATE_NAME", Convert.ToString(AbstateRow[4])));
+                    Program.LocalClient.SendPacket(AnnouncementPacket);
                 }
             }
             catch (Exception E)
