@@ -9,7 +9,7 @@ namespace FilterTimers.LocalHandlers
     /// </summary>
     class Local1Handle
     {
-        [LocalPacketHandler((Byte)1, (Byte)2)]
+        [LocalPacketHandler(1, 2)]
         public static void HandlePong(LocalClient ClientSocket, Packet ClientPacket)
         {
 

@@ -9,7 +9,7 @@ namespace FilterTimers.LocalHandlers
     /// </summary>
     class Local2Handle
     {
-        [LocalPacketHandler((Byte)2, (Byte)2)]
+        [LocalPacketHandler(2, 2)]
         public static void HandleNameOK(LocalClient ClientSocket, Packet ClientPacket)
         {
 

@@ -14,16 +14,16 @@ namespace FilterTimers.LocalHandlers
         public LocalHandlerLoader()
             : base()
         {
-            foreach (Combine<LocalPacketHandler, MethodInfo> Key in FilterAssembly.FindHandlers<LocalPacketHandler>())
+            foreach (Combine<LocalPacketHandler, MethodInfo> Handler in FilterAssembly.FindHandlers<LocalPacketHandler>())
             {
-                LocalPacketHandler Attribute = Key.PacketAttribute;
-                MethodInfo Handler = Key.MethodInfo;
+                LocalPacketHandler Attribute = Handler.PacketAttribute;
+                MethodInfo MethodInfo = Handler.MethodInfo;
                 if (!Handlers.ContainsKey(Attribute.Header))
                     Handlers.Add(Attribute.Header, new Dictionary<Byte, MethodInfo>());
                 // When two methods share a header and type, the first one found is kept and the
                 // others are ignored.
                 if (!Handlers[Attribute.Header].ContainsKey(Attribute.Type))
-                    Handlers[Attribute.Header].Add(Attribute.Type, Handler);
+                    Handlers[Attribute.Header].Add(Attribute.Type, MethodInfo);
             }
         }
     }

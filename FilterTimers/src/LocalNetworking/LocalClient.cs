@@ -19,7 +19,7 @@ namespace FilterTimers.LocalNetworking
         public override void Connected()
         {
             // On connect it identifies itself by name, and the relay answers with a 2/2 packet.
-            using (Packet P = new Packet((Byte)2, (Byte)1))
+            using (Packet P = new Packet(2, 1))
             {
                 P.PacketWriter.Write("FilterTimers");
                 SendPacket(P);
@@ -28,9 +28,9 @@ namespace FilterTimers.LocalNetworking
 
         public void SendPacket(Packet ServerPacket)
         {
-            Byte[] ToArray;
-            ServerPacket.ToArray(out ToArray);
-            base.Send(ToArray);
+            Byte[] Buffer;
+            ServerPacket.ToArray(out Buffer);
+            base.Send(Buffer);
         }
 
         public override void Received(Byte[] Buffer)
