@@ -100,7 +100,7 @@ namespace FilterTimers
 
         /// <summary>
         /// Every table follows the same steps: construct, choose the encoding from the type byte
-        /// (0xF7 gives ASCII, anything else ISO-8859-1), then Read, or ReadQuest for type 0xD9. The
+        /// (Legacy gives ASCII, anything else ISO-8859-1), then Read, or ReadQuest for Quest. The
         /// encoding is set before reading so the rows are decoded with it. All tables must be
         /// loaded before the loop below, which queries ItemInfo, ActiveSkill, PassiveSkill and both
         /// AntiAuto tables.
@@ -111,43 +111,43 @@ namespace FilterTimers
             // paths are joined directly to the file names, so each needs its trailing separator.
             MethodInfo CryptoMethod = CSFile.LoadCode(Auth.ConfigValues["SHNCryptoFile"], "SHN.SHNCrypto", Auth.ConfigValues["SHNCryptoName"]);
             AbStateView = new SHNFile(String.Format("{0}AbStateView.shn", Auth.ConfigValues["ServerSHNPath"]), CryptoMethod);
-            if (AbStateView.Type == 0xF7) { AbStateView.SHNEncoding = Encoding.ASCII; } else { AbStateView.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (AbStateView.Type != 0xD9) { AbStateView.Read(); } else { AbStateView.ReadQuest(); }
+            if (AbStateView.Type == SHNType.Legacy) { AbStateView.SHNEncoding = Encoding.ASCII; } else { AbStateView.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (AbStateView.Type != SHNType.Quest) { AbStateView.Read(); } else { AbStateView.ReadQuest(); }
             ActiveSkill = new SHNFile(String.Format("{0}ActiveSkill.shn", Auth.ConfigValues["ServerSHNPath"]), CryptoMethod);
-            if (ActiveSkill.Type == 0xF7) { ActiveSkill.SHNEncoding = Encoding.ASCII; } else { ActiveSkill.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (ActiveSkill.Type != 0xD9) { ActiveSkill.Read(); } else { ActiveSkill.ReadQuest(); }
+            if (ActiveSkill.Type == SHNType.Legacy) { ActiveSkill.SHNEncoding = Encoding.ASCII; } else { ActiveSkill.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (ActiveSkill.Type != SHNType.Quest) { ActiveSkill.Read(); } else { ActiveSkill.ReadQuest(); }
             ActiveSkill.DisallowRowChanges();
             ItemInfo = new SHNFile(String.Format("{0}ItemInfo.shn", Auth.ConfigValues["ServerSHNPath"]), CryptoMethod);
-            if (ItemInfo.Type == 0xF7) { ItemInfo.SHNEncoding = Encoding.ASCII; } else { ItemInfo.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (ItemInfo.Type != 0xD9) { ItemInfo.Read(); } else { ItemInfo.ReadQuest(); }
+            if (ItemInfo.Type == SHNType.Legacy) { ItemInfo.SHNEncoding = Encoding.ASCII; } else { ItemInfo.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (ItemInfo.Type != SHNType.Quest) { ItemInfo.Read(); } else { ItemInfo.ReadQuest(); }
             ItemInfo.DisallowRowChanges();
             PassiveSkill = new SHNFile(String.Format("{0}PassiveSkill.shn", Auth.ConfigValues["ServerSHNPath"]), CryptoMethod);
-            if (PassiveSkill.Type == 0xF7) { PassiveSkill.SHNEncoding = Encoding.ASCII; } else { PassiveSkill.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (PassiveSkill.Type != 0xD9) { PassiveSkill.Read(); } else { PassiveSkill.ReadQuest(); }
+            if (PassiveSkill.Type == SHNType.Legacy) { PassiveSkill.SHNEncoding = Encoding.ASCII; } else { PassiveSkill.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (PassiveSkill.Type != SHNType.Quest) { PassiveSkill.Read(); } else { PassiveSkill.ReadQuest(); }
             PassiveSkill.DisallowRowChanges();
             ItemAbstateGroups = new SHNFile(String.Format("{0}ItemAbstateGroups.shn", Auth.ConfigValues["FilterSHNPath"]), CryptoMethod);
-            if (ItemAbstateGroups.Type == 0xF7) { ItemAbstateGroups.SHNEncoding = Encoding.ASCII; } else { ItemAbstateGroups.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (ItemAbstateGroups.Type != 0xD9) { ItemAbstateGroups.Read(); } else { ItemAbstateGroups.ReadQuest(); }
+            if (ItemAbstateGroups.Type == SHNType.Legacy) { ItemAbstateGroups.SHNEncoding = Encoding.ASCII; } else { ItemAbstateGroups.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (ItemAbstateGroups.Type != SHNType.Quest) { ItemAbstateGroups.Read(); } else { ItemAbstateGroups.ReadQuest(); }
             ItemAbstates = new SHNFile(String.Format("{0}ItemAbstates.shn", Auth.ConfigValues["FilterSHNPath"]), CryptoMethod);
-            if (ItemAbstates.Type == 0xF7) { ItemAbstates.SHNEncoding = Encoding.ASCII; } else { ItemAbstates.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (ItemAbstates.Type != 0xD9) { ItemAbstates.Read(); } else { ItemAbstates.ReadQuest(); }
+            if (ItemAbstates.Type == SHNType.Legacy) { ItemAbstates.SHNEncoding = Encoding.ASCII; } else { ItemAbstates.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (ItemAbstates.Type != SHNType.Quest) { ItemAbstates.Read(); } else { ItemAbstates.ReadQuest(); }
             WinnableAbstates = new SHNFile(String.Format("{0}WinnableAbstates.shn", Auth.ConfigValues["FilterSHNPath"]), CryptoMethod);
-            if (WinnableAbstates.Type == 0xF7) { WinnableAbstates.SHNEncoding = Encoding.ASCII; } else { WinnableAbstates.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (WinnableAbstates.Type != 0xD9) { WinnableAbstates.Read(); } else { WinnableAbstates.ReadQuest(); }
+            if (WinnableAbstates.Type == SHNType.Legacy) { WinnableAbstates.SHNEncoding = Encoding.ASCII; } else { WinnableAbstates.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (WinnableAbstates.Type != SHNType.Quest) { WinnableAbstates.Read(); } else { WinnableAbstates.ReadQuest(); }
             Rebirth = new SHNFile(String.Format("{0}Rebirth.shn", Auth.ConfigValues["FilterSHNPath"]), CryptoMethod);
-            if (Rebirth.Type == 0xF7) { Rebirth.SHNEncoding = Encoding.ASCII; } else { Rebirth.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (Rebirth.Type != 0xD9) { Rebirth.Read(); } else { Rebirth.ReadQuest(); }
+            if (Rebirth.Type == SHNType.Legacy) { Rebirth.SHNEncoding = Encoding.ASCII; } else { Rebirth.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (Rebirth.Type != SHNType.Quest) { Rebirth.Read(); } else { Rebirth.ReadQuest(); }
             AntiAutoSkillLearn = new SHNFile(String.Format("{0}AntiAutoSkillLearn.shn", Auth.ConfigValues["FilterSHNPath"]), CryptoMethod);
-            if (AntiAutoSkillLearn.Type == 0xF7) { AntiAutoSkillLearn.SHNEncoding = Encoding.ASCII; } else { AntiAutoSkillLearn.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (AntiAutoSkillLearn.Type != 0xD9) { AntiAutoSkillLearn.Read(); } else { AntiAutoSkillLearn.ReadQuest(); }
+            if (AntiAutoSkillLearn.Type == SHNType.Legacy) { AntiAutoSkillLearn.SHNEncoding = Encoding.ASCII; } else { AntiAutoSkillLearn.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (AntiAutoSkillLearn.Type != SHNType.Quest) { AntiAutoSkillLearn.Read(); } else { AntiAutoSkillLearn.ReadQuest(); }
             AntiAutoSkillLearn.DisallowRowChanges();
             AntiAutoPassiveLearn = new SHNFile(String.Format("{0}AntiAutoPassiveLearn.shn", Auth.ConfigValues["FilterSHNPath"]), CryptoMethod);
-            if (AntiAutoPassiveLearn.Type == 0xF7) { AntiAutoPassiveLearn.SHNEncoding = Encoding.ASCII; } else { AntiAutoPassiveLearn.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (AntiAutoPassiveLearn.Type != 0xD9) { AntiAutoPassiveLearn.Read(); } else { AntiAutoPassiveLearn.ReadQuest(); }
+            if (AntiAutoPassiveLearn.Type == SHNType.Legacy) { AntiAutoPassiveLearn.SHNEncoding = Encoding.ASCII; } else { AntiAutoPassiveLearn.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (AntiAutoPassiveLearn.Type != SHNType.Quest) { AntiAutoPassiveLearn.Read(); } else { AntiAutoPassiveLearn.ReadQuest(); }
             AntiAutoPassiveLearn.DisallowRowChanges();
             PartyAbstates = new SHNFile(String.Format("{0}PartyAbstates.shn", Auth.ConfigValues["FilterSHNPath"]), CryptoMethod);
-            if (PartyAbstates.Type == 0xF7) { PartyAbstates.SHNEncoding = Encoding.ASCII; } else { PartyAbstates.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
-            if (PartyAbstates.Type != 0xD9) { PartyAbstates.Read(); } else { PartyAbstates.ReadQuest(); }
+            if (PartyAbstates.Type == SHNType.Legacy) { PartyAbstates.SHNEncoding = Encoding.ASCII; } else { PartyAbstates.SHNEncoding = Encoding.GetEncoding("ISO-8859-1"); }
+            if (PartyAbstates.Type != SHNType.Quest) { PartyAbstates.Read(); } else { PartyAbstates.ReadQuest(); }
             PartyAbstates.DisallowRowChanges();
 
             // Only items whose column 4 equals 11 are scanned. Each one is matched by its InxName
