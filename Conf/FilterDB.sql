@@ -1,9 +1,10 @@
 -- The filter's own database (FilterDB in Conf/Config.txt): every table that FilterAPI.Database and the
--- programs' own SQL use. Permission columns are "b" + the permission name, as 008's check boxes are named.
+-- programs' own SQL use. Permission columns are "b" + the permission name, as the permissions editor's
+-- check boxes are named.
 CREATE DATABASE Filter
 GO
 
--- Chat logs, read by the chat viewer (002).
+-- Chat logs, read by the chat viewer.
 CREATE TABLE Filter..tGuild (nID INT IDENTITY(1,1) PRIMARY KEY, dDate DATETIME NOT NULL, sID NVARCHAR(20) NOT NULL, sMessage NVARCHAR(256) NOT NULL)
 CREATE TABLE Filter..tAcademy (nID INT IDENTITY(1,1) PRIMARY KEY, dDate DATETIME NOT NULL, sID NVARCHAR(20) NOT NULL, sMessage NVARCHAR(256) NOT NULL)
 CREATE TABLE Filter..tParty (nID INT IDENTITY(1,1) PRIMARY KEY, dDate DATETIME NOT NULL, sID NVARCHAR(20) NOT NULL, sMessage NVARCHAR(256) NOT NULL)
@@ -14,7 +15,7 @@ CREATE TABLE Filter..tRoar (nID INT IDENTITY(1,1) PRIMARY KEY, dDate DATETIME NO
 GO
 
 -- One row a character, added on its first join; players may trade, use storage, pick up, vend and
--- drop by default, everything else is off until set in the permissions editor (008).
+-- drop by default, everything else is off until set in the permissions editor.
 CREATE TABLE Filter..tPermissions (
     nCharNo INT NOT NULL PRIMARY KEY,
     bBypassChecks BIT NOT NULL DEFAULT 0,

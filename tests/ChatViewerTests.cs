@@ -11,7 +11,7 @@ using Xunit;
 namespace FilterTests
 {
     /// <summary>
-    /// FilterChatViewer (002): Program.Start is the rest of Main after the licence check; its timer
+    /// FilterChatViewer: Program.Start is the rest of Main after the licence check; its timer
     /// polls the chat tables every 2 s.
     /// </summary>
     public class ChatViewerTests : IDisposable

@@ -7,7 +7,7 @@ using Xunit;
 namespace FilterTests
 {
     /// <summary>
-    /// FilterGameLogMonitor (004): Program.Start is the rest of Main after the licence check up to
+    /// FilterGameLogMonitor: Program.Start is the rest of Main after the licence check up to
     /// its polling thread; Program.Run is one poll of that thread.
     /// </summary>
     public class GameLogMonitorTests

@@ -8,7 +8,7 @@ using Xunit;
 namespace FilterTests
 {
     /// <summary>
-    /// FilterItemWatcher (005): Program.Start is the rest of Main after the licence check up to its
+    /// FilterItemWatcher: Program.Start is the rest of Main after the licence check up to its
     /// checking thread, reading the shipped ItemIDs.txt; Program.RunChecker is one pass of that
     /// thread.
     /// </summary>

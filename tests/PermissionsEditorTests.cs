@@ -10,7 +10,7 @@ using Xunit;
 namespace FilterTests
 {
     /// <summary>
-    /// FilterPermissionsEditor (008), under Xvfb: the form's Shown handler is the licence check, so
+    /// FilterPermissionsEditor, under Xvfb: the form's Shown handler is the licence check, so
     /// it is taken off and Program.Auth/Program.SQL are set as it would set them; the text box and
     /// check boxes then run the form's own handlers.
     /// </summary>
