@@ -155,7 +155,7 @@ namespace FilterAPI
         /// <summary>
         /// The name of the living character in slot nSlotNo of account nUserNo.
         /// </summary>
-        public string GetsIDFromnUserIDAndnSlotNo(int nUserNo, byte nSlotNo)
+        public string GetsIDFromnUserNoAndnSlotNo(int nUserNo, byte nSlotNo)
         {
             return Convert.ToString(Scalar(string.Format("SELECT TOP 1 sID FROM {0}..tCharacter WHERE nUserNo = @nUserNo AND nSlotNo = @nSlotNo AND bDeleted = 0", CharacterDB), "@nUserNo", nUserNo, "@nSlotNo", nSlotNo));
         }
@@ -244,7 +244,7 @@ namespace FilterAPI
         /// <summary>
         /// The skills queued in tSkillLearner for nCharNo.
         /// </summary>
-        public IEnumerable<ushort> GettSkilllearnerFornCharNo(int nCharNo)
+        public IEnumerable<ushort> GettSkillLearnerFornCharNo(int nCharNo)
         {
             return Rows(string.Format("SELECT nSkillID FROM {0}..tSkillLearner WHERE nCharNo = @nCharNo", FilterDB), "@nCharNo", nCharNo).Select(Row => Convert.ToUInt16(Row[0])).ToList();
         }

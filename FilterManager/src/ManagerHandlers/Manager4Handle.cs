@@ -23,7 +23,7 @@ namespace FilterManager.ManagerHandlers
 
                 // Records the selected character's name and number on the client; the chat logs
                 // and the online lookups rely on these.
-                string sID = Program.SQL.GetsIDFromnUserIDAndnSlotNo(ClientSocket.nUserNo, Slot);
+                string sID = Program.SQL.GetsIDFromnUserNoAndnSlotNo(ClientSocket.nUserNo, Slot);
 
                 ClientSocket.nCharNo = Program.SQL.GetnCharNoFromsID(sID);
                 ClientSocket.sID = sID;

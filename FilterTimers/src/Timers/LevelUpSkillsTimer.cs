@@ -270,7 +270,7 @@ namespace FilterTimers.Timers
                     bool givenSkill = false;
                     // Queued skills are sent whatever the level, and only when the snapshot does
                     // not already list them as learned.
-                    foreach (UInt16 skill in Program.SQL.GettSkilllearnerFornCharNo( nCharNo ))
+                    foreach (UInt16 skill in Program.SQL.GettSkillLearnerFornCharNo( nCharNo ))
                     {
                         if (!LearnedSkills.ContainsKey(nCharNo) || !LearnedSkills[nCharNo].Contains(skill))
                         {
